@@ -41,6 +41,6 @@ namespace Nightfall.Menu
             ShowSelected();
         }
 
-        static void ShowSelected() => Show(OperatorSelection.Resolve());
+        static void ShowSelected() => Show(OperatorSelection.Resolve(0));
     }
 }

@@ -10,6 +10,8 @@ using UnityEngine;
 
 namespace Nightfall.Networking
 {
+    using Player = Unity.Services.Matchmaker.Models.Player;
+
     /// <summary>
     /// Gruppe (Party): eine persistente Multiplayer-Session, in die sich Freunde laden lassen.
     /// Der Leader kann die gemeinsame Suche nach einem Match starten.

@@ -1195,7 +1195,7 @@ namespace Nightfall.UI
             var panel = card.transform;
 
             shot = UiFactory.RawImage("Shot", panel, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f),
-                new Vector2(0f, -10f), new Vector2(480f, 270f), map != null ? map.screenshot : null);
+                new Vector2(0f, -10f), new Vector2(480f, 270f), map != null ? map.screenshot : null, Color.white);
             if (map == null || map.screenshot == null)
                 shot.color = new Color(0.05f, 0.07f, 0.12f);
 

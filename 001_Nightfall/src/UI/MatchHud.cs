@@ -115,7 +115,7 @@ namespace Nightfall.UI
             _timer.text = $"{minutes}:{Mathf.FloorToInt(remaining % 60f):00}";
             // Turns red only under 30 seconds while the match is active, not during warmup or
             // after the end.
-            _timer.color = remaining < 30f && _mode.State.Value == MatchState.Active ? Enemy : Color.white;
+            _timer.color = remaining < 30f && _mode.State.Value == MatchState.Playing ? Enemy : Color.white;
 
             _goal.text = $"{_mode.ModeName}   <color=#8F98A5>{_mode.ScoreLimit}</color>";
 

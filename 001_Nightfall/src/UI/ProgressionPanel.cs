@@ -55,7 +55,7 @@ namespace Nightfall.UI
             UiFactory.Text("Title", _root, top, top, new Vector2(90f, -128f), new Vector2(700f, 56f), 44, TextAnchor.UpperLeft, FontStyle.Bold).text = "FORTSCHRITT";
 
             _header = UiFactory.Rect("Header", _root, Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero);
-            UiFactory.Stretch(_header, leftInset: 0f, rightInset: 0f);
+            UiFactory.Stretch(_header, padX: 0f);
 
             // Horizontal scrolling roadmap.
             Image track = UiFactory.Image("Roadmap", _root, new Vector2(0f, 0f), new Vector2(0f, 0f), new Vector2(0f, 120f), new Vector2(0f, 470f), new Color(0f, 0f, 0f, 0.35f), raycast: true);

@@ -267,12 +267,12 @@ namespace Nightfall.UI
             }
 
             // Andere Mitglieder (ohne dich).
-            var others = PartyService.Members.Where(m => !m.Me).ToList();
+            var others = PartyService.Members.Where(m => !m.me).ToList();
             // The local player is always drawn first, from account data, and never from the
             // Members entry marked Me.
             MemberRow(ref y, AccountService.DisplayName, PartyService.IsLeader, true);
             foreach (var m in others)
-                MemberRow(ref y, m.DisplayName, m.Leader, false);
+                MemberRow(ref y, m.name, m.leader, false);
 
             // Ein freier Platz öffnet per Klick das Einlade-Feld (Name#1234).
             // Freie Plätze zum Einladen gibt es nur für den Leader (bzw. solo) –
@@ -299,7 +299,7 @@ namespace Nightfall.UI
                     RectTransform ir = Row(ref y, RowHeight, null, false);
                     _inviteField = UiFactory.Input("InviteName", ir,
                         new Vector2(0f, 0.5f), new Vector2(142f, 0f),
-                        new Vector2(268f, 36f), "Name#1234", keepInvite);
+                        new Vector2(268f, 36f), "Name#1234", keepInvite, 25);
                     SmallButton(ir, new Vector2(-Pad - 38f, 0f),
                         new Vector2(88f, 36f), "SENDEN", SendInvite, primary: true);
                     // The field is focused again after each rebuild so typing carries on. As a
@@ -406,7 +406,7 @@ namespace Nightfall.UI
             // Hinzufügen per Name#1234.
             RectTransform addRow = Row(ref y, RowHeight, null);
             _addField = UiFactory.Input("AddName", addRow, new Vector2(0f, 0.5f),
-                new Vector2(132f, 0f), new Vector2(248f, 36f), "Name#1234", keepAdd);
+                new Vector2(132f, 0f), new Vector2(248f, 36f), "Name#1234", keepAdd, 25);
             SmallButton(addRow, new Vector2(-Pad - 48f, 0f), new Vector2(108f, 36f),
                 "HINZUFÜGEN", AddFriend, primary: true);
 

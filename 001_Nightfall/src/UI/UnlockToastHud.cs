@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Nightfall.Accounts;
-using Nightfall.Characters;
 using Nightfall.Weapons;
 using UnityEngine;
 using UnityEngine.UI;
@@ -282,9 +281,9 @@ namespace Nightfall.UI
                 // Upcoming unlocks are not yet earned, so they are left out of the toast.
                 if (u.Upcoming) continue;
                 Sprite icon = null;
-                if (u.Kind == Unlock.KindType.Weapon)
+                if (u.Kind == UnlockKind.Weapon)
                     icon = Icons.Weapon(WeaponCatalog.Load()?.Get(u.WeaponId));
-                else if (u.Equipment != EquipmentSlot.None)
+                else if (u.Equipment != Nightfall.Equipment.EquipmentType.None)
                     icon = Icons.Equipment(u.Equipment);
 
                 items.Add(new Item { Icon = icon, Label = u.KindName, Name = u.Name.ToUpperInvariant(), Tint = Color.white });

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Nightfall;
 using UnityEngine;
 using UnityEngine.Networking;
+using Debug = UnityEngine.Debug;
 
 namespace Nightfall.Updates
 {

@@ -289,7 +289,7 @@ namespace Nightfall.Weapons
             // While networked, firing also needs the equip to be finished and a match in the
             // Playing state; without a match instance nothing can be fired.
             if (!_input.GameplayActive || (Networked && (_loadout.IsEquipping ||
-                    (TeamDeathmatch.Instance == null || TeamDeathmatch.Instance.State.Value != Net.MatchState.Playing)))
+                    (TeamDeathmatch.Instance == null || TeamDeathmatch.Instance.State.Value != MatchState.Playing)))
                 || Busy || IsReloading || IsSprinting || Time.time < _sprintLockUntil || Time.time < _nextFireTime)
                 return;
 

@@ -1,4 +1,3 @@
-using Nightfall.Core;
 using UnityEngine;
 
 namespace Nightfall.Weapons
