@@ -16,9 +16,26 @@ namespace UnityEngine
         // When the stand-in is reset between tests or runs: parts drop their static state.
         public static event Action Reset;
 
-        internal static void RaiseFrameStart() { FrameStart?.Invoke(); }
-        internal static void RaiseFixedStep(float dt) { FixedStep?.Invoke(dt); }
-        internal static void RaiseFrameEnd() { FrameEnd?.Invoke(); }
-        internal static void RaiseReset() { Reset?.Invoke(); }
+        internal static void RaiseFrameStart() { Each(FrameStart, h => ((Action)h)()); }
+        internal static void RaiseFixedStep(float dt) { Each(FixedStep, h => ((Action<float>)h)(dt)); }
+        internal static void RaiseFrameEnd() { Each(FrameEnd, h => ((Action)h)()); }
+        internal static void RaiseReset() { Each(Reset, h => ((Action)h)()); }
+
+        // Each subscriber runs even if an earlier one throws; exceptions are logged.
+        static void Each(Delegate handlers, Action<Delegate> call)
+        {
+            if (handlers == null) return;
+            foreach (Delegate h in handlers.GetInvocationList())
+            {
+                try
+                {
+                    call(h);
+                }
+                catch (Exception e)
+                {
+                    Debug.LogException(e);
+                }
+            }
+        }
     }
 }

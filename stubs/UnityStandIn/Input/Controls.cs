@@ -1,0 +1,115 @@
+// Stand-in for Unity's Input System API (not the engine): axis, button, key, vector, stick and d-pad controls.
+using System;
+
+namespace UnityEngine.InputSystem.Controls
+{
+    public class AxisControl : InputControl<float>
+    {
+        internal float m_Value;
+        // A derived control (a component of a vector, the any-key) reads from here instead of m_Value.
+        internal Func<float> m_Source;
+
+        public override float ReadValue()
+        {
+            return m_Source != null ? m_Source() : m_Value;
+        }
+
+        internal override float magnitude => Math.Abs(ReadValue());
+
+        internal override Vector2 ReadVector()
+        {
+            return new Vector2(ReadValue(), 0f);
+        }
+    }
+
+    public class ButtonControl : AxisControl
+    {
+        internal const float PressPoint = 0.5f;
+
+        // Input updates in which the button went down / up; the runtime stamps them each frame.
+        internal int m_PressedUpdate = -1;
+        internal int m_ReleasedUpdate = -1;
+        internal bool m_WasDown;
+
+        public bool isPressed => ReadValue() >= PressPoint;
+        public bool wasPressedThisFrame => m_PressedUpdate == InputRuntime.update;
+        public bool wasReleasedThisFrame => m_ReleasedUpdate == InputRuntime.update;
+
+        internal void Stamp()
+        {
+            bool down = isPressed;
+            if (down == m_WasDown)
+                return;
+            if (down)
+                m_PressedUpdate = InputRuntime.update;
+            else
+                m_ReleasedUpdate = InputRuntime.update;
+            m_WasDown = down;
+        }
+    }
+
+    public class KeyControl : ButtonControl
+    {
+    }
+
+    public class Vector2Control : InputControl<Vector2>
+    {
+        internal Vector2 m_Value;
+
+        public AxisControl x { get; }
+        public AxisControl y { get; }
+
+        public Vector2Control()
+        {
+            x = Add(new AxisControl(), "x");
+            y = Add(new AxisControl(), "y");
+            x.m_Source = () => ReadValue().x;
+            y.m_Source = () => ReadValue().y;
+        }
+
+        public override Vector2 ReadValue()
+        {
+            return m_Value;
+        }
+
+        internal override float magnitude
+        {
+            get
+            {
+                Vector2 v = ReadValue();
+                return (float)Math.Sqrt(v.x * v.x + v.y * v.y);
+            }
+        }
+
+        internal override Vector2 ReadVector()
+        {
+            return ReadValue();
+        }
+    }
+
+    public class StickControl : Vector2Control
+    {
+    }
+
+    // Four buttons; the vector is (right - left, up - down).
+    public class DpadControl : Vector2Control
+    {
+        public ButtonControl up { get; }
+        public ButtonControl down { get; }
+        public ButtonControl left { get; }
+        public ButtonControl right { get; }
+
+        public DpadControl()
+        {
+            up = Add(new ButtonControl(), "up");
+            down = Add(new ButtonControl(), "down");
+            left = Add(new ButtonControl(), "left");
+            right = Add(new ButtonControl(), "right");
+        }
+
+        public override Vector2 ReadValue()
+        {
+            return new Vector2(right.ReadValue() - left.ReadValue(), up.ReadValue() - down.ReadValue());
+        }
+    }
+}

@@ -1,0 +1,331 @@
+// Stand-in for Unity's Netcode for GameObjects API (not the engine): the network manager, in one
+// process. A host or server runs here with its in-scene NetworkObjects spawned; a client cannot
+// reach another process, so its connect fails after a moment and leaves a DisconnectReason.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace Unity.Netcode
+{
+    [Serializable]
+    public class NetworkConfig
+    {
+        public GameObject PlayerPrefab;
+        public NetworkTransport NetworkTransport;
+        public bool ConnectionApproval;
+        public byte[] ConnectionData = new byte[0];
+        public uint TickRate = 30;
+        public bool EnableSceneManagement = true;
+    }
+
+    public class NetworkClient
+    {
+        public ulong ClientId;
+        public NetworkObject PlayerObject;
+    }
+
+    public class NetworkManager : MonoBehaviour
+    {
+        public const ulong ServerClientId = 0;
+
+        // Seconds a client tries before its connect fails.
+        private const float ConnectAttemptSeconds = 1f;
+
+        public struct ConnectionApprovalRequest
+        {
+            public byte[] Payload;
+            public ulong ClientNetworkId;
+        }
+
+        public class ConnectionApprovalResponse
+        {
+            public bool Approved;
+            public bool CreatePlayerObject;
+            public uint? PlayerPrefabHash;
+            public Vector3? Position;
+            public Quaternion? Rotation;
+            public bool Pending;
+            public string Reason;
+        }
+
+        public static NetworkManager Singleton { get; private set; }
+
+        public NetworkConfig NetworkConfig = new NetworkConfig();
+        public Action<ConnectionApprovalRequest, ConnectionApprovalResponse> ConnectionApprovalCallback;
+
+        public event Action<ulong> OnClientConnectedCallback;
+        public event Action<ulong> OnClientDisconnectCallback;
+        public event Action OnServerStarted;
+        public event Action<bool> OnServerStopped;
+        public event Action OnClientStarted;
+        public event Action<bool> OnClientStopped;
+
+        private readonly List<ulong> _clientIds = new List<ulong>();
+        private readonly List<NetworkClient> _clientList = new List<NetworkClient>();
+        private readonly Dictionary<ulong, NetworkClient> _clients = new Dictionary<ulong, NetworkClient>();
+        private readonly Dictionary<ulong, NetworkObject> _spawned = new Dictionary<ulong, NetworkObject>();
+        private ulong _nextClientId = 1;
+        private float _startedAt;
+        private bool _connecting;
+        private float _connectFailsAt;
+
+        public bool IsServer { get; private set; }
+        public bool IsClient { get; private set; }
+        public bool IsHost => IsServer && IsClient;
+        public bool IsListening { get; private set; }
+        public bool ShutdownInProgress { get; private set; }
+        public bool IsConnectedClient { get; private set; }
+        public ulong LocalClientId { get; private set; }
+        public string DisconnectReason { get; private set; } = string.Empty;
+        public NetworkSceneManager SceneManager { get; private set; }
+
+        public IReadOnlyList<ulong> ConnectedClientsIds => _clientIds;
+        public IReadOnlyDictionary<ulong, NetworkClient> ConnectedClients => _clients;
+        public IReadOnlyList<NetworkClient> ConnectedClientsList => _clientList;
+
+        // Seconds since the server started; the host's server and local time are the same.
+        public NetworkTime ServerTime => new NetworkTime(NetworkConfig.TickRate, IsServer ? Time.unscaledTime - _startedAt : 0d);
+        public NetworkTime LocalTime => ServerTime;
+
+        private void Awake()
+        {
+            if (Singleton == null) Singleton = this;
+            DontDestroyOnLoad(gameObject);
+        }
+
+        private void OnEnable()
+        {
+            if (Singleton == null) Singleton = this;
+        }
+
+        private void OnDestroy()
+        {
+            Shutdown();
+            if (Singleton == this) Singleton = null;
+        }
+
+        public bool StartHost() => StartServerSide(true);
+
+        public bool StartServer() => StartServerSide(false);
+
+        public bool StartClient()
+        {
+            if (!CanStart()) return false;
+            DisconnectReason = string.Empty;
+            IsClient = true;
+            IsListening = true;
+            LocalClientId = 0;
+            SceneManager = new NetworkSceneManager(this);
+            _connecting = true;
+            _connectFailsAt = Time.unscaledTime + ConnectAttemptSeconds;
+            OnClientStarted?.Invoke();
+            return true;
+        }
+
+        public void Shutdown(bool discardMessageQueue = false)
+        {
+            if (!IsListening || ShutdownInProgress) return;
+            ShutdownInProgress = true;
+            bool wasServer = IsServer, wasClient = IsClient, wasHost = IsHost;
+            _connecting = false;
+            SceneManager?.Stop();
+
+            // Spawned objects are despawned; those the code spawned are destroyed, in-scene ones stay.
+            foreach (NetworkObject obj in new List<NetworkObject>(_spawned.Values))
+                if (!ReferenceEquals(obj, null)) obj.DespawnInternal(!obj.InScene);
+            _spawned.Clear();
+            _clientIds.Clear();
+            _clientList.Clear();
+            _clients.Clear();
+
+            IsServer = false;
+            IsClient = false;
+            IsListening = false;
+            IsConnectedClient = false;
+            SceneManager = null;
+            ShutdownInProgress = false;
+            if (wasServer) OnServerStopped?.Invoke(wasHost);
+            if (wasClient) OnClientStopped?.Invoke(wasHost);
+        }
+
+        private bool StartServerSide(bool host)
+        {
+            if (!CanStart()) return false;
+            DisconnectReason = string.Empty;
+
+            // The host's own connection passes the approval check like any other client.
+            ConnectionApprovalResponse response = null;
+            if (host)
+            {
+                response = Approve(ServerClientId, NetworkConfig.ConnectionData);
+                if (!response.Approved)
+                {
+                    DisconnectReason = response.Reason ?? string.Empty;
+                    Debug.LogWarning("[Netcode] Host connection was not approved: " + DisconnectReason);
+                    return false;
+                }
+            }
+
+            IsServer = true;
+            IsClient = host;
+            IsListening = true;
+            IsConnectedClient = host;
+            LocalClientId = ServerClientId;
+            _startedAt = Time.unscaledTime;
+            _nextClientId = 1;
+            SceneManager = new NetworkSceneManager(this);
+            if (host) AddClient(ServerClientId);
+
+            SpawnSceneObjects();
+            OnServerStarted?.Invoke();
+            if (host)
+            {
+                OnClientStarted?.Invoke();
+                CompleteConnection(ServerClientId, response);
+            }
+            return true;
+        }
+
+        private bool CanStart()
+        {
+            if (IsListening || ShutdownInProgress)
+            {
+                Debug.LogWarning("[Netcode] Cannot start while an instance is already running.");
+                return false;
+            }
+            if (NetworkConfig.NetworkTransport == null)
+                NetworkConfig.NetworkTransport = GetComponent<NetworkTransport>();
+            if (NetworkConfig.NetworkTransport == null)
+            {
+                Debug.LogError("[Netcode] No transport has been selected!");
+                return false;
+            }
+            return true;
+        }
+
+        private ConnectionApprovalResponse Approve(ulong clientId, byte[] payload)
+        {
+            var response = new ConnectionApprovalResponse();
+            if (NetworkConfig.ConnectionApproval && ConnectionApprovalCallback != null)
+            {
+                ConnectionApprovalCallback(new ConnectionApprovalRequest
+                {
+                    ClientNetworkId = clientId,
+                    Payload = payload ?? new byte[0],
+                }, response);
+            }
+            else
+            {
+                response.Approved = true;
+                response.CreatePlayerObject = NetworkConfig.PlayerPrefab != null;
+            }
+            return response;
+        }
+
+        private void AddClient(ulong clientId)
+        {
+            var client = new NetworkClient { ClientId = clientId };
+            _clients[clientId] = client;
+            _clientIds.Add(clientId);
+            _clientList.Add(client);
+        }
+
+        // Spawns the approved client's player object, then reports the connection.
+        private void CompleteConnection(ulong clientId, ConnectionApprovalResponse response)
+        {
+            if (response.CreatePlayerObject && NetworkConfig.PlayerPrefab != null)
+            {
+                GameObject player = Instantiate(NetworkConfig.PlayerPrefab,
+                    response.Position ?? Vector3.zero, response.Rotation ?? Quaternion.identity);
+                player.GetComponent<NetworkObject>().SpawnAsPlayerObject(clientId);
+            }
+            OnClientConnectedCallback?.Invoke(clientId);
+        }
+
+        private void FailConnect()
+        {
+            _connecting = false;
+            string endpoint = NetworkConfig.NetworkTransport != null ? NetworkConfig.NetworkTransport.Endpoint : string.Empty;
+            DisconnectReason = string.IsNullOrEmpty(endpoint)
+                ? "Verbindung fehlgeschlagen"
+                : $"Verbindung fehlgeschlagen: kein Host unter {endpoint} erreichbar";
+            OnClientDisconnectCallback?.Invoke(LocalClientId);
+            Shutdown();
+        }
+
+        // Spawns every live NetworkObject not yet spawned: the in-scene objects of the loaded scenes.
+        internal void SpawnSceneObjects()
+        {
+            foreach (NetworkObject obj in FindObjectsByType<NetworkObject>(FindObjectsSortMode.InstanceID))
+            {
+                if (obj.IsSpawned) continue;
+                obj.InScene = true;
+                obj.SpawnInternal(ServerClientId, false, true);
+            }
+        }
+
+        internal void Register(NetworkObject obj)
+        {
+            _spawned[obj.NetworkObjectId] = obj;
+            if (obj.IsPlayerObject && _clients.TryGetValue(obj.OwnerClientId, out NetworkClient client))
+                client.PlayerObject = obj;
+        }
+
+        internal void Unregister(NetworkObject obj)
+        {
+            _spawned.Remove(obj.NetworkObjectId);
+            foreach (NetworkClient client in _clientList)
+                if (ReferenceEquals(client.PlayerObject, obj)) client.PlayerObject = null;
+        }
+
+        internal bool TryGetSpawned(ulong networkObjectId, out NetworkObject obj)
+        {
+            return _spawned.TryGetValue(networkObjectId, out obj) && obj != null;
+        }
+
+        // Test hook: a remote client with this connection payload connects to the running server.
+        // Returns its client id; a rejected client is not connected and rejectReason says why.
+        internal ulong ConnectFakeClient(byte[] payload, out string rejectReason)
+        {
+            if (!IsServer) throw new InvalidOperationException("Only a running server accepts clients.");
+            ulong clientId = _nextClientId++;
+            ConnectionApprovalResponse response = Approve(clientId, payload);
+            rejectReason = response.Approved ? null : response.Reason ?? string.Empty;
+            if (!response.Approved) return clientId;
+            AddClient(clientId);
+            CompleteConnection(clientId, response);
+            return clientId;
+        }
+
+        internal ulong ConnectFakeClient(byte[] payload) => ConnectFakeClient(payload, out _);
+
+        // Test hook: a remote client leaves; its player object and owned objects go with it.
+        internal void DisconnectFakeClient(ulong clientId)
+        {
+            if (clientId == ServerClientId || !_clients.TryGetValue(clientId, out NetworkClient client)) return;
+            foreach (NetworkObject obj in new List<NetworkObject>(_spawned.Values))
+            {
+                if (obj == null || obj.OwnerClientId != clientId) continue;
+                if (obj.IsPlayerObject || !obj.DontDestroyWithOwner) obj.Despawn(true);
+                else obj.ChangeOwnership(ServerClientId);
+            }
+            _clients.Remove(clientId);
+            _clientIds.Remove(clientId);
+            _clientList.Remove(client);
+            OnClientDisconnectCallback?.Invoke(clientId);
+        }
+
+        // Once a frame, before Update: a pending client connect fails, scene events advance.
+        internal void Tick()
+        {
+            if (_connecting && Time.unscaledTime >= _connectFailsAt) FailConnect();
+            SceneManager?.Tick();
+        }
+
+        internal static void ResetStatics()
+        {
+            Singleton = null;
+            NetworkObject.ResetIds();
+        }
+    }
+}

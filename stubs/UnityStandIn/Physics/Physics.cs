@@ -1,0 +1,293 @@
+// Stand-in for Unity's physics API (not the engine): scene queries (rays, sphere casts, overlaps)
+// against the live colliders, gravity and the collision ignore rules.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum QueryTriggerInteraction
+    {
+        UseGlobal = 0,
+        Ignore = 1,
+        Collide = 2
+    }
+
+    public struct RaycastHit
+    {
+        internal Collider m_Collider;
+
+        public Vector3 point { get; set; }
+        public Vector3 normal { get; set; }
+        public float distance { get; set; }
+        public Collider collider => m_Collider;
+        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
+
+        // The transform of the rigidbody hit, else of the collider.
+        public Transform transform
+        {
+            get
+            {
+                Rigidbody body = rigidbody;
+                if (body != null) return body.transform;
+                return m_Collider != null ? m_Collider.transform : null;
+            }
+        }
+    }
+
+    public static class Physics
+    {
+        public const int IgnoreRaycastLayer = 1 << 2;
+        public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
+        public const int AllLayers = ~0;
+
+        static readonly Vector3 DefaultGravity = new Vector3(0f, -9.81f, 0f);
+
+        // Live colliders in the order they were added.
+        internal static readonly List<Collider> Colliders = new List<Collider>();
+        static readonly bool[,] IgnoredLayers = new bool[32, 32];
+        static readonly Dictionary<Collider, HashSet<Collider>> IgnoredPairs =
+            new Dictionary<Collider, HashSet<Collider>>(ReferenceEqualityComparer.Instance);
+        static readonly List<RaycastHit> Found = new List<RaycastHit>();
+
+        public static Vector3 gravity { get; set; } = DefaultGravity;
+
+        internal static void ResetState()
+        {
+            gravity = DefaultGravity;
+            Colliders.Clear();
+            Array.Clear(IgnoredLayers);
+            IgnoredPairs.Clear();
+        }
+
+        internal static void Register(Collider c)
+        {
+            if (!Colliders.Contains(c)) Colliders.Add(c);
+        }
+
+        internal static void Unregister(Collider c)
+        {
+            Colliders.Remove(c);
+            if (IgnoredPairs.TryGetValue(c, out HashSet<Collider> others))
+            {
+                foreach (Collider o in others)
+                {
+                    if (IgnoredPairs.TryGetValue(o, out HashSet<Collider> back)) back.Remove(c);
+                }
+                IgnoredPairs.Remove(c);
+            }
+        }
+
+        // Positions are read from the transforms at every query, so there is nothing to push.
+        public static void SyncTransforms()
+        {
+        }
+
+        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
+        {
+            if (collider1 == null || collider2 == null) return;
+            if (ignore)
+            {
+                PairSet(collider1).Add(collider2);
+                PairSet(collider2).Add(collider1);
+            }
+            else
+            {
+                if (IgnoredPairs.TryGetValue(collider1, out HashSet<Collider> a)) a.Remove(collider2);
+                if (IgnoredPairs.TryGetValue(collider2, out HashSet<Collider> b)) b.Remove(collider1);
+            }
+        }
+
+        static HashSet<Collider> PairSet(Collider c)
+        {
+            if (!IgnoredPairs.TryGetValue(c, out HashSet<Collider> set))
+            {
+                set = new HashSet<Collider>(ReferenceEqualityComparer.Instance);
+                IgnoredPairs[c] = set;
+            }
+            return set;
+        }
+
+        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
+        {
+            IgnoredLayers[layer1, layer2] = ignore;
+            IgnoredLayers[layer2, layer1] = ignore;
+        }
+
+        public static bool GetIgnoreLayerCollision(int layer1, int layer2)
+        {
+            return IgnoredLayers[layer1, layer2];
+        }
+
+        // Whether two colliders may touch in the simulation (pair and layer rules).
+        internal static bool CanCollide(Collider a, Collider b)
+        {
+            if (IgnoredLayers[a.gameObject.layer, b.gameObject.layer]) return false;
+            return !(IgnoredPairs.TryGetValue(a, out HashSet<Collider> set) && set.Contains(b));
+        }
+
+        // A collider takes part in physics when alive, enabled and active in the hierarchy.
+        internal static bool IsLive(Collider c)
+        {
+            return c != null && c.enabled && c.gameObject.activeInHierarchy;
+        }
+
+        static bool Queryable(Collider c, int layerMask, QueryTriggerInteraction triggers)
+        {
+            if (!IsLive(c)) return false;
+            if ((layerMask & (1 << c.gameObject.layer)) == 0) return false;
+            return !c.isTrigger || triggers != QueryTriggerInteraction.Ignore;
+        }
+
+        // --- Ray and sphere casts ---
+
+        // Fills Found with every hit of a ray (radius 0) or swept sphere. Colliders the sphere
+        // already overlaps at the origin are reported (distance 0, point zero) only if asked.
+        static void CastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask,
+            QueryTriggerInteraction triggers, bool reportStartOverlaps)
+        {
+            Found.Clear();
+            float len = direction.magnitude;
+            if (len < 1e-12f || maxDistance < 0f) return;
+            Vector3 dir = direction / len;
+            bool bounded = !float.IsInfinity(maxDistance);
+            Vector3 end = origin + dir * (bounded ? maxDistance : 1e6f);
+            Vector3 r = new Vector3(radius, radius, radius);
+            Vector3 qmin = Vector3.Min(origin, end) - r, qmax = Vector3.Max(origin, end) + r;
+            for (int i = 0; i < Colliders.Count; i++)
+            {
+                Collider c = Colliders[i];
+                if (!Queryable(c, layerMask, triggers)) continue;
+                PhysShape s = c.WorldShape();
+                s.GetAabb(out Vector3 smin, out Vector3 smax);
+                if (!PhysMath.AabbOverlap(qmin, qmax, smin, smax)) continue;
+                bool inside = radius > 0f ? PhysMath.PointDistance(s, origin) < radius : PhysMath.Contains(s, origin);
+                if (inside)
+                {
+                    if (reportStartOverlaps)
+                        Found.Add(new RaycastHit { m_Collider = c, point = Vector3.zero, normal = -dir, distance = 0f });
+                    continue;
+                }
+                if (PhysMath.Cast(s, origin, dir, radius, maxDistance, out float t, out Vector3 n, out Vector3 p))
+                    Found.Add(new RaycastHit { m_Collider = c, point = p, normal = n, distance = t });
+            }
+        }
+
+        static bool Nearest(out RaycastHit hitInfo)
+        {
+            hitInfo = default;
+            bool any = false;
+            for (int i = 0; i < Found.Count; i++)
+            {
+                if (!any || Found[i].distance < hitInfo.distance)
+                {
+                    hitInfo = Found[i];
+                    any = true;
+                }
+            }
+            return any;
+        }
+
+        static int CopyFound(RaycastHit[] results)
+        {
+            int n = Math.Min(Found.Count, results.Length);
+            for (int i = 0; i < n; i++) results[i] = Found[i];
+            return n;
+        }
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo,
+            float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            CastAll(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction, false);
+            return Nearest(out hitInfo);
+        }
+
+        // Hits in no particular order.
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results,
+            float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            CastAll(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction, false);
+            return CopyFound(results);
+        }
+
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            return Linecast(start, end, out _, layerMask, queryTriggerInteraction);
+        }
+
+        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            Vector3 d = end - start;
+            return Raycast(start, d, out hitInfo, d.magnitude, layerMask, queryTriggerInteraction);
+        }
+
+        // Colliders the sphere overlaps at the origin are not reported.
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo,
+            float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            CastAll(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, false);
+            return Nearest(out hitInfo);
+        }
+
+        // Colliders overlapping the sphere at the origin come back with distance 0, a zero point
+        // and the normal against the direction.
+        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction,
+            float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            CastAll(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, true);
+            return Found.ToArray();
+        }
+
+        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results,
+            float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            CastAll(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, true);
+            return CopyFound(results);
+        }
+
+        // --- Overlaps ---
+
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results,
+            int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            Vector3 r = new Vector3(radius, radius, radius);
+            Vector3 qmin = position - r, qmax = position + r;
+            int n = 0;
+            for (int i = 0; i < Colliders.Count && n < results.Length; i++)
+            {
+                Collider c = Colliders[i];
+                if (!Queryable(c, layerMask, queryTriggerInteraction)) continue;
+                PhysShape s = c.WorldShape();
+                s.GetAabb(out Vector3 smin, out Vector3 smax);
+                if (!PhysMath.AabbOverlap(qmin, qmax, smin, smax)) continue;
+                if (PhysMath.OverlapSphere(s, position, radius)) results[n++] = c;
+            }
+            return n;
+        }
+
+        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation,
+            int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            PhysShape box = PhysShape.Box(center, orientation, new Vector3(
+                Math.Abs(halfExtents.x), Math.Abs(halfExtents.y), Math.Abs(halfExtents.z)));
+            box.GetAabb(out Vector3 qmin, out Vector3 qmax);
+            int n = 0;
+            for (int i = 0; i < Colliders.Count && n < results.Length; i++)
+            {
+                Collider c = Colliders[i];
+                if (!Queryable(c, layerMask, queryTriggerInteraction)) continue;
+                PhysShape s = c.WorldShape();
+                s.GetAabb(out Vector3 smin, out Vector3 smax);
+                if (!PhysMath.AabbOverlap(qmin, qmax, smin, smax)) continue;
+                if (PhysMath.OverlapBox(s, box)) results[n++] = c;
+            }
+            return n;
+        }
+    }
+}
