@@ -54,7 +54,7 @@ namespace Nightfall.Game
         void BuildMarker()
         {
             _marker = World2D.Create(transform, new Vector3(0f, 3.2f, 0f),
-                new Vector2(128f, 160f), 100f, World2DMode.FaceCamera, screenAnchored: true);
+                new Vector2(128f, 160f), 100f, World2DMode.FaceCamera, throughWalls: true);
             _marker.constantScreenHeight = 70f;
             var c = _marker.Content;
             _disc = UiFactory.Image("Disc", c, new Vector2(.5f, .5f), new Vector2(.5f, .5f),

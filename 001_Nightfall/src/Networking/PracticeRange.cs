@@ -43,5 +43,13 @@ namespace Nightfall.Networking
 
             return true;
         }
+
+        /// <summary>Leaves the Training Range session and returns to the main menu.</summary>
+        public static async void Leave()
+        {
+            MatchRules.Practice = false;
+            await SessionManager.LeaveAsync();
+            NetworkBootstrap.ReturnToMenu(null);
+        }
     }
 }

@@ -164,6 +164,9 @@ namespace Nightfall.Player
             // Pause only unlocks. Relocking happens through a left click outside the UI.
             if (_pause.WasPressedThisFrame())
             {
+                // In the practice range Esc leaves for the menu, as its HUD says.
+                if (TeamDeathmatch.Instance != null && TeamDeathmatch.Instance.Practice.Value)
+                    Networking.PracticeRange.Leave();
                 UnlockCursor();
                 return;
             }

@@ -688,6 +688,12 @@ namespace Nightfall.UI
             Fail("Lokales Spiel konnte nicht gestartet werden", null);
         }
 
+        private void StartPracticeRange()
+        {
+            if (BeginConnect("STARTE SCHIESSSTAND …") && !PracticeRange.Start())
+                Fail("Schießstand konnte nicht gestartet werden", null);
+        }
+
         private void JoinLocal()
         {
             if (!BeginConnect("VERBINDE MIT 127.0.0.1 …"))
@@ -1098,6 +1104,8 @@ namespace Nightfall.UI
                 new Vector2(276f, 50f), "LOKAL HOSTEN", HostLocal);
             var joinLocal = UiFactory.Button("JoinLocal", panel, top, new Vector2(142f, -518f),
                 new Vector2(276f, 50f), "LOKAL BEITRETEN", JoinLocal);
+            UiFactory.Button("PracticeRange", panel, top, new Vector2(0f, -568f),
+                new Vector2(560f, 44f), "SCHIESSSTAND", StartPracticeRange);
 
             _mpStatus = UiFactory.Text("Status", panel, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f),
                 new Vector2(0f, 70f), new Vector2(560f, 80f), 18, TextAnchor.MiddleCenter);

@@ -1,0 +1,94 @@
+using System;
+using System.Linq;
+using Nightfall.Accounts;
+using Nightfall.Networking;
+using Xunit;
+
+namespace Nightfall.Tests.Services
+{
+    // Sign-in, player data and friends through the game's own services on the service stand-ins.
+    public class AccountAndFriendsTests : EngineTest
+    {
+        [Fact]
+        public void SignUpThenRestartAndSignInRestoresNameAndProgress()
+        {
+            Boot();
+            Await(AccountService.SignUpAsync("falke", "Geheim#123"));
+            Await(AccountService.ChangeDisplayNameAsync("Nachtfalke"));
+            Progression.AddXp(1200);
+            string id = AccountService.PlayerId;
+            AccountService.SignOut();
+            Assert.Equal(1, Progression.Level);
+
+            Restart();
+            Await(AccountService.SignInAsync("falke", "Geheim#123"));
+
+            Assert.Equal(AccountService.AccountState.SignedIn, AccountService.State);
+            Assert.Equal(id, AccountService.PlayerId);
+            Assert.Equal("Nachtfalke", AccountService.DisplayName);
+            Assert.StartsWith("Nachtfalke#", AccountService.FullPlayerName);
+            Assert.Equal(2, Progression.Level);
+            Assert.Equal(200, Progression.Xp);
+        }
+
+        [Fact]
+        public void FailedSignInsAreDescribedInGerman()
+        {
+            Boot();
+            Await(AccountService.SignUpAsync("falke", "Geheim#123"));
+            AccountService.SignOut();
+
+            Assert.Equal("Benutzername oder Passwort ist falsch.", Describe(AccountService.SignInAsync("falke", "Falsch#123")));
+            Assert.Equal("Dieser Benutzername ist schon vergeben.", Describe(AccountService.SignUpAsync("falke", "Geheim#123")));
+            Assert.StartsWith("Passwort: 8–30 Zeichen", Describe(AccountService.SignUpAsync("adler", "kurz")));
+            Assert.StartsWith("Benutzername: 3–20 Zeichen", Describe(AccountService.SignUpAsync("ab", "Geheim#123")));
+            Assert.False(AccountService.IsSignedIn);
+        }
+
+        [Fact]
+        public void GuestKeepsPlayerIdAndDataWhenSigningUp()
+        {
+            Boot();
+            Await(AccountService.SignInGuestAsync());
+            Assert.Equal(AccountService.AccountState.Guest, AccountService.State);
+            string guest = AccountService.PlayerId;
+            Progression.AddXp(300);
+            UnityEngine.EngineLoop.RunFor(4f);
+
+            Await(AccountService.SignUpAsync("eule", "Geheim#123"));
+
+            Assert.Equal(AccountService.AccountState.SignedIn, AccountService.State);
+            Assert.Equal(guest, AccountService.PlayerId);
+            Assert.Equal(300, Progression.Xp);
+        }
+
+        [Fact]
+        public void FriendRequestReachesTheOtherAccountAndAcceptingMakesFriends()
+        {
+            Boot();
+            Await(AccountService.SignUpAsync("rabe", "Geheim#123"));
+            string rabe = AccountService.FullPlayerName;
+            AccountService.SignOut();
+            Await(AccountService.SignUpAsync("luchs", "Geheim#123"));
+
+            Await(FriendsHub.AddByNameAsync(rabe));
+            Assert.Single(FriendsHub.Outgoing);
+            AccountService.SignOut();
+
+            Await(AccountService.SignInAsync("rabe", "Geheim#123"));
+            Await(FriendsHub.InitializeAsync());
+            var request = Assert.Single(FriendsHub.Incoming);
+            Assert.StartsWith("luchs", FriendsHub.ShortName(request.Member));
+            Await(FriendsHub.AcceptAsync(request.Member.Id));
+
+            Assert.Empty(FriendsHub.Incoming);
+            Assert.Equal("luchs", FriendsHub.ShortName(Assert.Single(FriendsHub.Friends).Member));
+        }
+
+        private static string Describe(System.Threading.Tasks.Task task)
+        {
+            var e = Assert.ThrowsAny<Exception>(() => Await(task));
+            return AccountService.Describe(e);
+        }
+    }
+}
