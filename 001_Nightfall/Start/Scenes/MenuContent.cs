@@ -37,9 +37,9 @@ namespace Nightfall.Start.Scenes
                     {
                         Map(SceneNames.TestRange, "TESTGELÄNDE", "TEAM DEATHMATCH",
                             "Offenes Trainingsgelände mit Schießbahn, Deckung und Parkour."),
-                        Map(SceneNames.Grenztal, "GRENZTAL", "TEAM DEATHMATCH · DOMINATION",
+                        Map(SceneNames.Grenztal, "GRENZTAL", "TEAM DEATHMATCH · HERRSCHAFT",
                             "Verlassener Grenzposten im Tal: enge Gassen, ein Fluss und ein Wachturm in der Mitte."),
-                        Map(SceneNames.Rabenfeld, "RABENFELD", "TEAM DEATHMATCH · DOMINATION",
+                        Map(SceneNames.Rabenfeld, "RABENFELD", "TEAM DEATHMATCH · HERRSCHAFT",
                             "Weite Felder um einen zerschossenen Gutshof, lange Sichtlinien und wenig Deckung."),
                     };
                 }

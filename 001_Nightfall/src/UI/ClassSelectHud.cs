@@ -78,8 +78,7 @@ namespace Nightfall.UI
                     if (_open) Close(local);
                     else Open(loadout);
                 }
-                else if (_open && Keyboard.current != null && Keyboard.current.escapeKey.wasPressedThisFrame)
-                    Close(local);
+                // B alone closes: Esc stays the pause key (in the range it leads back to the menu).
                 else if (_open)
                 {
                     for (int i = 0; i < _digits.Length; i++)
@@ -89,7 +88,7 @@ namespace Nightfall.UI
 
             if (_open) _subtitle.text = SwapText(loadout);
 
-            // Between lives the way to the menu is shown, with the class that comes next.
+            // Between lives a hint names the class of the next spawn and the key to change it.
             bool dead = available && local.Health != null && local.Health.IsDead;
             bool hint = dead && !_open;
             if (_hint.gameObject.activeSelf != hint) _hint.gameObject.SetActive(hint);
@@ -204,7 +203,7 @@ namespace Nightfall.UI
             var bottom = new Vector2(0.5f, 0f);
             var keys = UiFactory.Text("Keys", panel.transform, bottom, bottom, new Vector2(0f, 12f), new Vector2(740f, 18f),
                 13, TextAnchor.LowerCenter);
-            keys.text = $"[1–{ClassLoadouts.Count}] WÄHLEN     [B] / [ESC] SCHLIESSEN";
+            keys.text = $"[1–{ClassLoadouts.Count}] WÄHLEN     [B] SCHLIESSEN";
             keys.color = UiFactory.Muted;
             _root.SetActive(false);
 

@@ -86,11 +86,10 @@ namespace UnityEngine
                 if (!c.m_Destroyed && type.IsInstanceOfType(c)) add(c);
         }
 
-        // Depth first: the object itself, then each child's subtree in order. Without
-        // includeInactive, inactive objects and everything under them are skipped.
+        // Depth first: the object itself (always searched, as Unity's docs say), then each
+        // child's subtree in order. Without includeInactive, inactive children are skipped.
         internal static Component InChildren(GameObject go, Type type, bool includeInactive)
         {
-            if (!includeInactive && !go.activeInHierarchy) return null;
             return FirstInSubtree(go, type, includeInactive);
         }
 
