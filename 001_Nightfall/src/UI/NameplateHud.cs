@@ -13,6 +13,9 @@ namespace Nightfall.UI
     /// </summary>
     public class NameplateHud : MonoBehaviour
     {
+        // Own side blue, the other red, as on the match HUD (Kaltblütig hides the red name).
+        private static readonly Color Friendly = new Color(0.35f, 0.66f, 1f);
+        private static readonly Color Enemy = new Color(1f, 0.32f, 0.27f);
         private const float FriendlyRange = 80f;
         private const float EnemyRange = 45f;
 
@@ -71,7 +74,7 @@ namespace Nightfall.UI
                     if (show)
                     {
                         plate.Name.text = $"<size=11><color=#9AA6B8>{p.Level.Value}</color></size>  {p.DisplayName}";
-                        plate.Name.color = Teams.Color(p.Team.Value);
+                        plate.Name.color = friendly ? Friendly : Enemy;
                         // Far plates shrink a little, down to 70 % at the edge of the range.
                         float scale = Mathf.Lerp(1f, 0.7f, distance / (friendly ? FriendlyRange : EnemyRange));
                         plate.Root.localScale = Vector3.one * scale;

@@ -197,13 +197,7 @@ namespace Nightfall.Tests.Updater
             }
         }
 
-        internal static string UpdaterExe()
-        {
-            string dir = AppContext.BaseDirectory;
-            while (dir != null && !File.Exists(Path.Combine(dir, "Nightfall.sln"))) dir = Path.GetDirectoryName(dir);
-            string bin = Path.Combine(dir, "002_NightfallUpdater", "bin");
-            return Directory.GetFiles(bin, "NightfallUpdater.exe", SearchOption.AllDirectories)
-                .OrderByDescending(File.GetLastWriteTimeUtc).First();
-        }
+        // The build lays the updater out beside the game, in "Updater" (where the game looks for it).
+        internal static string UpdaterExe() => Path.Combine(AppContext.BaseDirectory, "Updater", "NightfallUpdater.exe");
     }
 }
