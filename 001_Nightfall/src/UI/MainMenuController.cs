@@ -189,6 +189,7 @@ namespace Nightfall.UI
             _multiplayer.SetActive(false);
             _lobby.SetActive(false);
             _operator.SetActive(false);
+            _sidebar.gameObject.SetActive(false);
             // These pages are rebuilt by ShowTab each time, so destroying them here is enough; the
             // references stay stale until the next ShowTab checks them.
             foreach (var page in new[] { _settings, _loadout, _progress })

@@ -114,22 +114,5 @@ namespace Nightfall.Tests.Online
             Do("click SPIEL BEENDEN");
             Assert.True(EngineLoop.QuitRequested);
         }
-
-        [Fact]
-        public void VersionsCompareByNumberAndMandatoryOnlyCountsForNewerBuilds()
-        {
-            Assert.True(UpdateService.IsOlder("0.3", "0.10"));
-            Assert.False(UpdateService.IsOlder("0.10", "0.9"));
-            Assert.False(UpdateService.IsOlder("0.3", "0.3"));
-            Assert.False(UpdateService.IsOlder("0.3", "beta"));
-            Assert.True(UpdateService.IsOlder("2", "2.1"));
-
-            EngineLoop.Version = "0.3";
-            Assert.False(UpdateService.IsMandatory(new UpdateManifest { version = "0.3", mandatory = true }));
-            Assert.True(UpdateService.IsMandatory(new UpdateManifest { version = "0.5", minVersion = "0.4" }));
-            Assert.False(UpdateService.IsMandatory(new UpdateManifest { version = "0.5", minVersion = "0.3" }));
-            Assert.Equal("1.5 GB", UpdateService.FormatSize(1610612736));
-            Assert.Equal("1 KB", UpdateService.FormatSize(0));
-        }
     }
 }

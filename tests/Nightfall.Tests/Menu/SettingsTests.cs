@@ -1,0 +1,96 @@
+using System.IO;
+using Nightfall.Accounts;
+using UnityEngine;
+using Xunit;
+
+namespace Nightfall.Tests.Menu
+{
+    // EINSTELLUNGEN: general settings, key bindings, account and privacy.
+    public class SettingsTests : GameTest
+    {
+        private void ReopenSettings()
+        {
+            RestartGame();
+            Wait(1f);
+            Do("key space");
+            WaitFor("PRE-ALPHA 0.3");
+            Do("click close");
+            Do("click EINSTELLUNGEN");
+        }
+
+        [Fact]
+        public void SettingsChangeAndResetAreKept()
+        {
+            StartAsGuest();
+            Do("click EINSTELLUNGEN");
+            Do("click Trajectory next");
+            Do("click VSync next");
+            Assert.False(GameSettings.ShowTrajectory);
+            Assert.Equal(0, QualitySettings.vSyncCount);
+
+            ReopenSettings();
+            Assert.False(GameSettings.VSync);
+            Assert.Equal(0, QualitySettings.vSyncCount);
+            Assert.Contains("Wurfbahn anzeigen\nAUS", Screen().Replace("\r", ""));
+
+            Do("click STANDARD WIEDERHERSTELLEN");
+            Assert.Contains("Wurfbahn anzeigen\nAN", Screen().Replace("\r", ""));
+            ReopenSettings();
+            Assert.True(GameSettings.ShowTrajectory);
+            Assert.Equal(1, QualitySettings.vSyncCount);
+        }
+
+        [Fact]
+        public void KeyRebindConflictAndReset()
+        {
+            StartAsGuest();
+            Do("click EINSTELLUNGEN");
+            Do("click TASTENBELEGUNG");
+            Do("click Springen");
+            Do("key w");
+            Assert.Contains("Bereits belegt: Vorwärts.", Screen());
+            Do("click Springen");
+            Do("key j");
+            Assert.Contains("Springen: J gespeichert.", Screen());
+
+            ReopenSettings();
+            Do("click TASTENBELEGUNG");
+            Assert.Contains("Springen\nJ", Screen().Replace("\r", ""));
+            Do("click TASTEN ZURÜCKSETZEN");
+            Assert.Contains("Standardbelegung wiederhergestellt.", Screen());
+            Assert.Contains("Springen\nSPACE", Screen().Replace("\r", ""));
+        }
+
+        [Fact]
+        public void ChangeNameExportAndDeleteAccount()
+        {
+            StartAsGuest();
+            Do("click EINSTELLUNGEN");
+            Do("click KONTO & DATENSCHUTZ");
+            Do("type DisplayName \"zu kurz\"");
+            Do("click NAME ÄNDERN");
+            WaitFor("Der Anzeigename braucht 3–20 Zeichen ohne Leerzeichen.");
+            Do("type DisplayName Nachtfalke");
+            Do("click NAME ÄNDERN");
+            Assert.Contains("NACHTFALKE", WaitFor("Anzeigename ist jetzt Nachtfalke."));
+
+            Do("click DATEN EXPORTIEREN");
+            WaitFor("Export gespeichert:");
+            string[] exports = Directory.GetFiles(DataDir, "Nightfall_Datenexport_*.json");
+            Assert.Single(exports);
+            Assert.Contains("\"anzeigename\": \"Nachtfalke\"", File.ReadAllText(exports[0]));
+
+            Do("click KONTO LÖSCHEN");
+            Do("click ENDGÜLTIG LÖSCHEN");
+            string account = WaitFor("ALS GAST SPIELEN");
+            Assert.DoesNotContain("FREUNDE", account);
+
+            // Nothing is left to resume at the next start.
+            RestartGame();
+            Wait(1f);
+            Do("key space");
+            WaitFor("ALS GAST SPIELEN");
+            Assert.False(AccountService.IsSignedIn);
+        }
+    }
+}
