@@ -257,18 +257,8 @@ namespace UnityEngine
             int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             Vector3 r = new Vector3(radius, radius, radius);
-            Vector3 qmin = position - r, qmax = position + r;
-            int n = 0;
-            for (int i = 0; i < Colliders.Count && n < results.Length; i++)
-            {
-                Collider c = Colliders[i];
-                if (!Queryable(c, layerMask, queryTriggerInteraction)) continue;
-                PhysShape s = c.WorldShape();
-                s.GetAabb(out Vector3 smin, out Vector3 smax);
-                if (!PhysMath.AabbOverlap(qmin, qmax, smin, smax)) continue;
-                if (PhysMath.OverlapSphere(s, position, radius)) results[n++] = c;
-            }
-            return n;
+            return Overlap(position - r, position + r, results, layerMask, queryTriggerInteraction,
+                s => PhysMath.OverlapSphere(s, position, radius));
         }
 
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation,
@@ -277,6 +267,13 @@ namespace UnityEngine
             PhysShape box = PhysShape.Box(center, orientation, new Vector3(
                 Math.Abs(halfExtents.x), Math.Abs(halfExtents.y), Math.Abs(halfExtents.z)));
             box.GetAabb(out Vector3 qmin, out Vector3 qmax);
+            return Overlap(qmin, qmax, results, layerMask, queryTriggerInteraction, s => PhysMath.OverlapBox(s, box));
+        }
+
+        // Fills results with the queryable colliders whose bounds meet the query's and whose shape it touches.
+        static int Overlap(Vector3 qmin, Vector3 qmax, Collider[] results, int layerMask,
+            QueryTriggerInteraction queryTriggerInteraction, Func<PhysShape, bool> touches)
+        {
             int n = 0;
             for (int i = 0; i < Colliders.Count && n < results.Length; i++)
             {
@@ -284,8 +281,7 @@ namespace UnityEngine
                 if (!Queryable(c, layerMask, queryTriggerInteraction)) continue;
                 PhysShape s = c.WorldShape();
                 s.GetAabb(out Vector3 smin, out Vector3 smax);
-                if (!PhysMath.AabbOverlap(qmin, qmax, smin, smax)) continue;
-                if (PhysMath.OverlapBox(s, box)) results[n++] = c;
+                if (PhysMath.AabbOverlap(qmin, qmax, smin, smax) && touches(s)) results[n++] = c;
             }
             return n;
         }

@@ -1,13 +1,11 @@
 using System;
-using System.Linq;
 using Nightfall.Accounts;
-using Nightfall.Networking;
 using Xunit;
 
 namespace Nightfall.Tests.Services
 {
-    // Sign-in, player data and friends through the game's own services on the service stand-ins.
-    public class AccountAndFriendsTests : EngineTest
+    // Sign-in and player data through the game's own services on the service stand-ins.
+    public class AccountTests : EngineTest
     {
         [Fact]
         public void SignUpThenRestartAndSignInRestoresNameAndProgress()
@@ -60,29 +58,6 @@ namespace Nightfall.Tests.Services
             Assert.Equal(AccountService.AccountState.SignedIn, AccountService.State);
             Assert.Equal(guest, AccountService.PlayerId);
             Assert.Equal(300, Progression.Xp);
-        }
-
-        [Fact]
-        public void FriendRequestReachesTheOtherAccountAndAcceptingMakesFriends()
-        {
-            Boot();
-            Await(AccountService.SignUpAsync("rabe", "Geheim#123"));
-            string rabe = AccountService.FullPlayerName;
-            AccountService.SignOut();
-            Await(AccountService.SignUpAsync("luchs", "Geheim#123"));
-
-            Await(FriendsHub.AddByNameAsync(rabe));
-            Assert.Single(FriendsHub.Outgoing);
-            AccountService.SignOut();
-
-            Await(AccountService.SignInAsync("rabe", "Geheim#123"));
-            Await(FriendsHub.InitializeAsync());
-            var request = Assert.Single(FriendsHub.Incoming);
-            Assert.StartsWith("luchs", FriendsHub.ShortName(request.Member));
-            Await(FriendsHub.AcceptAsync(request.Member.Id));
-
-            Assert.Empty(FriendsHub.Incoming);
-            Assert.Equal("luchs", FriendsHub.ShortName(Assert.Single(FriendsHub.Friends).Member));
         }
 
         private static string Describe(System.Threading.Tasks.Task task)
