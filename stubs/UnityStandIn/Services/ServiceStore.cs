@@ -105,31 +105,15 @@ namespace Unity.Services.StandIn
         }
 
         // Reads, changes and writes the accounts in one step; returns what change returns.
-        internal static T UpdateAccounts<T>(Func<AccountBook, T> change)
-        {
-            lock (Gate)
-            {
-                var book = Read<AccountBook>(AccountsFile);
-                var result = change(book);
-                Write(AccountsFile, book);
-                return result;
-            }
-        }
+        internal static T UpdateAccounts<T>(Func<AccountBook, T> change) => Update(AccountsFile, change);
 
         internal static PlayerDataRecord ReadPlayerData(string playerId)
         {
             lock (Gate) return Read<PlayerDataRecord>(PlayerFile(playerId));
         }
 
-        internal static void UpdatePlayerData(string playerId, Action<PlayerDataRecord> change)
-        {
-            lock (Gate)
-            {
-                var record = Read<PlayerDataRecord>(PlayerFile(playerId));
-                change(record);
-                Write(PlayerFile(playerId), record);
-            }
-        }
+        internal static void UpdatePlayerData(string playerId, Action<PlayerDataRecord> change) =>
+            Update<PlayerDataRecord, bool>(PlayerFile(playerId), record => { change(record); return true; });
 
         internal static void DeletePlayerData(string playerId)
         {
@@ -145,13 +129,16 @@ namespace Unity.Services.StandIn
             lock (Gate) return Read<SocialBook>(SocialFile);
         }
 
-        internal static T UpdateSocial<T>(Func<SocialBook, T> change)
+        internal static T UpdateSocial<T>(Func<SocialBook, T> change) => Update(SocialFile, change);
+
+        // One locked read, change and write of a store file.
+        static T Update<TBook, T>(string file, Func<TBook, T> change) where TBook : new()
         {
             lock (Gate)
             {
-                var book = Read<SocialBook>(SocialFile);
+                var book = Read<TBook>(file);
                 var result = change(book);
-                Write(SocialFile, book);
+                Write(file, book);
                 return result;
             }
         }
