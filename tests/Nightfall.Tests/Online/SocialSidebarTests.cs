@@ -12,11 +12,7 @@ namespace Nightfall.Tests.Online
         [Fact]
         public void FriendRequestIsOutgoingThenIncomingAndAcceptingMakesBothFriends()
         {
-            StartGame();
-            Do("key space");
-            string rabe = SignUp("rabe");
-            SignOut();
-            SignUp("luchs");
+            string rabe = RabeThenLuchs();
 
             Do("click FREUNDE");
             Do("type AddName " + rabe);
@@ -42,11 +38,7 @@ namespace Nightfall.Tests.Online
         [Fact]
         public void RequestsCanBeCancelledAndDeclinedAndFriendsRemoved()
         {
-            StartGame();
-            Do("key space");
-            string rabe = SignUp("rabe");
-            SignOut();
-            SignUp("luchs");
+            string rabe = RabeThenLuchs();
             Do("click FREUNDE");
             Do("type AddName " + rabe);
             Do("click HINZUFÜGEN");
@@ -146,6 +138,17 @@ namespace Nightfall.Tests.Online
         }
 
         // The account panel: sign-up with the test password; returns the new player's Name#1234.
+        // Two accounts of this machine: rabe signs up and out, then luchs is signed in; returns rabe's Name#1234.
+        private string RabeThenLuchs()
+        {
+            StartGame();
+            Do("key space");
+            string rabe = SignUp("rabe");
+            SignOut();
+            SignUp("luchs");
+            return rabe;
+        }
+
         private string SignUp(string user)
         {
             EnterAccount(user, "REGISTRIEREN");
