@@ -143,7 +143,8 @@ namespace NightfallUpdater
             try
             {
                 var p = Process.GetProcessById(_o.Pid);
-                p.WaitForExit(30000);                    // hat sich nach 30 s immer noch nichts getan, warten wir nicht ewig
+                var until = DateTime.UtcNow.AddSeconds(30);  // hat sich nach 30 s immer noch nichts getan, warten wir nicht ewig
+                while (!p.HasExited && DateTime.UtcNow < until) { Thread.Sleep(200); p.Refresh(); }
             }
             catch (Exception) { }
             Thread.Sleep(400);                           // Datei-Sperren gehen kurz verzögert frei

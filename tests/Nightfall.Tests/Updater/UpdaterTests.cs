@@ -116,6 +116,20 @@ namespace Nightfall.Tests.Updater
             Assert.False(File.Exists(Path.Combine(_root, "x")));
         }
 
+        [Fact]
+        public void WaitsForTheGameToEndBeforeInstalling()
+        {
+            WriteServerFile("Nightfall.exe", "game 0.5");
+            WriteManifest("0.5", null);
+            using (var game = Process.Start("sleep", "4"))
+            {
+                int code = Run(false, "--silent", "--base", Path.Combine(Server, "manifest.json"), "--dir", Game, "--nolaunch", "--pid", game.Id.ToString());
+
+                Assert.Equal(0, code);
+                Assert.True(game.HasExited);
+            }
+        }
+
         // ------------------------------------------------------------------ helpers --
 
         private class Entry
