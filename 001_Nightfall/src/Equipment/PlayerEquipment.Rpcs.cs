@@ -31,8 +31,7 @@ namespace Nightfall.Equipment
         [Rpc(SendTo.Server)]
         void ThrowRpc(EquipmentSlot slot, Vector3 origin, Vector3 direction, float cook, RpcParams rpc = default)
         {
-            if (!ServerCanAct(rpc.Receive.SenderClientId) || !PlausibleOrigin(origin) || !Finite(direction)
-                || direction.sqrMagnitude < 0.0001f || float.IsNaN(cook)) return;
+            if (!ServerCanAct(rpc.Receive.SenderClientId) || !PlausibleOrigin(origin) || !Finite(direction)) return;
 
             var count = slot == EquipmentSlot.Lethal ? LethalCount : TacticalCount;
             var type = slot == EquipmentSlot.Lethal ? Lethal.Value : Tactical.Value;

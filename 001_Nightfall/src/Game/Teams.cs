@@ -15,11 +15,7 @@ namespace Nightfall.Game
 
         public static Color Color(int team) => team == 0 ? Blue : team == 1 ? Red : Grey;
 
-        public static string Hex(int team)
-        {
-            Color32 c = Color(team);
-            return $"#{c.r:X2}{c.g:X2}{c.b:X2}";
-        }
+        public static string Hex(int team) => "#" + Color(team).ToHex();
 
         public static string Name(int team) =>
             team == 0 || team == 1 ? Nightfall.Operators.OperatorCatalog.FactionNames[team] : "KEIN TEAM";

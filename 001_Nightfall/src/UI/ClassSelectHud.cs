@@ -160,7 +160,7 @@ namespace Nightfall.UI
 
                 string detail;
                 if (locked)
-                    detail = $"GESPERRT  ·  AB STUFE {Progression.ClassSlotLevel(i)}";
+                    detail = $"GESPERRT  ·  AB LEVEL {Progression.ClassSlotLevel(i)}";
                 else
                 {
                     WeaponData weapon = catalog != null ? catalog.Get(c.primary) : null;
@@ -182,7 +182,7 @@ namespace Nightfall.UI
         /// starting gear for it.
         /// </summary>
         private static string Item(string name, int level) => Progression.Level >= level
-            ? name.ToUpperInvariant() : $"{name.ToUpperInvariant()} <color=#FF5245>(STUFE {level})</color>";
+            ? name.ToUpperInvariant() : $"{name.ToUpperInvariant()} <color=#FF5245>(LEVEL {level})</color>";
 
         private void Build()
         {

@@ -80,7 +80,7 @@ namespace Nightfall.UI
             float distance = _local != null ? Vector3.Distance(_local.transform.position, killer.transform.position) : 0f;
             string source = string.IsNullOrEmpty(info.Source) ? "Unbekannt" : info.Source;
             string head = info.Zone == HitZone.Head ? "  ·  <color=#FFD84A>KOPFSCHUSS</color>" : "";
-            _detail.text = $"STUFE {killer.Level.Value}  ·  {source.ToUpperInvariant()}  ·  {distance:0} m{head}";
+            _detail.text = $"LEVEL {killer.Level.Value}  ·  {source.ToUpperInvariant()}  ·  {distance:0} m{head}";
             _icon.sprite = Icons.ForSource(info.Source);
             _icon.enabled = _icon.sprite != null;
             _group.alpha = 0f;

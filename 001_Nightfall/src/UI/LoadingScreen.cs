@@ -19,8 +19,6 @@ namespace Nightfall.UI
         public static MapDefinition[] KnownMaps;
 
         private const float FadeTime = 0.5f;
-        // Without any scene load for this long the start has failed; the menu must not stay covered.
-        private const float LoadTimeout = 30f;
 
         private static LoadingScreen _instance;
 
@@ -31,7 +29,6 @@ namespace Nightfall.UI
         private RectTransform _bar;
         private float _shownAt;
         private float _fadeFrom = -1f;
-        private bool _waitingForLoad;
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         private static void ResetStatics()
@@ -56,7 +53,6 @@ namespace Nightfall.UI
         {
             Ensure();
             _instance.Present(status, map != null ? map : DefaultMap);
-            _instance._waitingForLoad = true;
         }
 
         private void OnEnable() => SceneManager.sceneLoaded += OnSceneLoaded;
@@ -70,7 +66,6 @@ namespace Nightfall.UI
 
         private void OnSceneLoaded(Scene scene, LoadSceneMode mode)
         {
-            _waitingForLoad = false;
             // The Loading scene is the way in: the screen stays (or comes up) over it.
             if (scene.name == SceneNames.Loading)
             {
@@ -114,11 +109,6 @@ namespace Nightfall.UI
                 float k = (Time.unscaledTime - _fadeFrom) / FadeTime;
                 _group.alpha = 1f - Mathf.Clamp01(k);
                 if (k >= 1f) _canvas.SetActive(false);
-            }
-            else if (_waitingForLoad && Time.unscaledTime - _shownAt > LoadTimeout)
-            {
-                _waitingForLoad = false;
-                _canvas.SetActive(false);
             }
         }
 

@@ -121,7 +121,7 @@ namespace Nightfall.UI
 
             bool active = _index == ClassLoadouts.Active;
             _title.text = active
-                ? $"{_edit.name}  <size=16><color=#{Hex(UiFactory.Accent)}>AKTIV</color></size>"
+                ? $"{_edit.name}  <size=16><color=#{UiFactory.Accent.ToHex()}>AKTIV</color></size>"
                 : _edit.name;
             _activeButton.interactable = !active;
             _activeButton.GetComponentInChildren<Text>(true).text = active ? "AKTIVE KLASSE" : "ALS AKTIV SETZEN";
@@ -328,7 +328,7 @@ namespace Nightfall.UI
                 string value = current == null ? "—" : current.Level > level ? current.Name + Locked("GESPERRT") : current.Name;
                 Vector2 pos = new Vector2(118f + (n % 4) * 204f, y - (n / 4) * 56f);
                 Button b = UiFactory.Button("Slot_" + s, _options, topLeft, pos, new Vector2(196f, 50f),
-                    $"<size=13><color=#{Hex(UiFactory.Muted)}>{Attachments.SlotName(s)}</color></size>\n{value}", () =>
+                    $"<size=13><color=#{UiFactory.Muted.ToHex()}>{Attachments.SlotName(s)}</color></size>\n{value}", () =>
                     {
                         _slot = s;
                         Refresh();
@@ -398,7 +398,7 @@ namespace Nightfall.UI
             // Details sit beside the button, not in it, so the button's label stays the plain name.
             Text info = UiFactory.Text("Detail", _options, topLeft, new Vector2(0f, 0.5f), new Vector2(350f, y), new Vector2(OptionWidth - 340f, 40f), 14, TextAnchor.MiddleLeft, FontStyle.Normal, false);
             info.horizontalOverflow = HorizontalWrapMode.Wrap;
-            info.text = lockText != null ? $"<color=#{Hex(LockColor)}>{lockText}</color>   {detail}" : detail;
+            info.text = lockText != null ? $"<color=#{LockColor.ToHex()}>{lockText}</color>   {detail}" : detail;
             info.color = UiFactory.Muted;
             y -= 44f;
         }
@@ -409,7 +409,7 @@ namespace Nightfall.UI
         {
             edit();
             _dirty = true;
-            _status.text = $"<color=#{Hex(UiFactory.Accent)}>Nicht gespeicherte Änderungen.</color>";
+            _status.text = $"<color=#{UiFactory.Accent.ToHex()}>Nicht gespeicherte Änderungen.</color>";
             Refresh();
         }
 
@@ -438,14 +438,14 @@ namespace Nightfall.UI
             if (name.Length < 2)
             {
                 UiSounds.Error();
-                _status.text = $"<color=#{Hex(LockColor)}>Der Name braucht mindestens 2 Zeichen.</color>";
+                _status.text = $"<color=#{LockColor.ToHex()}>Der Name braucht mindestens 2 Zeichen.</color>";
                 return;
             }
             ClassLoadouts.Rename(_index, name);
             // Rename stores the saved class; unsaved edits keep going with the new name.
             _edit.name = ClassLoadouts.Get(_index).name;
             _nameField.text = _edit.name;
-            _status.text = $"Umbenannt in {_edit.name}." + (_dirty ? $"  <color=#{Hex(UiFactory.Accent)}>Weitere Änderungen nicht gespeichert.</color>" : "");
+            _status.text = $"Umbenannt in {_edit.name}." + (_dirty ? $"  <color=#{UiFactory.Accent.ToHex()}>Weitere Änderungen nicht gespeichert.</color>" : "");
             Refresh();
         }
 
@@ -460,7 +460,7 @@ namespace Nightfall.UI
         private void SetActive()
         {
             ClassLoadouts.Active = _index;
-            _status.text = $"{_edit.name} ist jetzt die aktive Klasse." + (_dirty ? $"  <color=#{Hex(UiFactory.Accent)}>Änderungen noch nicht gespeichert.</color>" : "");
+            _status.text = $"{_edit.name} ist jetzt die aktive Klasse." + (_dirty ? $"  <color=#{UiFactory.Accent.ToHex()}>Änderungen noch nicht gespeichert.</color>" : "");
             Refresh();
         }
 
@@ -492,15 +492,15 @@ namespace Nightfall.UI
             EquipmentCatalog.Get(type).Name
             + (Progression.IsEquipmentUnlocked(type) ? "" : Locked($"AB LEVEL {Progression.EquipmentLevel(type)}"));
 
-        private static string Locked(string text) => $"  <size=14><color=#{Hex(LockColor)}>{text}</color></size>";
+        private static string Locked(string text) => $"  <size=14><color=#{LockColor.ToHex()}>{text}</color></size>";
 
         private static string WeaponInfo(int id, WeaponData weapon, ulong kit)
         {
             if (weapon == null) return "";
-            string muted = Hex(UiFactory.Muted);
+            string muted = UiFactory.Muted.ToHex();
             string state = Progression.IsWeaponUnlocked(id)
                 ? $"WAFFENSTUFE {WeaponProgress.Level(id)} / {WeaponProgress.MaxLevel}"
-                : $"<color=#{Hex(LockColor)}>GESPERRT · AB LEVEL {Progression.WeaponLevel(id)}</color>";
+                : $"<color=#{LockColor.ToHex()}>GESPERRT · AB LEVEL {Progression.WeaponLevel(id)}</color>";
             return $"<size=28><b>{weapon.displayName}</b></size>\n"
                 + $"<color=#{muted}>{ClassLoadouts.ClassName(weapon.weaponClass)}</color>\n"
                 + state + "\n"
@@ -527,7 +527,5 @@ namespace Nightfall.UI
             t.text = text;
             t.color = UiFactory.Muted;
         }
-
-        private static string Hex(Color c) => ColorUtility.ToHtmlStringRGB(c);
     }
 }

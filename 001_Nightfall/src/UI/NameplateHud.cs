@@ -13,9 +13,6 @@ namespace Nightfall.UI
     /// </summary>
     public class NameplateHud : MonoBehaviour
     {
-        // Own side blue, the other red, as on the match HUD (Kaltblütig hides the red name).
-        private static readonly Color Friendly = new Color(0.35f, 0.66f, 1f);
-        private static readonly Color Enemy = new Color(1f, 0.32f, 0.27f);
         private const float FriendlyRange = 80f;
         private const float EnemyRange = 45f;
 
@@ -74,7 +71,8 @@ namespace Nightfall.UI
                     if (show)
                     {
                         plate.Name.text = $"<size=11><color=#9AA6B8>{p.Level.Value}</color></size>  {p.DisplayName}";
-                        plate.Name.color = friendly ? Friendly : Enemy;
+                        // Own side blue, the other red, as on the match HUD (Kaltblütig hides the red name).
+                        plate.Name.color = Teams.Color(friendly ? 0 : 1);
                         // Far plates shrink a little, down to 70 % at the edge of the range.
                         float scale = Mathf.Lerp(1f, 0.7f, distance / (friendly ? FriendlyRange : EnemyRange));
                         plate.Root.localScale = Vector3.one * scale;

@@ -102,10 +102,8 @@ namespace Nightfall.UI
             }
 
             OperatorDefinition def = list[chosen];
-            // A skin above the player's level is worn as the default skin, as OperatorSelection
-            // resolves it.
-            int skin = OperatorSelection.Skin(_faction);
-            if (skin >= def.SkinCount || def.SkinLevel(skin) > Progression.Level) skin = 0;
+            // A skin above the player's level is worn as the default skin (Resolve gives the base).
+            int skin = OperatorSelection.Resolve(_faction) != def ? OperatorSelection.Skin(_faction) : 0;
             Text pick = UiFactory.Text("Choice", _content, new Vector2(0f, 1f), new Vector2(0f, 0.5f), new Vector2(40f, y + 6f), new Vector2(560f, 28f), 20, TextAnchor.MiddleLeft, FontStyle.Bold);
             pick.text = $"{def.displayName.ToUpperInvariant()}  ·  {def.SkinName(skin).ToUpperInvariant()}";
             pick.color = UiFactory.Accent;
@@ -137,12 +135,9 @@ namespace Nightfall.UI
 
         private void Pick(int op)
         {
-            OperatorDefinition def = OperatorCatalog.Load()?.Get(_faction, op);
-            if (def == null) return;
-            // The skin stays when the new operator has it unlocked, otherwise the default skin.
-            int skin = OperatorSelection.Skin(_faction);
-            if (skin >= def.SkinCount || def.SkinLevel(skin) > Progression.Level) skin = 0;
-            OperatorSelection.Set(_faction, op, skin);
+            if (OperatorCatalog.Load()?.Get(_faction, op) == null) return;
+            // The skin stays; Resolve wears the default skin where the new operator has it locked.
+            OperatorSelection.Set(_faction, op, OperatorSelection.Skin(_faction));
             MenuOperatorPreview.Show(OperatorSelection.Resolve(_faction));
         }
 

@@ -116,10 +116,5 @@ namespace UnityEngine
         {
             Coroutines.StopByEnumerator(this, routine);
         }
-
-        public void StopAllCoroutines()
-        {
-            Coroutines.StopAll(this);
-        }
     }
 }

@@ -18,7 +18,6 @@ namespace UnityEngine
     {
         static MainThreadContext s_Context = new MainThreadContext();
         static CancellationTokenSource s_Exit = new CancellationTokenSource();
-        static bool s_Booted;
         static bool s_InFrame;
         static bool s_QuitDone;
 
@@ -38,8 +37,6 @@ namespace UnityEngine
         // Every Debug message: level ("Log", "Warning", "Error", "Exception") and text.
         public static event Action<string, string> Logged;
 
-        public static bool IsRunning => s_Booted && !QuitRequested;
-
         public static bool QuitRequested { get; private set; }
 
         public static void RegisterScene(string name, Action build) => SceneManager.Register(name, build);
@@ -49,7 +46,6 @@ namespace UnityEngine
         public static void Boot(string firstScene, params Assembly[] gameAssemblies)
         {
             InstallContext();
-            s_Booted = true;
             var assemblies = new List<Assembly> { typeof(EngineLoop).Assembly };
             foreach (Assembly a in gameAssemblies)
                 if (a != null && !assemblies.Contains(a)) assemblies.Add(a);
@@ -211,7 +207,6 @@ namespace UnityEngine
             s_Exit = new CancellationTokenSource();
             QuitRequested = false;
             s_QuitDone = false;
-            s_Booted = false;
         }
 
         // ---- for the stand-in's parts ----

@@ -32,8 +32,6 @@ namespace UnityEngine.SceneManagement
 
         public int buildIndex => m_Handle == 0 ? -1 : m_BuildIndex;
 
-        public bool isLoaded => m_Handle != 0 && SceneManager.IsLoaded(m_Handle);
-
         public bool IsValid() => m_Handle != 0;
     }
 
@@ -65,13 +63,6 @@ namespace UnityEngine.SceneManagement
         {
             s_PendingName = sceneName;
             s_PendingMode = mode;
-        }
-
-        internal static bool IsLoaded(int handle)
-        {
-            foreach (Scene s in s_Loaded)
-                if (s.handle == handle) return true;
-            return false;
         }
 
         internal static void Register(string name, Action build)

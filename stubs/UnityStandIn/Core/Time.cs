@@ -26,8 +26,6 @@ namespace UnityEngine
 
         public static float fixedDeltaTime { get; set; } = 0.02f;
 
-        public static float fixedTime => (float)s_FixedTime;
-
         public static float realtimeSinceStartup => (float)s_UnscaledTime;
 
         public static int frameCount { get; internal set; }

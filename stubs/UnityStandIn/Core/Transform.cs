@@ -124,8 +124,6 @@ namespace UnityEngine
             return DivideScale(Quaternion.Inverse(m_LocalRotation) * (position - GetLocalPosition()), m_LocalScale);
         }
 
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
         public Vector3 TransformVector(Vector3 vector)
@@ -231,8 +229,6 @@ namespace UnityEngine
         // Siblings: children of the parent, or the scene's root objects for a root.
         List<Transform> Siblings => (object)m_Parent != null ? m_Parent.m_Children : Lifecycle.Roots;
 
-        public int GetSiblingIndex() => Siblings.IndexOf(this);
-
         public void SetSiblingIndex(int index)
         {
             List<Transform> siblings = Siblings;
@@ -241,8 +237,6 @@ namespace UnityEngine
         }
 
         public void SetAsFirstSibling() => SetSiblingIndex(0);
-
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
         public IEnumerator GetEnumerator() => new ChildEnumerator(this);
 

@@ -26,14 +26,12 @@ namespace UnityEngine.InputSystem.Controls
     {
         internal const float PressPoint = 0.5f;
 
-        // Input updates in which the button went down / up; the runtime stamps them each frame.
+        // Input update in which the button went down; the runtime stamps it each frame.
         internal int m_PressedUpdate = -1;
-        internal int m_ReleasedUpdate = -1;
         internal bool m_WasDown;
 
         public bool isPressed => ReadValue() >= PressPoint;
         public bool wasPressedThisFrame => m_PressedUpdate == InputRuntime.update;
-        public bool wasReleasedThisFrame => m_ReleasedUpdate == InputRuntime.update;
 
         internal void Stamp()
         {
@@ -42,8 +40,6 @@ namespace UnityEngine.InputSystem.Controls
                 return;
             if (down)
                 m_PressedUpdate = InputRuntime.update;
-            else
-                m_ReleasedUpdate = InputRuntime.update;
             m_WasDown = down;
         }
     }

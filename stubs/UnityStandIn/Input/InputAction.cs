@@ -47,10 +47,9 @@ namespace UnityEngine.InputSystem
 
         internal readonly List<Binding> m_Bindings = new List<Binding>();
         bool m_Enabled;
-        // Press state as of the last input update, and the updates in which it changed.
+        // Press state as of the last input update, and the update in which it went down.
         bool m_Down;
         int m_PressedUpdate = -1;
-        int m_ReleasedUpdate = -1;
 
         public string name { get; }
         public bool enabled => m_Enabled;
@@ -111,11 +110,6 @@ namespace UnityEngine.InputSystem
             return m_Enabled && m_PressedUpdate == InputRuntime.update;
         }
 
-        public bool WasReleasedThisFrame()
-        {
-            return m_Enabled && m_ReleasedUpdate == InputRuntime.update;
-        }
-
         // Called by the runtime after each frame's input is applied.
         internal void UpdateState()
         {
@@ -124,8 +118,6 @@ namespace UnityEngine.InputSystem
                 return;
             if (down)
                 m_PressedUpdate = InputRuntime.update;
-            else
-                m_ReleasedUpdate = InputRuntime.update;
             m_Down = down;
         }
 

@@ -1,6 +1,6 @@
 // Stand-in only, not part of Unity's API: the stand-in's input feed. The console front-end and the tests
-// press keys, buttons and sticks and move the mouse through InputFeed; the changes take effect at the
-// start of the next frame, so wasPressedThisFrame / wasReleasedThisFrame hold for exactly one frame.
+// press keys and buttons and move the mouse through InputFeed; the changes take effect at the
+// start of the next frame, so wasPressedThisFrame holds for exactly one frame.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -55,32 +55,7 @@ namespace UnityEngine.InputSystem
         // Mouse delta of the next frame only; calls before that frame add up.
         public static void MoveMouse(float dx, float dy)
         {
-            InputRuntime.AddDelta(dx, dy, false);
-        }
-
-        // Scroll wheel movement of the next frame only.
-        public static void Scroll(float dy)
-        {
-            InputRuntime.AddDelta(0f, dy, true);
-        }
-
-        public static void SetMousePosition(Vector2 position)
-        {
-            InputRuntime.Enqueue(InputRuntime.mouse.position, position);
-        }
-
-        // "gamepad.leftStick" / "<Gamepad>/rightStick"; the value stays until set again.
-        public static void SetStick(string control, Vector2 value)
-        {
-            if (Find(control) is not Vector2Control stick)
-                throw new ArgumentException($"'{control}' is not a stick");
-            InputRuntime.Enqueue(stick, value);
-        }
-
-        // Releases every button and centres the sticks at the next frame; queued input is dropped.
-        public static void ReleaseAll()
-        {
-            InputRuntime.EnqueueReleaseAll();
+            InputRuntime.AddDelta(dx, dy);
         }
 
         static ButtonControl Button(string control)
@@ -125,14 +100,13 @@ namespace UnityEngine.InputSystem
     {
         struct Change
         {
-            public InputControl control; // null: release everything
+            public AxisControl control;
             public float value;
-            public Vector2 vector;
         }
 
         static readonly object s_Lock = new object();
         static readonly List<Change> s_Queue = new List<Change>();
-        static float s_DeltaX, s_DeltaY, s_ScrollX, s_ScrollY;
+        static float s_DeltaX, s_DeltaY;
 
         // Number of frames whose input has been applied; "this frame" means the current value.
         internal static int update;
@@ -167,36 +141,12 @@ namespace UnityEngine.InputSystem
                 s_Queue.Add(new Change { control = control, value = value });
         }
 
-        internal static void Enqueue(Vector2Control control, Vector2 value)
-        {
-            lock (s_Lock)
-                s_Queue.Add(new Change { control = control, vector = value });
-        }
-
-        internal static void EnqueueReleaseAll()
+        internal static void AddDelta(float x, float y)
         {
             lock (s_Lock)
             {
-                s_Queue.Clear();
-                s_DeltaX = s_DeltaY = s_ScrollX = s_ScrollY = 0f;
-                s_Queue.Add(new Change());
-            }
-        }
-
-        internal static void AddDelta(float x, float y, bool scroll)
-        {
-            lock (s_Lock)
-            {
-                if (scroll)
-                {
-                    s_ScrollX += x;
-                    s_ScrollY += y;
-                }
-                else
-                {
-                    s_DeltaX += x;
-                    s_DeltaY += y;
-                }
+                s_DeltaX += x;
+                s_DeltaY += y;
             }
         }
 
@@ -206,8 +156,7 @@ namespace UnityEngine.InputSystem
             lock (s_Lock)
             {
                 mouse.delta.m_Value = new Vector2(s_DeltaX, s_DeltaY);
-                mouse.scroll.m_Value = new Vector2(s_ScrollX, s_ScrollY);
-                s_DeltaX = s_DeltaY = s_ScrollX = s_ScrollY = 0f;
+                s_DeltaX = s_DeltaY = 0f;
                 ApplyQueue();
             }
             foreach (InputDevice device in devices)
@@ -230,49 +179,18 @@ namespace UnityEngine.InputSystem
             var waiting = new List<Change>();
             foreach (Change change in s_Queue)
             {
-                if (change.control == null)
-                {
-                    ReleaseEverything(changed);
-                    continue;
-                }
                 if (changed.Contains(change.control))
                 {
                     waiting.Add(change);
                     continue;
                 }
-                if (change.control is AxisControl axis)
-                {
-                    if (axis.m_Value == change.value)
-                        continue;
-                    axis.m_Value = change.value;
-                }
-                else if (change.control is Vector2Control vector)
-                {
-                    vector.m_Value = change.vector;
-                }
+                if (change.control.m_Value == change.value)
+                    continue;
+                change.control.m_Value = change.value;
                 changed.Add(change.control);
             }
             s_Queue.Clear();
             s_Queue.AddRange(waiting);
-        }
-
-        static void ReleaseEverything(HashSet<InputControl> changed)
-        {
-            foreach (InputDevice device in devices)
-            {
-                foreach (InputControl control in device.Tree())
-                {
-                    if (control is AxisControl axis && axis.m_Source == null && axis.m_Value != 0f)
-                    {
-                        axis.m_Value = 0f;
-                        changed.Add(axis);
-                    }
-                    else if (control is StickControl stick)
-                    {
-                        stick.m_Value = new Vector2(0f, 0f);
-                    }
-                }
-            }
         }
 
         static void OnReset()
@@ -280,7 +198,7 @@ namespace UnityEngine.InputSystem
             lock (s_Lock)
             {
                 s_Queue.Clear();
-                s_DeltaX = s_DeltaY = s_ScrollX = s_ScrollY = 0f;
+                s_DeltaX = s_DeltaY = 0f;
             }
             foreach (InputAction action in actions.ToArray())
                 action.Disable();

@@ -1,4 +1,4 @@
-// Stand-in for Unity's random API (not the engine): UnityEngine.Random, one seedable generator.
+// Stand-in for Unity's random API (not the engine): UnityEngine.Random, one generator.
 using System;
 
 namespace UnityEngine
@@ -12,8 +12,6 @@ namespace UnityEngine
         {
             EngineHooks.Reset += () => s_Rng = new System.Random();
         }
-
-        public static void InitState(int seed) { s_Rng = new System.Random(seed); }
 
         // 0..1, both ends included.
         public static float value => (float)(s_Rng.Next(0, 16777217) / 16777216.0);

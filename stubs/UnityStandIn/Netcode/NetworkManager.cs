@@ -1,6 +1,6 @@
 // Stand-in for Unity's Netcode for GameObjects API (not the engine): the network manager, in one
-// process. A host or server runs here with its in-scene NetworkObjects spawned; a client cannot
-// reach another process, so its connect fails after a moment and leaves a DisconnectReason.
+// process. A host runs here with its in-scene NetworkObjects spawned; a client cannot reach
+// another process, so its connect fails after a moment, with no DisconnectReason.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -16,12 +16,6 @@ namespace Unity.Netcode
         public byte[] ConnectionData = new byte[0];
         public uint TickRate = 30;
         public bool EnableSceneManagement = true;
-    }
-
-    public class NetworkClient
-    {
-        public ulong ClientId;
-        public NetworkObject PlayerObject;
     }
 
     public class NetworkManager : MonoBehaviour
@@ -41,7 +35,6 @@ namespace Unity.Netcode
         {
             public bool Approved;
             public bool CreatePlayerObject;
-            public uint? PlayerPrefabHash;
             public Vector3? Position;
             public Quaternion? Rotation;
             public bool Pending;
@@ -61,8 +54,6 @@ namespace Unity.Netcode
         public event Action<bool> OnClientStopped;
 
         private readonly List<ulong> _clientIds = new List<ulong>();
-        private readonly List<NetworkClient> _clientList = new List<NetworkClient>();
-        private readonly Dictionary<ulong, NetworkClient> _clients = new Dictionary<ulong, NetworkClient>();
         private readonly Dictionary<ulong, NetworkObject> _spawned = new Dictionary<ulong, NetworkObject>();
         private ulong _nextClientId = 1;
         private float _startedAt;
@@ -80,12 +71,9 @@ namespace Unity.Netcode
         public NetworkSceneManager SceneManager { get; private set; }
 
         public IReadOnlyList<ulong> ConnectedClientsIds => _clientIds;
-        public IReadOnlyDictionary<ulong, NetworkClient> ConnectedClients => _clients;
-        public IReadOnlyList<NetworkClient> ConnectedClientsList => _clientList;
 
-        // Seconds since the server started; the host's server and local time are the same.
+        // Seconds since the server started.
         public NetworkTime ServerTime => new NetworkTime(NetworkConfig.TickRate, IsServer ? Time.unscaledTime - _startedAt : 0d);
-        public NetworkTime LocalTime => ServerTime;
 
         private void Awake()
         {
@@ -104,9 +92,36 @@ namespace Unity.Netcode
             if (Singleton == this) Singleton = null;
         }
 
-        public bool StartHost() => StartServerSide(true);
+        public bool StartHost()
+        {
+            if (!CanStart()) return false;
+            DisconnectReason = string.Empty;
 
-        public bool StartServer() => StartServerSide(false);
+            // The host's own connection passes the approval check like any other client.
+            ConnectionApprovalResponse response = Approve(ServerClientId, NetworkConfig.ConnectionData);
+            if (!response.Approved)
+            {
+                DisconnectReason = response.Reason ?? string.Empty;
+                Debug.LogWarning("[Netcode] Host connection was not approved: " + DisconnectReason);
+                return false;
+            }
+
+            IsServer = true;
+            IsClient = true;
+            IsListening = true;
+            IsConnectedClient = true;
+            LocalClientId = ServerClientId;
+            _startedAt = Time.unscaledTime;
+            _nextClientId = 1;
+            SceneManager = new NetworkSceneManager(this);
+            _clientIds.Add(ServerClientId);
+
+            SpawnSceneObjects();
+            OnServerStarted?.Invoke();
+            OnClientStarted?.Invoke();
+            CompleteConnection(ServerClientId, response);
+            return true;
+        }
 
         public bool StartClient()
         {
@@ -135,8 +150,6 @@ namespace Unity.Netcode
                 if (!ReferenceEquals(obj, null)) obj.DespawnInternal(!obj.InScene);
             _spawned.Clear();
             _clientIds.Clear();
-            _clientList.Clear();
-            _clients.Clear();
 
             IsServer = false;
             IsClient = false;
@@ -146,44 +159,6 @@ namespace Unity.Netcode
             ShutdownInProgress = false;
             if (wasServer) OnServerStopped?.Invoke(wasHost);
             if (wasClient) OnClientStopped?.Invoke(wasHost);
-        }
-
-        private bool StartServerSide(bool host)
-        {
-            if (!CanStart()) return false;
-            DisconnectReason = string.Empty;
-
-            // The host's own connection passes the approval check like any other client.
-            ConnectionApprovalResponse response = null;
-            if (host)
-            {
-                response = Approve(ServerClientId, NetworkConfig.ConnectionData);
-                if (!response.Approved)
-                {
-                    DisconnectReason = response.Reason ?? string.Empty;
-                    Debug.LogWarning("[Netcode] Host connection was not approved: " + DisconnectReason);
-                    return false;
-                }
-            }
-
-            IsServer = true;
-            IsClient = host;
-            IsListening = true;
-            IsConnectedClient = host;
-            LocalClientId = ServerClientId;
-            _startedAt = Time.unscaledTime;
-            _nextClientId = 1;
-            SceneManager = new NetworkSceneManager(this);
-            if (host) AddClient(ServerClientId);
-
-            SpawnSceneObjects();
-            OnServerStarted?.Invoke();
-            if (host)
-            {
-                OnClientStarted?.Invoke();
-                CompleteConnection(ServerClientId, response);
-            }
-            return true;
         }
 
         private bool CanStart()
@@ -222,14 +197,6 @@ namespace Unity.Netcode
             return response;
         }
 
-        private void AddClient(ulong clientId)
-        {
-            var client = new NetworkClient { ClientId = clientId };
-            _clients[clientId] = client;
-            _clientIds.Add(clientId);
-            _clientList.Add(client);
-        }
-
         // Spawns the approved client's player object, then reports the connection.
         private void CompleteConnection(ulong clientId, ConnectionApprovalResponse response)
         {
@@ -245,10 +212,6 @@ namespace Unity.Netcode
         private void FailConnect()
         {
             _connecting = false;
-            string endpoint = NetworkConfig.NetworkTransport != null ? NetworkConfig.NetworkTransport.Endpoint : string.Empty;
-            DisconnectReason = string.IsNullOrEmpty(endpoint)
-                ? "Verbindung fehlgeschlagen"
-                : $"Verbindung fehlgeschlagen: kein Host unter {endpoint} erreichbar";
             OnClientDisconnectCallback?.Invoke(LocalClientId);
             Shutdown();
         }
@@ -267,15 +230,11 @@ namespace Unity.Netcode
         internal void Register(NetworkObject obj)
         {
             _spawned[obj.NetworkObjectId] = obj;
-            if (obj.IsPlayerObject && _clients.TryGetValue(obj.OwnerClientId, out NetworkClient client))
-                client.PlayerObject = obj;
         }
 
         internal void Unregister(NetworkObject obj)
         {
             _spawned.Remove(obj.NetworkObjectId);
-            foreach (NetworkClient client in _clientList)
-                if (ReferenceEquals(client.PlayerObject, obj)) client.PlayerObject = null;
         }
 
         internal bool TryGetSpawned(ulong networkObjectId, out NetworkObject obj)
@@ -292,28 +251,12 @@ namespace Unity.Netcode
             ConnectionApprovalResponse response = Approve(clientId, payload);
             rejectReason = response.Approved ? null : response.Reason ?? string.Empty;
             if (!response.Approved) return clientId;
-            AddClient(clientId);
+            _clientIds.Add(clientId);
             CompleteConnection(clientId, response);
             return clientId;
         }
 
         internal ulong ConnectFakeClient(byte[] payload) => ConnectFakeClient(payload, out _);
-
-        // Test hook: a remote client leaves; its player object and owned objects go with it.
-        internal void DisconnectFakeClient(ulong clientId)
-        {
-            if (clientId == ServerClientId || !_clients.TryGetValue(clientId, out NetworkClient client)) return;
-            foreach (NetworkObject obj in new List<NetworkObject>(_spawned.Values))
-            {
-                if (obj == null || obj.OwnerClientId != clientId) continue;
-                if (obj.IsPlayerObject || !obj.DontDestroyWithOwner) obj.Despawn(true);
-                else obj.ChangeOwnership(ServerClientId);
-            }
-            _clients.Remove(clientId);
-            _clientIds.Remove(clientId);
-            _clientList.Remove(client);
-            OnClientDisconnectCallback?.Invoke(clientId);
-        }
 
         // Once a frame, before Update: a pending client connect fails, scene events advance.
         internal void Tick()

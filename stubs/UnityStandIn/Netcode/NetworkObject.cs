@@ -11,8 +11,6 @@ namespace Unity.Netcode
     {
         private static ulong s_nextId = 1;
 
-        public bool DontDestroyWithOwner;
-
         private readonly List<NetworkBehaviour> _behaviours = new List<NetworkBehaviour>();
         private bool _despawning;
 
@@ -43,11 +41,6 @@ namespace Unity.Netcode
             SpawnInternal(NetworkManager.ServerClientId, false, destroyWithScene);
         }
 
-        public void SpawnWithOwnership(ulong clientId, bool destroyWithScene = false)
-        {
-            SpawnInternal(clientId, false, destroyWithScene);
-        }
-
         public void SpawnAsPlayerObject(ulong clientId, bool destroyWithScene = false)
         {
             SpawnInternal(clientId, true, destroyWithScene);
@@ -57,13 +50,6 @@ namespace Unity.Netcode
         {
             if (!IsSpawned) return;
             DespawnInternal(destroy);
-        }
-
-        public void ChangeOwnership(ulong newOwnerClientId)
-        {
-            if (!IsSpawned || Manager == null || !Manager.IsServer)
-                throw new InvalidOperationException("Only the server can change ownership of a spawned NetworkObject.");
-            OwnerClientId = newOwnerClientId;
         }
 
         internal void SpawnInternal(ulong owner, bool playerObject, bool destroyWithScene)

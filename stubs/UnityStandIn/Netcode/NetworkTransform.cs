@@ -14,9 +14,6 @@ namespace Unity.Netcode.Components
         }
 
         public AuthorityModes AuthorityMode = AuthorityModes.Server;
-        public bool SyncPositionX = true, SyncPositionY = true, SyncPositionZ = true;
-        public bool SyncRotAngleX = true, SyncRotAngleY = true, SyncRotAngleZ = true;
-        public bool SyncScaleX = true, SyncScaleY = true, SyncScaleZ = true;
         public bool InLocalSpace;
         public bool Interpolate = true;
 

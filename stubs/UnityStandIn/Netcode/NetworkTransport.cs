@@ -1,5 +1,5 @@
 // Stand-in for Unity's Netcode for GameObjects API (not the engine): the transport base and the
-// Unity Transport component. No socket is opened; the address is kept for messages.
+// Unity Transport component. No socket is opened; the address is only kept.
 using System;
 
 namespace Unity.Netcode
@@ -7,9 +7,6 @@ namespace Unity.Netcode
     public abstract class NetworkTransport : UnityEngine.MonoBehaviour
     {
         public abstract ulong GetCurrentRtt(ulong clientId);
-
-        // Where a client would connect to, for the failure message.
-        internal virtual string Endpoint => string.Empty;
     }
 }
 
@@ -39,7 +36,5 @@ namespace Unity.Netcode.Transports.UTP
 
         // Every peer is in this process: no round trip.
         public override ulong GetCurrentRtt(ulong clientId) => 0;
-
-        internal override string Endpoint => $"{ConnectionData.Address}:{ConnectionData.Port}";
     }
 }

@@ -2,7 +2,6 @@
 // capsule moved by Move, sliding along what it hits, stepping up small ledges and pushed out of
 // what it overlaps.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -19,15 +18,11 @@ namespace UnityEngine
         // The capsule is kept this far from what it touches.
         const float ContactGap = 0.01f;
 
-        static readonly List<Collider> Candidates = new List<Collider>();
-        static readonly List<PhysShape> CandidateShapes = new List<PhysShape>();
-
         [field: SerializeField] public float height { get; set; } = 2f;
         [field: SerializeField] public float radius { get; set; } = 0.5f;
         [field: SerializeField] public Vector3 center { get; set; }
         [field: SerializeField] public float slopeLimit { get; set; } = 45f;
         [field: SerializeField] public float stepOffset { get; set; } = 0.3f;
-        [field: SerializeField] public float skinWidth { get; set; } = 0.08f;
         [field: SerializeField] public float minMoveDistance { get; set; } = 0.001f;
 
         // What the last Move touched.
@@ -70,7 +65,11 @@ namespace UnityEngine
             }
 
             Vector3 start = transform.position;
-            GatherCandidates(start, motion);
+            // Colliders near the path that the capsule can touch; its own collider and those below
+            // it in the hierarchy are not obstacles.
+            Capsule(start, out Vector3 bottom, out Vector3 top, out float r);
+            Physics.GatherNear(this, c => c.transform.IsChildOf(transform), bottom, top, motion,
+                r + ContactGap + Math.Max(stepOffset, 0f) + 0.05f);
             Vector3 pos = start;
             CollisionFlags flags = CollisionFlags.None;
             Vector3 horizontal = new Vector3(motion.x, 0f, motion.z);
@@ -101,32 +100,6 @@ namespace UnityEngine
             return flags;
         }
 
-        // Colliders near the path that the capsule can touch.
-        void GatherCandidates(Vector3 start, Vector3 motion)
-        {
-            Candidates.Clear();
-            CandidateShapes.Clear();
-            Capsule(start, out Vector3 bottom, out Vector3 top, out float r);
-            float grow = r + ContactGap + Math.Max(stepOffset, 0f) + 0.05f;
-            Vector3 g = new Vector3(grow, grow, grow);
-            Vector3 min = Vector3.Min(Vector3.Min(bottom, bottom + motion), Vector3.Min(top, top + motion)) - g;
-            Vector3 max = Vector3.Max(Vector3.Max(bottom, bottom + motion), Vector3.Max(top, top + motion)) + g;
-            List<Collider> all = Physics.Colliders;
-            for (int i = 0; i < all.Count; i++)
-            {
-                Collider c = all[i];
-                if (!Physics.IsLive(c) || c.isTrigger) continue;
-                // Its own collider and those below it in the hierarchy are not obstacles.
-                if (c.transform.IsChildOf(transform)) continue;
-                if (!Physics.CanCollide(this, c)) continue;
-                PhysShape s = c.WorldShape();
-                s.GetAabb(out Vector3 smin, out Vector3 smax);
-                if (!PhysMath.AabbOverlap(min, max, smin, smax)) continue;
-                Candidates.Add(c);
-                CandidateShapes.Add(s);
-            }
-        }
-
         // Moves as far as possible, sliding along what is hit, up to four times.
         void Slide(ref Vector3 pos, Vector3 move, Pass pass, ref CollisionFlags flags)
         {
@@ -137,7 +110,8 @@ namespace UnityEngine
                 float length = move.magnitude;
                 if (length < 1e-6f) return;
                 Vector3 dir = move / length;
-                if (!Sweep(pos, dir, length, out float t, out Vector3 normal, out Vector3 point))
+                Capsule(pos, out Vector3 bottom, out Vector3 top, out float r);
+                if (Physics.NearestHit(bottom, top, r + ContactGap, dir, length, out float t, out Vector3 normal, out Vector3 point) < 0)
                 {
                     pos += move;
                     return;
@@ -164,31 +138,6 @@ namespace UnityEngine
             }
         }
 
-        // Nearest contact along dir among the candidates.
-        bool Sweep(Vector3 pos, Vector3 dir, float length, out float t, out Vector3 normal, out Vector3 point)
-        {
-            Capsule(pos, out Vector3 bottom, out Vector3 top, out float r);
-            r += ContactGap;
-            t = float.PositiveInfinity;
-            normal = Vector3.zero;
-            point = Vector3.zero;
-            for (int i = 0; i < CandidateShapes.Count; i++)
-            {
-                PhysShape s = CandidateShapes[i];
-                if (!PhysMath.SweepMover(bottom, top, r, dir, length, s, out float ti, out Vector3 ni, out Vector3 pi, out bool touching))
-                    continue;
-                // Something already touched only blocks a move into it.
-                if (touching && Vector3.Dot(dir, ni) > -1e-4f) continue;
-                if (ti < t)
-                {
-                    t = ti;
-                    normal = ni;
-                    point = pi;
-                }
-            }
-            return t < float.PositiveInfinity;
-        }
-
         CollisionFlags Classify(Vector3 pos, Vector3 point)
         {
             Capsule(pos, out Vector3 bottom, out Vector3 top, out _);
@@ -204,10 +153,10 @@ namespace UnityEngine
             for (int iteration = 0; iteration < 3; iteration++)
             {
                 bool moved = false;
-                for (int i = 0; i < CandidateShapes.Count; i++)
+                for (int i = 0; i < Physics.NearShapes.Count; i++)
                 {
                     Capsule(pos, out Vector3 bottom, out Vector3 top, out float r);
-                    if (!PhysMath.Penetration(bottom, top, r, CandidateShapes[i], out Vector3 dir, out float depth)) continue;
+                    if (!PhysMath.Penetration(bottom, top, r, Physics.NearShapes[i], out Vector3 dir, out float depth)) continue;
                     pos += dir * (depth + ContactGap);
                     moved = true;
                     if (dir.y >= walkable) flags |= CollisionFlags.Below;

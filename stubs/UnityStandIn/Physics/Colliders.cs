@@ -102,7 +102,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         [field: SerializeField] public Mesh sharedMesh { get; set; }
-        [field: SerializeField] public bool convex { get; set; }
 
         internal override PhysShape WorldShape()
         {

@@ -1,5 +1,6 @@
 // Stand-in for Unity's physics API (not the engine): scene queries (rays, sphere casts, overlaps)
-// against the live colliders, gravity and the collision ignore rules.
+// against the live colliders, gravity, the collision ignore rules and the sweep of a mover (a
+// character controller or a rigidbody) against the colliders near its path.
 using System;
 using System.Collections.Generic;
 
@@ -48,6 +49,9 @@ namespace UnityEngine
         static readonly Dictionary<Collider, HashSet<Collider>> IgnoredPairs =
             new Dictionary<Collider, HashSet<Collider>>(ReferenceEqualityComparer.Instance);
         static readonly List<RaycastHit> Found = new List<RaycastHit>();
+        // What the last GatherNear found: the colliders and their world shapes.
+        internal static readonly List<Collider> Near = new List<Collider>();
+        internal static readonly List<PhysShape> NearShapes = new List<PhysShape>();
 
         public static Vector3 gravity { get; set; } = DefaultGravity;
 
@@ -113,16 +117,55 @@ namespace UnityEngine
             IgnoredLayers[layer2, layer1] = ignore;
         }
 
-        public static bool GetIgnoreLayerCollision(int layer1, int layer2)
-        {
-            return IgnoredLayers[layer1, layer2];
-        }
-
         // Whether two colliders may touch in the simulation (pair and layer rules).
         internal static bool CanCollide(Collider a, Collider b)
         {
             if (IgnoredLayers[a.gameObject.layer, b.gameObject.layer]) return false;
             return !(IgnoredPairs.TryGetValue(a, out HashSet<Collider> set) && set.Contains(b));
+        }
+
+        // The solid colliders that mover may touch near the path of the segment a-b moved by move,
+        // grown by grow; ignore picks out the mover's own.
+        internal static void GatherNear(Collider mover, Func<Collider, bool> ignore, Vector3 a, Vector3 b, Vector3 move, float grow)
+        {
+            Near.Clear();
+            NearShapes.Clear();
+            Vector3 g = new Vector3(grow, grow, grow);
+            Vector3 min = Vector3.Min(Vector3.Min(a, a + move), Vector3.Min(b, b + move)) - g;
+            Vector3 max = Vector3.Max(Vector3.Max(a, a + move), Vector3.Max(b, b + move)) + g;
+            foreach (Collider c in Colliders)
+            {
+                if (!IsLive(c) || c.isTrigger || ignore(c) || !CanCollide(mover, c)) continue;
+                PhysShape s = c.WorldShape();
+                s.GetAabb(out Vector3 smin, out Vector3 smax);
+                if (!PhysMath.AabbOverlap(min, max, smin, smax)) continue;
+                Near.Add(c);
+                NearShapes.Add(s);
+            }
+        }
+
+        // Index in NearShapes of the nearest contact of the segment a-b grown by r moving along dir
+        // (-1 for none); something already touched only blocks a move into it.
+        internal static int NearestHit(Vector3 a, Vector3 b, float r, Vector3 dir, float length, out float t, out Vector3 normal, out Vector3 point)
+        {
+            int hit = -1;
+            t = float.PositiveInfinity;
+            normal = Vector3.zero;
+            point = Vector3.zero;
+            for (int i = 0; i < NearShapes.Count; i++)
+            {
+                if (!PhysMath.SweepMover(a, b, r, dir, length, NearShapes[i], out float ti, out Vector3 ni, out Vector3 pi, out bool touching))
+                    continue;
+                if (touching && Vector3.Dot(dir, ni) > -1e-4f) continue;
+                if (ti < t)
+                {
+                    hit = i;
+                    t = ti;
+                    normal = ni;
+                    point = pi;
+                }
+            }
+            return hit;
         }
 
         // A collider takes part in physics when alive, enabled and active in the hierarchy.

@@ -40,8 +40,6 @@ namespace UnityEngine
         static HashSet<PairKey> _contacts = new HashSet<PairKey>();
         static HashSet<PairKey> _nextContacts = new HashSet<PairKey>();
         static readonly List<Message> Messages = new List<Message>();
-        static readonly List<Collider> Candidates = new List<Collider>();
-        static readonly List<PhysShape> CandidateShapes = new List<PhysShape>();
         static readonly Dictionary<Type, MethodInfo> Handlers = new Dictionary<Type, MethodInfo>();
         static readonly List<(int depth, Transform transform, Vector3 position, Quaternion rotation)> Poses =
             new List<(int, Transform, Vector3, Quaternion)>();
@@ -167,31 +165,33 @@ namespace UnityEngine
             {
                 MoverShape(own, out Vector3 a0, out Vector3 b0, out float r);
                 Vector3 move = v * dt;
-                Gather(body, own, a0, b0, r, move);
+                // Colliders near the body's path that it can hit.
+                Physics.GatherNear(own, c => ReferenceEquals(c, own) || c.attachedRigidbody == body, a0, b0, move, r + ContactGap + 0.05f);
                 for (int iteration = 0; iteration < 3; iteration++)
                 {
                     float length = move.magnitude;
                     if (length < 1e-7f) break;
                     Vector3 dir = move / length;
                     Vector3 off = pos - start;
-                    if (!Sweep(a0 + off, b0 + off, r + ContactGap, dir, length, out int hit, out float t, out Vector3 n, out Vector3 p))
+                    int hit = Physics.NearestHit(a0 + off, b0 + off, r + ContactGap, dir, length, out float t, out Vector3 n, out Vector3 p);
+                    if (hit < 0)
                     {
                         pos += move;
                         break;
                     }
                     pos += dir * t;
-                    v = Respond(body, own, Candidates[hit], v, n, p);
+                    v = Respond(body, own, Physics.Near[hit], v, n, p);
                     Vector3 rest = dir * (length - t);
                     rest -= n * Vector3.Dot(rest, n);
                     move = rest;
                 }
                 // Pushed out of whatever it still overlaps.
-                for (int i = 0; i < CandidateShapes.Count; i++)
+                for (int i = 0; i < Physics.NearShapes.Count; i++)
                 {
                     Vector3 off = pos - start;
-                    if (!PhysMath.Penetration(a0 + off, b0 + off, r, CandidateShapes[i], out Vector3 dir, out float depth)) continue;
+                    if (!PhysMath.Penetration(a0 + off, b0 + off, r, Physics.NearShapes[i], out Vector3 dir, out float depth)) continue;
                     pos += dir * (depth + ContactGap);
-                    v = Respond(body, own, Candidates[i], v, dir, PhysMath.ClosestPoint(CandidateShapes[i], a0 + off));
+                    v = Respond(body, own, Physics.Near[i], v, dir, PhysMath.ClosestPoint(Physics.NearShapes[i], a0 + off));
                 }
             }
             if ((k & RigidbodyConstraints.FreezePositionX) != 0) pos.x = start.x;
@@ -205,52 +205,6 @@ namespace UnityEngine
             Poses.Add((level, tr, pos, rotation));
             body.linearVelocity = v;
             body.angularVelocity = w;
-        }
-
-        // Colliders near the body's path that it can hit.
-        static void Gather(Rigidbody body, Collider own, Vector3 a, Vector3 b, float r, Vector3 move)
-        {
-            Candidates.Clear();
-            CandidateShapes.Clear();
-            float grow = r + ContactGap + 0.05f;
-            Vector3 g = new Vector3(grow, grow, grow);
-            Vector3 min = Vector3.Min(Vector3.Min(a, a + move), Vector3.Min(b, b + move)) - g;
-            Vector3 max = Vector3.Max(Vector3.Max(a, a + move), Vector3.Max(b, b + move)) + g;
-            List<Collider> all = Physics.Colliders;
-            for (int i = 0; i < all.Count; i++)
-            {
-                Collider c = all[i];
-                if (ReferenceEquals(c, own) || !Physics.IsLive(c) || c.isTrigger) continue;
-                if (!Physics.CanCollide(own, c)) continue;
-                PhysShape s = c.WorldShape();
-                s.GetAabb(out Vector3 smin, out Vector3 smax);
-                if (!PhysMath.AabbOverlap(min, max, smin, smax)) continue;
-                if (c.attachedRigidbody == body) continue;
-                Candidates.Add(c);
-                CandidateShapes.Add(s);
-            }
-        }
-
-        static bool Sweep(Vector3 a, Vector3 b, float r, Vector3 dir, float length, out int hit, out float t, out Vector3 normal, out Vector3 point)
-        {
-            hit = -1;
-            t = float.PositiveInfinity;
-            normal = Vector3.zero;
-            point = Vector3.zero;
-            for (int i = 0; i < CandidateShapes.Count; i++)
-            {
-                if (!PhysMath.SweepMover(a, b, r, dir, length, CandidateShapes[i], out float ti, out Vector3 ni, out Vector3 pi, out bool touching))
-                    continue;
-                if (touching && Vector3.Dot(dir, ni) > -1e-4f) continue;
-                if (ti < t)
-                {
-                    hit = i;
-                    t = ti;
-                    normal = ni;
-                    point = pi;
-                }
-            }
-            return hit >= 0;
         }
 
         // Velocity after touching other (normal out of it); a new contact queues the messages.

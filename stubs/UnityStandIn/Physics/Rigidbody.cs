@@ -27,13 +27,6 @@ namespace UnityEngine
         FreezeAll = 126
     }
 
-    public enum RigidbodyInterpolation
-    {
-        None = 0,
-        Interpolate = 1,
-        Extrapolate = 2
-    }
-
     public enum CollisionDetectionMode
     {
         Discrete = 0,
@@ -50,7 +43,6 @@ namespace UnityEngine
         [field: SerializeField] public float linearDamping { get; set; }
         [field: SerializeField] public float angularDamping { get; set; } = 0.05f;
         [field: SerializeField] public RigidbodyConstraints constraints { get; set; }
-        [field: SerializeField] public RigidbodyInterpolation interpolation { get; set; }
         [field: SerializeField] public CollisionDetectionMode collisionDetectionMode { get; set; }
 
         public Vector3 linearVelocity { get; set; }
@@ -156,7 +148,6 @@ namespace UnityEngine
         }
 
         public Vector3 relativeVelocity { get; internal set; }
-        public int contactCount => m_Contacts.Length;
         public ContactPoint[] contacts => (ContactPoint[])m_Contacts.Clone();
         public ContactPoint GetContact(int index) => m_Contacts[index];
     }
