@@ -26,6 +26,16 @@ namespace Nightfall.Tests
             StartGame();
         }
 
+        // The next start to the resumed session's main menu, its message of the day closed.
+        protected void RestartToMenu()
+        {
+            RestartGame();
+            Wait(1f);
+            Do("key space");
+            WaitFor("PRE-ALPHA 0.3");
+            Do("click close");
+        }
+
         // One console command, then a few frames for the game to react; fails on an error answer.
         protected static string Do(string command)
         {

@@ -31,6 +31,8 @@ namespace Nightfall.Menu
             // Unsubscribe first so the handler is never attached twice.
             SceneManager.sceneLoaded -= OnSceneLoaded;
             SceneManager.sceneLoaded += OnSceneLoaded;
+            OperatorSelection.Changed -= ShowSelected;
+            OperatorSelection.Changed += ShowSelected;
             ShowSelected();
         }
 

@@ -235,6 +235,7 @@ namespace Nightfall.Networking
                 RequiredPlayers.Value = !SessionManager.IsOnline ? 1
                     : _roundsPlayed > 0 ? MinPlayersAfterFirstRound : MinPlayersOnline;
                 StartAt.Value = -1;
+                _players.Clear();
                 RollOptions();
                 // Clients connected before spawn raised no callback. AddPlayer ignores duplicates,
                 // so an overlap with the callback adds nobody twice.

@@ -240,7 +240,7 @@ namespace Nightfall.Networking
                     // Cancellation is checked only between polls, so it can take up to one delay
                     // to take effect.
                     if (cancel.IsCancellationRequested)
-                        throw new SessionException("Suche abgebrochen", SessionError.MatchmakerCancelled);
+                        throw new SessionException("Suche abgebrochen", SessionError.CustomMatchmakingCancelled);
                     await Task.Delay(1500);
                     var ticket = (await MatchmakerService.Instance.GetTicketAsync(_ticketId))
                         ?.Value as MatchIdAssignment;

@@ -6,6 +6,7 @@
 //   screen                  every visible text and input field, in hierarchy order
 //   click <label>           presses the button with that label
 //   type <field> <text>     fills the input field found by placeholder or name ("..." for spaces)
+//   slide <label> <value>   sets the slider whose row's label holds the words, as a drag does
 //   key <control>           presses a control for one frame (q, escape, space, mouse.left, gamepad.start)
 //   hold <control>          presses and keeps a control down
 //   release <control>       lets it go
@@ -119,6 +120,8 @@ namespace UnityEngine
                         return UiDriver.Click(rest) ? "ok" : $"error: no button '{rest}'";
                     case "type":
                         return Type(rest);
+                    case "slide":
+                        return Slide(rest);
                     case "key":
                         if (rest.Length == 0) return "error: usage: key <control>";
                         InputFeed.Tap(rest);
@@ -139,7 +142,7 @@ namespace UnityEngine
                     case "wait":
                         return "error: wait needs the player loop";
                     default:
-                        return $"error: unknown command '{verb}' (screen, click, type, key, hold, release, look, wait, quit)";
+                        return $"error: unknown command '{verb}' (screen, click, type, slide, key, hold, release, look, wait, quit)";
                 }
             }
             catch (Exception e)
@@ -167,6 +170,16 @@ namespace UnityEngine
             }
             if (field.Length == 0) return "error: usage: type <field> <text>";
             return UiDriver.Type(field, value) ? "ok" : $"error: no input field '{field}'";
+        }
+
+        // slide <label> <value>: the last word is the value.
+        static string Slide(string rest)
+        {
+            int space = rest.LastIndexOfAny(new[] { ' ', '\t' });
+            if (space < 0 || !float.TryParse(rest.Substring(space + 1), NumberStyles.Float, CultureInfo.InvariantCulture, out float value))
+                return "error: usage: slide <label> <value>";
+            string label = rest.Substring(0, space).Trim();
+            return UiDriver.Slide(label, value) ? "ok" : $"error: no slider '{label}'";
         }
 
         static string Look(string rest)

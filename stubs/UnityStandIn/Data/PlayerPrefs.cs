@@ -41,25 +41,11 @@ namespace UnityEngine
         public static string GetString(string key) => GetString(key, "");
         public static string GetString(string key, string defaultValue) => Get(key) is string v ? v : defaultValue;
 
-        public static bool HasKey(string key)
-        {
-            lock (s_Lock) return Values().ContainsKey(key);
-        }
-
         public static void DeleteKey(string key)
         {
             lock (s_Lock)
             {
                 if (Values().Remove(key)) Write();
-            }
-        }
-
-        public static void DeleteAll()
-        {
-            lock (s_Lock)
-            {
-                Values().Clear();
-                Write();
             }
         }
 
@@ -150,8 +136,10 @@ namespace UnityEngine
                     }
                     w.WriteEndObject();
                 }
-                // Write beside and move over, so a crash never leaves half a file.
-                string temp = path + ".tmp";
+                // Write beside and move over, so a crash never leaves half a file; the lock file
+                // keeps another game of this machine from writing at the same time.
+                string temp = path + "." + Environment.ProcessId + ".tmp";
+                using var held = Unity.Services.StandIn.ServiceStore.LockFile(path);
                 File.WriteAllBytes(temp, stream.ToArray());
                 File.Move(temp, path, true);
             }

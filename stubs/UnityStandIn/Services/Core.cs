@@ -63,6 +63,7 @@ namespace Unity.Services.StandIn
         {
             UnityEngine.EngineHooks.Reset += Reset;
             UnityEngine.EngineHooks.FrameStart += Unity.Services.Friends.FriendsService.Poll;
+            UnityEngine.EngineHooks.FrameStart += Unity.Services.Multiplayer.MultiplayerService.Poll;
         }
 #pragma warning restore CA2255
 

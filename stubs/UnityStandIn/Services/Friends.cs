@@ -2,6 +2,8 @@
 // friendships, presence and messages between the accounts of this machine, kept in social.json.
 // Changes made elsewhere (another account, another process) reach the signed-in player through a
 // poll every half second: relationship and presence events, and messages waiting for the player.
+// When the application quits, the signed-in player's presence turns Offline, as when the real
+// service loses the game's connection.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -163,6 +165,8 @@ namespace Unity.Services.Friends
         string _playerId;
         // Relationships as last seen, to raise events for changes made elsewhere.
         Dictionary<string, Relationship> _known = new Dictionary<string, Relationship>();
+        // Sets the presence Offline when the application quits (Application.exitCancellationToken).
+        System.Threading.CancellationTokenRegistration _onQuit;
 
         public event Action<IRelationshipAddedEvent> RelationshipAdded;
         public event Action<IRelationshipDeletedEvent> RelationshipDeleted;
@@ -238,6 +242,12 @@ namespace Unity.Services.Friends
                 throw new FriendsServiceException(NotSignedIn, "Friends: the player is not signed in.");
             _playerId = id;
             TakeSnapshot();
+            _onQuit.Dispose();
+            _onQuit = UnityEngine.Application.exitCancellationToken.Register(() =>
+            {
+                if (Unity.Services.Authentication.AuthenticationService.CurrentPlayerId is string player)
+                    OnSignedOut(player);
+            });
             // Messages already waiting are delivered by the first poll, once handlers are set.
             _nextPoll = 0;
         });
@@ -384,6 +394,7 @@ namespace Unity.Services.Friends
 
         internal void Reset()
         {
+            _onQuit.Dispose();
             _playerId = null;
             _known = new Dictionary<string, Relationship>();
             RelationshipAdded = null;

@@ -1,10 +1,14 @@
 // Stand-in for Unity Gaming Services Multiplayer sessions (not the real service): sessions live in
-// the memory of this process, found by id or by a 6-character join code. A session made with
-// WithRelayNetwork starts the Netcode host when it is created (and a client when it is joined), as
-// the real service does. Matchmaking finds nobody else searching and hosts a fresh session.
+// sessions.json, found by id or by a 6-character join code, so the games of this machine share
+// them. Each game polls the file every half second and raises Changed / SessionPropertiesChanged
+// for changes made elsewhere. A session made with WithRelayNetwork starts the Netcode host when it
+// is created (and a client when it is joined, which fails in another process), as the real
+// service does. Matchmaking finds nobody else searching and hosts a fresh session.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
+using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Unity.Services.StandIn;
@@ -45,7 +49,6 @@ namespace Unity.Services.Multiplayer
     public enum SessionError
     {
         Unknown,
-        MatchmakerCancelled,
         CustomMatchmakingCancelled,
     }
 
@@ -142,10 +145,7 @@ namespace Unity.Services.Multiplayer
         // How long a matchmaking search runs before it hosts a fresh session.
         internal static TimeSpan SearchTime = TimeSpan.FromSeconds(2.5);
 
-        // Test hook: another player (not the signed-in one, no network) joins the session with this
-        // code; the returned handle is that player's view of the session.
-        internal static ISession JoinAs(string code, string playerId, JoinSessionOptions options = null) =>
-            Service.Join(Service.FindByCode(code), playerId, options?.PlayerProperties, false);
+        internal static void Poll() => Service.PollIfDue();
 
         internal static void ResetState() => Service.Reset();
     }
@@ -154,59 +154,36 @@ namespace Unity.Services.Multiplayer
     {
         public string Id { get; set; }
         public Dictionary<string, PlayerProperty> Values = new Dictionary<string, PlayerProperty>();
+        [System.Text.Json.Serialization.JsonIgnore]
         public IReadOnlyDictionary<string, PlayerProperty> Properties => Values;
     }
 
-    // The shared state of one session; each member holds its own SessionHandle onto it.
-    internal sealed class SessionRoom
-    {
-        public string Id;
-        public string Code;
-        public string Name;
-        public string HostId;
-        public int MaxPlayers;
-        public bool Network;
-        public readonly List<SessionMember> Players = new List<SessionMember>();
-        public readonly Dictionary<string, SessionProperty> Properties = new Dictionary<string, SessionProperty>();
-        public readonly List<SessionHandle> Handles = new List<SessionHandle>();
-
-        public void Raise(Func<SessionHandle, Action> which, SessionHandle except = null)
-        {
-            foreach (var handle in Handles.Where(h => h != except).ToList())
-            {
-                try { which(handle)?.Invoke(); }
-                catch (Exception e) { UnityEngine.Debug.LogException(e); }
-            }
-        }
-    }
-
+    // One member's view of a session: the record as this game last read it from sessions.json.
     internal sealed class SessionHandle : IHostSession
     {
-        readonly SessionRoom _room;
         readonly MultiplayerServiceInstance _service;
         readonly Dictionary<string, SessionProperty> _pending = new Dictionary<string, SessionProperty>();
         internal readonly string PlayerId;
+        internal SessionRecord Seen;
         internal bool Left;
 
-        public SessionHandle(MultiplayerServiceInstance service, SessionRoom room, string playerId)
+        public SessionHandle(MultiplayerServiceInstance service, SessionRecord seen, string playerId)
         {
             _service = service;
-            _room = room;
+            Seen = seen;
             PlayerId = playerId;
         }
 
-        internal SessionRoom Room => _room;
-
-        public string Id => _room.Id;
-        public string Code => _room.Code;
-        public string Name => _room.Name;
-        public string Host => _room.HostId;
-        public bool IsHost => !Left && _room.HostId == PlayerId;
-        public int MaxPlayers => _room.MaxPlayers;
-        public int PlayerCount => _room.Players.Count;
-        public IReadOnlyList<IReadOnlyPlayer> Players => _room.Players.Cast<IReadOnlyPlayer>().ToList();
+        public string Id => Seen.id;
+        public string Code => Seen.code;
+        public string Name => Seen.name;
+        public string Host => Seen.host;
+        public bool IsHost => !Left && Seen.host == PlayerId;
+        public int MaxPlayers => Seen.maxPlayers;
+        public int PlayerCount => Seen.players.Count;
+        public IReadOnlyList<IReadOnlyPlayer> Players => Seen.players.Cast<IReadOnlyPlayer>().ToList();
         public IReadOnlyDictionary<string, SessionProperty> Properties =>
-            new Dictionary<string, SessionProperty>(_room.Properties);
+            new Dictionary<string, SessionProperty>(Seen.properties);
 
         public event Action Changed;
         public event Action SessionPropertiesChanged;
@@ -215,6 +192,8 @@ namespace Unity.Services.Multiplayer
 
         internal Action ChangedHandlers => Changed;
         internal Action PropertiesHandlers => SessionPropertiesChanged;
+        internal Action RemovedHandlers => RemovedFromSession;
+        internal Action DeletedHandlers => Deleted;
 
         public Task LeaveAsync() => ServiceStore.Done(() => _service.Leave(this));
 
@@ -231,24 +210,30 @@ namespace Unity.Services.Multiplayer
         public Task SavePropertiesAsync() => ServiceStore.Done(() =>
         {
             AsHost();
-            foreach (var kv in _pending)
-                _room.Properties[kv.Key] = kv.Value;
+            ServiceStore.UpdateSessions(book =>
+            {
+                var room = book.sessions.FirstOrDefault(r => r.id == Id);
+                if (room != null)
+                    foreach (var kv in _pending)
+                        room.properties[kv.Key] = kv.Value;
+                return room;
+            });
             _pending.Clear();
-            _room.Raise(h => h.PropertiesHandlers);
-            _room.Raise(h => h.ChangedHandlers);
+            _service.PollNow();
         });
     }
 
     internal sealed class MultiplayerServiceInstance : IMultiplayerService
     {
         const string CodeAlphabet = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
+        const long PollIntervalMs = 500;
 
-        readonly Dictionary<string, SessionRoom> _rooms = new Dictionary<string, SessionRoom>();
+        readonly Stopwatch _clock = Stopwatch.StartNew();
+        long _nextPoll;
+        // The sessions this game is in.
+        readonly List<SessionHandle> _handles = new List<SessionHandle>();
 
-        internal void Reset()
-        {
-            lock (_rooms) _rooms.Clear();
-        }
+        internal void Reset() => _handles.Clear();
 
         static string SignedInPlayer()
         {
@@ -256,17 +241,6 @@ namespace Unity.Services.Multiplayer
             if (id == null)
                 throw new SessionException("The player is not signed in.", SessionError.Unknown);
             return id;
-        }
-
-        internal SessionRoom FindByCode(string code)
-        {
-            lock (_rooms)
-            {
-                var room = _rooms.Values.FirstOrDefault(r => r.Code == code);
-                if (room == null)
-                    throw new SessionException($"No session with the join code '{code}' was found.", SessionError.Unknown);
-                return room;
-            }
         }
 
         public Task<ISession> CreateSessionAsync(SessionOptions sessionOptions, CancellationToken cancellationToken = default) =>
@@ -282,8 +256,10 @@ namespace Unity.Services.Multiplayer
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 var me = SignedInPlayer();
-                var room = FindByCode(sessionCode);
-                return Join(room, me, sessionOptions?.PlayerProperties, room.Network);
+                var room = ServiceStore.ReadSessions().sessions.FirstOrDefault(r => r.code == sessionCode);
+                if (room == null)
+                    throw new SessionException($"No session with the join code '{sessionCode}' was found.", SessionError.Unknown);
+                return Join(room.id, me, sessionOptions?.PlayerProperties);
             });
 
         public Task<ISession> CreateOrJoinSessionAsync(string sessionId, SessionOptions sessionOptions,
@@ -291,12 +267,7 @@ namespace Unity.Services.Multiplayer
             ServiceStore.Done(() =>
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                var me = SignedInPlayer();
-                SessionRoom room;
-                lock (_rooms) _rooms.TryGetValue(sessionId, out room);
-                return room != null
-                    ? Join(room, me, sessionOptions.PlayerProperties, room.Network)
-                    : Create(sessionOptions, sessionId);
+                return Create(sessionOptions, sessionId);
             });
 
         // Nobody else searches on this machine: after a short search a fresh session is hosted.
@@ -315,47 +286,53 @@ namespace Unity.Services.Multiplayer
             return Create(sessionOptions, null);
         }
 
+        // A new session with this player as host; a session with the given id already there is joined.
         ISession Create(SessionOptions options, string id)
         {
             var me = SignedInPlayer();
-            var room = new SessionRoom
+            var room = new SessionRecord
             {
-                Id = id ?? Guid.NewGuid().ToString(),
-                Name = options.Name ?? "",
-                HostId = me,
-                MaxPlayers = options.MaxPlayers,
-                Network = options.Network,
+                id = id ?? Guid.NewGuid().ToString(),
+                name = options.Name ?? "",
+                host = me,
+                maxPlayers = options.MaxPlayers,
+                network = options.Network,
             };
-            lock (_rooms)
+            ServiceStore.UpdateSessions(book =>
             {
-                do room.Code = ServiceStore.RandomText(6, CodeAlphabet);
-                while (_rooms.Values.Any(r => r.Code == room.Code));
-                _rooms[room.Id] = room;
-            }
-            return Join(room, me, options.PlayerProperties, room.Network);
+                if (book.sessions.Any(r => r.id == room.id))
+                    return false;
+                do room.code = ServiceStore.RandomText(6, CodeAlphabet);
+                while (book.sessions.Any(r => r.code == room.code));
+                book.sessions.Add(room);
+                return true;
+            });
+            return Join(room.id, me, options.PlayerProperties);
         }
 
         // Adds the player and, for a networked session, starts the Netcode host (for the host) or
         // client (for everyone else); a failure takes the player out again.
-        internal ISession Join(SessionRoom room, string playerId, Dictionary<string, PlayerProperty> properties, bool network)
+        ISession Join(string sessionId, string playerId, Dictionary<string, PlayerProperty> properties)
         {
-            if (!room.Players.Any(p => p.Id == playerId))
+            var room = ServiceStore.UpdateSessions(book =>
             {
-                if (room.MaxPlayers > 0 && room.Players.Count >= room.MaxPlayers)
-                    throw new SessionException("The session is full.", SessionError.Unknown);
-                var member = new SessionMember { Id = playerId };
-                if (properties != null)
-                    foreach (var kv in properties)
-                        member.Values[kv.Key] = kv.Value;
-                room.Players.Add(member);
-            }
+                var r = book.sessions.FirstOrDefault(s => s.id == sessionId)
+                    ?? throw new SessionException($"No session with the id '{sessionId}' was found.", SessionError.Unknown);
+                if (!r.players.Any(p => p.Id == playerId))
+                {
+                    if (r.maxPlayers > 0 && r.players.Count >= r.maxPlayers)
+                        throw new SessionException("The session is full.", SessionError.Unknown);
+                    r.players.Add(new SessionMember { Id = playerId, Values = new Dictionary<string, PlayerProperty>(properties ?? new()) });
+                }
+                return r;
+            });
             var handle = new SessionHandle(this, room, playerId);
-            room.Handles.Add(handle);
-            if (network)
+            _handles.Add(handle);
+            if (room.network)
             {
                 try
                 {
-                    StartNetwork(room.HostId == playerId);
+                    StartNetwork(room.host == playerId);
                 }
                 catch
                 {
@@ -363,7 +340,7 @@ namespace Unity.Services.Multiplayer
                     throw;
                 }
             }
-            room.Raise(h => h.ChangedHandlers, handle);
+            PollNow();
             return handle;
         }
 
@@ -384,18 +361,64 @@ namespace Unity.Services.Multiplayer
             if (handle.Left)
                 return;
             handle.Left = true;
-            var room = handle.Room;
-            room.Handles.Remove(handle);
-            if (!room.Handles.Any(h => h.PlayerId == handle.PlayerId))
-                room.Players.RemoveAll(p => p.Id == handle.PlayerId);
-            if (room.Players.Count == 0)
+            _handles.Remove(handle);
+            ServiceStore.UpdateSessions(book =>
             {
-                lock (_rooms) _rooms.Remove(room.Id);
+                var room = book.sessions.FirstOrDefault(r => r.id == handle.Id);
+                if (room == null)
+                    return false;
+                room.players.RemoveAll(p => p.Id == handle.PlayerId);
+                if (room.players.Count == 0)
+                    book.sessions.Remove(room);
+                else if (!room.players.Any(p => p.Id == room.host))
+                    room.host = room.players[0].Id;
+                return true;
+            });
+            PollNow();
+        }
+
+        internal void PollIfDue()
+        {
+            if (_handles.Count == 0 || _clock.ElapsedMilliseconds < _nextPoll)
                 return;
+            _nextPoll = _clock.ElapsedMilliseconds + PollIntervalMs;
+            PollNow();
+        }
+
+        // Compares each session of this game with the file and raises the events for what changed.
+        internal void PollNow()
+        {
+            if (_handles.Count == 0)
+                return;
+            var book = ServiceStore.ReadSessions();
+            foreach (var handle in _handles.ToList())
+            {
+                if (handle.Left)
+                    continue;
+                var before = handle.Seen;
+                var now = book.sessions.FirstOrDefault(r => r.id == before.id);
+                if (now == null || !now.players.Any(p => p.Id == handle.PlayerId))
+                {
+                    handle.Left = true;
+                    _handles.Remove(handle);
+                    Raise(now == null ? handle.DeletedHandlers : handle.RemovedHandlers);
+                    continue;
+                }
+                handle.Seen = now;
+                bool properties = Text(now.properties) != Text(before.properties);
+                if (properties)
+                    Raise(handle.PropertiesHandlers);
+                if (properties || now.host != before.host || Text(now.players) != Text(before.players))
+                    Raise(handle.ChangedHandlers);
             }
-            if (!room.Players.Any(p => p.Id == room.HostId))
-                room.HostId = room.Players[0].Id;
-            room.Raise(h => h.ChangedHandlers);
+        }
+
+        static string Text(object value) => JsonSerializer.Serialize(value, ServiceStore.Json);
+
+        static void Raise(Action handlers)
+        {
+            try { handlers?.Invoke(); }
+            catch (Exception e) { UnityEngine.Debug.LogException(e); }
         }
     }
 }

@@ -1,17 +1,33 @@
-// Stand-in for Unity Gaming Services Remote Config (not the real service): there are no remote
-// values on this machine, so a fetch succeeds with an empty configuration and every Get returns
-// the default the game passes.
+// Stand-in for Unity Gaming Services Remote Config (not the real service): the values set for the
+// game on the server are those of UnityServices/remote-config.json under persistentDataPath, one
+// JSON object of key -> value, read at each fetch. Without the file or the key a Get returns the
+// default the game passes.
+using System.Collections.Generic;
+using System.IO;
+using System.Text.Json;
 using System.Threading.Tasks;
+using Unity.Services.StandIn;
 
 namespace Unity.Services.RemoteConfig
 {
     public class RuntimeConfig
     {
+        // The values of the last fetch.
+        Dictionary<string, JsonElement> _values = new Dictionary<string, JsonElement>();
+
         internal RuntimeConfig()
         {
         }
 
-        public string GetJson(string key, string defaultValue = "{}") => defaultValue;
+        internal void Fetch()
+        {
+            string file = Path.Combine(UnityEngine.Application.persistentDataPath, "UnityServices", "remote-config.json");
+            _values = (File.Exists(file) ? JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(file)) : null)
+                ?? new Dictionary<string, JsonElement>();
+        }
+
+        public string GetJson(string key, string defaultValue = "{}") =>
+            _values.TryGetValue(key, out JsonElement value) ? value.GetRawText() : defaultValue;
     }
 
     public class RemoteConfigService
@@ -28,7 +44,11 @@ namespace Unity.Services.RemoteConfig
             where TUser : struct
             where TApp : struct
         {
-            return Task.FromResult(appConfig);
+            return ServiceStore.Done(() =>
+            {
+                appConfig.Fetch();
+                return appConfig;
+            });
         }
     }
 }

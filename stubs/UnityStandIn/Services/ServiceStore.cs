@@ -1,6 +1,7 @@
 // Stand-in for Unity Gaming Services' back end (not the real services): the files under
-// Application.persistentDataPath/UnityServices that hold accounts, player data and friends, so a
-// sign-up, a restart of the program and a sign-in find the same account and data.
+// Application.persistentDataPath/UnityServices that hold accounts, player data, friends and
+// sessions, so a sign-up, a restart of the program and a sign-in find the same account and data,
+// and the games of this machine share them. Writes are locked against the other games too.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -61,6 +62,25 @@ namespace Unity.Services.StandIn
         public string json;
     }
 
+    // sessions.json: the Multiplayer sessions of this machine, their members and properties.
+    internal sealed class SessionBook
+    {
+        public List<SessionRecord> sessions = new List<SessionRecord>();
+    }
+
+    internal sealed class SessionRecord
+    {
+        public string id;
+        public string code;
+        public string name;
+        public string host;
+        public int maxPlayers;
+        public bool network;
+        public List<Unity.Services.Multiplayer.SessionMember> players = new List<Unity.Services.Multiplayer.SessionMember>();
+        public Dictionary<string, Unity.Services.Multiplayer.SessionProperty> properties =
+            new Dictionary<string, Unity.Services.Multiplayer.SessionProperty>();
+    }
+
     internal static class ServiceStore
     {
         internal static readonly JsonSerializerOptions Json = new JsonSerializerOptions
@@ -78,6 +98,7 @@ namespace Unity.Services.StandIn
 
         static string AccountsFile => Path.Combine(Root, "accounts.json");
         static string SocialFile => Path.Combine(Root, "social.json");
+        static string SessionsFile => Path.Combine(Root, "sessions.json");
         static string PlayerFile(string playerId) => Path.Combine(Root, "players", playerId + ".json");
 
         static T Read<T>(string path) where T : new()
@@ -94,7 +115,7 @@ namespace Unity.Services.StandIn
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             // Write beside the file and move over it, so a reader never sees half a file.
-            var temp = path + ".tmp";
+            var temp = path + "." + Environment.ProcessId + ".tmp";
             File.WriteAllText(temp, JsonSerializer.Serialize(value, Json));
             File.Move(temp, path, true);
         }
@@ -131,15 +152,35 @@ namespace Unity.Services.StandIn
 
         internal static T UpdateSocial<T>(Func<SocialBook, T> change) => Update(SocialFile, change);
 
-        // One locked read, change and write of a store file.
+        internal static SessionBook ReadSessions()
+        {
+            lock (Gate) return Read<SessionBook>(SessionsFile);
+        }
+
+        internal static T UpdateSessions<T>(Func<SessionBook, T> change) => Update(SessionsFile, change);
+
+        // One locked read, change and write of a store file, also against the other games of
+        // this machine.
         static T Update<TBook, T>(string file, Func<TBook, T> change) where TBook : new()
         {
             lock (Gate)
             {
+                using var held = LockFile(file);
                 var book = Read<TBook>(file);
                 var result = change(book);
                 Write(file, book);
                 return result;
+            }
+        }
+
+        // "<file>.lock", opened without sharing: held by one process at a time, retried for 5 s.
+        internal static FileStream LockFile(string file)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            for (int tries = 0; ; tries++)
+            {
+                try { return new FileStream(file + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
+                catch (IOException) when (tries < 500) { System.Threading.Thread.Sleep(10); }
             }
         }
 

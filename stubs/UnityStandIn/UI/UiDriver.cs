@@ -1,6 +1,6 @@
 // Stand-in for the screen, keyboard and mouse on Unity's UI (not the engine): the UI side of the
 // console front-end. Screen lists what a player would read, Click presses a button by its label,
-// Type fills an input field; the start program and tests call these.
+// Type fills an input field, Slide drags a slider; the start program and tests call these.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -18,8 +18,8 @@ namespace UnityEngine.UI
             set => EventSystem.PointerOverUi = value;
         }
 
-        // Every visible, non-empty Text and every visible InputField (its content, or its
-        // placeholder in brackets when empty), in hierarchy order, one per line.
+        // Every visible, non-empty Text that is not fully transparent and every visible InputField
+        // (its content, or its placeholder in brackets when empty), in hierarchy order, one per line.
         public static string Screen()
         {
             StringBuilder sb = new StringBuilder();
@@ -132,12 +132,36 @@ namespace UnityEngine.UI
             return true;
         }
 
+        // Sets the visible, interactable slider whose row's label (the text read just before it)
+        // or object name holds all the words (case ignored) to the value, as a drag does: the
+        // value (clamped to its range) and onValueChanged.
+        public static bool Slide(string label, float value)
+        {
+            string wanted = Normalize(label);
+            if (wanted.Length == 0)
+            {
+                return false;
+            }
+            string[] words = wanted.Split(' ');
+            Snapshot s = Scan();
+            Slider target = s.Reachable<Slider>(s.Sliders)
+                .FirstOrDefault(x => HasAll(Normalize(s.RowLabels[x] + " " + x.gameObject.name), words));
+            if (target == null)
+            {
+                return false;
+            }
+            target.value = value;
+            return true;
+        }
+
         private sealed class Snapshot
         {
             public readonly List<string> Lines = new List<string>();
             public readonly HashSet<Text> Skip = new HashSet<Text>();
             public readonly List<Hit> Buttons = new List<Hit>();
             public readonly List<Hit> Fields = new List<Hit>();
+            public readonly List<Hit> Sliders = new List<Hit>();
+            public readonly Dictionary<Slider, string> RowLabels = new Dictionary<Slider, string>();
             public readonly List<Hit> Blockers = new List<Hit>();
             public int Index;
 
@@ -258,7 +282,7 @@ namespace UnityEngine.UI
                     }
                 }
                 Text text = go.GetComponent<Text>();
-                if (text != null && text.enabled && !s.Skip.Contains(text))
+                if (text != null && text.enabled && text.color.a > 0f && !s.Skip.Contains(text))
                 {
                     string shown = text.VisibleText.TrimEnd();
                     if (shown.Trim().Length > 0)
@@ -270,6 +294,12 @@ namespace UnityEngine.UI
                 if (button != null && button.enabled && takesClicks && button.IsInteractable())
                 {
                     s.Buttons.Add(new Hit(button, state.SortOrder, index));
+                }
+                Slider slider = go.GetComponent<Slider>();
+                if (slider != null && slider.enabled && takesClicks && slider.IsInteractable())
+                {
+                    s.Sliders.Add(new Hit(slider, state.SortOrder, index));
+                    s.RowLabels[slider] = s.Lines.LastOrDefault() ?? string.Empty;
                 }
                 Graphic graphic = go.GetComponent<Graphic>();
                 if (graphic != null && graphic.enabled && graphic.raycastTarget && takesClicks && state.FullScreen)

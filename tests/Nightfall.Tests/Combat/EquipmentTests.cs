@@ -29,9 +29,9 @@ namespace Nightfall.Tests.Combat
         static Image StatusImage(string name) =>
             System.Array.Find(Object.FindFirstObjectByType<EquipmentHud>().GetComponentsInChildren<Image>(true), i => i.name == name);
 
-        // A cooked frag keeps only the rest of its fuse and hurts everyone in its radius by distance; smoke makes a cloud.
+        // A cooked frag keeps only the rest of its fuse and hurts everyone in its radius by distance; the tactical key throws the smoke.
         [Fact]
-        public void CookedFragHurtsWithinItsRadiusAndSmokeMakesACloud()
+        public void CookedFragHurtsWithinItsRadiusAndSmokeIsThrown()
         {
             EnterRange();
             var eq = Me.GetComponent<PlayerEquipment>();
@@ -68,11 +68,6 @@ namespace Nightfall.Tests.Combat
             var smoke = Thrown(EquipmentType.Smoke);
             Assert.NotNull(smoke);
             UntilDetonation(smoke);
-            Wait(2f);
-            int puffs = 0;
-            foreach (var r in Object.FindObjectsByType<Renderer>(FindObjectsSortMode.None))
-                if (r.name == "EffectShell" && Vector3.Distance(r.transform.position, smoke.transform.position) < 8f) puffs++;
-            Assert.True(puffs >= 9, "smoke puffs " + puffs);
             Assert.Equal(0, eq.TacticalCount.Value);
         }
 

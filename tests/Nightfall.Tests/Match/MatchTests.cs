@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Text;
+using Nightfall.Accounts;
 using Nightfall.Combat;
 using Nightfall.Game;
 using Nightfall.Networking;
@@ -181,6 +182,26 @@ namespace Nightfall.Tests.Match
         }
 
         [Fact]
+        public void WonMatchGivesItsXpAndCountsShownOnTheProgressPageAfterRestart()
+        {
+            EnterMatch(GameMode.TeamDeathmatch);
+            Serialized.Set(Match, "killLimit", 1);
+            Wait(Match.WarmupRemaining + 0.5f);
+            PlayerNetwork enemy = ConnectRemotePlayer();
+            // Close by, a headshot kill without the longshot bonus: 150 XP.
+            Teleport(enemy, PlayerNetwork.Local.transform.position + Vector3.forward * 2f);
+            Kill(enemy, PlayerNetwork.Local.gameObject);
+            Wait(4f);
+
+            RestartToMenu();
+            Do("click FORTSCHRITT");
+            string page = Screen();
+            // 150 for the kill, 250 for the finished match and 500 for the win.
+            Assert.Contains("900 XP gesamt", page);
+            Assert.Contains("\n1\nMATCHES\n1\nSIEGE", page);
+        }
+
+        [Fact]
         public void MatchEndsOnTimeAsADrawWhenScoresAreLevel()
         {
             EnterMatch(GameMode.TeamDeathmatch);
@@ -191,6 +212,7 @@ namespace Nightfall.Tests.Match
             Assert.Equal(MatchState.Ended, Match.State.Value);
             Assert.Equal(Teams.None, Match.Winner.Value);
             Assert.Contains("UNENTSCHIEDEN", Screen());
+            Assert.Equal((250, 0), (Progression.Profile.totalXp, Progression.Stats.wins));
         }
 
         [Fact]
@@ -268,6 +290,19 @@ namespace Nightfall.Tests.Match
             Assert.Contains("LOKAL HOSTEN", WaitFor("Lobby verlassen."));
             Assert.False(NetworkManager.Singleton.IsListening);
             Assert.DoesNotContain("LOKALES SPIEL", Screen());
+        }
+
+        [Fact]
+        public void ANewLobbyStartsWithoutTheOldVote()
+        {
+            HostLocal();
+            Vote(0);
+            Assert.Contains("●", Screen());
+            Do("click LOBBY VERLASSEN");
+            WaitFor("LOKAL HOSTEN");
+            Do("click LOKAL HOSTEN");
+            Assert.DoesNotContain("●", WaitFor("LOKALES SPIEL"));
+            Assert.Equal(-1, LobbyState.Instance.LocalVote);
         }
 
         [Fact]

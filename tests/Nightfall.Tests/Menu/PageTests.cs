@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Nightfall.Tests.Menu
 {
-    // The LOADOUT, OPERATOR and FORTSCHRITT pages.
+    // The LOADOUT and OPERATOR pages.
     public class PageTests : GameTest
     {
         [Fact]
@@ -40,11 +40,7 @@ namespace Nightfall.Tests.Menu
             Assert.Contains("BRAVO gespeichert.", Screen());
             Wait(4f);
 
-            RestartGame();
-            Wait(1f);
-            Do("key space");
-            WaitFor("PRE-ALPHA 0.3");
-            Do("click close");
+            RestartToMenu();
             Do("click LOADOUT");
             Do("click BRAVO");
             Assert.Contains("AUFSÄTZE 1 / 8", Screen());
@@ -101,11 +97,7 @@ namespace Nightfall.Tests.Menu
             Assert.Contains("Asche", figure.Definition.name);
             Wait(4f);
 
-            RestartGame();
-            Wait(1f);
-            Do("key space");
-            WaitFor("PRE-ALPHA 0.3");
-            Do("click close");
+            RestartToMenu();
             Do("click OPERATOR");
             Assert.Contains("FALKE  ·  STANDARD", Screen());
             Do("click OBSIDIAN");
@@ -113,16 +105,17 @@ namespace Nightfall.Tests.Menu
         }
 
         [Fact]
-        public void ProgressPageShowsLevelStatsAndRoadmap()
+        public void MenuFigureWearsTheChosenOperatorAfterRestart()
         {
             StartAsGuest();
-            Progression.AddXp(1000);
-            Do("click FORTSCHRITT");
-            string screen = Screen();
-            Assert.Contains("LEVEL 2", screen);
-            Assert.Contains("XP bis Level 3", screen);
-            Assert.Contains("ELIMINIERUNGEN", screen);
-            Assert.Contains("Klassen-Platz 4", screen);
+            Do("click OPERATOR");
+            Do("click WOLF");
+            Wait(4f);
+
+            RestartToMenu();
+            OperatorAppearance figure = Object.FindFirstObjectByType<MenuOperatorIdle>()
+                .GetComponentInChildren<OperatorAppearance>(true);
+            Assert.Equal("WOLF", figure.Definition.displayName);
         }
     }
 }

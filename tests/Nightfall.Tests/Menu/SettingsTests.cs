@@ -10,11 +10,7 @@ namespace Nightfall.Tests.Menu
     {
         private void ReopenSettings()
         {
-            RestartGame();
-            Wait(1f);
-            Do("key space");
-            WaitFor("PRE-ALPHA 0.3");
-            Do("click close");
+            RestartToMenu();
             Do("click EINSTELLUNGEN");
         }
 
@@ -25,6 +21,7 @@ namespace Nightfall.Tests.Menu
             Do("click EINSTELLUNGEN");
             Do("click Trajectory next");
             Do("click VSync next");
+            Do("slide sichtfeld 90");
             Assert.False(GameSettings.ShowTrajectory);
             Assert.Equal(0, QualitySettings.vSyncCount);
 
@@ -32,6 +29,7 @@ namespace Nightfall.Tests.Menu
             Assert.False(GameSettings.VSync);
             Assert.Equal(0, QualitySettings.vSyncCount);
             Assert.Contains("Wurfbahn anzeigen\nAUS", Screen().Replace("\r", ""));
+            Assert.Contains("Sichtfeld (FOV)\n90°", Screen().Replace("\r", ""));
 
             Do("click STANDARD WIEDERHERSTELLEN");
             Assert.Contains("Wurfbahn anzeigen\nAN", Screen().Replace("\r", ""));
@@ -91,6 +89,33 @@ namespace Nightfall.Tests.Menu
             Do("key space");
             WaitFor("ALS GAST SPIELEN");
             Assert.False(AccountService.IsSignedIn);
+        }
+
+        [Fact]
+        public void GuestCreatesAnAccountAndKeepsItsProgress()
+        {
+            StartAsGuest();
+            Progression.AddXp(1000);
+            Wait(4f);
+            string id = AccountService.PlayerId;
+            Do("click KONTO");
+            Do("type Benutzername ab");
+            Do("type Passwort Geheim#123");
+            Do("click KONTO ANLEGEN");
+            WaitFor("Benutzername: 3–20 Zeichen");
+            Do("type Benutzername eule");
+            Do("click KONTO ANLEGEN");
+            Assert.Contains("EULE", WaitFor("Konto eule angelegt"));
+            Do("click ABMELDEN");
+
+            RestartGame();
+            Wait(1f);
+            Do("key space");
+            Do("type User eule");
+            Do("type Passwort Geheim#123");
+            Do("click ANMELDEN");
+            Assert.Contains("LEVEL 2", WaitFor("PRE-ALPHA 0.3"));
+            Assert.Equal(id, AccountService.PlayerId);
         }
     }
 }

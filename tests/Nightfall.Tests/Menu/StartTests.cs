@@ -56,13 +56,16 @@ namespace Nightfall.Tests.Menu
             string menu = WaitFor("Angemeldet als alice");
             Assert.Contains("ALICE", menu);
             Assert.Contains("FREUNDE", menu);
+            Progression.AddXp(1200);
+            Wait(4f);
 
-            // The next start resumes the session: any key leads straight to the menu.
+            // The next start resumes the session, with its progress: any key leads straight to the menu.
             RestartGame();
             Wait(1f);
             Do("key space");
             Assert.Contains("Angemeldet als alice", WaitFor("PRE-ALPHA 0.3"));
             Assert.DoesNotContain("ALS GAST SPIELEN", Screen());
+            Assert.Equal(200, Progression.Xp);
         }
 
         [Fact]
@@ -82,17 +85,6 @@ namespace Nightfall.Tests.Menu
             Do("key e");
             Assert.Contains("LOKAL HOSTEN", Screen());
             Assert.DoesNotContain("STANDARD WIEDERHERSTELLEN", Screen());
-        }
-
-        [Fact]
-        public void IdentityShowsNameRankAndLevel()
-        {
-            StartAsGuest();
-            Assert.Contains(AccountService.DisplayName.ToUpperInvariant(), Screen());
-            // 19250 XP from level 1 is exactly level 12: "Gefreiter II".
-            Progression.AddXp(19250);
-            Do("screen");
-            Assert.Contains("GEFREITER II  ·  LEVEL 12", Screen());
         }
 
         [Fact]
@@ -117,6 +109,25 @@ namespace Nightfall.Tests.Menu
             Wait(1f);
             Do("key space");
             WaitFor("NACHRICHT DES TAGES");
+        }
+
+        [Fact]
+        public void MotdIsTheRemoteConfigValueOfEachStart()
+        {
+            string file = System.IO.Path.Combine(DataDir, "UnityServices", "remote-config.json");
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(file));
+            System.IO.File.WriteAllText(file, "{\"motd\": {\"title\": \"WARTUNG\", \"text\": \"Server offline 02–04 Uhr\"}}");
+            StartGame();
+            Wait(1f);
+            Do("key space");
+            Do("click ALS GAST SPIELEN");
+            Assert.Contains("Server offline 02–04 Uhr", WaitFor("WARTUNG"));
+
+            System.IO.File.WriteAllText(file, "{\"motd\": {\"title\": \"NEUE SAISON\", \"text\": \"Rabenfeld bei Nacht\"}}");
+            RestartGame();
+            Wait(1f);
+            Do("key space");
+            Assert.Contains("Rabenfeld bei Nacht", WaitFor("NEUE SAISON"));
         }
 
         [Fact]

@@ -1,7 +1,6 @@
 using System.Linq;
 using Nightfall.Accounts;
 using Nightfall.Networking;
-using Unity.Services.Multiplayer;
 using Xunit;
 
 namespace Nightfall.Tests.Online
@@ -93,12 +92,12 @@ namespace Nightfall.Tests.Online
             Do("click SENDEN");
             WaitFor("Einladung an " + luchs + " gesendet.");
             Assert.True(PartyService.IsLeader);
-            // rabe stays in the party on another device while this one switches to luchs.
-            string rabeId = AccountService.PlayerId;
-            MultiplayerService.JoinAs(PartyService.Code, rabeId);
 
+            // rabe's game ends and the party stays with the service; this game then signs in luchs.
+            RestartGame();
+            Do("key space");
+            if (WaitFor("Angemeldet als rabe").Contains("NACHRICHT DES TAGES")) Do("click close");
             SignOut();
-            Assert.False(PartyService.InParty);
             SignIn("luchs");
             Assert.Contains("GRUPPE  ●", WaitFor("rabe lädt dich ein"));
             Do("click ✓");

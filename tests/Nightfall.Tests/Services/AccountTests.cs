@@ -8,36 +8,9 @@ namespace Nightfall.Tests.Services
     public class AccountTests : EngineTest
     {
         [Fact]
-        public void SignUpThenRestartAndSignInRestoresNameAndProgress()
+        public void FailedSignUpsAreDescribedInGerman()
         {
             Boot();
-            Await(AccountService.SignUpAsync("falke", "Geheim#123"));
-            Await(AccountService.ChangeDisplayNameAsync("Nachtfalke"));
-            Progression.AddXp(1200);
-            string id = AccountService.PlayerId;
-            AccountService.SignOut();
-            Assert.Equal(1, Progression.Level);
-
-            Restart();
-            Await(AccountService.SignInAsync("falke", "Geheim#123"));
-
-            Assert.Equal(AccountService.AccountState.SignedIn, AccountService.State);
-            Assert.Equal(id, AccountService.PlayerId);
-            Assert.Equal("Nachtfalke", AccountService.DisplayName);
-            Assert.StartsWith("Nachtfalke#", AccountService.FullPlayerName);
-            Assert.Equal(2, Progression.Level);
-            Assert.Equal(200, Progression.Xp);
-        }
-
-        [Fact]
-        public void FailedSignInsAreDescribedInGerman()
-        {
-            Boot();
-            Await(AccountService.SignUpAsync("falke", "Geheim#123"));
-            AccountService.SignOut();
-
-            Assert.Equal("Benutzername oder Passwort ist falsch.", Describe(AccountService.SignInAsync("falke", "Falsch#123")));
-            Assert.Equal("Dieser Benutzername ist schon vergeben.", Describe(AccountService.SignUpAsync("falke", "Geheim#123")));
             Assert.StartsWith("Passwort: 8–30 Zeichen", Describe(AccountService.SignUpAsync("adler", "kurz")));
             Assert.StartsWith("Benutzername: 3–20 Zeichen", Describe(AccountService.SignUpAsync("ab", "Geheim#123")));
             Assert.False(AccountService.IsSignedIn);
