@@ -72,6 +72,7 @@ namespace Nightfall.Tests.Combat
             Wait(1.5f);
             Assert.False(Me.Health.IsDead);
             Assert.Equal(100f, Me.Health.Current);
+            Assert.DoesNotContain("GEFAHRENZONE", Screen());
             Assert.True(Me.transform.position.z < -40f, "respawned at " + Me.transform.position);
             Assert.Equal("MPK-5", Me.Weapon.DisplayName);
             Assert.Equal(Me.Weapon.Stats.magazineSize, Me.Weapon.AmmoInMagazine);
