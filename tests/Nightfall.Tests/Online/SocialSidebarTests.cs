@@ -94,9 +94,8 @@ namespace Nightfall.Tests.Online
             Assert.True(PartyService.IsLeader);
 
             // rabe's game ends and the party stays with the service; this game then signs in luchs.
-            RestartGame();
-            Do("key space");
-            if (WaitFor("Angemeldet als rabe").Contains("NACHRICHT DES TAGES")) Do("click close");
+            RestartToMenu();
+            Assert.Contains("Angemeldet als rabe", Screen());
             SignOut();
             SignIn("luchs");
             Assert.Contains("GRUPPE  ●", WaitFor("rabe lädt dich ein"));
