@@ -267,8 +267,7 @@ namespace Nightfall.Game
             PlayerNetwork killer = info.Instigator != null ? info.Instigator.GetComponent<PlayerNetwork>() : null;
             victim.Deaths.Value++;
             // Kills of oneself and of teammates score nothing.
-            bool enemyKill = killer != null && killer != victim
-                && (killer.Team.Value == Teams.None || killer.Team.Value != victim.Team.Value);
+            bool enemyKill = killer != null && killer != victim && !KillAwards.SameTeam(killer, victim);
             if (enemyKill)
             {
                 killer.Kills.Value++;

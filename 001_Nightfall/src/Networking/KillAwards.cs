@@ -59,7 +59,7 @@ namespace Nightfall.Networking
         }
 
         /// <summary>Gleiches Team, sofern beide einem Team angehören.</summary>
-        static bool SameTeam(PlayerNetwork first, PlayerNetwork second) =>
+        internal static bool SameTeam(PlayerNetwork first, PlayerNetwork second) =>
             first != null && second != null && first.Team.Value != -1 && first.Team.Value == second.Team.Value;
 
         /// <summary>Explosivquelle: alle Katalog-Wurfgeräte mit Wirkradius und Schaden.</summary>

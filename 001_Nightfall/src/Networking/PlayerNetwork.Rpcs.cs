@@ -54,7 +54,8 @@ namespace Nightfall.Networking
             Health target = null;
             if (hasTarget && targetRef.TryGet(out NetworkObject targetObject))
                 target = targetObject.GetComponent<Health>();
-            if (target != null && target != _health && !target.IsDead && !IsTeammate(target)
+            if (target != null && target != _health && !target.IsDead
+                && !KillAwards.SameTeam(this, target.GetComponent<PlayerNetwork>())
                 && LagCompensation.TryValidateHit(OwnerClientId, origin, end, target, out RaycastHit hit))
             {
                 // The zone comes from the hitbox the server's own ray struck.
@@ -75,13 +76,6 @@ namespace Nightfall.Networking
 
             // Every other pellet is shown to the others, as the shooter draws its own tracers.
             if (pellet % 2 == 0) ShotEffectsRpc(end, normal, hitSurface, hasTarget);
-        }
-
-        /// <summary>A team of -1 turns the friendly check off; a non-player is never a teammate.</summary>
-        bool IsTeammate(Health target)
-        {
-            var other = target.GetComponent<PlayerNetwork>();
-            return other != null && Team.Value != -1 && other.Team.Value == Team.Value;
         }
 
         /// <summary>Owner: the server confirmed a hit, so the weapon shows the hitmarker.</summary>

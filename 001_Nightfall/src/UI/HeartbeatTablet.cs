@@ -160,14 +160,13 @@ namespace Nightfall.UI
         private void Scan()
         {
             _found.Clear();
-            int myTeam = _owner.Team.Value;
             Transform me = _owner.transform;
             foreach (PlayerNetwork p in PlayerNetwork.All)
             {
                 if (_found.Count >= MaxBlips) break;
                 if (p == null || p == _owner || !p.IsSpawned || p.Health == null || p.Health.IsDead) continue;
                 // Without a team everyone else counts as an enemy.
-                if (myTeam != Teams.None && p.Team.Value == myTeam) continue;
+                if (KillAwards.SameTeam(_owner, p)) continue;
                 Vector3 offset = (p.transform.position - me.position).Flat();
                 if (offset.magnitude > Range) continue;
                 // In the owner's frame: right is +x, ahead is up on the screen.

@@ -62,7 +62,7 @@ namespace Nightfall.UI
                 {
                     Vector3 head = HeadPoint(p);
                     float distance = Vector3.Distance(cam.transform.position, head);
-                    bool friendly = local.Team.Value != Teams.None && p.Team.Value == local.Team.Value;
+                    bool friendly = KillAwards.SameTeam(local, p);
                     show = friendly
                         ? distance <= FriendlyRange
                         : distance <= EnemyRange && !ColdBlooded(p) && NfQuery.LineOfSight(cam.transform.position, head);
