@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Nightfall.Accounts;
 using Nightfall.Equipment;
 using Nightfall.Game;
@@ -188,9 +189,9 @@ namespace Nightfall.UI
             WeaponData primary = Weapon(_edit.primary);
             WeaponData secondary = Weapon(_edit.secondary);
             Row("PRIMÄRWAFFE", primary != null ? primary.displayName + WeaponLock(_edit.primary) : "—", Page.Primary, ref y);
-            Row("AUFSÄTZE", $"{Attachments.Count(_edit.primaryKit)} / {SlotCount(primary)}", Page.PrimaryKit, ref y);
+            Row("AUFSÄTZE", $"{Attachments.Count(_edit.primaryKit)} / {Slots(primary).Count}", Page.PrimaryKit, ref y);
             Row("SEKUNDÄRWAFFE", secondary != null
-                ? $"{secondary.displayName}  ·  {Attachments.Count(_edit.secondaryKit)} / {SlotCount(secondary)}" : "—", Page.SecondaryKit, ref y);
+                ? $"{secondary.displayName}  ·  {Attachments.Count(_edit.secondaryKit)} / {Slots(secondary).Count}" : "—", Page.SecondaryKit, ref y);
             for (int i = 0; i < Perks.SlotCount; i++)
             {
                 PerkData perk = Perks.GetIn(_edit.perks, i);
@@ -303,7 +304,7 @@ namespace Nightfall.UI
                     {
                         if (gadget != FieldGadget.None) GadgetOption(gadget, ref y);
                     }
-                    if (FieldGadgets.IsValid((byte)FieldGadget.None)) GadgetOption(FieldGadget.None, ref y);
+                    GadgetOption(FieldGadget.None, ref y);
                     break;
             }
         }
@@ -320,10 +321,8 @@ namespace Nightfall.UI
 
             // Slot grid: four 196-wide buttons a row, only slots with anything that fits.
             int n = 0;
-            for (int i = 0; i < Attachments.SlotCount; i++)
+            foreach (AttachmentSlot s in Slots(weapon))
             {
-                AttachmentSlot s = (AttachmentSlot)i;
-                if (Attachments.For(weapon.weaponClass, s).Count == 0) continue;
                 AttachmentData current = Attachments.GetIn(kit, s);
                 string value = current == null ? "—" : current.Level > level ? current.Name + Locked("GESPERRT") : current.Name;
                 Vector2 pos = new Vector2(118f + (n % 4) * 204f, y - (n / 4) * 56f);
@@ -454,35 +453,31 @@ namespace Nightfall.UI
             _dirty = false;
             ClassLoadouts.Save(_index, _edit.Clone());
             _status.text = $"{_edit.name} gespeichert.";
-            Refresh();
         }
 
         private void SetActive()
         {
             ClassLoadouts.Active = _index;
             _status.text = $"{_edit.name} ist jetzt die aktive Klasse." + (_dirty ? $"  <color=#{UiFactory.Accent.ToHex()}>Änderungen noch nicht gespeichert.</color>" : "");
-            Refresh();
         }
 
         // ----- helpers -----
 
         private WeaponData Weapon(int id) => _catalog != null ? _catalog.Get(id) : null;
 
-        private static int SlotCount(WeaponData weapon)
+        /// <summary>The attachment slots with anything that fits the weapon, in slot order.</summary>
+        private static List<AttachmentSlot> Slots(WeaponData weapon)
         {
-            if (weapon == null) return 0;
-            int n = 0;
-            for (int i = 0; i < Attachments.SlotCount; i++)
-                if (Attachments.For(weapon.weaponClass, (AttachmentSlot)i).Count > 0) n++;
-            return n;
+            var slots = new List<AttachmentSlot>();
+            for (int i = 0; weapon != null && i < Attachments.SlotCount; i++)
+                if (Attachments.For(weapon.weaponClass, (AttachmentSlot)i).Count > 0) slots.Add((AttachmentSlot)i);
+            return slots;
         }
 
         private AttachmentSlot FirstSlot(int weaponId)
         {
-            WeaponData weapon = Weapon(weaponId);
-            for (int i = 0; weapon != null && i < Attachments.SlotCount; i++)
-                if (Attachments.For(weapon.weaponClass, (AttachmentSlot)i).Count > 0) return (AttachmentSlot)i;
-            return AttachmentSlot.Optic;
+            List<AttachmentSlot> slots = Slots(Weapon(weaponId));
+            return slots.Count > 0 ? slots[0] : AttachmentSlot.Optic;
         }
 
         private static string WeaponLock(int id) =>
@@ -504,7 +499,7 @@ namespace Nightfall.UI
             return $"<size=28><b>{weapon.displayName}</b></size>\n"
                 + $"<color=#{muted}>{ClassLoadouts.ClassName(weapon.weaponClass)}</color>\n"
                 + state + "\n"
-                + $"<color=#{muted}>AUFSÄTZE {Attachments.Count(kit)} / {SlotCount(weapon)}</color>";
+                + $"<color=#{muted}>AUFSÄTZE {Attachments.Count(kit)} / {Slots(weapon).Count}</color>";
         }
 
         /// <summary>
