@@ -78,7 +78,7 @@ namespace Nightfall.UI
                 ? "Gastkonto"
                 : $"Konto {AccountService.Username}";
             _info.text = $"Angemeldet als <b>{AccountService.DisplayName}</b>  ·  {kind}\n"
-                + $"<color=#{ColorUtility.ToHtmlStringRGB(UiFactory.Muted)}>Spieler-ID: {AccountService.PlayerId ?? "—"}</color>";
+                + $"<color=#{UiFactory.Muted.ToHex()}>Spieler-ID: {AccountService.PlayerId ?? "—"}</color>";
             if (!_name.isFocused) _name.text = AccountService.DisplayName;
         }
 
@@ -134,7 +134,7 @@ namespace Nightfall.UI
             // One request at a time; clicks during a request are dropped.
             if (_busy) return;
             SetBusy(true);
-            _status.text = $"<color=#{ColorUtility.ToHtmlStringRGB(UiFactory.Accent)}>{working}</color>";
+            _status.text = $"<color=#{UiFactory.Accent.ToHex()}>{working}</color>";
             string result;
             bool ok;
             try

@@ -106,7 +106,7 @@ namespace Nightfall.UI
             InputBindings.Capturing = true;
             // The rest of the settings window stays unclickable until a key is taken.
             if (_fader != null) _fader.interactable = false;
-            _status.text = $"Neue Taste für <color=#{ColorUtility.ToHtmlStringRGB(UiFactory.Accent)}>{InputBindings.Entries[index].Label}</color> drücken …";
+            _status.text = $"Neue Taste für <color=#{UiFactory.Accent.ToHex()}>{InputBindings.Entries[index].Label}</color> drücken …";
             Refresh();
         }
 

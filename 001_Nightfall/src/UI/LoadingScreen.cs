@@ -152,7 +152,7 @@ namespace Nightfall.UI
 
             Vector2 bottomLeft = Vector2.zero;
             UiFactory.Text("Logo", root, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(90f, -60f), new Vector2(600f, 40f),
-                30, TextAnchor.UpperLeft, FontStyle.Bold).text = $"<color=#{ColorUtility.ToHtmlStringRGB(UiFactory.Accent)}>NIGHT</color>FALL";
+                30, TextAnchor.UpperLeft, FontStyle.Bold).text = $"<color=#{UiFactory.Accent.ToHex()}>NIGHT</color>FALL";
             UiFactory.Image("Accent", root, bottomLeft, bottomLeft, new Vector2(90f, 236f), new Vector2(6f, 96f), UiFactory.Accent);
             _title = UiFactory.Text("Map", root, bottomLeft, bottomLeft, new Vector2(114f, 270f), new Vector2(1200f, 70f),
                 64, TextAnchor.LowerLeft, FontStyle.Bold);
