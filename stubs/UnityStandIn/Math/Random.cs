@@ -53,16 +53,5 @@ namespace UnityEngine
                 return new Vector2(r * (float)Math.Cos(a), r * (float)Math.Sin(a));
             }
         }
-
-        public static Quaternion rotation
-        {
-            get
-            {
-                // Uniform rotation from three uniform numbers.
-                double u1 = value, u2 = value * 2 * Math.PI, u3 = value * 2 * Math.PI;
-                double a = Math.Sqrt(1 - u1), b = Math.Sqrt(u1);
-                return new Quaternion((float)(a * Math.Sin(u2)), (float)(a * Math.Cos(u2)), (float)(b * Math.Sin(u3)), (float)(b * Math.Cos(u3)));
-            }
-        }
     }
 }

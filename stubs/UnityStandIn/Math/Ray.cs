@@ -32,8 +32,6 @@ namespace UnityEngine
             this.rotation = rotation;
         }
 
-        public static Pose identity => new Pose(Vector3.zero, Quaternion.identity);
-
         public override string ToString() => "(" + position + ", " + rotation + ")";
     }
 }

@@ -8,7 +8,6 @@ namespace UnityEngine
     public struct Vector3 : IEquatable<Vector3>
     {
         public const float kEpsilon = 1e-5f;
-        public const float kEpsilonNormalSqrt = 1e-15f;
 
         public float x;
         public float y;
@@ -104,45 +103,6 @@ namespace UnityEngine
             float sq = Dot(planeNormal, planeNormal);
             if (sq < Mathf.Epsilon) return v;
             return v - planeNormal * (Dot(v, planeNormal) / sq);
-        }
-
-        // Unsigned angle in degrees between two vectors (0 when either is zero).
-        public static float Angle(Vector3 from, Vector3 to)
-        {
-            float denom = (float)Math.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
-            if (denom < kEpsilonNormalSqrt) return 0f;
-            float dot = Mathf.Clamp(Dot(from, to) / denom, -1f, 1f);
-            return (float)Math.Acos(dot) * Mathf.Rad2Deg;
-        }
-
-        // Angle whose sign says on which side of the axis the turn from 'from' to 'to' goes.
-        public static float SignedAngle(Vector3 from, Vector3 to, Vector3 axis)
-        {
-            float angle = Angle(from, to);
-            float s = Dot(axis, Cross(from, to));
-            return s < 0f ? -angle : angle;
-        }
-
-        // Turns current towards target by at most maxRadiansDelta and changes its length by at most maxMagnitudeDelta.
-        public static Vector3 RotateTowards(Vector3 current, Vector3 target, float maxRadiansDelta, float maxMagnitudeDelta)
-        {
-            float curMag = current.magnitude;
-            float tarMag = target.magnitude;
-            if (curMag < kEpsilon || tarMag < kEpsilon) return MoveTowards(current, target, maxMagnitudeDelta);
-            Vector3 a = current / curMag;
-            Vector3 b = target / tarMag;
-            float angle = (float)Math.Acos(Mathf.Clamp(Dot(a, b), -1f, 1f));
-            float newMag = Mathf.MoveTowards(curMag, tarMag, maxMagnitudeDelta);
-            if (angle < 1e-6f) return b * newMag;
-            float step = Math.Min(maxRadiansDelta, angle);
-            Vector3 axis = Cross(a, b);
-            if (axis.sqrMagnitude < 1e-12f)
-            {
-                // Opposite directions: turn around any axis perpendicular to a.
-                axis = Cross(a, Math.Abs(a.x) < 0.9f ? right : up);
-            }
-            Vector3 dir = Quaternion.AngleAxis(step * Mathf.Rad2Deg, axis.normalized) * a;
-            return dir * newMag;
         }
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
