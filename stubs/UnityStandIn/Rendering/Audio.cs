@@ -1,6 +1,5 @@
-// Stand-in for Unity's audio API (not the engine): clips keep their samples, sources keep their
+// Stand-in for Unity's audio API (not the engine): clips keep their size, sources keep their
 // settings and know what they play and for how long. Nothing is audible.
-using System;
 
 namespace UnityEngine
 {
@@ -12,8 +11,6 @@ namespace UnityEngine
 
     public sealed class AudioClip : Object
     {
-        float[] _data;
-
         AudioClip()
         {
         }
@@ -31,21 +28,16 @@ namespace UnityEngine
                 name = name,
                 samples = lengthSamples,
                 channels = channels,
-                frequency = frequency,
-                _data = new float[lengthSamples * channels]
+                frequency = frequency
             };
         }
 
-        // Copies data in from sample offsetSamples; what does not fit is dropped.
+        // Samples are not kept; false without data or for an offset outside the clip.
         public bool SetData(float[] data, int offsetSamples)
         {
             int start = offsetSamples * channels;
-            if (data == null || start < 0 || start > _data.Length) return false;
-            Array.Copy(data, 0, _data, start, Math.Min(data.Length, _data.Length - start));
-            return true;
+            return data != null && start >= 0 && start <= samples * channels;
         }
-
-        internal float[] Samples => _data;
     }
 
     public sealed class AudioSource : Behaviour
@@ -65,11 +57,6 @@ namespace UnityEngine
         [field: SerializeField] public bool ignoreListenerVolume { get; set; }
         [field: SerializeField] public bool ignoreListenerPause { get; set; }
 
-        // What was last started here, for tests: the clip, its volume scale and how many plays.
-        internal AudioClip LastPlayed;
-        internal float LastVolumeScale;
-        internal int PlayCount;
-
         // Playing from Play until the clip's length has passed at this pitch (for ever when
         // looping), while the source is active and enabled.
         public bool isPlaying
@@ -87,7 +74,6 @@ namespace UnityEngine
         {
             _playing = true;
             _startedAt = Time.unscaledTime;
-            Record(clip, 1f);
         }
 
         public void Stop()
@@ -98,20 +84,10 @@ namespace UnityEngine
         // A one-shot layers over the source's own clip and does not change isPlaying.
         public void PlayOneShot(AudioClip clip)
         {
-            PlayOneShot(clip, 1f);
         }
 
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
-            Record(clip, volumeScale);
-        }
-
-        void Record(AudioClip played, float volumeScale)
-        {
-            if (played == null) return;
-            LastPlayed = played;
-            LastVolumeScale = volumeScale;
-            PlayCount++;
         }
 
         // A source that comes with a clip and playOnAwake starts at once, as in Unity.

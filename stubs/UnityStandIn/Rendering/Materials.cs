@@ -49,7 +49,6 @@ namespace UnityEngine
 
         public void Set(int id, object value) => _values[id] = value;
         public bool Has(int id) => _values.ContainsKey(id);
-        public bool TryGet(int id, out object value) => _values.TryGetValue(id, out value);
 
         public T Get<T>(int id)
         {
@@ -66,7 +65,6 @@ namespace UnityEngine
     public class Material : Object
     {
         internal readonly PropertyTable Properties = new PropertyTable();
-        internal readonly HashSet<string> Keywords = new HashSet<string>();
 
         public Material(Shader shader)
         {
@@ -74,13 +72,12 @@ namespace UnityEngine
             this.shader = shader;
         }
 
-        // A copy of the source: shader, name, property values and keywords.
+        // A copy of the source: shader, name and property values.
         public Material(Material source)
         {
             name = source.name;
             shader = source.shader;
             Properties.CopyFrom(source.Properties);
-            Keywords.UnionWith(source.Keywords);
         }
 
         public Shader shader { get; set; }
@@ -93,8 +90,10 @@ namespace UnityEngine
         // A property counts as present once a value was set for it.
         public bool HasProperty(int nameID) => Properties.Has(nameID);
 
-        public void EnableKeyword(string keyword) => Keywords.Add(keyword);
-        internal bool IsKeywordEnabled(string keyword) => Keywords.Contains(keyword);
+        // Nothing is drawn, so keywords change nothing.
+        public void EnableKeyword(string keyword)
+        {
+        }
     }
 
     public sealed class MaterialPropertyBlock

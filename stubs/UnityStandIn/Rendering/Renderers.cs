@@ -140,8 +140,6 @@ namespace UnityEngine
             _positions[index] = position;
         }
 
-        internal Vector3 GetPosition(int index) => _positions[index];
-
         // The box around the line's points, in world space.
         internal override Bounds WorldBounds()
         {

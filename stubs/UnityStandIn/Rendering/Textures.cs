@@ -1,5 +1,5 @@
-// Stand-in for Unity's rendering API (not the engine): textures (pixels kept in memory), render
-// textures, sprites and fonts. Nothing is drawn.
+// Stand-in for Unity's rendering API (not the engine): textures (size only, pixels are not
+// kept), render textures, sprites and fonts. Nothing is drawn.
 using System.Collections.Generic;
 using System.IO;
 
@@ -39,26 +39,19 @@ namespace UnityEngine
 
     public sealed class Texture2D : Texture
     {
-        readonly Color[] _pixels;
-
-        // A new texture's pixels are all clear until set.
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             name = "";
             Width = width;
             Height = height;
-            _pixels = new Color[width * height];
         }
 
+        // Pixels are not kept: nothing reads them back.
         public void SetPixel(int x, int y, Color color)
         {
-            if (x < 0 || y < 0 || x >= Width || y >= Height) return;
-            _pixels[y * Width + x] = color;
         }
 
-        internal Color GetPixel(int x, int y) => _pixels[Mathf.Clamp(y, 0, Height - 1) * Width + Mathf.Clamp(x, 0, Width - 1)];
-
-        // Pixels live only in memory here, so there is nothing to upload.
+        // Nothing is drawn, so there is nothing to upload.
         public void Apply()
         {
         }
@@ -66,14 +59,11 @@ namespace UnityEngine
 
     public sealed class RenderTexture : Texture
     {
-        internal readonly int Depth;
-
         public RenderTexture(int width, int height, int depth)
         {
             name = "";
             Width = width;
             Height = height;
-            Depth = depth;
         }
 
         // No GPU memory is held, so release has nothing to free.
@@ -119,9 +109,6 @@ namespace UnityEngine
             this.name = name;
         }
 
-        internal bool Dynamic;
-        internal int Size;
-
         // Names of the font files this machine has (file names without extension).
         public static string[] GetOSInstalledFontNames()
         {
@@ -144,7 +131,7 @@ namespace UnityEngine
         // Always gives a font: like Unity's dynamic fonts, a missing OS font falls back when drawn.
         public static Font CreateDynamicFontFromOSFont(string fontname, int size)
         {
-            return new Font(fontname) { Dynamic = true, Size = size };
+            return new Font(fontname);
         }
     }
 }
