@@ -24,16 +24,13 @@ namespace UnityEngine.EventSystems
     {
         private static readonly List<EventSystem> Systems = new List<EventSystem>();
 
-        // Set by the console front-end and by tests: whether the simulated pointer is over a
-        // raycast-target graphic.
-        internal static bool PointerOverUi;
-
         // The first enabled EventSystem, as in Unity.
         public static EventSystem current => Systems.Count > 0 ? Systems[0] : null;
 
+        // The console has no pointer, so it is never over the UI.
         public bool IsPointerOverGameObject()
         {
-            return PointerOverUi;
+            return false;
         }
 
         protected override void OnEnable()
@@ -49,7 +46,6 @@ namespace UnityEngine.EventSystems
         internal static void ResetStatics()
         {
             Systems.Clear();
-            PointerOverUi = false;
         }
     }
 

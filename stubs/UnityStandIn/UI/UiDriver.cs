@@ -5,19 +5,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
     public static class UiDriver
     {
-        // Whether the simulated pointer is over the UI (EventSystem.IsPointerOverGameObject).
-        public static bool PointerOverUi
-        {
-            get => EventSystem.PointerOverUi;
-            set => EventSystem.PointerOverUi = value;
-        }
-
         // Every visible, non-empty Text that is not fully transparent and every visible InputField
         // (its content, or its placeholder in brackets when empty), in hierarchy order, one per line.
         public static string Screen()
@@ -44,11 +36,11 @@ namespace UnityEngine.UI
             }
             string[] words = wanted.Split(' ');
             Snapshot s = Scan();
-            List<Button> buttons = s.Reachable<Button>(s.Buttons).ToList();
-            Button target = buttons.FirstOrDefault(b => Same(Normalize(LabelOf(b)), wanted))
-                ?? buttons.FirstOrDefault(b => HasAll(Normalize(LabelOf(b)), words))
-                ?? buttons.FirstOrDefault(b => Same(Normalize(b.gameObject.name), wanted))
-                ?? buttons.FirstOrDefault(b => HasAll(Normalize(LabelOf(b) + " " + PathOf(b.transform)), words));
+            var buttons = s.Reachable<Button>(s.Buttons).Select(b => (Button: b, Label: Normalize(LabelOf(b)))).ToList();
+            Button target = buttons.FirstOrDefault(b => Same(b.Label, wanted)).Button
+                ?? buttons.FirstOrDefault(b => HasAll(b.Label, words)).Button
+                ?? buttons.FirstOrDefault(b => Same(Normalize(b.Button.gameObject.name), wanted)).Button
+                ?? buttons.FirstOrDefault(b => HasAll(Normalize(b.Label + " " + PathOf(b.Button.transform)), words)).Button;
             if (target == null)
             {
                 return false;
@@ -71,6 +63,11 @@ namespace UnityEngine.UI
             return words.All(w => text.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0);
         }
 
+        private static string PlaceholderOf(InputField field)
+        {
+            return (field.placeholder as Text)?.text ?? string.Empty;
+        }
+
         private static string PathOf(Transform t)
         {
             List<string> names = new List<string>();
@@ -90,31 +87,11 @@ namespace UnityEngine.UI
             {
                 return false;
             }
-            InputField exact = null;
-            InputField first = null;
+            string[] whole = { wanted };
             Snapshot s = Scan();
-            foreach (InputField candidate in s.Reachable<InputField>(s.Fields))
-            {
-                if (!candidate.IsInteractable())
-                {
-                    continue;
-                }
-                string placeholder = (candidate.placeholder as Text)?.text ?? string.Empty;
-                string name = candidate.gameObject.name ?? string.Empty;
-                if (string.Equals(placeholder.Trim(), wanted, StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(name, wanted, StringComparison.OrdinalIgnoreCase))
-                {
-                    exact = candidate;
-                    break;
-                }
-                if (first == null
-                    && (placeholder.IndexOf(wanted, StringComparison.OrdinalIgnoreCase) >= 0
-                        || name.IndexOf(wanted, StringComparison.OrdinalIgnoreCase) >= 0))
-                {
-                    first = candidate;
-                }
-            }
-            InputField target = exact ?? first;
+            List<InputField> fields = s.Reachable<InputField>(s.Fields).ToList();
+            InputField target = fields.FirstOrDefault(f => Same(PlaceholderOf(f).Trim(), wanted) || Same(f.gameObject.name, wanted))
+                ?? fields.FirstOrDefault(f => HasAll(PlaceholderOf(f), whole) || HasAll(f.gameObject.name ?? string.Empty, whole));
             if (target == null)
             {
                 return false;
@@ -267,7 +244,7 @@ namespace UnityEngine.UI
                 bool takesClicks = state.Raycaster && state.BlocksRaycasts;
                 if (field != null && field.enabled)
                 {
-                    if (takesClicks)
+                    if (takesClicks && field.IsInteractable())
                     {
                         s.Fields.Add(new Hit(field, state.SortOrder, index));
                     }
