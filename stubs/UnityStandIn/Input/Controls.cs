@@ -1,4 +1,5 @@
-// Stand-in for Unity's Input System API (not the engine): axis, button, key, vector, stick and d-pad controls.
+// Stand-in for Unity's Input System API (not the engine): axis, button, key, vector, stick and d-pad controls,
+// and the press edge that buttons and actions track.
 using System;
 
 namespace UnityEngine.InputSystem.Controls
@@ -22,26 +23,33 @@ namespace UnityEngine.InputSystem.Controls
         }
     }
 
+    // Press state as of the last input update, and the update in which it went down (-1: never).
+    internal sealed class PressEdge
+    {
+        internal bool down;
+        int m_PressedUpdate = -1;
+
+        internal bool thisUpdate => m_PressedUpdate == InputRuntime.update;
+
+        internal void Update(bool nowDown)
+        {
+            if (nowDown && !down)
+                m_PressedUpdate = InputRuntime.update;
+            down = nowDown;
+        }
+    }
+
     public class ButtonControl : AxisControl
     {
         internal const float PressPoint = 0.5f;
 
-        // Input update in which the button went down; the runtime stamps it each frame.
-        internal int m_PressedUpdate = -1;
-        internal bool m_WasDown;
+        // The runtime stamps the press edge each frame.
+        readonly PressEdge m_Press = new PressEdge();
 
         public bool isPressed => ReadValue() >= PressPoint;
-        public bool wasPressedThisFrame => m_PressedUpdate == InputRuntime.update;
+        public bool wasPressedThisFrame => m_Press.thisUpdate;
 
-        internal void Stamp()
-        {
-            bool down = isPressed;
-            if (down == m_WasDown)
-                return;
-            if (down)
-                m_PressedUpdate = InputRuntime.update;
-            m_WasDown = down;
-        }
+        internal void Stamp() => m_Press.Update(isPressed);
     }
 
     public class KeyControl : ButtonControl

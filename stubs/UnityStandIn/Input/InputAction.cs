@@ -47,9 +47,7 @@ namespace UnityEngine.InputSystem
 
         internal readonly List<Binding> m_Bindings = new List<Binding>();
         bool m_Enabled;
-        // Press state as of the last input update, and the update in which it went down.
-        bool m_Down;
-        int m_PressedUpdate = -1;
+        readonly PressEdge m_Press = new PressEdge();
 
         public string name { get; }
         public bool enabled => m_Enabled;
@@ -72,7 +70,7 @@ namespace UnityEngine.InputSystem
                 return;
             m_Enabled = true;
             // A control already held when the action is enabled does not count as a press.
-            m_Down = Actuation() >= ButtonControl.PressPoint;
+            m_Press.down = Actuation() >= ButtonControl.PressPoint;
             InputRuntime.actions.Add(this);
         }
 
@@ -81,7 +79,7 @@ namespace UnityEngine.InputSystem
             if (!m_Enabled)
                 return;
             m_Enabled = false;
-            m_Down = false;
+            m_Press.down = false;
             InputRuntime.actions.Remove(this);
         }
 
@@ -107,19 +105,11 @@ namespace UnityEngine.InputSystem
 
         public bool WasPressedThisFrame()
         {
-            return m_Enabled && m_PressedUpdate == InputRuntime.update;
+            return m_Enabled && m_Press.thisUpdate;
         }
 
         // Called by the runtime after each frame's input is applied.
-        internal void UpdateState()
-        {
-            bool down = Actuation() >= ButtonControl.PressPoint;
-            if (down == m_Down)
-                return;
-            if (down)
-                m_PressedUpdate = InputRuntime.update;
-            m_Down = down;
-        }
+        internal void UpdateState() => m_Press.Update(Actuation() >= ButtonControl.PressPoint);
 
         float Actuation()
         {

@@ -3,6 +3,7 @@
 // start of the next frame, so wasPressedThisFrame holds for exactly one frame.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine.InputSystem.Controls;
 
@@ -116,6 +117,8 @@ namespace UnityEngine.InputSystem
         internal static Mouse mouse;
         internal static Gamepad gamepad;
         internal static InputDevice[] devices = new InputDevice[0];
+        // Every button of the devices, stamped at each frame start.
+        static ButtonControl[] s_Buttons;
         internal static readonly List<InputAction> actions = new List<InputAction>();
 
         [ModuleInitializer]
@@ -132,6 +135,7 @@ namespace UnityEngine.InputSystem
             mouse = new Mouse();
             gamepad = new Gamepad();
             devices = new InputDevice[] { keyboard, mouse, gamepad };
+            s_Buttons = devices.SelectMany(d => d.Tree()).OfType<ButtonControl>().ToArray();
             generation++;
         }
 
@@ -159,15 +163,9 @@ namespace UnityEngine.InputSystem
                 s_DeltaX = s_DeltaY = 0f;
                 ApplyQueue();
             }
-            foreach (InputDevice device in devices)
-            {
-                foreach (InputControl control in device.Tree())
-                {
-                    if (control is ButtonControl button)
-                        button.Stamp();
-                }
-            }
-            foreach (InputAction action in actions.ToArray())
+            foreach (ButtonControl button in s_Buttons)
+                button.Stamp();
+            foreach (InputAction action in actions)
                 action.UpdateState();
         }
 
@@ -175,6 +173,8 @@ namespace UnityEngine.InputSystem
         // changes (the release of a tap) wait for the next frame.
         static void ApplyQueue()
         {
+            if (s_Queue.Count == 0)
+                return;
             var changed = new HashSet<InputControl>();
             var waiting = new List<Change>();
             foreach (Change change in s_Queue)
