@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using Nightfall.Combat;
 using Nightfall.Equipment;
 using Nightfall.Networking;
@@ -20,10 +19,6 @@ namespace Nightfall.Start.Prefabs
     public static class PlayerPrefab
     {
         static GameObject s_Player;
-
-        /// <summary>Hands the prefab to the NetworkManager prefab before the first scene loads.</summary>
-        [ModuleInitializer]
-        internal static void Hook() => NetworkManagerPrefab.PlayerPrefab = Get;
 
         /// <summary>The prefab template, built once per engine run (again after EngineLoop.Reset).</summary>
         public static GameObject Get()
@@ -81,12 +76,7 @@ namespace Nightfall.Start.Prefabs
             remoteAudio.spatialBlend = 1f;
             remoteAudio.maxDistance = 120f;
 
-            Hitbox[] hitboxes =
-            {
-                HitboxChild<SphereCollider>(upper.transform, "Head", new Vector3(0f, 1.62f, 0f), HitZone.Head, c => c.radius = 0.14f),
-                HitboxChild<BoxCollider>(upper.transform, "Torso", new Vector3(0f, 1.2f, 0f), HitZone.Body, c => c.size = new Vector3(0.5f, 0.6f, 0.3f)),
-                HitboxChild<BoxCollider>(body.transform, "Legs", new Vector3(0f, 0.45f, 0f), HitZone.Limb, c => c.size = new Vector3(0.42f, 0.9f, 0.28f))
-            };
+            Hitbox[] hitboxes = Hitboxes(upper.transform, body.transform);
 
             GameObject[] teamModels =
             {
@@ -137,9 +127,20 @@ namespace Nightfall.Start.Prefabs
             return root;
         }
 
+        /// <summary>Head and torso hitboxes under upper, legs under lower (a player's or a dummy's).</summary>
+        internal static Hitbox[] Hitboxes(Transform upper, Transform lower, Health owner = null)
+        {
+            return new[]
+            {
+                HitboxChild<SphereCollider>(upper, "Head", new Vector3(0f, 1.62f, 0f), HitZone.Head, c => c.radius = 0.14f, owner),
+                HitboxChild<BoxCollider>(upper, "Torso", new Vector3(0f, 1.2f, 0f), HitZone.Body, c => c.size = new Vector3(0.5f, 0.6f, 0.3f), owner),
+                HitboxChild<BoxCollider>(lower, "Legs", new Vector3(0f, 0.45f, 0f), HitZone.Limb, c => c.size = new Vector3(0.42f, 0.9f, 0.28f), owner)
+            };
+        }
+
         /// <summary>A collider on the hitbox layer, marked with its zone; the shot and lag compensation rays find it.</summary>
-        internal static Hitbox HitboxChild<T>(Transform parent, string name, Vector3 position, HitZone zone,
-            System.Action<T> shape, Health owner = null) where T : Collider
+        static Hitbox HitboxChild<T>(Transform parent, string name, Vector3 position, HitZone zone,
+            System.Action<T> shape, Health owner) where T : Collider
         {
             GameObject go = SceneKit.Child(parent, name, position, NfLayers.Hitbox);
             shape(go.AddComponent<T>());
@@ -151,9 +152,8 @@ namespace Nightfall.Start.Prefabs
         /// <summary>A team's operator figure: rig, appearance from the operator catalog, procedural animation.</summary>
         static GameObject TeamModel(Transform body, string name, int team, Transform aimPivot, Transform upperBody)
         {
-            OperatorRig rig = OperatorFigure.BuildRig(body);
+            OperatorRig rig = OperatorFigure.Build(body, Definition(team));
             rig.name = name;
-            Serialized.Set(rig.gameObject.AddComponent<OperatorAppearance>(), "definition", Definition(team));
             var animator = rig.gameObject.AddComponent<OperatorAnimator>();
             animator.aimPivot = aimPivot;
             animator.upperBody = upperBody;
@@ -164,9 +164,8 @@ namespace Nightfall.Start.Prefabs
         static OperatorRagdoll Ragdoll(string name, int team)
         {
             GameObject root = EngineLoop.CreatePrefab(name);
-            OperatorRig rig = OperatorFigure.BuildRig(root.transform);
+            OperatorRig rig = OperatorFigure.Build(root.transform, Definition(team));
             rig.name = name;
-            Serialized.Set(rig.gameObject.AddComponent<OperatorAppearance>(), "definition", Definition(team));
             GameObject hips = rig.Bone(HumanBodyBones.Hips).gameObject;
             var rb = hips.AddComponent<Rigidbody>();
             rb.mass = 70f;

@@ -46,9 +46,7 @@ namespace Nightfall.Start.Scenes
             root.transform.localPosition = new Vector3(-0.6f, 0f, 0f);
             root.transform.localRotation = Quaternion.Euler(0f, 15f, 0f);
 
-            OperatorRig rig = OperatorFigure.BuildRig(root.transform);
-            Serialized.Set(rig.gameObject.AddComponent<OperatorAppearance>(),
-                "definition", OperatorCatalog.Load()?.Get(0, 0));
+            OperatorRig rig = OperatorFigure.Build(root.transform, OperatorCatalog.Load()?.Get(0, 0));
             OperatorAnimator animator = rig.gameObject.AddComponent<OperatorAnimator>();
             Serialized.Set(root.AddComponent<MenuOperatorIdle>(), "poseDriver", animator);
         }

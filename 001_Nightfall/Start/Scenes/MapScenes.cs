@@ -206,9 +206,7 @@ namespace Nightfall.Start.Scenes
             var dummy = go.AddComponent<TargetDummy>();
             Serialized.Set(dummy, "moveDistance", moveDistance);
             go.AddComponent<LagCompensatedTarget>();
-            PlayerPrefab.HitboxChild<SphereCollider>(go.transform, "Head", new Vector3(0f, 1.62f, 0f), HitZone.Head, c => c.radius = 0.14f, health);
-            PlayerPrefab.HitboxChild<BoxCollider>(go.transform, "Torso", new Vector3(0f, 1.2f, 0f), HitZone.Body, c => c.size = new Vector3(0.5f, 0.6f, 0.3f), health);
-            PlayerPrefab.HitboxChild<BoxCollider>(go.transform, "Legs", new Vector3(0f, 0.45f, 0f), HitZone.Limb, c => c.size = new Vector3(0.42f, 0.9f, 0.28f), health);
+            PlayerPrefab.Hitboxes(go.transform, go.transform, health);
         }
 
         /// <summary>A hazard volume standing on the floor, marked red.</summary>

@@ -1,4 +1,4 @@
-using System;
+using Nightfall.Start.Prefabs;
 using Unity.Netcode;
 using Unity.Netcode.Transports.UTP;
 using UnityEngine;
@@ -11,12 +11,6 @@ namespace Nightfall.Start.Scenes
     /// </summary>
     public static class NetworkManagerPrefab
     {
-        /// <summary>
-        /// Supplies the player prefab; set by the player prefab's builder (e.g. from a module
-        /// initializer of this assembly) before the first scene loads. Null leaves the slot empty.
-        /// </summary>
-        public static Func<GameObject> PlayerPrefab { get; set; }
-
         static GameObject _prefab;
 
         public static GameObject Get()
@@ -25,7 +19,7 @@ namespace Nightfall.Start.Scenes
             _prefab = EngineLoop.CreatePrefab("NetworkManager", typeof(NetworkManager), typeof(UnityTransport));
             NetworkManager net = _prefab.GetComponent<NetworkManager>();
             net.NetworkConfig.NetworkTransport = _prefab.GetComponent<UnityTransport>();
-            net.NetworkConfig.PlayerPrefab = PlayerPrefab?.Invoke();
+            net.NetworkConfig.PlayerPrefab = PlayerPrefab.Get();
             return _prefab;
         }
     }

@@ -35,8 +35,11 @@ namespace Nightfall.Start.Scenes
             (HumanBodyBones.RightFoot, HumanBodyBones.RightLowerLeg, new Vector3(0f, -0.41f, 0f)),
         };
 
-        /// <summary>A child "Operator" of parent carrying the OperatorRig over a fresh skeleton.</summary>
-        public static OperatorRig BuildRig(Transform parent)
+        /// <summary>
+        /// A child "Operator" of parent carrying the OperatorRig over a fresh skeleton and the
+        /// OperatorAppearance of definition.
+        /// </summary>
+        public static OperatorRig Build(Transform parent, OperatorDefinition definition)
         {
             var go = new GameObject("Operator");
             go.transform.SetParent(parent, false);
@@ -50,6 +53,7 @@ namespace Nightfall.Start.Scenes
                 bones[(int)bone] = b;
             }
             rig.SetBones(bones);
+            Serialized.Set(go.AddComponent<OperatorAppearance>(), "definition", definition);
             return rig;
         }
     }
