@@ -2,7 +2,6 @@
 // lookups forwarded to the GameObject, the enabled flag with OnEnable/OnDisable, coroutines.
 using System;
 using System.Collections;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -29,45 +28,21 @@ namespace UnityEngine
 
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
 
-        public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
-
         public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
 
-        public bool TryGetComponent(Type type, out Component component) => m_GameObject.TryGetComponent(type, out component);
-
         public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
-
-        public void GetComponents<T>(List<T> results) => m_GameObject.GetComponents(results);
-
-        public Component[] GetComponents(Type type) => m_GameObject.GetComponents(type);
 
         public T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>(false);
 
         public T GetComponentInChildren<T>(bool includeInactive) => m_GameObject.GetComponentInChildren<T>(includeInactive);
 
-        public Component GetComponentInChildren(Type type, bool includeInactive = false)
-            => m_GameObject.GetComponentInChildren(type, includeInactive);
-
         public T[] GetComponentsInChildren<T>() => m_GameObject.GetComponentsInChildren<T>(false);
 
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
 
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
-            => m_GameObject.GetComponentsInChildren(includeInactive, results);
-
-        public void GetComponentsInChildren<T>(List<T> results) => m_GameObject.GetComponentsInChildren(false, results);
-
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
-            => m_GameObject.GetComponentsInChildren(type, includeInactive);
-
         public T GetComponentInParent<T>() => m_GameObject.GetComponentInParent<T>(false);
 
         public T GetComponentInParent<T>(bool includeInactive) => m_GameObject.GetComponentInParent<T>(includeInactive);
-
-        public Component GetComponentInParent(Type type, bool includeInactive = false)
-            => m_GameObject.GetComponentInParent(type, includeInactive);
-
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_GameObject.GetComponentsInParent<T>(includeInactive);
     }
 
     public class Behaviour : Component
@@ -78,7 +53,6 @@ namespace UnityEngine
         internal bool m_OnEnableCalled;
         internal bool m_Started;
         internal bool m_QueuedForRefresh;
-        internal int m_LoopIndex = -1;
 
         public bool enabled
         {
@@ -110,11 +84,6 @@ namespace UnityEngine
         public void StopCoroutine(Coroutine routine)
         {
             if (routine != null && routine.m_Owner == this) routine.Stop();
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            Coroutines.StopByEnumerator(this, routine);
         }
     }
 }

@@ -1,8 +1,7 @@
 // Stand-in for Unity's coroutines and yield instructions (not the engine). A coroutine runs to
 // its first yield inside StartCoroutine; afterwards the player loop resumes it after Update
-// (null, WaitForSeconds, WaitUntil, another coroutine), after a fixed step
-// (WaitForFixedUpdate) or at the end of the frame (WaitForEndOfFrame). A yielded IEnumerator
-// runs as a nested routine. Coroutines stop when their object is deactivated or destroyed.
+// (null or WaitForSeconds). A yielded IEnumerator runs as a nested routine. Coroutines stop
+// when their object is deactivated or destroyed.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -23,80 +22,9 @@ namespace UnityEngine
         }
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction
-    {
-    }
-
-    public sealed class WaitForFixedUpdate : YieldInstruction
-    {
-    }
-
-    // A yield instruction that keeps the coroutine waiting while keepWaiting is true.
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-
-        public object Current => null;
-
-        public bool MoveNext() => keepWaiting;
-
-        public virtual void Reset()
-        {
-        }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-
-        public WaitUntil(Func<bool> predicate)
-        {
-            m_Predicate = predicate;
-        }
-
-        public override bool keepWaiting => !m_Predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-
-        public WaitWhile(Func<bool> predicate)
-        {
-            m_Predicate = predicate;
-        }
-
-        public override bool keepWaiting => m_Predicate();
-    }
-
-    // Waits in unscaled time; the end is fixed the first time the coroutine checks it.
-    public class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        double m_End = -1;
-
-        public WaitForSecondsRealtime(float time)
-        {
-            waitTime = time;
-        }
-
-        public float waitTime { get; set; }
-
-        public override bool keepWaiting
-        {
-            get
-            {
-                if (m_End < 0) m_End = Time.s_UnscaledTime + waitTime;
-                if (Time.s_UnscaledTime < m_End) return true;
-                m_End = -1;
-                return false;
-            }
-        }
-    }
-
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour m_Owner;
-        internal readonly IEnumerator m_Routine;
         internal readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
         internal object m_Wait;
         internal int m_YieldFrame;
@@ -106,7 +34,6 @@ namespace UnityEngine
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             m_Owner = owner;
-            m_Routine = routine;
             m_Stack.Push(routine);
         }
 
@@ -115,13 +42,6 @@ namespace UnityEngine
 
     internal static class Coroutines
     {
-        internal enum Phase
-        {
-            Update,
-            FixedUpdate,
-            EndOfFrame
-        }
-
         static readonly List<Coroutine> s_Active = new List<Coroutine>();
 
         internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
@@ -136,12 +56,6 @@ namespace UnityEngine
         {
             foreach (Coroutine c in s_Active)
                 if ((object)c.m_Owner == owner) c.m_Done = true;
-        }
-
-        internal static void StopByEnumerator(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (Coroutine c in s_Active)
-                if ((object)c.m_Owner == owner && c.m_Routine == routine) c.m_Done = true;
         }
 
         // Runs the coroutine until its next yield (or its end).
@@ -181,28 +95,15 @@ namespace UnityEngine
             }
         }
 
-        static bool Ready(Coroutine c, Phase phase)
+        static bool Ready(Coroutine c)
         {
-            switch (c.m_Wait)
-            {
-                case WaitForEndOfFrame _:
-                    return phase == Phase.EndOfFrame;
-                case WaitForFixedUpdate _:
-                    return phase == Phase.FixedUpdate;
-            }
-            if (phase != Phase.Update || Time.frameCount <= c.m_YieldFrame) return false;
-            switch (c.m_Wait)
-            {
-                case WaitForSeconds _:
-                    return Time.s_Time >= c.m_ResumeAt - 1e-5;
-                case Coroutine other:
-                    return other.m_Done;
-                default:
-                    return true;
-            }
+            if (Time.frameCount <= c.m_YieldFrame) return false;
+            if (c.m_Wait is WaitForSeconds) return Time.s_Time >= c.m_ResumeAt - 1e-5;
+            return true;
         }
 
-        internal static void Run(Phase phase)
+        // After Update: resumes every coroutine whose wait is over.
+        internal static void Run()
         {
             if (s_Active.Count == 0) return;
             foreach (Coroutine c in s_Active.ToArray())
@@ -213,7 +114,7 @@ namespace UnityEngine
                     c.m_Done = true;
                     continue;
                 }
-                if (Ready(c, phase)) Advance(c);
+                if (Ready(c)) Advance(c);
             }
             s_Active.RemoveAll(c => c.m_Done);
         }

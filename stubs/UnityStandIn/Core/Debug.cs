@@ -29,7 +29,6 @@ namespace UnityEngine
         static void Write(string level, object message, Object context)
         {
             string text = message == null ? "Null" : message.ToString();
-            EngineLoop.RaiseLogged(level, text);
             if (level == "Log" && EngineLoop.QuietLog) return;
             string where = (object)context != null && !context.m_Destroyed ? " (" + context.name + ")" : "";
             Console.Error.WriteLine("[" + level + "] " + text + where);

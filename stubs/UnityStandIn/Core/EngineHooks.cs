@@ -11,18 +11,15 @@ namespace UnityEngine
         public static event Action FrameStart;
         // After the FixedUpdate scripts of one fixed step: physics moves bodies by dt.
         public static event Action<float> FixedStep;
-        // After LateUpdate, before deferred destroys are carried out.
-        public static event Action FrameEnd;
         // When the stand-in is reset between tests or runs: parts drop their static state.
         public static event Action Reset;
 
         internal static void RaiseFrameStart() { Each(FrameStart, h => ((Action)h)()); }
         internal static void RaiseFixedStep(float dt) { Each(FixedStep, h => ((Action<float>)h)(dt)); }
-        internal static void RaiseFrameEnd() { Each(FrameEnd, h => ((Action)h)()); }
         internal static void RaiseReset() { Each(Reset, h => ((Action)h)()); }
 
         // Each subscriber runs even if an earlier one throws; exceptions are logged.
-        static void Each(Delegate handlers, Action<Delegate> call)
+        internal static void Each(Delegate handlers, Action<Delegate> call)
         {
             if (handlers == null) return;
             foreach (Delegate h in handlers.GetInvocationList())

@@ -1,7 +1,7 @@
 // Stand-in for Unity's player loop (not the engine; this class has no Unity counterpart): the
 // start program and the tests drive the game through it. It boots (RuntimeInitializeOnLoadMethod
 // hooks, first scene), steps frames (Start, FixedUpdate, Update, coroutines, async continuations,
-// LateUpdate, end of frame, deferred destroys, scene loads), runs in real time until
+// LateUpdate, deferred destroys, scene loads), runs in real time until
 // Application.Quit, and resets everything between tests.
 using System;
 using System.Collections.Concurrent;
@@ -33,9 +33,6 @@ namespace UnityEngine
 
         // Silences Debug.Log (warnings and errors still print).
         public static bool QuietLog { get; set; } = Environment.GetEnvironmentVariable("UNITY_QUIET_LOG") == "1";
-
-        // Every Debug message: level ("Log", "Warning", "Error", "Exception") and text.
-        public static event Action<string, string> Logged;
 
         public static bool QuitRequested { get; private set; }
 
@@ -112,7 +109,7 @@ namespace UnityEngine
             try
             {
                 Time.BeginFrame(dt);
-                Safe(EngineHooks.RaiseFrameStart);
+                EngineHooks.RaiseFrameStart();
                 Lifecycle.RunStarts();
 
                 float fixedDt = Time.fixedDeltaTime;
@@ -123,8 +120,7 @@ namespace UnityEngine
                     try
                     {
                         Lifecycle.Run(Lifecycle.Pass.FixedUpdate);
-                        Safe(() => EngineHooks.RaiseFixedStep(fixedDt));
-                        Coroutines.Run(Coroutines.Phase.FixedUpdate);
+                        EngineHooks.RaiseFixedStep(fixedDt);
                     }
                     finally
                     {
@@ -133,11 +129,9 @@ namespace UnityEngine
                 }
 
                 Lifecycle.Run(Lifecycle.Pass.Update);
-                Coroutines.Run(Coroutines.Phase.Update);
+                Coroutines.Run();
                 s_Context.Pump();
                 Lifecycle.Run(Lifecycle.Pass.LateUpdate);
-                Safe(EngineHooks.RaiseFrameEnd);
-                Coroutines.Run(Coroutines.Phase.EndOfFrame);
                 Lifecycle.ProcessDestroys();
                 SceneManager.ProcessPending();
             }
@@ -196,12 +190,11 @@ namespace UnityEngine
         public static void Reset()
         {
             s_InFrame = false;
-            Coroutines.ResetAll();
             Lifecycle.ResetAll();
             Coroutines.ResetAll();
             SceneManager.ResetAll();
             Time.ResetAll();
-            Safe(EngineHooks.RaiseReset);
+            EngineHooks.RaiseReset();
             s_Context = new MainThreadContext();
             SynchronizationContext.SetSynchronizationContext(s_Context);
             s_Exit = new CancellationTokenSource();
@@ -212,23 +205,6 @@ namespace UnityEngine
         // ---- for the stand-in's parts ----
 
         internal static CancellationToken ExitToken => s_Exit.Token;
-
-        internal static void RaiseLogged(string level, string message)
-        {
-            Action<string, string> handlers = Logged;
-            if (handlers == null) return;
-            foreach (Action<string, string> h in handlers.GetInvocationList())
-            {
-                try
-                {
-                    h(level, message);
-                }
-                catch
-                {
-                    // A failing listener must not break logging.
-                }
-            }
-        }
 
         internal static void RequestQuit()
         {
@@ -254,18 +230,6 @@ namespace UnityEngine
         static void InstallContext()
         {
             if (SynchronizationContext.Current != s_Context) SynchronizationContext.SetSynchronizationContext(s_Context);
-        }
-
-        static void Safe(Action action)
-        {
-            try
-            {
-                action();
-            }
-            catch (Exception e)
-            {
-                Debug.LogException(e);
-            }
         }
 
         static string DefaultPersistentDataPath()

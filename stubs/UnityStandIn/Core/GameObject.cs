@@ -76,18 +76,10 @@ namespace UnityEngine
 
         public T GetComponent<T>() => (T)(object)ComponentQuery.First(this, typeof(T));
 
-        public Component GetComponent(Type type) => ComponentQuery.First(this, type);
-
         public bool TryGetComponent<T>(out T component)
         {
             component = GetComponent<T>();
             return component != null;
-        }
-
-        public bool TryGetComponent(Type type, out Component component)
-        {
-            component = ComponentQuery.First(this, type);
-            return (object)component != null;
         }
 
         public T[] GetComponents<T>()
@@ -97,26 +89,10 @@ namespace UnityEngine
             return list.ToArray();
         }
 
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            ComponentQuery.All(this, typeof(T), c => results.Add((T)(object)c));
-        }
-
-        public Component[] GetComponents(Type type)
-        {
-            var list = new List<Component>();
-            ComponentQuery.All(this, type, list.Add);
-            return list.ToArray();
-        }
-
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
 
         public T GetComponentInChildren<T>(bool includeInactive)
             => (T)(object)ComponentQuery.InChildren(this, typeof(T), includeInactive);
-
-        public Component GetComponentInChildren(Type type, bool includeInactive = false)
-            => ComponentQuery.InChildren(this, type, includeInactive);
 
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 
@@ -127,35 +103,10 @@ namespace UnityEngine
             return list.ToArray();
         }
 
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
-        {
-            results.Clear();
-            ComponentQuery.AllInChildren(this, typeof(T), includeInactive, c => results.Add((T)(object)c));
-        }
-
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
-
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
-        {
-            var list = new List<Component>();
-            ComponentQuery.AllInChildren(this, type, includeInactive, list.Add);
-            return list.ToArray();
-        }
-
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
 
         public T GetComponentInParent<T>(bool includeInactive)
             => (T)(object)ComponentQuery.InParent(this, typeof(T), includeInactive);
-
-        public Component GetComponentInParent(Type type, bool includeInactive = false)
-            => ComponentQuery.InParent(this, type, includeInactive);
-
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var list = new List<T>();
-            ComponentQuery.AllInParent(this, typeof(T), includeInactive, c => list.Add((T)(object)c));
-            return list.ToArray();
-        }
 
         // ---- primitives ----
 

@@ -93,20 +93,19 @@ namespace UnityEngine
             Messages.Call(table.OnEnable, so);
         }
 
-        internal static void Find(Type type, bool includeInactive, bool firstOnly, Action<Object> add)
+        internal static void Find(Type type, bool firstOnly, Action<Object> add)
         {
             for (int i = 0; i < s_Components.Count; i++)
             {
                 Component c = s_Components[i];
                 if ((object)c == null || c.m_Destroyed || !type.IsInstanceOfType(c)) continue;
                 GameObject g = c.m_GameObject;
-                if (InPrefab(g) || (!includeInactive && !g.activeInHierarchy)) continue;
+                // Prefab templates are never active in the hierarchy.
+                if (!g.activeInHierarchy) continue;
                 add(c);
                 if (firstOnly) return;
             }
         }
-
-        static bool InPrefab(GameObject g) => g.m_Transform.root.m_GameObject.m_IsPrefab;
 
         internal static List<GameObject> Subtree(GameObject go)
         {

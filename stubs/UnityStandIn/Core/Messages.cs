@@ -90,18 +90,13 @@ namespace UnityEngine
         // child's subtree in order. Without includeInactive, inactive children are skipped.
         internal static Component InChildren(GameObject go, Type type, bool includeInactive)
         {
-            return FirstInSubtree(go, type, includeInactive);
-        }
-
-        static Component FirstInSubtree(GameObject go, Type type, bool includeInactive)
-        {
             Component c = First(go, type);
             if ((object)c != null) return c;
             foreach (Transform child in go.m_Transform.m_Children)
             {
                 GameObject g = child.m_GameObject;
                 if (!includeInactive && !g.m_ActiveSelf) continue;
-                c = FirstInSubtree(g, type, includeInactive);
+                c = InChildren(g, type, includeInactive);
                 if ((object)c != null) return c;
             }
             return null;
@@ -134,15 +129,6 @@ namespace UnityEngine
                 if ((object)c != null) return c;
             }
             return null;
-        }
-
-        internal static void AllInParent(GameObject go, Type type, bool includeInactive, Action<Component> add)
-        {
-            for (Transform t = go.m_Transform; (object)t != null; t = t.m_Parent)
-            {
-                GameObject g = t.m_GameObject;
-                if (includeInactive || g.activeInHierarchy) All(g, type, add);
-            }
         }
     }
 }

@@ -19,12 +19,6 @@ namespace UnityEngine
         InstanceID = 1
     }
 
-    public enum FindObjectsInactive
-    {
-        Exclude = 0,
-        Include = 1
-    }
-
     public class Object
     {
         static int s_NextInstanceId;
@@ -141,28 +135,17 @@ namespace UnityEngine
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode)
         {
-            return FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
-        }
-
-        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode)
-        {
             var result = new List<T>();
-            Lifecycle.Find(typeof(T), findObjectsInactive == FindObjectsInactive.Include, false, o => result.Add((T)(object)o));
+            Lifecycle.Find(typeof(T), false, o => result.Add((T)(object)o));
             // The registry is kept in creation order, which is also instance-ID order.
             return result.ToArray();
         }
 
-        public static T FindFirstObjectByType<T>() => FindFirstObjectByType<T>(FindObjectsInactive.Exclude);
-
-        public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive)
+        public static T FindFirstObjectByType<T>()
         {
             T found = default;
-            Lifecycle.Find(typeof(T), findObjectsInactive == FindObjectsInactive.Include, true, o => found = (T)(object)o);
+            Lifecycle.Find(typeof(T), true, o => found = (T)(object)o);
             return found;
         }
-
-        public static T FindAnyObjectByType<T>() => FindFirstObjectByType<T>(FindObjectsInactive.Exclude);
-
-        public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) => FindFirstObjectByType<T>(findObjectsInactive);
     }
 }

@@ -15,44 +15,24 @@ namespace UnityEngine.SceneManagement
 
     public struct Scene
     {
-        readonly int m_Handle;
         readonly string m_Name;
-        readonly int m_BuildIndex;
 
-        internal Scene(int handle, string name, int buildIndex)
+        internal Scene(string name)
         {
-            m_Handle = handle;
             m_Name = name;
-            m_BuildIndex = buildIndex;
         }
 
-        public int handle => m_Handle;
-
         public string name => m_Name;
-
-        public int buildIndex => m_Handle == 0 ? -1 : m_BuildIndex;
-
-        public bool IsValid() => m_Handle != 0;
     }
 
     public static class SceneManager
     {
-        sealed class Entry
-        {
-            public Action Build;
-            public int Index;
-        }
-
-        static readonly Dictionary<string, Entry> s_Table = new Dictionary<string, Entry>();
-        static readonly List<Scene> s_Loaded = new List<Scene>();
+        static readonly Dictionary<string, Action> s_Table = new Dictionary<string, Action>();
         static Scene s_Active;
-        static int s_NextHandle;
         static string s_PendingName;
         static LoadSceneMode s_PendingMode;
 
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
-        public static event Action<Scene> sceneUnloaded;
-        public static event Action<Scene, Scene> activeSceneChanged;
 
         public static Scene GetActiveScene() => s_Active;
 
@@ -65,11 +45,7 @@ namespace UnityEngine.SceneManagement
             s_PendingMode = mode;
         }
 
-        internal static void Register(string name, Action build)
-        {
-            if (s_Table.TryGetValue(name, out Entry e)) e.Build = build;
-            else s_Table[name] = new Entry { Build = build, Index = s_Table.Count };
-        }
+        internal static void Register(string name, Action build) => s_Table[name] = build;
 
         // End of frame: the scene load requested during the frame.
         internal static void ProcessPending()
@@ -83,12 +59,11 @@ namespace UnityEngine.SceneManagement
 
         internal static void LoadNow(string name, LoadSceneMode mode)
         {
-            if (name == null || !s_Table.TryGetValue(name, out Entry entry))
+            if (name == null || !s_Table.TryGetValue(name, out Action build))
             {
                 Debug.LogError("Scene '" + name + "' couldn't be loaded because it has not been added to the build settings.");
                 return;
             }
-            Scene old = s_Active;
             if (mode == LoadSceneMode.Single)
             {
                 foreach (Transform root in Lifecycle.Roots.ToArray())
@@ -96,23 +71,16 @@ namespace UnityEngine.SceneManagement
                     GameObject go = root.m_GameObject;
                     if (!go.m_Destroyed && !go.m_DontDestroyOnLoad && !go.m_IsPrefab) Lifecycle.DestroyNow(go);
                 }
-                Scene[] unloaded = s_Loaded.ToArray();
-                s_Loaded.Clear();
-                foreach (Scene s in unloaded) Raise(sceneUnloaded, s);
             }
 
-            var scene = new Scene(++s_NextHandle, name, entry.Index);
-            s_Loaded.Add(scene);
-            if (mode == LoadSceneMode.Single || !old.IsValid())
-            {
-                s_Active = scene;
-                Raise(activeSceneChanged, old, scene);
-            }
+            var scene = new Scene(name);
+            // An additive load makes the scene active only when none was loaded yet.
+            if (mode == LoadSceneMode.Single || s_Active.name == null) s_Active = scene;
 
             Lifecycle.BeginBatch();
             try
             {
-                entry.Build?.Invoke();
+                build?.Invoke();
             }
             catch (Exception e)
             {
@@ -122,33 +90,12 @@ namespace UnityEngine.SceneManagement
             {
                 Lifecycle.EndBatch();
             }
-            Raise(sceneLoaded, scene, mode);
-        }
-
-        static void Raise(Delegate handlers, params object[] args)
-        {
-            if (handlers == null) return;
-            foreach (Delegate h in handlers.GetInvocationList())
-            {
-                try
-                {
-                    h.DynamicInvoke(args);
-                }
-                catch (System.Reflection.TargetInvocationException e)
-                {
-                    Debug.LogException(e.InnerException ?? e);
-                }
-                catch (Exception e)
-                {
-                    Debug.LogException(e);
-                }
-            }
+            EngineHooks.Each(sceneLoaded, h => ((Action<Scene, LoadSceneMode>)h)(scene, mode));
         }
 
         internal static void ResetAll()
         {
             s_Table.Clear();
-            s_Loaded.Clear();
             s_Active = default;
             s_PendingName = null;
         }

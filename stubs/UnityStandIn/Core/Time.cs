@@ -30,15 +30,13 @@ namespace UnityEngine
 
         public static int frameCount { get; internal set; }
 
-        public static float timeScale { get; set; } = 1f;
-
         // Called at the start of each frame with the measured (unscaled) frame time.
         internal static void BeginFrame(float dt)
         {
             frameCount++;
             s_UnscaledDeltaTime = dt;
             s_UnscaledTime += dt;
-            s_DeltaTime = dt * timeScale;
+            s_DeltaTime = dt;
             s_Time += s_DeltaTime;
         }
 
@@ -52,7 +50,6 @@ namespace UnityEngine
             s_InFixedStep = false;
             fixedDeltaTime = 0.02f;
             frameCount = 0;
-            timeScale = 1f;
         }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for Unity's Resources API (not the engine): assets are plain files under a Resources
-// folder; TextAsset from <path>.json/.txt, ScriptableObjects from <path>.json; no art assets.
+// folder; TextAsset and ScriptableObjects from <path>.json; no art assets.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -9,9 +9,6 @@ namespace UnityEngine
 {
     public static class Resources
     {
-        // Set by tests to point at another folder; wins over NIGHTFALL_RESOURCES and the default.
-        internal static string RootOverride;
-
         static readonly Dictionary<string, Object> s_Cache = new Dictionary<string, Object>();
 
         [System.Runtime.CompilerServices.ModuleInitializer]
@@ -27,7 +24,6 @@ namespace UnityEngine
         {
             get
             {
-                if (!string.IsNullOrEmpty(RootOverride)) return RootOverride;
                 string env = Environment.GetEnvironmentVariable("NIGHTFALL_RESOURCES");
                 if (!string.IsNullOrEmpty(env)) return env;
                 return Path.Combine(AppContext.BaseDirectory, "Resources");
@@ -35,8 +31,6 @@ namespace UnityEngine
         }
 
         public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
-
-        public static Object Load(string path) => Load(path, typeof(Object));
 
         public static Object Load(string path, Type systemTypeInstance)
         {
@@ -55,9 +49,9 @@ namespace UnityEngine
 
             Object result = null;
             string json = Path.Combine(root, path + ".json");
+            if (!File.Exists(json)) return null;
             if (asset)
             {
-                if (!File.Exists(json)) return null;
                 ScriptableObject so = ScriptableObject.CreateInstance(systemTypeInstance);
                 so.name = Path.GetFileName(path);
                 JsonUtility.Overwrite(File.ReadAllText(json, Encoding.UTF8), so, true);
@@ -65,9 +59,7 @@ namespace UnityEngine
             }
             else
             {
-                string file = File.Exists(json) ? json : Path.Combine(root, path + ".txt");
-                if (!File.Exists(file)) return null;
-                result = new TextAsset(File.ReadAllBytes(file)) { name = Path.GetFileName(path) };
+                result = new TextAsset(File.ReadAllBytes(json)) { name = Path.GetFileName(path) };
             }
             lock (s_Cache) s_Cache[key] = result;
             return result;
@@ -94,9 +86,7 @@ namespace UnityEngine
     {
         readonly byte[] m_Bytes;
 
-        public TextAsset() : this("") { }
-        public TextAsset(string text) { m_Bytes = Encoding.UTF8.GetBytes(text ?? ""); }
-        internal TextAsset(byte[] bytes) { m_Bytes = bytes ?? new byte[0]; }
+        internal TextAsset(byte[] bytes) { m_Bytes = bytes; }
 
         // Text decoded as UTF-8 (a leading byte order mark is dropped).
         public string text
@@ -107,10 +97,5 @@ namespace UnityEngine
                 return Encoding.UTF8.GetString(m_Bytes, skip, m_Bytes.Length - skip);
             }
         }
-
-        public byte[] bytes => (byte[])m_Bytes.Clone();
-        public long dataSize => m_Bytes.Length;
-
-        public override string ToString() => text;
     }
 }

@@ -2,7 +2,6 @@
 // with HttpClient (file:// URLs are read from disk); completion is reported on the thread that
 // sent the request (the main thread's SynchronizationContext when there is one).
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
@@ -48,15 +47,13 @@ namespace UnityEngine.Networking
         public DownloadHandler downloadHandler { get; set; }
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
-        public long responseCode { get; private set; }
-        public bool isDone { get; private set; }
 
         public void SetRequestHeader(string name, string value) { m_Headers[name] = value; }
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             if (m_Operation != null) throw new InvalidOperationException("UnityWebRequest has already been sent; its request cannot be sent again.");
-            m_Operation = new UnityWebRequestAsyncOperation(this);
+            m_Operation = new UnityWebRequestAsyncOperation();
             m_Cancel = timeout > 0 ? new CancellationTokenSource(TimeSpan.FromSeconds(timeout)) : new CancellationTokenSource();
             SynchronizationContext context = SynchronizationContext.Current;
             CancellationToken token = m_Cancel.Token;
@@ -84,7 +81,6 @@ namespace UnityEngine.Networking
         {
             public Result Result;
             public string Error;
-            public long Code;
             public byte[] Data;
         }
 
@@ -103,7 +99,6 @@ namespace UnityEngine.Networking
                 using var request = new HttpRequestMessage(new HttpMethod(method), uri);
                 foreach (KeyValuePair<string, string> h in m_Headers) request.Headers.TryAddWithoutValidation(h.Key, h.Value);
                 using HttpResponseMessage response = await s_Client.SendAsync(request, token);
-                o.Code = (long)response.StatusCode;
                 o.Data = await response.Content.ReadAsByteArrayAsync(token);
                 if (response.IsSuccessStatusCode)
                 {
@@ -112,7 +107,7 @@ namespace UnityEngine.Networking
                 else
                 {
                     o.Result = Result.ProtocolError;
-                    o.Error = "HTTP/1.1 " + o.Code + " " + response.ReasonPhrase;
+                    o.Error = "HTTP/1.1 " + (int)response.StatusCode + " " + response.ReasonPhrase;
                 }
             }
             catch (OperationCanceledException)
@@ -132,29 +127,22 @@ namespace UnityEngine.Networking
         {
             result = o.Result;
             error = o.Error;
-            responseCode = o.Code;
             if (downloadHandler != null) downloadHandler.m_Data = o.Data ?? new byte[0];
-            isDone = true;
             m_Operation.Complete();
         }
     }
 
-    public class UnityWebRequestAsyncOperation : IEnumerator
+    public class UnityWebRequestAsyncOperation
     {
         Action<UnityWebRequestAsyncOperation> m_Completed;
-
-        internal UnityWebRequestAsyncOperation(UnityWebRequest request) { webRequest = request; }
-
-        public UnityWebRequest webRequest { get; }
-        public bool isDone { get; private set; }
-        public float progress => isDone ? 1f : 0f;
+        bool m_Done;
 
         // Raised once on completion; a handler added after that runs at once.
         public event Action<UnityWebRequestAsyncOperation> completed
         {
             add
             {
-                if (isDone) value?.Invoke(this);
+                if (m_Done) value?.Invoke(this);
                 else m_Completed += value;
             }
             remove { m_Completed -= value; }
@@ -162,23 +150,17 @@ namespace UnityEngine.Networking
 
         internal void Complete()
         {
-            isDone = true;
+            m_Done = true;
             Action<UnityWebRequestAsyncOperation> handlers = m_Completed;
             m_Completed = null;
             handlers?.Invoke(this);
         }
-
-        // A coroutine that yields this operation waits until it is done.
-        object IEnumerator.Current => null;
-        bool IEnumerator.MoveNext() => !isDone;
-        void IEnumerator.Reset() { }
     }
 
     public class DownloadHandler : IDisposable
     {
         internal byte[] m_Data;
 
-        public byte[] data => m_Data;
         // UTF-8 text without a leading byte order mark.
         public string text
         {
@@ -189,7 +171,6 @@ namespace UnityEngine.Networking
                 return Encoding.UTF8.GetString(m_Data, skip, m_Data.Length - skip);
             }
         }
-        public bool isDone => m_Data != null;
 
         public void Dispose() { }
     }
