@@ -343,9 +343,14 @@ namespace Unity.Services.Friends
                 return;
             var me = _playerId;
             var social = ServiceStore.ReadSocial();
-            var messages = social.messages.Where(m => m.to == me).ToList();
-            if (messages.Count > 0)
-                ServiceStore.UpdateSocial(book => book.messages.RemoveAll(m => m.to == me));
+            // Taken and removed under one lock, so a message added meanwhile is not lost.
+            var messages = !social.messages.Any(m => m.to == me) ? new List<MessageRecord>()
+                : ServiceStore.UpdateSocial(book =>
+                {
+                    var mine = book.messages.FindAll(m => m.to == me);
+                    book.messages.RemoveAll(m => m.to == me);
+                    return mine;
+                });
 
             var now = Build(me, social, ServiceStore.ReadAccounts(), r => true).ToDictionary(r => r.Id);
             var before = _known;
