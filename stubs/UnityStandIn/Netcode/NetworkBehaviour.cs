@@ -32,7 +32,6 @@ namespace Unity.Netcode
         public bool IsClient => Manager(out NetworkManager m) && m.IsClient;
         public bool IsHost => Manager(out NetworkManager m) && m.IsHost;
         public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
-        public bool IsLocalPlayer => NetworkObject != null && NetworkObject.IsLocalPlayer;
         public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
         public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : NetworkManager.ServerClientId;
         public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;

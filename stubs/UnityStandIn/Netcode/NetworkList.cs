@@ -10,8 +10,6 @@ namespace Unity.Netcode
         public enum EventType : byte
         {
             Add,
-            Insert,
-            Remove,
             RemoveAt,
             Value,
             Clear,
@@ -54,21 +52,6 @@ namespace Unity.Netcode
             Raise(NetworkListEvent<T>.EventType.Add, item, _items.Count - 1);
         }
 
-        public void Insert(int index, T item)
-        {
-            _items.Insert(index, item);
-            Raise(NetworkListEvent<T>.EventType.Insert, item, index);
-        }
-
-        public bool Remove(T item)
-        {
-            int index = _items.IndexOf(item);
-            if (index < 0) return false;
-            _items.RemoveAt(index);
-            Raise(NetworkListEvent<T>.EventType.Remove, item, index);
-            return true;
-        }
-
         public void RemoveAt(int index)
         {
             T item = _items[index];
@@ -82,18 +65,12 @@ namespace Unity.Netcode
             Raise(NetworkListEvent<T>.EventType.Clear, default, 0);
         }
 
-        public bool Contains(T item) => _items.IndexOf(item) >= 0;
-
-        public int IndexOf(T item) => _items.IndexOf(item);
-
         // Walks by index, so a change made while iterating does not throw (as with Unity's list).
         public IEnumerator<T> GetEnumerator()
         {
             for (int i = 0; i < _items.Count; i++)
                 yield return _items[i];
         }
-
-        public void Dispose() { }
 
         private void Raise(NetworkListEvent<T>.EventType type, T value, int index, T previous = default)
         {

@@ -14,8 +14,6 @@ namespace Unity.Netcode
         public NetworkTransport NetworkTransport;
         public bool ConnectionApproval;
         public byte[] ConnectionData = new byte[0];
-        public uint TickRate = 30;
-        public bool EnableSceneManagement = true;
     }
 
     public class NetworkManager : MonoBehaviour
@@ -28,16 +26,12 @@ namespace Unity.Netcode
         public struct ConnectionApprovalRequest
         {
             public byte[] Payload;
-            public ulong ClientNetworkId;
         }
 
         public class ConnectionApprovalResponse
         {
             public bool Approved;
             public bool CreatePlayerObject;
-            public Vector3? Position;
-            public Quaternion? Rotation;
-            public bool Pending;
             public string Reason;
         }
 
@@ -48,10 +42,6 @@ namespace Unity.Netcode
 
         public event Action<ulong> OnClientConnectedCallback;
         public event Action<ulong> OnClientDisconnectCallback;
-        public event Action OnServerStarted;
-        public event Action<bool> OnServerStopped;
-        public event Action OnClientStarted;
-        public event Action<bool> OnClientStopped;
 
         private readonly List<ulong> _clientIds = new List<ulong>();
         private readonly Dictionary<ulong, NetworkObject> _spawned = new Dictionary<ulong, NetworkObject>();
@@ -65,7 +55,6 @@ namespace Unity.Netcode
         public bool IsHost => IsServer && IsClient;
         public bool IsListening { get; private set; }
         public bool ShutdownInProgress { get; private set; }
-        public bool IsConnectedClient { get; private set; }
         public ulong LocalClientId { get; private set; }
         public string DisconnectReason { get; private set; } = string.Empty;
         public NetworkSceneManager SceneManager { get; private set; }
@@ -73,7 +62,7 @@ namespace Unity.Netcode
         public IReadOnlyList<ulong> ConnectedClientsIds => _clientIds;
 
         // Seconds since the server started.
-        public NetworkTime ServerTime => new NetworkTime(NetworkConfig.TickRate, IsServer ? Time.unscaledTime - _startedAt : 0d);
+        public NetworkTime ServerTime => new NetworkTime(IsServer ? Time.unscaledTime - _startedAt : 0d);
 
         private void Awake()
         {
@@ -98,7 +87,7 @@ namespace Unity.Netcode
             DisconnectReason = string.Empty;
 
             // The host's own connection passes the approval check like any other client.
-            ConnectionApprovalResponse response = Approve(ServerClientId, NetworkConfig.ConnectionData);
+            ConnectionApprovalResponse response = Approve(NetworkConfig.ConnectionData);
             if (!response.Approved)
             {
                 DisconnectReason = response.Reason ?? string.Empty;
@@ -109,7 +98,6 @@ namespace Unity.Netcode
             IsServer = true;
             IsClient = true;
             IsListening = true;
-            IsConnectedClient = true;
             LocalClientId = ServerClientId;
             _startedAt = Time.unscaledTime;
             _nextClientId = 1;
@@ -117,9 +105,7 @@ namespace Unity.Netcode
             _clientIds.Add(ServerClientId);
 
             SpawnSceneObjects();
-            OnServerStarted?.Invoke();
-            OnClientStarted?.Invoke();
-            CompleteConnection(ServerClientId, response);
+            OnClientConnectedCallback?.Invoke(ServerClientId);
             return true;
         }
 
@@ -133,7 +119,6 @@ namespace Unity.Netcode
             SceneManager = new NetworkSceneManager(this);
             _connecting = true;
             _connectFailsAt = Time.unscaledTime + ConnectAttemptSeconds;
-            OnClientStarted?.Invoke();
             return true;
         }
 
@@ -141,7 +126,6 @@ namespace Unity.Netcode
         {
             if (!IsListening || ShutdownInProgress) return;
             ShutdownInProgress = true;
-            bool wasServer = IsServer, wasClient = IsClient, wasHost = IsHost;
             _connecting = false;
             SceneManager?.Stop();
 
@@ -154,11 +138,8 @@ namespace Unity.Netcode
             IsServer = false;
             IsClient = false;
             IsListening = false;
-            IsConnectedClient = false;
             SceneManager = null;
             ShutdownInProgress = false;
-            if (wasServer) OnServerStopped?.Invoke(wasHost);
-            if (wasClient) OnClientStopped?.Invoke(wasHost);
         }
 
         private bool CanStart()
@@ -178,35 +159,18 @@ namespace Unity.Netcode
             return true;
         }
 
-        private ConnectionApprovalResponse Approve(ulong clientId, byte[] payload)
+        private ConnectionApprovalResponse Approve(byte[] payload)
         {
             var response = new ConnectionApprovalResponse();
             if (NetworkConfig.ConnectionApproval && ConnectionApprovalCallback != null)
             {
-                ConnectionApprovalCallback(new ConnectionApprovalRequest
-                {
-                    ClientNetworkId = clientId,
-                    Payload = payload ?? new byte[0],
-                }, response);
+                ConnectionApprovalCallback(new ConnectionApprovalRequest { Payload = payload ?? new byte[0] }, response);
             }
             else
             {
                 response.Approved = true;
-                response.CreatePlayerObject = NetworkConfig.PlayerPrefab != null;
             }
             return response;
-        }
-
-        // Spawns the approved client's player object, then reports the connection.
-        private void CompleteConnection(ulong clientId, ConnectionApprovalResponse response)
-        {
-            if (response.CreatePlayerObject && NetworkConfig.PlayerPrefab != null)
-            {
-                GameObject player = Instantiate(NetworkConfig.PlayerPrefab,
-                    response.Position ?? Vector3.zero, response.Rotation ?? Quaternion.identity);
-                player.GetComponent<NetworkObject>().SpawnAsPlayerObject(clientId);
-            }
-            OnClientConnectedCallback?.Invoke(clientId);
         }
 
         private void FailConnect()
@@ -223,7 +187,7 @@ namespace Unity.Netcode
             {
                 if (obj.IsSpawned) continue;
                 obj.InScene = true;
-                obj.SpawnInternal(ServerClientId, false, true);
+                obj.SpawnInternal(ServerClientId, true);
             }
         }
 
@@ -248,11 +212,11 @@ namespace Unity.Netcode
         {
             if (!IsServer) throw new InvalidOperationException("Only a running server accepts clients.");
             ulong clientId = _nextClientId++;
-            ConnectionApprovalResponse response = Approve(clientId, payload);
+            ConnectionApprovalResponse response = Approve(payload);
             rejectReason = response.Approved ? null : response.Reason ?? string.Empty;
             if (!response.Approved) return clientId;
             _clientIds.Add(clientId);
-            CompleteConnection(clientId, response);
+            OnClientConnectedCallback?.Invoke(clientId);
             return clientId;
         }
 

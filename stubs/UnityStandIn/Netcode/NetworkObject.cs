@@ -17,7 +17,6 @@ namespace Unity.Netcode
         public ulong NetworkObjectId { get; private set; }
         public ulong OwnerClientId { get; private set; }
         public bool IsSpawned { get; private set; }
-        public bool IsPlayerObject { get; private set; }
 
         public bool IsOwner
         {
@@ -28,22 +27,19 @@ namespace Unity.Netcode
             }
         }
 
-        public bool IsLocalPlayer => IsPlayerObject && IsOwner;
-
         // The manager that spawned this object.
         internal NetworkManager Manager { get; private set; }
         // Placed in a scene (spawned by the manager) rather than instantiated and spawned by code.
         internal bool InScene { get; set; }
-        internal bool DestroyWithScene { get; private set; }
 
         public void Spawn(bool destroyWithScene = false)
         {
-            SpawnInternal(NetworkManager.ServerClientId, false, destroyWithScene);
+            SpawnInternal(NetworkManager.ServerClientId, destroyWithScene);
         }
 
         public void SpawnAsPlayerObject(ulong clientId, bool destroyWithScene = false)
         {
-            SpawnInternal(clientId, true, destroyWithScene);
+            SpawnInternal(clientId, destroyWithScene);
         }
 
         public void Despawn(bool destroy = true)
@@ -52,7 +48,7 @@ namespace Unity.Netcode
             DespawnInternal(destroy);
         }
 
-        internal void SpawnInternal(ulong owner, bool playerObject, bool destroyWithScene)
+        internal void SpawnInternal(ulong owner, bool destroyWithScene)
         {
             NetworkManager manager = NetworkManager.Singleton;
             if (manager == null || !manager.IsListening)
@@ -65,8 +61,6 @@ namespace Unity.Netcode
             Manager = manager;
             NetworkObjectId = s_nextId++;
             OwnerClientId = owner;
-            IsPlayerObject = playerObject;
-            DestroyWithScene = destroyWithScene;
             IsSpawned = true;
             manager.Register(this);
 
@@ -101,7 +95,6 @@ namespace Unity.Netcode
             _behaviours.Clear();
             if (Manager != null) Manager.Unregister(this);
             IsSpawned = false;
-            IsPlayerObject = false;
             _despawning = false;
             if (destroy && this != null) Destroy(gameObject);
         }

@@ -12,7 +12,6 @@ namespace Unity.Netcode
         None,
         Started,
         SceneEventInProgress,
-        SceneManagementNotEnabled,
         ServerOnlyAction,
     }
 
@@ -39,7 +38,6 @@ namespace Unity.Netcode
         public SceneEventProgressStatus LoadScene(string sceneName, LoadSceneMode loadSceneMode)
         {
             if (!_manager.IsServer) return SceneEventProgressStatus.ServerOnlyAction;
-            if (!_manager.NetworkConfig.EnableSceneManagement) return SceneEventProgressStatus.SceneManagementNotEnabled;
             if (_stage != Stage.Idle) return SceneEventProgressStatus.SceneEventInProgress;
             _sceneName = sceneName;
             _mode = loadSceneMode;

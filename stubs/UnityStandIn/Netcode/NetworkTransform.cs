@@ -14,8 +14,6 @@ namespace Unity.Netcode.Components
         }
 
         public AuthorityModes AuthorityMode = AuthorityModes.Server;
-        public bool InLocalSpace;
-        public bool Interpolate = true;
 
         // The authority side may write the transform: the server, or the owner in owner mode.
         public bool CanCommitToTransform => AuthorityMode == AuthorityModes.Owner ? IsOwner : IsServer;
@@ -24,16 +22,8 @@ namespace Unity.Netcode.Components
         {
             if (!CanCommitToTransform)
                 throw new InvalidOperationException("Teleporting on non-authoritative side is not allowed!");
-            if (InLocalSpace)
-            {
-                transform.localPosition = newPosition;
-                transform.localRotation = newRotation;
-            }
-            else
-            {
-                transform.position = newPosition;
-                transform.rotation = newRotation;
-            }
+            transform.position = newPosition;
+            transform.rotation = newRotation;
             transform.localScale = newScale;
         }
     }

@@ -30,12 +30,7 @@ namespace Unity.Netcode
             NetworkVariableWritePermission writePerm = NetworkVariableWritePermission.Server)
         {
             _value = value;
-            ReadPerm = readPerm;
-            WritePerm = writePerm;
         }
-
-        internal NetworkVariableReadPermission ReadPerm { get; }
-        internal NetworkVariableWritePermission WritePerm { get; }
 
         public T Value
         {

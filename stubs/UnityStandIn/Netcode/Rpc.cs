@@ -16,9 +16,7 @@ namespace Unity.Netcode
     [AttributeUsage(AttributeTargets.Method)]
     public class RpcAttribute : Attribute
     {
-        public RpcAttribute(SendTo target) { Target = target; }
-
-        internal SendTo Target { get; }
+        public RpcAttribute(SendTo target) { }
     }
 
     public struct RpcParams

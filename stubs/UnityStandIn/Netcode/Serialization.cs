@@ -4,21 +4,12 @@ namespace Unity.Netcode
 {
     public interface IReaderWriter
     {
-        bool IsReader { get; }
-        bool IsWriter { get; }
-        void SerializeValue<TValue>(ref TValue value);
     }
 
+    // Never constructed: only the game's NetworkSerialize methods name it.
     public struct BufferSerializer<TReaderWriter> where TReaderWriter : IReaderWriter
     {
-        private readonly TReaderWriter _impl;
-
-        internal BufferSerializer(TReaderWriter impl) { _impl = impl; }
-
-        public bool IsReader => _impl.IsReader;
-        public bool IsWriter => _impl.IsWriter;
-
-        public void SerializeValue<TValue>(ref TValue value) => _impl.SerializeValue(ref value);
+        public void SerializeValue<TValue>(ref TValue value) { }
     }
 
     public interface INetworkSerializable
