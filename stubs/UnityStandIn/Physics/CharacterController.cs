@@ -38,21 +38,28 @@ namespace UnityEngine
             Down
         }
 
-        void Capsule(Vector3 position, out Vector3 bottom, out Vector3 top, out float r)
+        // The capsule as its centre's offset from the position, half its segment and its radius.
+        void Capsule(out Vector3 offset, out Vector3 along, out float r)
         {
             Vector3 s = transform.lossyScale;
             r = Math.Abs(radius) * MaxAbs(s.x, s.z);
             float half = Math.Max(Math.Abs(height * s.y) * 0.5f, r);
-            Vector3 c = position + (transform.TransformPoint(center) - transform.position);
-            Vector3 along = Vector3.up * (half - r);
-            bottom = c - along;
-            top = c + along;
+            offset = transform.TransformPoint(center) - transform.position;
+            along = Vector3.up * (half - r);
         }
+
+        // The capsule during a Move, measured once at its start.
+        Vector3 _offset, _along;
+        float _r;
+
+        Vector3 Bottom(Vector3 pos) => pos + _offset - _along;
+        Vector3 Top(Vector3 pos) => pos + _offset + _along;
 
         internal override PhysShape WorldShape()
         {
-            Capsule(transform.position, out Vector3 bottom, out Vector3 top, out float r);
-            return PhysShape.Capsule(bottom, top, r);
+            Capsule(out Vector3 offset, out Vector3 along, out float r);
+            Vector3 c = transform.position + offset;
+            return PhysShape.Capsule(c - along, c + along, r);
         }
 
         public CollisionFlags Move(Vector3 motion)
@@ -67,9 +74,9 @@ namespace UnityEngine
             Vector3 start = transform.position;
             // Colliders near the path that the capsule can touch; its own collider and those below
             // it in the hierarchy are not obstacles.
-            Capsule(start, out Vector3 bottom, out Vector3 top, out float r);
-            Physics.GatherNear(this, c => c.transform.IsChildOf(transform), bottom, top, motion,
-                r + ContactGap + Math.Max(stepOffset, 0f) + 0.05f);
+            Capsule(out _offset, out _along, out _r);
+            Physics.GatherNear(this, c => c.transform.IsChildOf(transform), Bottom(start), Top(start), motion,
+                _r + ContactGap + Math.Max(stepOffset, 0f) + 0.05f);
             Vector3 pos = start;
             CollisionFlags flags = CollisionFlags.None;
             Vector3 horizontal = new Vector3(motion.x, 0f, motion.z);
@@ -110,8 +117,7 @@ namespace UnityEngine
                 float length = move.magnitude;
                 if (length < 1e-6f) return;
                 Vector3 dir = move / length;
-                Capsule(pos, out Vector3 bottom, out Vector3 top, out float r);
-                if (Physics.NearestHit(bottom, top, r + ContactGap, dir, length, out float t, out Vector3 normal, out Vector3 point) < 0)
+                if (Physics.NearestHit(Bottom(pos), Top(pos), _r + ContactGap, dir, length, out float t, out Vector3 normal, out Vector3 point) < 0)
                 {
                     pos += move;
                     return;
@@ -140,9 +146,8 @@ namespace UnityEngine
 
         CollisionFlags Classify(Vector3 pos, Vector3 point)
         {
-            Capsule(pos, out Vector3 bottom, out Vector3 top, out _);
-            if (point.y < bottom.y - 1e-4f) return CollisionFlags.Below;
-            if (point.y > top.y + 1e-4f) return CollisionFlags.Above;
+            if (point.y < Bottom(pos).y - 1e-4f) return CollisionFlags.Below;
+            if (point.y > Top(pos).y + 1e-4f) return CollisionFlags.Above;
             return CollisionFlags.Sides;
         }
 
@@ -155,8 +160,7 @@ namespace UnityEngine
                 bool moved = false;
                 for (int i = 0; i < Physics.NearShapes.Count; i++)
                 {
-                    Capsule(pos, out Vector3 bottom, out Vector3 top, out float r);
-                    if (!PhysMath.Penetration(bottom, top, r, Physics.NearShapes[i], out Vector3 dir, out float depth)) continue;
+                    if (!PhysMath.Penetration(Bottom(pos), Top(pos), _r, Physics.NearShapes[i], out Vector3 dir, out float depth)) continue;
                     pos += dir * (depth + ContactGap);
                     moved = true;
                     if (dir.y >= walkable) flags |= CollisionFlags.Below;

@@ -22,17 +22,6 @@ namespace UnityEngine
         public float distance { get; set; }
         public Collider collider => m_Collider;
         public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
-
-        // The transform of the rigidbody hit, else of the collider.
-        public Transform transform
-        {
-            get
-            {
-                Rigidbody body = rigidbody;
-                if (body != null) return body.transform;
-                return m_Collider != null ? m_Collider.transform : null;
-            }
-        }
     }
 
     public static class Physics
@@ -86,19 +75,11 @@ namespace UnityEngine
         {
         }
 
-        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
+        public static void IgnoreCollision(Collider collider1, Collider collider2)
         {
             if (collider1 == null || collider2 == null) return;
-            if (ignore)
-            {
-                PairSet(collider1).Add(collider2);
-                PairSet(collider2).Add(collider1);
-            }
-            else
-            {
-                if (IgnoredPairs.TryGetValue(collider1, out HashSet<Collider> a)) a.Remove(collider2);
-                if (IgnoredPairs.TryGetValue(collider2, out HashSet<Collider> b)) b.Remove(collider1);
-            }
+            PairSet(collider1).Add(collider2);
+            PairSet(collider2).Add(collider1);
         }
 
         static HashSet<Collider> PairSet(Collider c)

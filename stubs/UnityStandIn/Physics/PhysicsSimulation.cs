@@ -137,21 +137,12 @@ namespace UnityEngine
 
         static void Simulate(Rigidbody body, float dt)
         {
-            Vector3 v = body.linearVelocity + body.PendingVelocity + body.PendingAcceleration * dt;
+            Vector3 v = body.linearVelocity + body.PendingVelocity;
             if (body.useGravity) v += Physics.gravity * dt;
-            Vector3 w = body.angularVelocity + body.PendingAngularVelocity + body.PendingAngularAcceleration * dt;
-            body.PendingVelocity = body.PendingAcceleration = Vector3.zero;
-            body.PendingAngularVelocity = body.PendingAngularAcceleration = Vector3.zero;
-            if (body.linearDamping > 0f) v *= 1f / (1f + dt * body.linearDamping);
+            Vector3 w = body.angularVelocity + body.PendingAngularVelocity;
+            body.PendingVelocity = body.PendingAngularVelocity = Vector3.zero;
             if (body.angularDamping > 0f) w *= 1f / (1f + dt * body.angularDamping);
             if (w.magnitude > MaxAngularSpeed) w = w.normalized * MaxAngularSpeed;
-            RigidbodyConstraints k = body.constraints;
-            if ((k & RigidbodyConstraints.FreezePositionX) != 0) v.x = 0f;
-            if ((k & RigidbodyConstraints.FreezePositionY) != 0) v.y = 0f;
-            if ((k & RigidbodyConstraints.FreezePositionZ) != 0) v.z = 0f;
-            if ((k & RigidbodyConstraints.FreezeRotationX) != 0) w.x = 0f;
-            if ((k & RigidbodyConstraints.FreezeRotationY) != 0) w.y = 0f;
-            if ((k & RigidbodyConstraints.FreezeRotationZ) != 0) w.z = 0f;
 
             Transform tr = body.transform;
             Vector3 start = tr.position;
@@ -194,9 +185,6 @@ namespace UnityEngine
                     v = Respond(body, own, Physics.Near[i], v, dir, PhysMath.ClosestPoint(Physics.NearShapes[i], a0 + off));
                 }
             }
-            if ((k & RigidbodyConstraints.FreezePositionX) != 0) pos.x = start.x;
-            if ((k & RigidbodyConstraints.FreezePositionY) != 0) pos.y = start.y;
-            if ((k & RigidbodyConstraints.FreezePositionZ) != 0) pos.z = start.z;
             Quaternion rotation = tr.rotation;
             float angle = w.magnitude * dt;
             if (angle > 1e-7f) rotation = Quaternion.AngleAxis(angle * Mathf.Rad2Deg, w.normalized) * rotation;

@@ -6,25 +6,8 @@ namespace UnityEngine
 {
     public enum ForceMode
     {
-        Force = 0,
         Impulse = 1,
-        VelocityChange = 2,
-        Acceleration = 5
-    }
-
-    [Flags]
-    public enum RigidbodyConstraints
-    {
-        None = 0,
-        FreezePositionX = 2,
-        FreezePositionY = 4,
-        FreezePositionZ = 8,
-        FreezeRotationX = 16,
-        FreezeRotationY = 32,
-        FreezeRotationZ = 64,
-        FreezePosition = 14,
-        FreezeRotation = 112,
-        FreezeAll = 126
+        VelocityChange = 2
     }
 
     public enum CollisionDetectionMode
@@ -40,9 +23,7 @@ namespace UnityEngine
         [field: SerializeField] public float mass { get; set; } = 1f;
         [field: SerializeField] public bool useGravity { get; set; } = true;
         [field: SerializeField] public bool isKinematic { get; set; }
-        [field: SerializeField] public float linearDamping { get; set; }
         [field: SerializeField] public float angularDamping { get; set; } = 0.05f;
-        [field: SerializeField] public RigidbodyConstraints constraints { get; set; }
         [field: SerializeField] public CollisionDetectionMode collisionDetectionMode { get; set; }
 
         public Vector3 linearVelocity { get; set; }
@@ -50,40 +31,28 @@ namespace UnityEngine
 
         // Changes waiting for the next fixed step, as in Unity.
         internal Vector3 PendingVelocity;
-        internal Vector3 PendingAcceleration;
         internal Vector3 PendingAngularVelocity;
-        internal Vector3 PendingAngularAcceleration;
 
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
+        public void AddForce(Vector3 force, ForceMode mode)
         {
-            float m = Math.Max(mass, 1e-6f);
-            switch (mode)
-            {
-                case ForceMode.Force: PendingAcceleration += force / m; break;
-                case ForceMode.Acceleration: PendingAcceleration += force; break;
-                case ForceMode.Impulse: PendingVelocity += force / m; break;
-                default: PendingVelocity += force; break;
-            }
+            PendingVelocity += mode == ForceMode.Impulse ? force / Math.Max(mass, 1e-6f) : force;
         }
 
         // The force also turns the body when applied away from its centre.
-        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force)
+        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode)
         {
             AddForce(force, mode);
             Vector3 torque = Vector3.Cross(position - WorldCenter(), force);
             // Inertia of a solid sphere the size of the body.
             float r = Math.Max(Size(), 0.05f);
-            float inertia = 0.4f * r * r * (mode == ForceMode.Force || mode == ForceMode.Impulse ? Math.Max(mass, 1e-6f) : 1f);
-            if (mode == ForceMode.Force || mode == ForceMode.Acceleration)
-                PendingAngularAcceleration += torque / inertia;
-            else
-                PendingAngularVelocity += torque / inertia;
+            float inertia = 0.4f * r * r * (mode == ForceMode.Impulse ? Math.Max(mass, 1e-6f) : 1f);
+            PendingAngularVelocity += torque / inertia;
         }
 
         // Pushes away from the explosion, weaker with distance (nothing beyond the radius); the
         // upwards modifier moves the explosion centre down to lift the body.
         public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius,
-            float upwardsModifier = 0f, ForceMode mode = ForceMode.Force)
+            float upwardsModifier, ForceMode mode)
         {
             Collider shape = PhysicsSimulation.MoverCollider(this);
             Vector3 center = WorldCenter();
@@ -134,16 +103,14 @@ namespace UnityEngine
         internal ContactPoint[] m_Contacts;
 
         public Collider collider => m_Collider;
-        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
-        public GameObject gameObject => m_Collider != null ? m_Collider.gameObject : null;
 
+        // The transform of the body hit, else of the collider.
         public Transform transform
         {
             get
             {
-                Rigidbody body = rigidbody;
-                if (body != null) return body.transform;
-                return m_Collider != null ? m_Collider.transform : null;
+                Rigidbody body = m_Collider.attachedRigidbody;
+                return body != null ? body.transform : m_Collider.transform;
             }
         }
 
