@@ -72,7 +72,8 @@ namespace UnityEngine
             }
         }
 
-        static string FilePath => Path.Combine(Application.persistentDataPath, FileName);
+        // The folder is created by the first write, not by every read.
+        static string FilePath => Path.Combine(EngineLoop.PersistentDataPath, FileName);
 
         // The values of the current persistentDataPath; read again when that path changes.
         static Dictionary<string, object> Values()
@@ -116,7 +117,6 @@ namespace UnityEngine
         static void Write()
         {
             string path = FilePath;
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
             using (var stream = new MemoryStream())
             {
                 using (var w = new Utf8JsonWriter(stream, new JsonWriterOptions { Indented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }))
@@ -136,12 +136,9 @@ namespace UnityEngine
                     }
                     w.WriteEndObject();
                 }
-                // Write beside and move over, so a crash never leaves half a file; the lock file
-                // keeps another game of this machine from writing at the same time.
-                string temp = path + "." + Environment.ProcessId + ".tmp";
+                // The lock file keeps another game of this machine from writing at the same time.
                 using var held = Unity.Services.StandIn.ServiceStore.LockFile(path);
-                File.WriteAllBytes(temp, stream.ToArray());
-                File.Move(temp, path, true);
+                Unity.Services.StandIn.ServiceStore.Write(path, stream.ToArray());
             }
         }
     }

@@ -32,7 +32,7 @@ namespace Unity.Services.Authentication
 
     public class AuthenticationException : RequestFailedException
     {
-        public AuthenticationException(int errorCode, string message) : base(errorCode, message)
+        public AuthenticationException(string message) : base(message)
         {
         }
     }
@@ -78,12 +78,6 @@ namespace Unity.Services.Authentication
 
     internal sealed class AuthenticationServiceInstance : IAuthenticationService
     {
-        // The stand-in's own error codes.
-        const int InvalidState = 1;
-        const int InvalidParameters = 2;
-        const int UsernameExists = 3;
-        const int WrongCredentials = 4;
-
         string _playerId;
 
         public bool IsSignedIn => _playerId != null;
@@ -148,8 +142,7 @@ namespace Unity.Services.Authentication
                     string.Equals(p.Value.username, username, StringComparison.OrdinalIgnoreCase));
                 if (found.Value == null || password == null
                     || ServiceStore.HashPassword(found.Value.salt, password) != found.Value.hash)
-                    throw new AuthenticationException(WrongCredentials,
-                        "WRONG_USERNAME_PASSWORD: Invalid username or password.");
+                    throw new AuthenticationException("WRONG_USERNAME_PASSWORD: Invalid username or password.");
                 book.sessions[UnityServices.Profile] = found.Key;
                 return found.Key;
             });
@@ -164,8 +157,7 @@ namespace Unity.Services.Authentication
             {
                 var record = book.players[_playerId];
                 if (record.username != null)
-                    throw new AuthenticationException(InvalidState,
-                        "Invalid state for this operation. The player already has a username and password.");
+                    throw new AuthenticationException("Invalid state for this operation. The player already has a username and password.");
                 RequireFreeUsername(book, username);
                 SetPassword(record, username, password);
                 return record;
@@ -194,8 +186,7 @@ namespace Unity.Services.Authentication
         {
             RequireSignedIn();
             if (string.IsNullOrEmpty(playerName) || playerName.Length > 50 || playerName.Any(char.IsWhiteSpace))
-                throw new AuthenticationException(InvalidParameters,
-                    "Invalid player name: it must have 1 to 50 characters and no whitespace.");
+                throw new AuthenticationException("Invalid player name: it must have 1 to 50 characters and no whitespace.");
             return ServiceStore.UpdateAccounts(book =>
             {
                 var record = book.players[_playerId];
@@ -233,15 +224,13 @@ namespace Unity.Services.Authentication
         void RequireSignedIn()
         {
             if (_playerId == null)
-                throw new AuthenticationException(InvalidState,
-                    "Invalid state for this operation. The player is not signed in.");
+                throw new AuthenticationException("Invalid state for this operation. The player is not signed in.");
         }
 
         void RequireSignedOut()
         {
             if (_playerId != null)
-                throw new AuthenticationException(InvalidState,
-                    "Invalid state for this operation. The player is already signed in.");
+                throw new AuthenticationException("Invalid state for this operation. The player is already signed in.");
         }
 
         // Rules as the game states them: user 3-20 of letters, digits and .-@_; password 8-30
@@ -250,20 +239,18 @@ namespace Unity.Services.Authentication
         {
             if (username == null || username.Length < 3 || username.Length > 20
                 || !username.All(c => char.IsAsciiLetterOrDigit(c) || c == '.' || c == '-' || c == '@' || c == '_'))
-                throw new AuthenticationException(InvalidParameters,
-                    "Invalid username: it must have 3 to 20 characters, only letters, digits and . - @ _");
+                throw new AuthenticationException("Invalid username: it must have 3 to 20 characters, only letters, digits and . - @ _");
             if (password == null || password.Length < 8 || password.Length > 30
                 || !password.Any(char.IsUpper) || !password.Any(char.IsLower)
                 || !password.Any(char.IsDigit) || password.All(char.IsLetterOrDigit))
-                throw new AuthenticationException(InvalidParameters,
-                    "Invalid password: it must have 8 to 30 characters with at least one uppercase letter, "
+                throw new AuthenticationException("Invalid password: it must have 8 to 30 characters with at least one uppercase letter, "
                     + "one lowercase letter, one digit and one symbol.");
         }
 
         static void RequireFreeUsername(AccountBook book, string username)
         {
             if (book.players.Values.Any(p => string.Equals(p.username, username, StringComparison.OrdinalIgnoreCase)))
-                throw new AuthenticationException(UsernameExists, "Username already exists.");
+                throw new AuthenticationException("Username already exists.");
         }
 
         static string NewPlayer(AccountBook book, string username, string password)

@@ -9,7 +9,7 @@ namespace Unity.Services.CloudCode
 {
     public class CloudCodeException : RequestFailedException
     {
-        public CloudCodeException(int errorCode, string message) : base(errorCode, message)
+        public CloudCodeException(string message) : base(message)
         {
         }
     }
@@ -27,9 +27,7 @@ namespace Unity.Services.CloudCode
 
     internal sealed class CloudCodeServiceInstance : ICloudCodeService
     {
-        const int ScriptNotFound = 1;
-
-        static CloudCodeException NotDeployed(string function) => new CloudCodeException(ScriptNotFound,
+        static CloudCodeException NotDeployed(string function) => new CloudCodeException(
             $"Cloud Code script '{function}' is not available: no Cloud Code scripts are deployed on this machine.");
 
         public Task<TResult> CallEndpointAsync<TResult>(string function, Dictionary<string, object> args = null) =>

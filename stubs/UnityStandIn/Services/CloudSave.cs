@@ -111,13 +111,6 @@ namespace Unity.Services.CloudSave
     public static class CloudSaveService
     {
         public static ICloudSaveService Instance { get; } = new CloudSaveServiceInstance();
-
-        // Test hook: what a server script would write into the protected access class.
-        internal static void WriteProtected(string playerId, string key, object value)
-        {
-            ServiceStore.UpdatePlayerData(playerId,
-                record => record.protectedData[key] = JsonSerializer.Serialize(value, ServiceStore.Json));
-        }
     }
 
     internal sealed class CloudSaveServiceInstance : ICloudSaveService, IDataService, IPlayerDataService
@@ -128,13 +121,8 @@ namespace Unity.Services.CloudSave
 
         // Each call reads the player id at once, so a sign-out right after the call does not
         // change whose data it touches.
-        static string SignedInPlayer()
-        {
-            var id = Unity.Services.Authentication.AuthenticationService.CurrentPlayerId;
-            if (id == null)
-                throw new RequestFailedException(1, "Cloud Save: the player is not signed in.");
-            return id;
-        }
+        static string SignedInPlayer() => Unity.Services.Authentication.AuthenticationService.CurrentPlayerId
+            ?? throw new RequestFailedException("Cloud Save: the player is not signed in.");
 
         static Dictionary<string, string> Items(string playerId, ReadAccessClassOptions access)
         {

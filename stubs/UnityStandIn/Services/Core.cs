@@ -10,7 +10,6 @@ namespace Unity.Services.Core
     public enum ServicesInitializationState
     {
         Uninitialized,
-        Initializing,
         Initialized,
     }
 
@@ -22,11 +21,8 @@ namespace Unity.Services.Core
 
     public class RequestFailedException : Exception
     {
-        public int ErrorCode { get; }
-
-        public RequestFailedException(int errorCode, string message) : base(message)
+        public RequestFailedException(string message) : base(message)
         {
-            ErrorCode = errorCode;
         }
     }
 
@@ -39,7 +35,6 @@ namespace Unity.Services.Core
 
         public static Task InitializeAsync(InitializationOptions options = null)
         {
-            State = ServicesInitializationState.Initializing;
             Profile = string.IsNullOrEmpty(options?.Profile) ? "default" : options.Profile;
             State = ServicesInitializationState.Initialized;
             return Task.CompletedTask;

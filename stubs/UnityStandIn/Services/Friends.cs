@@ -86,7 +86,7 @@ namespace Unity.Services.Friends.Exceptions
 {
     public class FriendsServiceException : Unity.Services.Core.RequestFailedException
     {
-        public FriendsServiceException(int errorCode, string message) : base(errorCode, message)
+        public FriendsServiceException(string message) : base(message)
         {
         }
     }
@@ -119,10 +119,6 @@ namespace Unity.Services.Friends
 
         public static IFriendsService Instance => Service;
 
-        // Test hook: deliver what is waiting for the signed-in player now, without waiting for the
-        // next poll of the player loop.
-        internal static void PollNow() => Service.PollNow();
-
         internal static void Poll() => Service.PollIfDue();
 
         internal static void ResetState() => Service.Reset();
@@ -134,11 +130,6 @@ namespace Unity.Services.Friends
 
     internal sealed class FriendsServiceInstance : IFriendsService
     {
-        // The stand-in's own error codes.
-        const int NotSignedIn = 1;
-        const int InvalidParameters = 2;
-        const int NotFound = 3;
-
         const long PollIntervalMs = 500;
 
         sealed class RelationshipEvent : IRelationshipAddedEvent, IRelationshipDeletedEvent
@@ -237,10 +228,8 @@ namespace Unity.Services.Friends
 
         public Task InitializeAsync() => ServiceStore.Done(() =>
         {
-            var id = Unity.Services.Authentication.AuthenticationService.CurrentPlayerId;
-            if (id == null)
-                throw new FriendsServiceException(NotSignedIn, "Friends: the player is not signed in.");
-            _playerId = id;
+            _playerId = Unity.Services.Authentication.AuthenticationService.CurrentPlayerId
+                ?? throw new FriendsServiceException("Friends: the player is not signed in.");
             TakeSnapshot();
             _onQuit.Dispose();
             _onQuit = UnityEngine.Application.exitCancellationToken.Register(() =>
@@ -265,7 +254,7 @@ namespace Unity.Services.Friends
             var target = ServiceStore.ReadAccounts().players
                 .FirstOrDefault(p => string.Equals(p.Value.FullName, wanted, StringComparison.OrdinalIgnoreCase)).Key;
             if (target == null)
-                throw new FriendsServiceException(NotFound, $"No player with the name '{wanted}' was found.");
+                throw new FriendsServiceException($"No player with the name '{wanted}' was found.");
             return Add(me, target);
         });
 
@@ -275,10 +264,10 @@ namespace Unity.Services.Friends
         Relationship Add(string me, string other)
         {
             if (other == me)
-                throw new FriendsServiceException(InvalidParameters, "A player cannot add themselves as a friend.");
+                throw new FriendsServiceException("A player cannot add themselves as a friend.");
             var accounts = ServiceStore.ReadAccounts();
             if (other == null || !accounts.players.TryGetValue(other, out var account))
-                throw new FriendsServiceException(NotFound, $"No player with the id '{other}' was found.");
+                throw new FriendsServiceException($"No player with the id '{other}' was found.");
             var record = ServiceStore.UpdateSocial(book =>
             {
                 var existing = book.relations.FirstOrDefault(r =>
@@ -311,7 +300,7 @@ namespace Unity.Services.Friends
             var me = Me;
             var removed = ServiceStore.UpdateSocial(book => book.relations.RemoveAll(r => match(me, r)));
             if (removed == 0)
-                throw new FriendsServiceException(NotFound, $"No {what} with the member '{memberId}' was found.");
+                throw new FriendsServiceException($"No {what} with the member '{memberId}' was found.");
             TakeSnapshot();
         });
 
@@ -320,7 +309,7 @@ namespace Unity.Services.Friends
         {
             var me = Me;
             if (memberId == null || !ServiceStore.ReadAccounts().players.ContainsKey(memberId))
-                throw new FriendsServiceException(NotFound, $"No player with the id '{memberId}' was found.");
+                throw new FriendsServiceException($"No player with the id '{memberId}' was found.");
             var json = JsonSerializer.Serialize(message, ServiceStore.Json);
             ServiceStore.UpdateSocial(book =>
             {

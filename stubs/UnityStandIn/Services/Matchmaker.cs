@@ -95,7 +95,7 @@ namespace Unity.Services.Matchmaker
             ServiceStore.Done(() =>
             {
                 if (players == null || players.Count == 0)
-                    throw new Unity.Services.Core.RequestFailedException(2, "Matchmaker: a ticket needs at least one player.");
+                    throw new Unity.Services.Core.RequestFailedException("Matchmaker: a ticket needs at least one player.");
                 var id = Guid.NewGuid().ToString();
                 lock (_tickets)
                     _tickets[id] = new Ticket { CreatedMs = _clock.ElapsedMilliseconds, MatchId = Guid.NewGuid().ToString() };
@@ -108,7 +108,7 @@ namespace Unity.Services.Matchmaker
                 Ticket ticket;
                 lock (_tickets) _tickets.TryGetValue(ticketId ?? "", out ticket);
                 if (ticket == null)
-                    throw new Unity.Services.Core.RequestFailedException(3, $"Matchmaker: no ticket with the id '{ticketId}'.");
+                    throw new Unity.Services.Core.RequestFailedException($"Matchmaker: no ticket with the id '{ticketId}'.");
                 bool found = _clock.ElapsedMilliseconds - ticket.CreatedMs >= (long)MatchmakerService.SearchTime.TotalMilliseconds;
                 return new TicketStatusResponse(new MatchIdAssignment
                 {

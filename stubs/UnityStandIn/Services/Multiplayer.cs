@@ -107,8 +107,6 @@ namespace Unity.Services.Multiplayer
         string Name { get; }
         string Host { get; }
         bool IsHost { get; }
-        int MaxPlayers { get; }
-        int PlayerCount { get; }
         IReadOnlyList<IReadOnlyPlayer> Players { get; }
         IReadOnlyDictionary<string, SessionProperty> Properties { get; }
         event Action Changed;
@@ -179,8 +177,6 @@ namespace Unity.Services.Multiplayer
         public string Name => Seen.name;
         public string Host => Seen.host;
         public bool IsHost => !Left && Seen.host == PlayerId;
-        public int MaxPlayers => Seen.maxPlayers;
-        public int PlayerCount => Seen.players.Count;
         public IReadOnlyList<IReadOnlyPlayer> Players => Seen.players.Cast<IReadOnlyPlayer>().ToList();
         public IReadOnlyDictionary<string, SessionProperty> Properties =>
             new Dictionary<string, SessionProperty>(Seen.properties);
@@ -235,13 +231,8 @@ namespace Unity.Services.Multiplayer
 
         internal void Reset() => _handles.Clear();
 
-        static string SignedInPlayer()
-        {
-            var id = Unity.Services.Authentication.AuthenticationService.CurrentPlayerId;
-            if (id == null)
-                throw new SessionException("The player is not signed in.", SessionError.Unknown);
-            return id;
-        }
+        static string SignedInPlayer() => Unity.Services.Authentication.AuthenticationService.CurrentPlayerId
+            ?? throw new SessionException("The player is not signed in.", SessionError.Unknown);
 
         public Task<ISession> CreateSessionAsync(SessionOptions sessionOptions, CancellationToken cancellationToken = default) =>
             ServiceStore.Done(() =>

@@ -21,9 +21,7 @@ namespace Unity.Services.RemoteConfig
 
         internal void Fetch()
         {
-            string file = Path.Combine(UnityEngine.Application.persistentDataPath, "UnityServices", "remote-config.json");
-            _values = (File.Exists(file) ? JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(file)) : null)
-                ?? new Dictionary<string, JsonElement>();
+            _values = ServiceStore.Read<Dictionary<string, JsonElement>>(Path.Combine(ServiceStore.Root, "remote-config.json"));
         }
 
         public string GetJson(string key, string defaultValue = "{}") =>

@@ -94,14 +94,14 @@ namespace Unity.Services.StandIn
         static readonly object Gate = new object();
 
         // Resolved at each use: tests may move persistentDataPath between runs.
-        static string Root => Path.Combine(UnityEngine.Application.persistentDataPath, "UnityServices");
+        internal static string Root => Path.Combine(UnityEngine.Application.persistentDataPath, "UnityServices");
 
         static string AccountsFile => Path.Combine(Root, "accounts.json");
         static string SocialFile => Path.Combine(Root, "social.json");
         static string SessionsFile => Path.Combine(Root, "sessions.json");
         static string PlayerFile(string playerId) => Path.Combine(Root, "players", playerId + ".json");
 
-        static T Read<T>(string path) where T : new()
+        internal static T Read<T>(string path) where T : new()
         {
             if (!File.Exists(path))
                 return new T();
@@ -111,12 +111,12 @@ namespace Unity.Services.StandIn
             return JsonSerializer.Deserialize<T>(text, Json) ?? new T();
         }
 
-        static void Write<T>(string path, T value)
+        // Writes beside the file and moves over it, so a reader never sees half a file.
+        internal static void Write(string path, byte[] bytes)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            // Write beside the file and move over it, so a reader never sees half a file.
             var temp = path + "." + Environment.ProcessId + ".tmp";
-            File.WriteAllText(temp, JsonSerializer.Serialize(value, Json));
+            File.WriteAllBytes(temp, bytes);
             File.Move(temp, path, true);
         }
 
@@ -168,7 +168,7 @@ namespace Unity.Services.StandIn
                 using var held = LockFile(file);
                 var book = Read<TBook>(file);
                 var result = change(book);
-                Write(file, book);
+                Write(file, JsonSerializer.SerializeToUtf8Bytes(book, Json));
                 return result;
             }
         }
