@@ -16,12 +16,18 @@ namespace Nightfall.Start
 
         public static int Main()
         {
-            EngineLoop.Version = Version;
-            SceneTable.RegisterAll();
-            EngineLoop.Boot(SceneNames.MainMenu, typeof(MainMenuController).Assembly);
+            Boot();
             var console = new ConsoleFrontEnd(System.Console.In, System.Console.Out);
             EngineLoop.RunRealtime(console.PerFrame);
             return 0;
+        }
+
+        /// <summary>The version, the scene table, the hooks and the first scene.</summary>
+        public static void Boot()
+        {
+            EngineLoop.Version = Version;
+            SceneTable.RegisterAll();
+            EngineLoop.Boot(SceneNames.MainMenu, typeof(MainMenuController).Assembly);
         }
     }
 }

@@ -29,26 +29,12 @@ namespace Nightfall.Tests
             EngineLoop.Boot("Empty", typeof(Nightfall.Game.Teams).Assembly);
         }
 
-        // A restart of the program: every object and in-memory state goes, the files stay.
-        protected void Restart()
-        {
-            EngineLoop.Reset();
-            EngineLoop.PersistentDataPath = DataDir;
-            Boot();
-        }
-
         // Lets the game run frames until the task is done, as the player loop would.
         protected static void Await(System.Threading.Tasks.Task task, float seconds = 10f)
         {
             for (float t = 0f; !task.IsCompleted && t < seconds; t += 1f / 60f) EngineLoop.Step(1f / 60f);
             Assert.True(task.IsCompleted, "task did not finish");
             task.GetAwaiter().GetResult();
-        }
-
-        protected static T Await<T>(System.Threading.Tasks.Task<T> task, float seconds = 10f)
-        {
-            Await((System.Threading.Tasks.Task)task, seconds);
-            return task.Result;
         }
 
         public virtual void Dispose()

@@ -1,6 +1,10 @@
+using System;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using Nightfall.Networking;
 using Nightfall.Start;
-using Nightfall.Start.Scenes;
-using Nightfall.UI;
+using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 
@@ -9,12 +13,10 @@ namespace Nightfall.Tests
     // The game as the start runs it, driven through the console front-end's commands.
     public abstract class GameTest : EngineTest
     {
-        // Program.Main without the real-time loop: version, scene table, hooks, first scene.
+        // Program.Main without the real-time loop.
         protected void StartGame()
         {
-            EngineLoop.Version = Program.Version;
-            SceneTable.RegisterAll();
-            EngineLoop.Boot(SceneNames.MainMenu, typeof(MainMenuController).Assembly);
+            Program.Boot();
             EngineLoop.RunFrames(2);
         }
 
@@ -59,6 +61,27 @@ namespace Nightfall.Tests
             }
             Assert.Fail("screen never showed '" + text + "':\n" + Screen());
             return null;
+        }
+
+        // For what the stand-ins do in real time: frames run until the condition holds.
+        protected static void WaitForReal(Func<bool> done, float seconds = 10f)
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (!done())
+            {
+                Assert.True(clock.Elapsed.TotalSeconds < seconds, "timed out:\n" + Screen());
+                Thread.Sleep(10);
+                EngineLoop.RunFrames(1);
+            }
+        }
+
+        // A remote player of this version as the host's server sees it, put on a team by the match.
+        protected static PlayerNetwork ConnectRemotePlayer()
+        {
+            ulong id = NetworkManager.Singleton.ConnectFakeClient(Encoding.UTF8.GetBytes(Application.version), out string reason);
+            Assert.Null(reason);
+            EngineLoop.RunFrames(3);
+            return PlayerNetwork.All.Single(p => p.OwnerClientId == id);
         }
 
         // Start screen, any key, then a guest sign-in: the main menu as a new player sees it.

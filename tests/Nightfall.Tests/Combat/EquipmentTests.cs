@@ -4,7 +4,6 @@ using Nightfall.Equipment;
 using Nightfall.Networking;
 using Nightfall.Player;
 using Nightfall.UI;
-using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -123,9 +122,7 @@ namespace Nightfall.Tests.Combat
             Assert.True(claymore.Armed.Value);
             Assert.Equal(0, eq.LethalCount.Value);
             // An enemy stepping in front sets it off.
-            ulong id = NetworkManager.Singleton.ConnectFakeClient(System.Text.Encoding.UTF8.GetBytes(Application.version));
-            Wait(0.2f);
-            PlayerNetwork enemy = PlayerNetwork.All.Find(p => p.OwnerClientId == id);
+            PlayerNetwork enemy = ConnectRemotePlayer();
             enemy.GetComponent<PlayerMotor>().Teleport(new Vector3(-20f, 0f, -40f), Quaternion.identity);
             Wait(0.1f);
             Assert.True(claymore.Detonated);

@@ -3,7 +3,6 @@ using Nightfall.Equipment;
 using Nightfall.Networking;
 using Nightfall.Player;
 using Nightfall.Weapons;
-using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 
@@ -90,12 +89,8 @@ namespace Nightfall.Tests.Combat
         {
             EnterRange(2);
             Progression.Profile.xp = Progression.XpToNext(2) - 100;
-            byte[] version = System.Text.Encoding.UTF8.GetBytes(Application.version);
-            ulong id = NetworkManager.Singleton.ConnectFakeClient(version);
-            ulong mateId = NetworkManager.Singleton.ConnectFakeClient(version);
-            Wait(0.2f);
-            PlayerNetwork enemy = PlayerNetwork.All.Find(p => p.OwnerClientId == id);
-            PlayerNetwork mate = PlayerNetwork.All.Find(p => p.OwnerClientId == mateId);
+            PlayerNetwork enemy = ConnectRemotePlayer();
+            PlayerNetwork mate = ConnectRemotePlayer();
             Assert.Equal(1, enemy.Team.Value);
             Assert.Equal(0, mate.Team.Value);
 

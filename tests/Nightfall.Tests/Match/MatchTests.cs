@@ -4,6 +4,7 @@ using Nightfall.Accounts;
 using Nightfall.Combat;
 using Nightfall.Game;
 using Nightfall.Networking;
+using Nightfall.Player;
 using Nightfall.Start;
 using Unity.Netcode;
 using UnityEngine;
@@ -41,21 +42,22 @@ namespace Nightfall.Tests.Match
                 WaitFor("LOKALES SPIEL");
             }
             if (mode != null) Vote(Enumerable.Range(0, 3).First(i => LobbyState.Instance.OptionMode(i) == mode));
-            string map = LobbyState.Instance.OptionMap(LobbyState.Instance.LeadingOption).sceneName;
-            for (float t = 0f; ActiveScene != map; t += 0.1f)
-            {
-                Assert.True(t < 15f, "the voted map never loaded");
-                Wait(0.1f);
-            }
+            WaitForScene(LobbyState.Instance.OptionMap(LobbyState.Instance.LeadingOption).sceneName);
             Wait(0.5f);
         }
 
-        static void Teleport(PlayerNetwork player, Vector3 position)
+        // Lets the game run until the scene is the active one (at most the given seconds).
+        static void WaitForScene(string scene, float seconds = 15f)
         {
-            player.GetComponent<CharacterController>().enabled = false;
-            player.transform.position = position;
-            player.GetComponent<CharacterController>().enabled = true;
+            for (float t = 0f; ActiveScene != scene; t += 0.05f)
+            {
+                Assert.True(t < seconds, scene + " never loaded");
+                Wait(0.05f);
+            }
         }
+
+        static void Teleport(PlayerNetwork player, Vector3 position) =>
+            player.GetComponent<PlayerMotor>().Teleport(position, player.transform.rotation);
 
         static bool OnTeamSpawn(PlayerNetwork player) =>
             Object.FindObjectsByType<SpawnPoint>(FindObjectsSortMode.None).Any(s =>
@@ -68,15 +70,6 @@ namespace Nightfall.Tests.Match
         {
             LobbyState lobby = LobbyState.Instance;
             Do("click " + lobby.OptionMap(option).displayName + " " + MatchRules.Name(lobby.OptionMode(option)));
-        }
-
-        // A remote player as the host's server sees it: client 1, put on a team by the match.
-        static PlayerNetwork ConnectRemotePlayer()
-        {
-            NetworkManager.Singleton.ConnectFakeClient(Encoding.UTF8.GetBytes(Application.version), out string reason);
-            Assert.Null(reason);
-            EngineLoop.RunFrames(3);
-            return PlayerNetwork.All.Single(p => p.OwnerClientId == 1);
         }
 
         // A kill as the server deals it after a validated shot of the local player.
@@ -108,11 +101,7 @@ namespace Nightfall.Tests.Match
 
             var scenes = new System.Collections.Generic.List<string>();
             SceneManager.sceneLoaded += (scene, _) => scenes.Add(scene.name);
-            for (float t = 0f; ActiveScene != map; t += 0.05f)
-            {
-                Assert.True(t < 15f, "the voted map never loaded");
-                Wait(0.05f);
-            }
+            WaitForScene(map);
             Assert.Equal(new[] { SceneNames.Loading, map }, scenes);
             // The loading screen names the map, then fades out over it.
             Assert.Contains(voted.description + "\nBEREIT", Screen());
@@ -162,6 +151,8 @@ namespace Nightfall.Tests.Match
             Serialized.Set(Match, "killLimit", 1);
             Wait(Match.WarmupRemaining + 0.5f);
             PlayerNetwork enemy = ConnectRemotePlayer();
+            // Close by, a headshot kill without the longshot bonus: 150 XP.
+            Teleport(enemy, PlayerNetwork.Local.transform.position + Vector3.forward * 2f);
             Kill(enemy, PlayerNetwork.Local.gameObject);
 
             Assert.Equal(MatchState.Ended, Match.State.Value);
@@ -179,20 +170,8 @@ namespace Nightfall.Tests.Match
             Assert.Equal(MatchState.Warmup, Match.State.Value);
             Assert.Equal(0, Match.Score(0) + Match.Score(1));
             Assert.NotNull(PlayerNetwork.Local);
-        }
 
-        [Fact]
-        public void WonMatchGivesItsXpAndCountsShownOnTheProgressPageAfterRestart()
-        {
-            EnterMatch(GameMode.TeamDeathmatch);
-            Serialized.Set(Match, "killLimit", 1);
-            Wait(Match.WarmupRemaining + 0.5f);
-            PlayerNetwork enemy = ConnectRemotePlayer();
-            // Close by, a headshot kill without the longshot bonus: 150 XP.
-            Teleport(enemy, PlayerNetwork.Local.transform.position + Vector3.forward * 2f);
-            Kill(enemy, PlayerNetwork.Local.gameObject);
-            Wait(4f);
-
+            // The won match counts after a restart too.
             RestartToMenu();
             Do("click FORTSCHRITT");
             string page = Screen();
@@ -283,23 +262,16 @@ namespace Nightfall.Tests.Match
         }
 
         [Fact]
-        public void LeavingTheLobbyEndsTheSession()
-        {
-            HostLocal();
-            Do("click LOBBY VERLASSEN");
-            Assert.Contains("LOKAL HOSTEN", WaitFor("Lobby verlassen."));
-            Assert.False(NetworkManager.Singleton.IsListening);
-            Assert.DoesNotContain("LOKALES SPIEL", Screen());
-        }
-
-        [Fact]
         public void ANewLobbyStartsWithoutTheOldVote()
         {
             HostLocal();
             Vote(0);
             Assert.Contains("●", Screen());
+            // Leaving ends the session.
             Do("click LOBBY VERLASSEN");
-            WaitFor("LOKAL HOSTEN");
+            Assert.Contains("LOKAL HOSTEN", WaitFor("Lobby verlassen."));
+            Assert.False(NetworkManager.Singleton.IsListening);
+            Assert.DoesNotContain("LOKALES SPIEL", Screen());
             Do("click LOKAL HOSTEN");
             Assert.DoesNotContain("●", WaitFor("LOKALES SPIEL"));
             Assert.Equal(-1, LobbyState.Instance.LocalVote);
@@ -310,11 +282,7 @@ namespace Nightfall.Tests.Match
         {
             StartAsGuest();
             Do("click SCHIESSSTAND");
-            for (float t = 0f; ActiveScene != SceneNames.TestRange; t += 0.1f)
-            {
-                Assert.True(t < 10f, "the range never loaded");
-                Wait(0.1f);
-            }
+            WaitForScene(SceneNames.TestRange, 10f);
             Wait(1f);
             Assert.True(Match.Practice.Value);
             Assert.Equal(MatchState.Playing, Match.State.Value);

@@ -84,6 +84,7 @@ namespace Nightfall.Tests.Menu
             StartAsGuest();
             Progression.AddXp(19250); // level 12
             Do("click OPERATOR");
+            Do("click WOLF");
             Do("click OBSIDIAN");
             Do("click ONYX");
             // Glut opens at level 20.
@@ -98,24 +99,13 @@ namespace Nightfall.Tests.Menu
             Wait(4f);
 
             RestartToMenu();
+            // The menu figure wears the first faction's choice.
+            figure = Object.FindFirstObjectByType<MenuOperatorIdle>().GetComponentInChildren<OperatorAppearance>(true);
+            Assert.Equal("WOLF", figure.Definition.displayName);
             Do("click OPERATOR");
-            Assert.Contains("FALKE  ·  STANDARD", Screen());
+            Assert.Contains("WOLF  ·  STANDARD", Screen());
             Do("click OBSIDIAN");
             Assert.Contains("BASALT  ·  ASCHE", Screen());
-        }
-
-        [Fact]
-        public void MenuFigureWearsTheChosenOperatorAfterRestart()
-        {
-            StartAsGuest();
-            Do("click OPERATOR");
-            Do("click WOLF");
-            Wait(4f);
-
-            RestartToMenu();
-            OperatorAppearance figure = Object.FindFirstObjectByType<MenuOperatorIdle>()
-                .GetComponentInChildren<OperatorAppearance>(true);
-            Assert.Equal("WOLF", figure.Definition.displayName);
         }
     }
 }

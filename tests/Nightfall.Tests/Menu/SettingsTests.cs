@@ -28,11 +28,11 @@ namespace Nightfall.Tests.Menu
             ReopenSettings();
             Assert.False(GameSettings.VSync);
             Assert.Equal(0, QualitySettings.vSyncCount);
-            Assert.Contains("Wurfbahn anzeigen\nAUS", Screen().Replace("\r", ""));
-            Assert.Contains("Sichtfeld (FOV)\n90°", Screen().Replace("\r", ""));
+            Assert.Contains("Wurfbahn anzeigen\nAUS", Screen());
+            Assert.Contains("Sichtfeld (FOV)\n90°", Screen());
 
             Do("click STANDARD WIEDERHERSTELLEN");
-            Assert.Contains("Wurfbahn anzeigen\nAN", Screen().Replace("\r", ""));
+            Assert.Contains("Wurfbahn anzeigen\nAN", Screen());
             ReopenSettings();
             Assert.True(GameSettings.ShowTrajectory);
             Assert.Equal(1, QualitySettings.vSyncCount);
@@ -53,10 +53,10 @@ namespace Nightfall.Tests.Menu
 
             ReopenSettings();
             Do("click TASTENBELEGUNG");
-            Assert.Contains("Springen\nJ", Screen().Replace("\r", ""));
+            Assert.Contains("Springen\nJ", Screen());
             Do("click TASTEN ZURÜCKSETZEN");
             Assert.Contains("Standardbelegung wiederhergestellt.", Screen());
-            Assert.Contains("Springen\nSPACE", Screen().Replace("\r", ""));
+            Assert.Contains("Springen\nSPACE", Screen());
         }
 
         [Fact]

@@ -60,10 +60,8 @@ namespace Nightfall.Tests.Menu
             Wait(4f);
 
             // The next start resumes the session, with its progress: any key leads straight to the menu.
-            RestartGame();
-            Wait(1f);
-            Do("key space");
-            Assert.Contains("Angemeldet als alice", WaitFor("PRE-ALPHA 0.3"));
+            RestartToMenu();
+            Assert.Contains("Angemeldet als alice", Screen());
             Assert.DoesNotContain("ALS GAST SPIELEN", Screen());
             Assert.Equal(200, Progression.Xp);
         }

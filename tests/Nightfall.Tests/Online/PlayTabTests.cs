@@ -1,9 +1,7 @@
 using System;
-using System.Threading;
 using Nightfall.Networking;
 using Unity.Netcode;
 using Unity.Services.Multiplayer;
-using UnityEngine;
 using Xunit;
 
 namespace Nightfall.Tests.Online
@@ -91,18 +89,6 @@ namespace Nightfall.Tests.Online
             Do("click LOKAL HOSTEN");
             WaitFor("LOKALES SPIEL");
             Assert.True(NetworkManager.Singleton.IsHost);
-        }
-
-        // The stand-in's matchmaking waits in real time: frames run until the condition holds.
-        private static void WaitForReal(Func<bool> done, float seconds = 10f)
-        {
-            var clock = System.Diagnostics.Stopwatch.StartNew();
-            while (!done())
-            {
-                Assert.True(clock.Elapsed.TotalSeconds < seconds, "timed out:\n" + Screen());
-                Thread.Sleep(10);
-                EngineLoop.RunFrames(1);
-            }
         }
     }
 }

@@ -60,10 +60,7 @@ namespace Nightfall.Tests.Online
             // A friendship made through the services, removed through the sidebar.
             SignOut();
             SignIn("luchs");
-            Await(FriendsHub.AddByNameAsync(rabe));
-            SignOut();
-            SignIn("rabe");
-            Await(FriendsHub.AcceptAsync(FriendsHub.Incoming.Single().Member.Id));
+            BefriendRabe(rabe);
             Do("click FREUNDE");
             WaitFor("luchs  Offline");
             Do("click ✕");
@@ -74,17 +71,9 @@ namespace Nightfall.Tests.Online
         [Fact]
         public void PartyInviteReachesTheFriendWhoJoinsAndLeaves()
         {
-            StartGame();
-            Do("key space");
-            string luchs = SignUp("luchs");
-            SignOut();
-            string rabe = SignUp("rabe");
-            Await(FriendsHub.AddByNameAsync(luchs));
-            SignOut();
-            SignIn("luchs");
-            Await(FriendsHub.AcceptAsync(FriendsHub.Incoming.Single().Member.Id));
-            SignOut();
-            SignIn("rabe");
+            string rabe = RabeThenLuchs();
+            string luchs = AccountService.FullPlayerName;
+            BefriendRabe(rabe);
 
             // rabe invites through a free slot of the party page.
             Do("click Einladen");
@@ -135,7 +124,6 @@ namespace Nightfall.Tests.Online
             Assert.DoesNotContain("HINZUFÜGEN", party);
         }
 
-        // The account panel: sign-up with the test password; returns the new player's Name#1234.
         // Two accounts of this machine: rabe signs up and out, then luchs is signed in; returns rabe's Name#1234.
         private string RabeThenLuchs()
         {
@@ -147,6 +135,16 @@ namespace Nightfall.Tests.Online
             return rabe;
         }
 
+        // luchs, signed in, asks rabe through the services and rabe accepts: rabe is signed in after.
+        private void BefriendRabe(string rabe)
+        {
+            Await(FriendsHub.AddByNameAsync(rabe));
+            SignOut();
+            SignIn("rabe");
+            Await(FriendsHub.AcceptAsync(FriendsHub.Incoming.Single().Member.Id));
+        }
+
+        // The account panel: sign-up with the test password; returns the new player's Name#1234.
         private string SignUp(string user)
         {
             EnterAccount(user, "REGISTRIEREN");

@@ -2,9 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using Nightfall.Tests.Updater;
 using Nightfall.Updates;
 using UnityEngine;
 using Xunit;
@@ -15,15 +15,12 @@ namespace Nightfall.Tests.Online
     public class UpdatePopupTests : GameTest
     {
         private readonly HttpListener _server = new HttpListener();
+        private readonly string _prefix = "http://127.0.0.1:" + UpdaterTests.FreePort() + "/";
         private string _manifest;
 
         public UpdatePopupTests()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            _server.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            _server.Prefixes.Add(_prefix);
             _server.Start();
             new Thread(Serve) { IsBackground = true }.Start();
         }
@@ -55,24 +52,12 @@ namespace Nightfall.Tests.Online
         {
             _manifest = manifest;
             StartGame();
-            UpdateService.BaseUrl = Prefix();
+            UpdateService.BaseUrl = _prefix;
             Wait(2f);
             Do("key space");
             Do("click ALS GAST SPIELEN");
-            var clock = Stopwatch.StartNew();
-            while (!Screen().Contains(kicker))
-            {
-                Assert.True(clock.Elapsed.TotalSeconds < 10, "no update popup:\n" + Screen());
-                Thread.Sleep(10);
-                EngineLoop.RunFrames(1);
-            }
+            WaitForReal(() => Screen().Contains(kicker));
             return Screen();
-        }
-
-        private string Prefix()
-        {
-            foreach (string p in _server.Prefixes) return p;
-            return null;
         }
 
         [Fact]

@@ -185,7 +185,7 @@ namespace Nightfall.Tests.Updater
             }
         }
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
