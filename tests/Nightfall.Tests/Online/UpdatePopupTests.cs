@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
@@ -69,21 +70,47 @@ namespace Nightfall.Tests.Online
             Assert.Contains("Du spielst 0.3   ·   Spiel gesamt 5 MB", screen);
             Assert.Contains("Neue Karte\nWeniger Rückstoß", screen);
 
-            // The build lays the updater beside the game; it is copied to the temp folder and started.
-            Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(Application.dataPath), "Updater", "NightfallUpdater.exe")));
-            string temp = Path.Combine(Path.GetTempPath(), "NightfallUpdater_" + Process.GetCurrentProcess().Id);
-            Do("click JETZT AKTUALISIEREN");
-            Assert.True(File.Exists(Path.Combine(temp, "NightfallUpdater.exe")));
-            Assert.True(File.Exists(Path.Combine(temp, "NightfallUpdater.exe.config")));
-            // This machine cannot execute the .exe itself: the popup shows the start error.
-            Assert.Contains("start process '" + Path.Combine(temp, "NightfallUpdater.exe") + "'", Screen());
-            Assert.False(EngineLoop.QuitRequested);
-            Directory.Delete(temp, true);
-
             Do("click SPÄTER");
             Assert.DoesNotContain("UPDATE VERFÜGBAR", Screen());
             Assert.Contains("MULTIPLAYER", Screen());
             Assert.False(EngineLoop.QuitRequested);
+
+            // The next start offers it again. The updater's window needs a display that outlives
+            // the game: the test gives it one of its own.
+            RestartGame();
+            UpdateService.BaseUrl = _prefix;
+            Wait(2f);
+            Do("key space");
+            WaitForReal(() => Screen().Contains("UPDATE VERFÜGBAR"));
+            var xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -nolisten tcp") { RedirectStandardOutput = true, RedirectStandardError = true });
+            string display = Environment.GetEnvironmentVariable("DISPLAY");
+            Environment.SetEnvironmentVariable("DISPLAY", ":" + xvfb.StandardOutput.ReadLine());
+            string temp = Path.Combine(Path.GetTempPath(), "NightfallUpdater_" + Environment.ProcessId);
+            try
+            {
+                Do("click JETZT AKTUALISIEREN");
+                Assert.DoesNotContain("start process", Screen());
+                Assert.True(EngineLoop.QuitRequested);
+                // The updater runs from the temp copy and waits for this process to end; the test ends it.
+                Process updater = Process.GetProcesses().Single(p => CommandLine(p.Id)[0] == Path.Combine(temp, "NightfallUpdater.exe"));
+                Assert.Equal(new[] { "--base", _prefix, "--dir", Path.GetDirectoryName(Application.dataPath),
+                    "--exe", Path.GetFileName(Environment.ProcessPath), "--pid", Environment.ProcessId.ToString() }, CommandLine(updater.Id).Skip(1));
+                updater.Kill();
+                updater.WaitForExit();
+            }
+            finally
+            {
+                xvfb.Kill();
+                xvfb.WaitForExit();
+                Environment.SetEnvironmentVariable("DISPLAY", display);
+                Directory.Delete(temp, true);
+            }
+        }
+
+        private static string[] CommandLine(int pid)
+        {
+            try { return File.ReadAllText("/proc/" + pid + "/cmdline").TrimEnd('\0').Split('\0'); }
+            catch (IOException) { return new[] { "" }; }
         }
 
         [Fact]

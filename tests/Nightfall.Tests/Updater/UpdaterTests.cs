@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Nightfall.Tests.Updater
 {
-    // Runs the built NightfallUpdater.exe as its users do: mono, MONO_IOMAP=all, xvfb-run for the window.
+    // Runs the updater laid out beside the game as the game does: directly (here the build's native bundle), xvfb-run for the window.
     public class UpdaterTests : IDisposable
     {
         private readonly string _root = Path.Combine(Path.GetTempPath(), "nf-upd-" + Guid.NewGuid().ToString("N"));
@@ -196,11 +196,9 @@ namespace Nightfall.Tests.Updater
 
         private int Run(bool window, params string[] args)
         {
-            var psi = new ProcessStartInfo(window ? "xvfb-run" : "mono") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-            if (window) { psi.ArgumentList.Add("-a"); psi.ArgumentList.Add("mono"); }
-            psi.ArgumentList.Add(UpdaterExe());
+            var psi = new ProcessStartInfo(window ? "xvfb-run" : UpdaterExe()) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            if (window) { psi.ArgumentList.Add("-a"); psi.ArgumentList.Add(UpdaterExe()); }
             foreach (string a in args) psi.ArgumentList.Add(a);
-            psi.Environment["MONO_IOMAP"] = "all";
             psi.Environment["TMPDIR"] = Temp;
             using (var p = Process.Start(psi))
             {
