@@ -109,10 +109,11 @@ namespace Nightfall.Accounts
             // consulted.
             if (UnityServices.State == ServicesInitializationState.Initialized)
                 return Task.CompletedTask;
-            // ??= keeps the first task, so concurrent callers await one initialisation. A failed
-            // task stays cached and is handed out again until the statics are reset.
-            return _init ??= UnityServices.InitializeAsync(
-                new InitializationOptions().SetProfile(ProfileName));
+            // The first task is kept, so concurrent callers await one initialisation. A failed
+            // task is replaced, so the next caller tries again.
+            if (_init == null || _init.IsFaulted || _init.IsCanceled)
+                _init = UnityServices.InitializeAsync(new InitializationOptions().SetProfile(ProfileName));
+            return _init;
         }
 
         /// <summary>
@@ -158,7 +159,7 @@ namespace Nightfall.Accounts
             else
             {
                 if (auth.IsSignedIn)
-                    auth.SignOut(true);
+                    SignOut();
                 await auth.SignUpWithUsernamePasswordAsync(username, password);
             }
             await OnSignedInAsync();
@@ -168,9 +169,10 @@ namespace Nightfall.Accounts
         {
             await InitializeAsync();
             var auth = AuthenticationService.Instance;
-            // Bestehende Cloud-Session (anonym) ersetzen, bevor die Identität wechselt.
+            // Bestehende Cloud-Session (anonym) ersetzen, bevor die Identität wechselt. Ihr Token
+            // bleibt, damit ein gescheitertes Anmelden den Gast nicht verliert.
             if (auth.IsSignedIn)
-                auth.SignOut(true);
+                SignOut(false);
             await auth.SignInWithUsernamePasswordAsync(username, password);
             await OnSignedInAsync();
         }
@@ -214,14 +216,14 @@ namespace Nightfall.Accounts
             await SignInGuestAsync();
         }
 
-        public static void SignOut()
+        public static void SignOut(bool clearCredentials = true)
         {
             if (UnityServices.State == ServicesInitializationState.Initialized
                 && AuthenticationService.Instance.IsSignedIn)
             {
                 // Anstehende Spielerdaten-Speicherung vor dem Abmelden landen lassen.
                 PlayerDataStore.FlushNow();
-                AuthenticationService.Instance.SignOut(true);
+                AuthenticationService.Instance.SignOut(clearCredentials);
             }
             // Local state is cleared even when the services were never initialised, so the UI
             // always ends up in SignedOut.
@@ -327,13 +329,14 @@ namespace Nightfall.Accounts
         public static async Task<string> ExportDataAsync()
         {
             var sb = new System.Text.StringBuilder();
+            string Esc(string s) => s?.Replace("\\", "\\\\").Replace("\"", "\\\"");
             sb.Append("{\n");
-            // Values are interpolated without JSON escaping. Each section value is inserted as raw
-            // JSON as stored, and an empty section becomes null.
+            // Names are escaped as JSON strings. Each section value is inserted as raw JSON as
+            // stored, and an empty section becomes null.
             sb.Append($"  \"exportiertAm\": \"{DateTime.UtcNow:O}\",\n");
             sb.Append($"  \"spielerId\": \"{PlayerId}\",\n");
-            sb.Append($"  \"benutzername\": \"{Username}\",\n");
-            sb.Append($"  \"anzeigename\": \"{DisplayName}\",\n");
+            sb.Append($"  \"benutzername\": \"{Esc(Username)}\",\n");
+            sb.Append($"  \"anzeigename\": \"{Esc(DisplayName)}\",\n");
             sb.Append($"  \"kontoart\": \"{State}\",\n");
             sb.Append("  \"daten\": {\n");
             string[] sections = { "profile", "stats", "loadouts", "weapons", "operators" };
@@ -356,8 +359,8 @@ namespace Nightfall.Accounts
             }
             catch (Exception e)
             {
-                // Quotes are swapped out so the error message does not break the JSON string.
-                sb.Append($"\n    \"fehler\": \"{e.Message.Replace("\"", "'")}\"");
+                // Escaped so the error message does not break the JSON string.
+                sb.Append($"\n    \"fehler\": \"{Esc(e.Message)}\"");
             }
             sb.Append("\n  }\n}\n");
             var path = System.IO.Path.Combine(Application.persistentDataPath,

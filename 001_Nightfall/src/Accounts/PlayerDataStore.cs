@@ -234,7 +234,8 @@ namespace Nightfall.Accounts
         {
             void Update()
             {
-                if (_flushAt >= 0f && Time.realtimeSinceStartup >= _flushAt)
+                // A due timer waits for a running save, so the keys marked meanwhile go out after it.
+                if (_flushAt >= 0f && !_flushing && Time.realtimeSinceStartup >= _flushAt)
                 {
                     // Cleared before the flush so that writes made meanwhile arm a new timer.
                     _flushAt = -1f;

@@ -143,10 +143,10 @@ namespace Nightfall.Accounts
             // boundary.
             if (inMatch != _inMatch || (inMatch && match != _match))
             {
+                if (_inMatch && !_matchCounted && !_tally.Empty)
+                    Submit(false, false);              // verlassen oder gewechselt
                 if (inMatch)
                     _tally = new MatchTally();         // frische Kennung
-                else if (!_matchCounted && !_tally.Empty)
-                    Submit(false, false);              // verlassen
                 _inMatch = inMatch;
                 _match = match;
                 _matchCounted = false;

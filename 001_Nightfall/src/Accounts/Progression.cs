@@ -267,7 +267,7 @@ namespace Nightfall.Accounts
         static bool _warned;
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
-        static void ResetStatics() { Authoritative = false; _warned = false; }
+        static void ResetStatics() { Authoritative = false; WeaponsAuthoritative = false; _warned = false; }
 
         /// <summary>
         /// Reads the protected cloud copy into the local store. Profile and stats are taken only as

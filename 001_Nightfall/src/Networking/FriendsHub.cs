@@ -78,9 +78,11 @@ namespace Nightfall.Networking
         }
 
         /// <summary>
-        /// Not thread-safe: the check-then-assign relies on being called from the main thread.
+        /// Not thread-safe: the check-then-assign relies on being called from the main thread. A
+        /// finished task without Ready was a failed start and is replaced.
         /// </summary>
-        public static Task InitializeAsync() => _init ?? (_init = InitializeInternalAsync());
+        public static Task InitializeAsync() =>
+            _init != null && (Ready || !_init.IsCompleted) ? _init : (_init = InitializeInternalAsync());
 
         static async Task InitializeInternalAsync()
         {

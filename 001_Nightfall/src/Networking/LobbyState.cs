@@ -301,8 +301,9 @@ namespace Nightfall.Networking
                 return;
             }
 
-            // Fires once, because StartMatch sets Starting and Update then returns early.
-            if (now >= StartAt.Value) StartMatch();
+            // Fires once, because StartMatch sets Starting and Update then returns early. A start
+            // that fails clears the countdown, so the next try waits a full countdown again.
+            if (now >= StartAt.Value && !StartMatch()) StartAt.Value = -1;
         }
 
         /// <summary>

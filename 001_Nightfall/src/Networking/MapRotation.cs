@@ -106,13 +106,14 @@ namespace Nightfall.Networking
                 // length check.
                 data.maps ??= Array.Empty<string>();
                 data.modes ??= Array.Empty<string>();
-                _current = data;
 
                 // Die Ankuendigung gehoert zu derselben Anfrage; fehlt sie,
                 // bleibt sie leer.
                 string motdJson = RemoteConfigService.Instance.appConfig.GetJson(MotdKey, "{}");
                 _motd = JsonUtility.FromJson<MotdData>(string.IsNullOrEmpty(motdJson) ? "{}" : motdJson)
                         ?? new MotdData();
+                // Stored only once both parts are read, so a failure keeps the old rotation.
+                _current = data;
                 Debug.Log($"[Nightfall] Karten-Rotation: {(string.IsNullOrEmpty(data.name) ? "(ohne Namen)" : data.name)} · Karten: {Join(data.maps)} · Modi: {Join(data.modes)}");
                 // Raised only when the fetch succeeded.
                 Changed?.Invoke();

@@ -227,11 +227,12 @@ namespace Nightfall.Networking
             foreach (var p in Party.Players) players.Add(new Player(p.Id));
             _ticketId = (await MatchmakerService.Instance.CreateTicketAsync(players,
                 new CreateTicketOptions("nightfall-tdm"))).Id;
-            IsSearching = true;
-            await SetPropertiesAsync((SearchKey, "1"), (MatchKey, ""));
-            Changed?.Invoke();
             try
             {
+                // Inside the try, so a failed save deletes the ticket and ends the search.
+                IsSearching = true;
+                await SetPropertiesAsync((SearchKey, "1"), (MatchKey, ""));
+                Changed?.Invoke();
                 string matchId = null;
                 // Polls every 1.5 s until a match is found; Timeout or Failed ends the loop by
                 // throwing, other statuses keep it waiting.

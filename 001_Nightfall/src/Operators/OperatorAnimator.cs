@@ -121,7 +121,7 @@ namespace Nightfall.Operators
                 float sprint = _player.VisualSprinting ? 1f : 0f;
                 // Aiming is suppressed while sprinting and blends in or out over about 1/6 s.
                 _aim = Mathf.MoveTowards(_aim,
-                    _player.VisualAiming && sprint == 0f ? 1f : 0f, Time.deltaTime * 6f);
+                    _player.VisualAiming && sprint == 0f ? 1f : 0f, deltaTime * 6f);
                 // Multiplies onto the current rotation instead of setting it, so the pivot's own
                 // aim rotation, presumably set elsewhere each frame, must already be in place.
                 aimPivot.localRotation *= Quaternion.Euler(

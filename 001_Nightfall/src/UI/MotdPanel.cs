@@ -171,7 +171,8 @@ namespace Nightfall.UI
             {
                 Text none = UiFactory.Text("None", root, topLeft, topLeft, new Vector2(40f, -320f),
                     new Vector2(1000f, 24f), 16, TextAnchor.UpperLeft, FontStyle.Normal, false);
-                none.text = "Alle Karten sind aktiv.";
+                // Empty because the rotation names no map, or because none of its maps is here.
+                none.text = MapRotation.Current.maps.Length == 0 ? "Alle Karten sind aktiv." : "Keine Karte ist in der Rotation.";
                 none.color = new Color(0.62f, 0.66f, 0.7f);
             }
         }

@@ -125,6 +125,7 @@ namespace Nightfall.UI
             // -1 never equals a real ammo count, so the next Update always rebuilds the ammo text.
             _lastAmmo = _lastReserve = -1;
             _deathText.gameObject.SetActive(false);
+            _help.gameObject.SetActive(true);
             _canvasRoot.SetActive(true);
             _weapon = target.GetComponentInChildren<Weapon>();
             _health = target.GetComponent<Health>();

@@ -123,8 +123,9 @@ namespace Nightfall.UI
         /// </summary>
         void Center()
         {
-            // Reset first so offsets from a previous Show do not pile up across calls.
+            // Reset first so offsets and the scale from a previous Show do not pile up across calls.
             _model.localPosition = Vector3.zero;
+            _pivot.localScale = Vector3.one;
             var renderers = _model.GetComponentsInChildren<Renderer>();
             if (renderers.Length == 0) return;
 

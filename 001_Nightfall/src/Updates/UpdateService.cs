@@ -117,9 +117,10 @@ namespace Nightfall.Updates
         static string Normalize(string v)
         {
             v = (v ?? "").Trim();
-            // A bare number gets ".0" because Version needs two parts, e.g. "3" becomes "3.0".
+            // Missing parts count as 0, e.g. "3" becomes "3.0.0.0", so 0.3 and 0.3.0 are equal.
             // Parts are compared as numbers, so 1.4 is older than 1.10.
-            return v.Contains(".") ? v : v + ".0";
+            while (v.Split('.').Length < 4) v += ".0";
+            return v;
         }
 
         public static bool UpdateAvailable(UpdateManifest m) => m != null && IsOlder(CurrentVersion, m.version);

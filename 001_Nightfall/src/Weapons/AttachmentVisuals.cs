@@ -75,7 +75,8 @@ namespace Nightfall.Weapons
             WeaponMounts.Ensure(model, data.weaponClass == WeaponClass.Pistol);
             // The component is added only once per model. Later calls reuse it together with its
             // cached scan.
-            var av = model.GetComponent<AttachmentVisuals>() ?? model.gameObject.AddComponent<AttachmentVisuals>();
+            var av = model.GetComponent<AttachmentVisuals>();
+            if (av == null) av = model.gameObject.AddComponent<AttachmentVisuals>();
             av._firstPerson = firstPerson;
             av.Show(kit, visible);
         }

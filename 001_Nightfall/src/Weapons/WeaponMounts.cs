@@ -22,9 +22,8 @@ namespace Nightfall.Weapons
         ///         ist, bleibt unangetastet.</summary>
         public static void Ensure(Transform model, bool pistol)
         {
-            // An existing Optic mount is taken to mean the model is already set up, so a model
-            // with only some mounts gets none of the missing ones added.
-            if (model == null || model.Find(Optic) != null) return;
+            // Only the missing mounts are added; Create leaves existing ones in place.
+            if (model == null) return;
 
             // Every other point is derived from the muzzle, so it must be resolved first.
             Vector3 muzzle = MuzzlePosition(model);
@@ -53,6 +52,7 @@ namespace Nightfall.Weapons
 
         static void Create(Transform model, string name, Vector3 position)
         {
+            if (model.Find(name) != null) return;
             // The mounts take the model's layer so that layer-based cameras and culling treat them
             // like the gun.
             GameObject mount = new GameObject(name) { layer = model.gameObject.layer };
@@ -76,9 +76,9 @@ namespace Nightfall.Weapons
             {
                 if (!renderer.name.StartsWith("Barrel")) continue;
                 Vector3 center = model.InverseTransformPoint(renderer.bounds.center);
-                // The tip is estimated as the centre plus half the length of the extents vector,
-                // since the bounds are world-aligned and not along the barrel.
-                float tip = center.z + model.InverseTransformVector(renderer.bounds.extents).magnitude * 0.5f;
+                // The tip is estimated as the centre plus the length of the extents vector (already
+                // half the size), since the bounds are world-aligned and not along the barrel.
+                float tip = center.z + model.InverseTransformVector(renderer.bounds.extents).magnitude;
                 if (tip <= farthest) continue;
                 farthest = tip;
                 result = new Vector3(0f, center.y, tip);

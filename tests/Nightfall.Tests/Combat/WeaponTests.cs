@@ -69,6 +69,20 @@ namespace Nightfall.Tests.Combat
         }
 
         // A shotgun shot spends one round; its pellets each hit on their own.
+        // A model without a MuzzlePoint: the muzzle mount sits at the tip of its barrel mesh.
+        [Fact]
+        public void MuzzleMountSitsAtTheBarrelTip()
+        {
+            Transform model = new GameObject("Model_Test").transform;
+            GameObject barrel = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            barrel.name = "Barrel";
+            barrel.transform.SetParent(model, false);
+            barrel.transform.localPosition = new Vector3(0f, 0.02f, 0.3f);
+            barrel.transform.localScale = new Vector3(0.03f, 0.03f, 0.4f);
+            WeaponMounts.Ensure(model, false);
+            Assert.InRange(WeaponMounts.Get(model, WeaponMounts.Muzzle).localPosition.z, 0.5f, 0.51f);
+        }
+
         [Fact]
         public void ShotgunPelletsRideOnOneRound()
         {

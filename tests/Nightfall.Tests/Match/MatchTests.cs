@@ -111,6 +111,18 @@ namespace Nightfall.Tests.Match
         }
 
         [Fact]
+        public void AMapLoadThatFailsStartsTheCountdownAgain()
+        {
+            HostLocal();
+            // A scene event that never ends: the lobby's map load is refused.
+            NetworkManager.Singleton.SceneManager.LoadScene("Nirgendwo", LoadSceneMode.Additive);
+            Wait(9f);
+            Assert.Equal(SceneNames.MainMenu, ActiveScene);
+            Assert.InRange(LobbyState.Instance.Countdown, 5f, 8f);
+            Assert.Contains("MATCH STARTET IN", Screen());
+        }
+
+        [Fact]
         public void PlayerSpawnsOnATeamSpawnAndWarmupLeadsIntoPlay()
         {
             EnterMatch();

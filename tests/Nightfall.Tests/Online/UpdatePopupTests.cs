@@ -18,6 +18,7 @@ namespace Nightfall.Tests.Online
         private readonly HttpListener _server = new HttpListener();
         private readonly string _prefix = "http://127.0.0.1:" + UpdaterTests.FreePort() + "/";
         private string _manifest;
+        private int _requests;
 
         public UpdatePopupTests()
         {
@@ -39,6 +40,7 @@ namespace Nightfall.Tests.Online
                 while (true)
                 {
                     var context = _server.GetContext();
+                    Interlocked.Increment(ref _requests);
                     byte[] body = Encoding.UTF8.GetBytes(context.Request.Url.AbsolutePath == "/manifest.json" ? _manifest : "");
                     context.Response.StatusCode = context.Request.Url.AbsolutePath == "/manifest.json" ? 200 : 404;
                     context.Response.OutputStream.Write(body, 0, body.Length);
@@ -111,6 +113,16 @@ namespace Nightfall.Tests.Online
         {
             try { return File.ReadAllText("/proc/" + pid + "/cmdline").TrimEnd('\0').Split('\0'); }
             catch (IOException) { return new[] { "" }; }
+        }
+
+        [Fact]
+        public void TheSameVersionWithAThirdPartIsNoUpdate()
+        {
+            ShowPopup("{\"version\":\"0.3.0\",\"mandatory\":true}", "PRE-ALPHA 0.3");
+            WaitForReal(() => _requests > 0);
+            Thread.Sleep(500);
+            Wait(1f);
+            Assert.DoesNotContain("UPDATE", Screen());
         }
 
         [Fact]

@@ -26,6 +26,13 @@ namespace Nightfall.Tests.Services
             Progression.AddXp(300);
             UnityEngine.EngineLoop.RunFor(4f);
 
+            // A wrong password signs the guest out but keeps it to resume.
+            Describe(AccountService.SignInAsync("eule", "Falsch#123"));
+            Assert.False(AccountService.IsSignedIn);
+            var resumed = AccountService.TryResumeAsync();
+            Await(resumed);
+            Assert.True(resumed.Result);
+
             Await(AccountService.SignUpAsync("eule", "Geheim#123"));
 
             Assert.Equal(AccountService.AccountState.SignedIn, AccountService.State);
