@@ -29,9 +29,8 @@ namespace Nightfall.Tests.Services
             // A wrong password signs the guest out but keeps it to resume.
             Describe(AccountService.SignInAsync("eule", "Falsch#123"));
             Assert.False(AccountService.IsSignedIn);
-            var resumed = AccountService.TryResumeAsync();
-            Await(resumed);
-            Assert.True(resumed.Result);
+            Await(AccountService.TryResumeAsync());
+            Assert.Equal(AccountService.AccountState.Guest, AccountService.State);
 
             Await(AccountService.SignUpAsync("eule", "Geheim#123"));
 
