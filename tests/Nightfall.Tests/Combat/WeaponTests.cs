@@ -68,7 +68,6 @@ namespace Nightfall.Tests.Combat
             Assert.True(Quaternion.Angle(upright, near.transform.rotation) < 1f, "dummy still lies");
         }
 
-        // A shotgun shot spends one round; its pellets each hit on their own.
         // A model without a MuzzlePoint: the muzzle mount sits at the tip of its barrel mesh.
         [Fact]
         public void MuzzleMountSitsAtTheBarrelTip()
@@ -83,6 +82,7 @@ namespace Nightfall.Tests.Combat
             Assert.InRange(WeaponMounts.Get(model, WeaponMounts.Muzzle).localPosition.z, 0.5f, 0.51f);
         }
 
+        // A shotgun shot spends one round; its pellets each hit on their own.
         [Fact]
         public void ShotgunPelletsRideOnOneRound()
         {
