@@ -33,10 +33,10 @@ namespace NightfallUpdater
 
     internal static class Log
     {
-        private static readonly string File_ = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "nightfall_updater.log");
+        private static readonly string LogFile = Path.Combine(Path.GetTempPath(), "nightfall_updater.log");
         public static void Write(string text)
         {
-            try { System.IO.File.AppendAllText(File_, DateTime.Now.ToString("HH:mm:ss") + "  " + text + Environment.NewLine); }
+            try { File.AppendAllText(LogFile, DateTime.Now.ToString("HH:mm:ss") + "  " + text + Environment.NewLine); }
             catch (Exception) { }
         }
     }
