@@ -114,7 +114,7 @@ namespace NightfallUpdater
                     Replace(tmpFile, dest);
                 }
 
-                // überflüssige alte Dateien entfernen (nur was das Mod selbst installiert hat)
+                // überflüssige alte Dateien entfernen (nur was ein früheres Update installiert hat)
                 RemoveObsolete(files);
 
                 // Stand merken
