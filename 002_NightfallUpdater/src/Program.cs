@@ -230,7 +230,6 @@ namespace NightfallUpdater
             {
                 try
                 {
-                    string url = FileUrl(f.Path);
                     using (SHA256 sha = SHA256.Create())
                     {
                         long read = 0;
@@ -246,7 +245,7 @@ namespace NightfallUpdater
                             }
                             else
                             {
-                                var req = (HttpWebRequest)WebRequest.Create(url);
+                                var req = (HttpWebRequest)WebRequest.Create(FileUrl(f.Path));
                                 req.UserAgent = "NightfallUpdater/1.0";
                                 req.Timeout = 30000;
                                 req.ReadWriteTimeout = 30000;
@@ -513,9 +512,7 @@ namespace NightfallUpdater
 
             if (o.Silent)
             {
-                var w = new Worker(o);
-                bool ok = w.Run();
-                return ok ? 0 : 1;
+                return new Worker(o).Run() ? 0 : 1;
             }
 
             Application.EnableVisualStyles();
