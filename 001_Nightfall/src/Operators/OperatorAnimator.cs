@@ -252,8 +252,8 @@ namespace Nightfall.Operators
             Vector3 pole = leg[0].position + transform.forward * 0.6f + transform.right * side * 0.05f;
             SolveTwoBone(leg, foot, pole);
             // Foot pitches up to 18° at peak lift, tilting with the stride direction.
-            float knee = lift > 0.005f ? Mathf.Lerp(0f, 18f, lift / StepHeight) * Mathf.Sign(cycle) : 0f;
-            leg[2].rotation = transform.rotation * Quaternion.Euler(knee, 0, 0);
+            float footPitch = lift > 0.005f ? Mathf.Lerp(0f, 18f, lift / StepHeight) * Mathf.Sign(cycle) : 0f;
+            leg[2].rotation = transform.rotation * Quaternion.Euler(footPitch, 0, 0);
         }
 
         void FindGrips(out Transform right, out Transform left)
