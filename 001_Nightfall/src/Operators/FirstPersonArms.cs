@@ -80,9 +80,8 @@ namespace Nightfall.Operators
             }
             if (def.parts != null)
             {
-                foreach (OperatorPart op in def.parts)
+                foreach (OperatorPart part in def.parts)
                 {
-                    OperatorPart part = op;
                     // First-person view builds only shoulder, arm and hand parts.
                     if (!IsArmBone(part.bone)) continue;
                     var go = GameObject.CreatePrimitive(part.shape);

@@ -44,9 +44,8 @@ namespace Nightfall.Operators
             Clear();
             if (def == null || def.parts == null) return;
 
-            foreach (var part in def.parts)
+            foreach (var p in def.parts)
             {
-                var p = part;
                 var go = GameObject.CreatePrimitive(p.shape);
                 go.name = PartPrefix + p.bone + "_" + p.material;
                 var col = go.GetComponent<Collider>();
