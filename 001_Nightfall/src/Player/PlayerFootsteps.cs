@@ -104,11 +104,11 @@ namespace Nightfall.Player
 
         private static bool IsWood(RaycastHit ground)
         {
-            Renderer ground_r = ground.collider.GetComponent<Renderer>();
+            Renderer groundRenderer = ground.collider.GetComponent<Renderer>();
             // The shared material name is used first. If there is no renderer or material, the
             // collider's own name is matched instead.
-            string name = ground_r != null && ground_r.sharedMaterial != null
-                ? ground_r.sharedMaterial.name : ground.collider.name;
+            string name = groundRenderer != null && groundRenderer.sharedMaterial != null
+                ? groundRenderer.sharedMaterial.name : ground.collider.name;
             // Contains is case-sensitive, so "wood" in lower case falls back to concrete.
             return name.Contains("Crate") || name.Contains("Wood") || name.Contains("Plank");
         }
