@@ -6,7 +6,7 @@ namespace Nightfall
     /// den übrigen Code anzufassen. Die Bibliothek wird aus Resources/NightfallAudio geladen;
     /// fehlt die Datei, bleibt das Spiel stumm statt abzustürzen. Für Felder mit mehreren Clips
     /// zieht Pick zufällig einen davon.
-    [CreateAssetMenu(menuName = "Nightfall/Audio-Bibliothek", fileName = "NightfallAudio")]
+    [CreateAssetMenu(menuName = "Nightfall/Audio-Bibliothek", fileName = ResourceName)]
     public class AudioLibrary : ScriptableObject
     {
         public const string ResourceName = "NightfallAudio";
