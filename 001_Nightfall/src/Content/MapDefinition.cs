@@ -10,7 +10,7 @@ namespace Nightfall.Content
     public class MapDefinition : ScriptableObject
     {
         public Texture2D screenshot;
-        public string sceneName = "TestRange";
+        public string sceneName = SceneNames.TestRange;
         public string displayName = "TESTGELÄNDE";
         public string modeName = "TEAM DEATHMATCH";
         [TextArea] public string description = "Offenes Trainingsgelände mit Schießbahn, Deckung und Parkour.";
