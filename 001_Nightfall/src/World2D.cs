@@ -99,10 +99,9 @@ namespace Nightfall
             {
                 // Frustum height at this distance times the wanted share of 1080 rows, divided by
                 // the canvas height in pixels, gives the metres per canvas pixel.
-                float apparent = 2f * Distance * Mathf.Tan(cam.fieldOfView * 0.5f * Mathf.Deg2Rad)
+                perMeter = 2f * Distance * Mathf.Tan(cam.fieldOfView * 0.5f * Mathf.Deg2Rad)
                     * constantScreenHeight / 1080f /
                     Mathf.Max(1f, Content.sizeDelta.y);
-                perMeter = apparent;
             }
 
             // Dividing by the parent's x scale cancels parent scaling; non-uniform parent scale is
