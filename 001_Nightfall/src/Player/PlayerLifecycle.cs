@@ -47,7 +47,7 @@ namespace Nightfall.Player
         private Health _health;
 
         public override void OnNetworkSpawn()
-    {
+        {
             // Subscriptions are paired with removals in OnNetworkDespawn.
             _health.Died += OnDied;
             _health.Revived += OnRevived;
@@ -57,7 +57,7 @@ namespace Nightfall.Player
                 OnDied(default);
         }
         public override void OnNetworkDespawn()
-    {
+        {
             if (_respawn != null)
             {
                 StopCoroutine(_respawn);
@@ -67,7 +67,7 @@ namespace Nightfall.Player
             _health.Revived -= OnRevived;
         }
         private void OnDied(DamageInfo info)
-    {
+        {
             // Runs once per life. A repeated Died event does not spawn a second ragdoll or restart
             // the timer.
             if (_deathShown)
