@@ -60,9 +60,9 @@ namespace Nightfall.UI
         {
             // The installed font names are checked first so that no dynamic font is ever created
             // from a missing system font.
-            foreach (string os in Font.GetOSInstalledFontNames())
+            foreach (string fontName in Font.GetOSInstalledFontNames())
             {
-                if (os == "Bahnschrift")
+                if (fontName == "Bahnschrift")
                 {
                     // The 32 is the size the dynamic font is created at; each Text still sets its
                     // own fontSize.
