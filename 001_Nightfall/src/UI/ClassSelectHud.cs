@@ -169,8 +169,8 @@ namespace Nightfall.UI
                              + "  ·  " + Item(EquipmentCatalog.Get(c.tactical).Name, Progression.EquipmentLevel(c.tactical))
                              + "  ·  " + Item(FieldGadgets.Name(c.gadget), FieldGadgets.Level(c.gadget));
                 }
-                var left = new Vector2(0f, 0f);
-                Text sub = UiFactory.Text("Detail", b.transform, left, left, new Vector2(36f, 6f), new Vector2(660f, 18f),
+                var bottomLeft = new Vector2(0f, 0f);
+                Text sub = UiFactory.Text("Detail", b.transform, bottomLeft, bottomLeft, new Vector2(36f, 6f), new Vector2(660f, 18f),
                     13, TextAnchor.LowerLeft, FontStyle.Normal, false);
                 sub.text = detail;
                 sub.color = i == active ? new Color(0.08f, 0.06f, 0.04f, 0.85f) : UiFactory.Muted;

@@ -260,10 +260,10 @@ namespace Nightfall.UI
             var canvas = UiFactory.Canvas("Equipment HUD", transform, 12);
             _root = canvas.gameObject;
             var t = canvas.transform;
-            var bl = new Vector2(1, 0);
+            var bottomRight = new Vector2(1, 0);
 
             // Lethal + Tactical, bottom right above the ammo counter.
-            var group = UiFactory.Rect("Equipment", t, bl, bl, new Vector2(-270, 30), new Vector2(240, 40));
+            var group = UiFactory.Rect("Equipment", t, bottomRight, bottomRight, new Vector2(-270, 30), new Vector2(240, 40));
             _equipRoot = group.gameObject;
             _lethalSlot = BuildSlot(group, 0f);
             _tacticalSlot = BuildSlot(group, -120f);

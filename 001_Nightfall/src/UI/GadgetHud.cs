@@ -28,8 +28,8 @@ namespace Nightfall.UI
         void Build()
         {
             var canvas = UiFactory.Canvas("Gadget", transform, 9);
-            var bl = new Vector2(1, 0);
-            _root = UiFactory.Rect("FieldUpgrade", canvas.transform, bl, bl, new Vector2(-530, 22), new Vector2(56, 56));
+            var bottomRight = new Vector2(1, 0);
+            _root = UiFactory.Rect("FieldUpgrade", canvas.transform, bottomRight, bottomRight, new Vector2(-530, 22), new Vector2(56, 56));
 
             // Backing + a thin ring that fills as the charge comes back.
             UiFactory.Image("Back", _root, new Vector2(.5f, .5f), new Vector2(.5f, .5f), Vector2.zero, new Vector2(52, 52),

@@ -135,20 +135,20 @@ namespace Nightfall.UI
                 new Color(0.04f, 0.06f, 0.1f, 0.8f));
             _group = card.gameObject.AddComponent<CanvasGroup>();
             _group.blocksRaycasts = false;
-            var left = new Vector2(0f, 1f);
+            var topLeft = new Vector2(0f, 1f);
             UiFactory.Image("Edge", card.transform, new Vector2(0f, 0.5f), new Vector2(0f, 0.5f), Vector2.zero,
                 new Vector2(5f, 116f), UiFactory.Accent);
 
-            var title = UiFactory.Text("Title", card.transform, left, left, new Vector2(22f, -10f), new Vector2(300f, 18f),
+            var title = UiFactory.Text("Title", card.transform, topLeft, topLeft, new Vector2(22f, -10f), new Vector2(300f, 18f),
                 14, TextAnchor.UpperLeft, FontStyle.Bold);
             title.text = "GETÖTET VON";
             title.color = UiFactory.Muted;
-            _name = UiFactory.Text("Killer", card.transform, left, left, new Vector2(22f, -30f), new Vector2(380f, 36f),
+            _name = UiFactory.Text("Killer", card.transform, topLeft, topLeft, new Vector2(22f, -30f), new Vector2(380f, 36f),
                 30, TextAnchor.UpperLeft, FontStyle.Bold);
-            _detail = UiFactory.Text("Detail", card.transform, left, left, new Vector2(22f, -70f), new Vector2(400f, 18f),
+            _detail = UiFactory.Text("Detail", card.transform, topLeft, topLeft, new Vector2(22f, -70f), new Vector2(400f, 18f),
                 14, TextAnchor.UpperLeft, FontStyle.Bold);
             _detail.color = new Color(0.78f, 0.81f, 0.85f);
-            _health = UiFactory.Text("KillerHealth", card.transform, left, left, new Vector2(22f, -92f), new Vector2(300f, 18f),
+            _health = UiFactory.Text("KillerHealth", card.transform, topLeft, topLeft, new Vector2(22f, -92f), new Vector2(300f, 18f),
                 13, TextAnchor.UpperLeft, FontStyle.Bold);
             _health.color = UiFactory.Muted;
 

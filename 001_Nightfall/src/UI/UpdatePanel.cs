@@ -85,8 +85,8 @@ namespace Nightfall.UI
             // only its height changes, while the bottom-anchored hint, error and buttons keep
             // their positions.
             float h = _mandatory ? 520f : 560f;
-            var box = new Vector2(0.5f, 0.5f);
-            var panel = UiFactory.Image("Panel", root2, box, box, Vector2.zero, new Vector2(Width, h), new Color(0.035f, 0.045f, 0.06f, 0.98f), true);
+            var center = new Vector2(0.5f, 0.5f);
+            var panel = UiFactory.Image("Panel", root2, center, center, Vector2.zero, new Vector2(Width, h), new Color(0.035f, 0.045f, 0.06f, 0.98f), true);
             panel.rectTransform.gameObject.AddComponent<UiSlideIn>().distance = 20f;
 
             UiFactory.Image("TopLine", panel.rectTransform, new Vector2(0.5f, 1), new Vector2(0.5f, 1), Vector2.zero,
