@@ -75,10 +75,10 @@ namespace Nightfall.UI
             // whole panel with it.
             transform.SetParent(go.transform, false);
 
-            var root2 = (RectTransform)go.transform;
+            var overlay = (RectTransform)go.transform;
             // The full-screen dim layer also takes clicks, so the menu behind cannot be used while
             // the panel is open.
-            UiFactory.Stretch(UiFactory.Image("Dim", root2, Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero,
+            UiFactory.Stretch(UiFactory.Image("Dim", overlay, Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero,
                 new Color(0, 0, 0, 0.82f), true).rectTransform);
 
             // The mandatory panel is 40 taller less because it has no notes overflow difference;
@@ -86,7 +86,7 @@ namespace Nightfall.UI
             // their positions.
             float h = _mandatory ? 520f : 560f;
             var center = new Vector2(0.5f, 0.5f);
-            var panel = UiFactory.Image("Panel", root2, center, center, Vector2.zero, new Vector2(Width, h), new Color(0.035f, 0.045f, 0.06f, 0.98f), true);
+            var panel = UiFactory.Image("Panel", overlay, center, center, Vector2.zero, new Vector2(Width, h), new Color(0.035f, 0.045f, 0.06f, 0.98f), true);
             panel.rectTransform.gameObject.AddComponent<UiSlideIn>().distance = 20f;
 
             UiFactory.Image("TopLine", panel.rectTransform, new Vector2(0.5f, 1), new Vector2(0.5f, 1), Vector2.zero,
