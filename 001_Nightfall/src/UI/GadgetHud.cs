@@ -80,10 +80,10 @@ namespace Nightfall.UI
             if (!show) return;
             var g = loadout.Gadget.Value;
             bool ready = loadout.GadgetReady;
-            string kl = "F";
+            string keyLabel = "F";
             // The last "field" entry wins; "F" is the fallback when no entry matches.
-            foreach (var e in InputBindings.Entries) if (e.Id == "field") kl = InputBindings.Display(e).ToUpperInvariant();
-            _key.text = $"[{kl}]";
+            foreach (var e in InputBindings.Entries) if (e.Id == "field") keyLabel = InputBindings.Display(e).ToUpperInvariant();
+            _key.text = $"[{keyLabel}]";
             _name.text = FieldGadgets.Name(g).ToUpperInvariant() + (padOk ? "  <color=#66D9BF>AN</color>" : "");
 
             // The clamp keeps the radial fill in 0..1 whatever the loadout reports.
