@@ -197,19 +197,19 @@ namespace Nightfall.UI
             float reachedWidth = ((level - 1) + (level < 55 ? Progression.LevelProgress : 0f)) * NodeSpacing;
             Image filled = UiFactory.Image("TrackFill", _content, left, left, new Vector2(leftPad, 160f), new Vector2(reachedWidth, 3f), UiFactory.Accent);
 
-            for (int level2 = 1; level2 <= 55; level2++)
+            for (int nodeLevel = 1; nodeLevel <= 55; nodeLevel++)
             {
-                float x = leftPad + (level2 - 1) * NodeSpacing;
-                List<Unlock> unlocks = Progression.UnlocksAt(level2);
-                bool reached = level2 <= level;
-                bool current = level2 == level;
+                float x = leftPad + (nodeLevel - 1) * NodeSpacing;
+                List<Unlock> unlocks = Progression.UnlocksAt(nodeLevel);
+                bool reached = nodeLevel <= level;
+                bool current = nodeLevel == level;
                 // Milestones (level 1, every fifth level, or any level with unlocks) get a larger
                 // node and a number.
-                bool milestone = unlocks.Count > 0 || level2 % 5 == 0 || level2 == 1;
+                bool milestone = unlocks.Count > 0 || nodeLevel % 5 == 0 || nodeLevel == 1;
 
                 // Node.
                 float nodeSize = current ? 46f : (milestone ? 36f : 18f);
-                Image node = UiFactory.Image("Node" + level2, _content, new Vector2(0f, 0.5f), new Vector2(0.5f, 0.5f), new Vector2(x, 160f), new Vector2(nodeSize, nodeSize), reached ? UiFactory.Accent : new Color(0.16f, 0.18f, 0.21f, 1f));
+                Image node = UiFactory.Image("Node" + nodeLevel, _content, new Vector2(0f, 0.5f), new Vector2(0.5f, 0.5f), new Vector2(x, 160f), new Vector2(nodeSize, nodeSize), reached ? UiFactory.Accent : new Color(0.16f, 0.18f, 0.21f, 1f));
                 // Square turned 45° so it shows as a diamond.
                 node.rectTransform.localRotation = Quaternion.Euler(0f, 0f, 45f);
                 if (current)
@@ -220,17 +220,17 @@ namespace Nightfall.UI
                 }
 
                 // Level number / rank emblem for milestones.
-                if (level2 % 5 == 1)
+                if (nodeLevel % 5 == 1)
                 {
                     // Rank emblem above the milestone tier, dimmer if not reached yet.
-                    Image rankIcon = Icons.Create("RankIcon", _content, new Vector2(0f, 0.5f), new Vector2(0.5f, 0f), new Vector2(x, 186f), new Vector2(46f, 46f), Icons.Rank(level2));
-                    if (level2 > level) rankIcon.color = new Color(1f, 1f, 1f, 0.45f);
+                    Image rankIcon = Icons.Create("RankIcon", _content, new Vector2(0f, 0.5f), new Vector2(0.5f, 0f), new Vector2(x, 186f), new Vector2(46f, 46f), Icons.Rank(nodeLevel));
+                    if (nodeLevel > level) rankIcon.color = new Color(1f, 1f, 1f, 0.45f);
                 }
 
                 if (milestone)
                 {
                     Text lvl = UiFactory.Text("Level", _content, new Vector2(0f, 0.5f), new Vector2(0.5f, 0.5f), new Vector2(x, 160f), new Vector2(60f, 30f), current ? 20 : 15, TextAnchor.MiddleCenter, FontStyle.Bold);
-                    lvl.text = level2.ToString();
+                    lvl.text = nodeLevel.ToString();
                     // Dark digits on reached nodes keep the number readable on the accent fill.
                     lvl.color = reached ? new Color(0.08f, 0.06f, 0.04f) : Color.white;
                 }
