@@ -105,7 +105,7 @@ namespace Nightfall.UI
 
         public static void Click()
         {
-            AudioClip clip = Lib?.uiClick ?? (_click != null ? _click : _click = Click2("UiClick"));
+            AudioClip clip = Lib?.uiClick ?? (_click != null ? _click : _click = NoiseClick("UiClick"));
             Play(clip, 0.7f);
         }
 
@@ -173,7 +173,7 @@ namespace Nightfall.UI
         }
 
         /// <summary>Klick aus gefiltertem Rauschen und kurzem Sinuskern.</summary>
-        private static AudioClip Click2(string name)
+        private static AudioClip NoiseClick(string name)
         {
             int len = (int)(SampleRate * 0.08f);
             float[] data = new float[len];
