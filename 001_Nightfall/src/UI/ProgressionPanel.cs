@@ -67,12 +67,12 @@ namespace Nightfall.UI
             track.gameObject.AddComponent<RectMask2D>();
 
             // Width holds 55 nodes plus 100 padding on each side: 100 + 55 × 168 + 100 = 9440.
-            _content = UiFactory.Rect("Content", trackRT, new Vector2(0f, 0.5f), new Vector2(0f, 0.5f), Vector2.zero, new Vector2(100f + 55 * NodeSpacing + 100f, 470f));
+            _content = UiFactory.Rect("Content", trackRT, new Vector2(0f, 0.5f), new Vector2(0f, 0.5f), Vector2.zero, new Vector2(100f + Progression.MaxLevel * NodeSpacing + 100f, 470f));
             _content.anchorMin = new Vector2(0f, 0f);
             _content.anchorMax = new Vector2(0f, 1f);
             // With anchors spanning the full height, a zero height in sizeDelta makes the content
             // fill the track vertically.
-            _content.sizeDelta = new Vector2(100f + 55 * NodeSpacing + 100f, 0f);
+            _content.sizeDelta = new Vector2(100f + Progression.MaxLevel * NodeSpacing + 100f, 0f);
 
             _scroll = track.gameObject.AddComponent<ScrollRect>();
             _scroll.content = _content;
@@ -147,7 +147,7 @@ namespace Nightfall.UI
 
             Text xp = UiFactory.Text("Xp", _header, top, top, new Vector2(92f, -294f), new Vector2(560f, 22f), 15, TextAnchor.UpperLeft);
             // At level 55 and above there is no next level, so only the total XP is shown.
-            xp.text = profile.level >= 55
+            xp.text = profile.level >= Progression.MaxLevel
                 ? $"HÖCHSTES LEVEL  ·  {profile.totalXp:N0} XP gesamt"
                 : $"{profile.xp:N0} / {needed:N0} XP bis Level {profile.level + 1}  ·  {profile.totalXp:N0} XP gesamt";
             xp.color = Muted;
@@ -194,10 +194,10 @@ namespace Nightfall.UI
             Image track = UiFactory.Image("Track", _content, left, left, new Vector2(leftPad, 160f), new Vector2(rightPad - leftPad, 3f), new Color(1f, 1f, 1f, 0.15f));
             // Fill covers whole finished levels plus the fraction of the current one, e.g. level 3
             // at 50% gives 2.5 × 168 = 420. From level 55 on, the partial fraction is dropped.
-            float reachedWidth = ((level - 1) + (level < 55 ? Progression.LevelProgress : 0f)) * NodeSpacing;
+            float reachedWidth = ((level - 1) + (level < Progression.MaxLevel ? Progression.LevelProgress : 0f)) * NodeSpacing;
             Image filled = UiFactory.Image("TrackFill", _content, left, left, new Vector2(leftPad, 160f), new Vector2(reachedWidth, 3f), UiFactory.Accent);
 
-            for (int nodeLevel = 1; nodeLevel <= 55; nodeLevel++)
+            for (int nodeLevel = 1; nodeLevel <= Progression.MaxLevel; nodeLevel++)
             {
                 float x = leftPad + (nodeLevel - 1) * NodeSpacing;
                 List<Unlock> unlocks = Progression.UnlocksAt(nodeLevel);
