@@ -124,9 +124,8 @@ namespace Nightfall.UI
         private void Update()
         {
             if (_owner == null) return;
-            float dt = Time.deltaTime;
             // Raising and lowering each take a quarter of a second.
-            _raise = Mathf.MoveTowards(_raise, Shown ? 1f : 0f, dt * 4f);
+            _raise = Mathf.MoveTowards(_raise, Shown ? 1f : 0f, Time.deltaTime * 4f);
             Pose(Ease.InOutCubic(_raise));
             bool visible = _raise > 0f;
             if (_model.activeSelf != visible) _model.SetActive(visible);
@@ -181,8 +180,7 @@ namespace Nightfall.UI
         private void Pose(float t)
         {
             HandWeight = t;
-            Vector3 position = Vector3.Lerp(LoweredPosition, RaisedPosition, t);
-            transform.localPosition = position;
+            transform.localPosition = Vector3.Lerp(LoweredPosition, RaisedPosition, t);
             // Raised, the screen faces the eye straight on.
             transform.localRotation = Quaternion.Slerp(Quaternion.Euler(60f, -20f, 0f),
                 Quaternion.LookRotation(RaisedPosition), t);
