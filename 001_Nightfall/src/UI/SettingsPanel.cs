@@ -47,8 +47,7 @@ namespace Nightfall.UI
 
             RectTransform keys = UiFactory.Rect("Keys", panelT, Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero);
             UiFactory.Stretch(keys);
-            KeyBindingsPanel bindings = keys.gameObject.AddComponent<KeyBindingsPanel>();
-            bindings.Build(fader);
+            keys.gameObject.AddComponent<KeyBindingsPanel>().Build(fader);
             // Key and account pages start hidden, so the general page is the one visible unless
             // accountPage asks otherwise.
             keys.gameObject.SetActive(false);
