@@ -81,9 +81,8 @@ namespace Nightfall.UI
             UiFactory.Stretch(UiFactory.Image("Dim", overlay, Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero,
                 new Color(0, 0, 0, 0.82f), true).rectTransform);
 
-            // The mandatory panel is 40 taller less because it has no notes overflow difference;
-            // only its height changes, while the bottom-anchored hint, error and buttons keep
-            // their positions.
+            // The mandatory panel is 40 shorter; only its height changes, while the bottom-anchored
+            // hint, error and buttons keep their positions.
             float h = _mandatory ? 520f : 560f;
             var center = new Vector2(0.5f, 0.5f);
             var panel = UiFactory.Image("Panel", overlay, center, center, Vector2.zero, new Vector2(Width, h), new Color(0.035f, 0.045f, 0.06f, 0.98f), true);
