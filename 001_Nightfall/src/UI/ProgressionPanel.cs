@@ -191,11 +191,11 @@ namespace Nightfall.UI
             float rightPad = leftPad + 54 * NodeSpacing;
 
             // Track line — unreached part dim, reached part in the accent colour.
-            Image track = UiFactory.Image("Track", _content, left, left, new Vector2(leftPad, 160f), new Vector2(rightPad - leftPad, 3f), new Color(1f, 1f, 1f, 0.15f));
+            UiFactory.Image("Track", _content, left, left, new Vector2(leftPad, 160f), new Vector2(rightPad - leftPad, 3f), new Color(1f, 1f, 1f, 0.15f));
             // Fill covers whole finished levels plus the fraction of the current one, e.g. level 3
             // at 50% gives 2.5 × 168 = 420. From level 55 on, the partial fraction is dropped.
             float reachedWidth = ((level - 1) + (level < Progression.MaxLevel ? Progression.LevelProgress : 0f)) * NodeSpacing;
-            Image filled = UiFactory.Image("TrackFill", _content, left, left, new Vector2(leftPad, 160f), new Vector2(reachedWidth, 3f), UiFactory.Accent);
+            UiFactory.Image("TrackFill", _content, left, left, new Vector2(leftPad, 160f), new Vector2(reachedWidth, 3f), UiFactory.Accent);
 
             for (int nodeLevel = 1; nodeLevel <= Progression.MaxLevel; nodeLevel++)
             {
@@ -245,7 +245,7 @@ namespace Nightfall.UI
                     Image card = UiFactory.Image("Unlock", _content, new Vector2(0f, 0.5f), new Vector2(0.5f, 1f), new Vector2(x, y), new Vector2(156f, 52f), Card);
                     if (reached)
                     {
-                        Image edge = UiFactory.Image("Edge", card.transform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), Vector2.zero, new Vector2(156f, 2f), UiFactory.Accent);
+                        UiFactory.Image("Edge", card.transform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), Vector2.zero, new Vector2(156f, 2f), UiFactory.Accent);
                     }
 
                     Text kind = UiFactory.Text("Kind", card.transform, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(10f, -6f), new Vector2(140f, 14f), 11, TextAnchor.UpperLeft, FontStyle.Bold);

@@ -231,7 +231,7 @@ namespace Nightfall.UI
         public static Slider Slider(string name, Transform parent, Vector2 anchor, Vector2 pos, Vector2 size, float min, float max, float value, System.Func<float, string> format, UnityEngine.Events.UnityAction<float> onChanged)
         {
             RectTransform root = Rect(name, parent, anchor, new Vector2(0.5f, 0.5f), pos, size);
-            Image bg = Image("Background", root, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(size.x, 8f), new Color(0.02f, 0.03f, 0.06f, 1f), true);
+            Image("Background", root, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(size.x, 8f), new Color(0.02f, 0.03f, 0.06f, 1f), true);
             RectTransform fillArea = Rect("FillArea", root, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(size.x, 8f));
             Image fill = Image("Fill", fillArea, new Vector2(0f, 0.5f), new Vector2(0f, 0.5f), Vector2.zero, new Vector2(0f, 8f), Accent);
             // The fill is stretched inside FillArea because Slider sizes fillRect by its anchors;
