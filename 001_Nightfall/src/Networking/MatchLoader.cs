@@ -25,7 +25,7 @@ namespace Nightfall.Networking
             net.SceneManager.OnLoadEventCompleted -= OnLoadEventCompleted;
             net.SceneManager.OnLoadEventCompleted += OnLoadEventCompleted;
 
-            if (net.SceneManager.LoadScene("Loading", LoadSceneMode.Single)
+            if (net.SceneManager.LoadScene(SceneNames.Loading, LoadSceneMode.Single)
                 == SceneEventProgressStatus.Started)
                 return true;
 
@@ -43,7 +43,7 @@ namespace Nightfall.Networking
         {
             // Runs once all clients have finished or timed out, so timed-out clients do not hold
             // back the map. Completions of other scenes, or with nothing queued, are ignored.
-            if (sceneName != "Loading" || _pending == null) return;
+            if (sceneName != SceneNames.Loading || _pending == null) return;
 
             NetworkManager net = NetworkManager.Singleton;
             net.SceneManager.OnLoadEventCompleted -= OnLoadEventCompleted;

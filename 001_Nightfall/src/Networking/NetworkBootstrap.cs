@@ -29,7 +29,7 @@ namespace Nightfall.Networking
             // Scenes flagged this way send the player to the menu when no session is running.
             if (returnToMenuIfOffline && (existing == null || !existing.IsListening))
             {
-                SceneManager.LoadScene("MainMenu");
+                SceneManager.LoadScene(SceneNames.MainMenu);
                 return;
             }
             // A manager is created only if none exists. It survives scene loads so the session
@@ -81,7 +81,7 @@ namespace Nightfall.Networking
         {
             // Set before the scene load so the menu finds the message when it starts.
             PendingMenuMessage = message;
-            SceneManager.LoadScene("MainMenu");
+            SceneManager.LoadScene(SceneNames.MainMenu);
         }
     }
 }

@@ -32,7 +32,7 @@ namespace Nightfall.Networking
                 return false;
             }
 
-            if (!MatchLoader.Load("TestRange"))
+            if (!MatchLoader.Load(SceneNames.TestRange))
             {
                 MatchRules.Practice = false;
                 // The host started above is shut down so the manager stops listening and a later
