@@ -171,9 +171,9 @@ namespace Nightfall.Networking
         private static bool RaycastTarget(Vector3 origin, Vector3 direction, float maxDistance, Health target, out RaycastHit result)
         {
             result = default;
-            // Only layer 9; up to 16 hits are kept, so a crowded line can miss the target's
-            // hitbox.
-            int count = Physics.RaycastNonAlloc(origin, direction, Buffer, maxDistance, 1 << 9, QueryTriggerInteraction.Ignore);
+            // Only the hitbox layer; up to 16 hits are kept, so a crowded line can miss the
+            // target's hitbox.
+            int count = Physics.RaycastNonAlloc(origin, direction, Buffer, maxDistance, 1 << NfLayers.Hitbox, QueryTriggerInteraction.Ignore);
             float bestDistance = float.MaxValue;
             for (int i = 0; i < count; i++)
             {
