@@ -226,7 +226,7 @@ namespace Nightfall.Networking
             // match.
             foreach (var p in Party.Players) players.Add(new Player(p.Id));
             _ticketId = (await MatchmakerService.Instance.CreateTicketAsync(players,
-                new CreateTicketOptions("nightfall-tdm"))).Id;
+                new CreateTicketOptions(SessionManager.MatchmakerQueue))).Id;
             try
             {
                 // Inside the try, so a failed save deletes the ticket and ends the search.
