@@ -84,8 +84,8 @@ namespace Nightfall.Game
             if (_marker == null) BuildMarker();
             var local = PlayerNetwork.Local;
             // With no local player every team counts as enemy; -1 stays neutral.
-            int myTeam = local != null ? local.Team.Value : -1;
-            Color Rel(int team) => team == -1 ? new Color(.9f, .92f, .96f)
+            int myTeam = local != null ? local.Team.Value : Teams.None;
+            Color Rel(int team) => team == Teams.None ? new Color(.9f, .92f, .96f)
                 : team == myTeam ? new Color(.30f, .65f, 1f) : new Color(1f, .28f, .24f);
 
             var sideColor = Rel(state.Owner);

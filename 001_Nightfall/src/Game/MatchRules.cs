@@ -17,7 +17,7 @@ namespace Nightfall.Game
         public float Progress;
         public bool Contested;
 
-        public static CaptureState Neutral => new CaptureState { Owner = -1, Attacker = -1 };
+        public static CaptureState Neutral => new CaptureState { Owner = Teams.None, Attacker = Teams.None };
         public void NetworkSerialize<T>(Unity.Netcode.BufferSerializer<T> serializer)
             where T : Unity.Netcode.IReaderWriter
         {
@@ -56,12 +56,12 @@ namespace Nightfall.Game
             // Both teams present freezes progress entirely.
             state.Contested = nightfall > 0 && obsidian > 0;
             if (state.Contested) return state;
-            int presence = nightfall > 0 ? 0 : obsidian > 0 ? 1 : -1;
-            if (presence == -1 || presence == state.Owner)
+            int presence = nightfall > 0 ? 0 : obsidian > 0 ? 1 : Teams.None;
+            if (presence == Teams.None || presence == state.Owner)
             {
                 // Six seconds drain a full bar; with delta 0.5 progress falls by about 0.083.
                 state.Progress = Mathf.Max(0f, state.Progress - delta / 6f);
-                if (state.Progress == 0f) state.Attacker = -1;
+                if (state.Progress == 0f) state.Attacker = Teams.None;
                 return state;
             }
             // A new attacker restarts from zero, so progress never carries over between teams.
@@ -71,9 +71,9 @@ namespace Nightfall.Game
             {
                 // A held point is first neutralized by the enemy; taking it needs a second full
                 // capture.
-                state.Owner = state.Owner == -1 ? presence : -1;
+                state.Owner = state.Owner == Teams.None ? presence : Teams.None;
                 state.Progress = 0f;
-                state.Attacker = -1;
+                state.Attacker = Teams.None;
             }
             return state;
         }

@@ -1,5 +1,6 @@
 using Nightfall.Combat;
 using Nightfall.Equipment;
+using Nightfall.Game;
 using UnityEngine;
 
 namespace Nightfall.Networking
@@ -60,7 +61,7 @@ namespace Nightfall.Networking
 
         /// <summary>Gleiches Team, sofern beide einem Team angehören.</summary>
         internal static bool SameTeam(PlayerNetwork first, PlayerNetwork second) =>
-            first != null && second != null && first.Team.Value != -1 && first.Team.Value == second.Team.Value;
+            first != null && second != null && first.Team.Value != Teams.None && first.Team.Value == second.Team.Value;
 
         /// <summary>Explosivquelle: alle Katalog-Wurfgeräte mit Wirkradius und Schaden.</summary>
         public static bool IsExplosive(string source)

@@ -74,7 +74,7 @@ namespace Nightfall.Networking
         public static readonly List<PlayerNetwork> All = new();
 
         public readonly NetworkVariable<int> Team = new(
-            -1,
+            Teams.None,
             NetworkVariableReadPermission.Everyone,
             NetworkVariableWritePermission.Server);
 
