@@ -5,7 +5,7 @@ using Nightfall.Game;
 using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
-using Perms = Unity.Netcode.NetworkVariableWritePermission;
+using Write = Unity.Netcode.NetworkVariableWritePermission;
 using Read = Unity.Netcode.NetworkVariableReadPermission;
 
 namespace Nightfall.Networking
@@ -39,18 +39,18 @@ namespace Nightfall.Networking
         private const int MinPlayersAfterFirstRound = 2;
 
         public readonly NetworkVariable<int> SelectedMap = new(
-            0, Read.Everyone, Perms.Server);
+            0, Read.Everyone, Write.Server);
         public readonly NetworkVariable<GameMode> SelectedMode = new(
-            GameMode.TeamDeathmatch, Read.Everyone, Perms.Server);
+            GameMode.TeamDeathmatch, Read.Everyone, Write.Server);
         public readonly NetworkVariable<int> RequiredPlayers = new(
-            MinPlayersOnline, Read.Everyone, Perms.Server);
+            MinPlayersOnline, Read.Everyone, Write.Server);
 
         /// <summary>
         /// Countdown end point derived from the server clock
         /// (-1 -> no countdown running). Also tells late joiners the remaining time.
         /// </summary>
         public readonly NetworkVariable<double> StartAt = new(
-            -1d, Read.Everyone, Perms.Server);
+            -1d, Read.Everyone, Write.Server);
 
         private NetworkList<LobbyPlayer> _players;
 
