@@ -241,7 +241,7 @@ namespace Nightfall.Networking
                     // Cancellation is checked only between polls, so it can take up to one delay
                     // to take effect.
                     if (cancel.IsCancellationRequested)
-                        throw new SessionException("Suche abgebrochen", SessionError.CustomMatchmakingCancelled);
+                        throw new SessionException("Suche abgebrochen", SessionError.MatchmakerCancelled);
                     await Task.Delay(1500);
                     var ticket = (await MatchmakerService.Instance.GetTicketAsync(_ticketId))
                         ?.Value as MatchIdAssignment;

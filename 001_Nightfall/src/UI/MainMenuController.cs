@@ -583,7 +583,7 @@ namespace Nightfall.UI
                 EndSearch();
                 AwaitLobby();
             }
-            catch (SessionException e) when (e.Error == SessionError.CustomMatchmakingCancelled)
+            catch (SessionException e) when (e.Error == SessionError.MatchmakerCancelled)
             {
                 EndSearch();
                 _busy = false;

@@ -49,7 +49,7 @@ namespace Unity.Services.Multiplayer
     public enum SessionError
     {
         Unknown,
-        CustomMatchmakingCancelled,
+        MatchmakerCancelled,
     }
 
     public class SessionException : Exception
@@ -272,7 +272,7 @@ namespace Unity.Services.Multiplayer
             }
             catch (OperationCanceledException)
             {
-                throw new SessionException("Matchmaking was cancelled.", SessionError.CustomMatchmakingCancelled);
+                throw new SessionException("Matchmaking was cancelled.", SessionError.MatchmakerCancelled);
             }
             return Create(sessionOptions, null);
         }
