@@ -279,9 +279,9 @@ namespace Nightfall.Equipment
             _serverNextMelee = Time.time + 0.72f;
             direction.Normalize();
 
-            // The layer mask 512 is bit 9 and limits the cast to that layer. The world blocking
+            // The mask limits the cast to the hitbox layer. The world blocking
             // check is done separately afterwards by the linecast.
-            var hits = Physics.SphereCastAll(origin, MeleeRadius, direction, MeleeRange, 512, QueryTriggerInteraction.Ignore);
+            var hits = Physics.SphereCastAll(origin, MeleeRadius, direction, MeleeRange, 1 << NfLayers.Hitbox, QueryTriggerInteraction.Ignore);
             Combat.Hitbox target = null;
             var tHit = default(RaycastHit);
             foreach (var h in hits)

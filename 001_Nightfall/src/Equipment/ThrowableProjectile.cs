@@ -146,7 +146,7 @@ namespace Nightfall.Equipment
                     // This covers only layer 9, where hitboxes live. Hits are not sorted by
                     // distance, so the first valid hitbox in the buffer wins, not the nearest. At
                     // most 8 hits are collected.
-                    int count = Physics.SphereCastNonAlloc(_lastPosition, 0.08f, delta / dist, CastHits, dist, 1 << 9, QueryTriggerInteraction.Ignore);
+                    int count = Physics.SphereCastNonAlloc(_lastPosition, 0.08f, delta / dist, CastHits, dist, 1 << NfLayers.Hitbox, QueryTriggerInteraction.Ignore);
                     for (int i = 0; i < count; i++)
                     {
                         var hit = CastHits[i];
@@ -402,7 +402,7 @@ namespace Nightfall.Equipment
             // Several hitboxes share one Health, so this set ensures each target is damaged only
             // once per blast. The buffer holds at most 64 hitboxes.
             var hit = new HashSet<Health>();
-            int count = Physics.OverlapSphereNonAlloc(position, info.Radius, OverlapHits, 1 << 9, QueryTriggerInteraction.Ignore);
+            int count = Physics.OverlapSphereNonAlloc(position, info.Radius, OverlapHits, 1 << NfLayers.Hitbox, QueryTriggerInteraction.Ignore);
             for (int i = 0; i < count; i++)
             {
                 if (!OverlapHits[i].TryGetComponent(out Hitbox hitbox) || hitbox.Owner == null) continue;
@@ -710,7 +710,7 @@ namespace Nightfall.Equipment
             var laser = go.AddComponent<LaserBeam>();
             laser.maxLength = ClaymoreTriggerRange;
             laser.width = 0.007f;
-            laser.mask = NfLayers.WorldMask | (1 << 9);
+            laser.mask = NfLayers.WorldMask | (1 << NfLayers.Hitbox);
             laser.enabled = false;
             return laser;
         }
