@@ -395,7 +395,7 @@ namespace Nightfall.Equipment
         {
             // A claymore only damages targets in front, where cos ≥ 0.4. Anything within 1.5 units
             // is hit regardless of direction.
-            bool rearOnly = Type.Value == EquipmentType.Claymore;
+            bool frontOnly = Type.Value == EquipmentType.Claymore;
             Vector3 forward = Vector3.ProjectOnPlane(transform.forward, Vector3.up).normalized;
             Vector3 from = position + Vector3.up * 0.15f;
 
@@ -419,7 +419,7 @@ namespace Nightfall.Equipment
                 Vector3 toTorso = torso - from;
                 float dist = toTorso.magnitude;
 
-                if (rearOnly && dist > 1.5f && Vector3.Dot(toTorso.normalized, forward) < 0.4f)
+                if (frontOnly && dist > 1.5f && Vector3.Dot(toTorso.normalized, forward) < 0.4f)
                     continue;
 
                 if (Blocked(from, torso)) continue;
@@ -463,12 +463,12 @@ namespace Nightfall.Equipment
 
         bool CanDamage(Health health)
         {
-            var hp = health.GetComponent<PlayerNetwork>();
-            if (hp == null) return true; // not a player: no team check
+            var player = health.GetComponent<PlayerNetwork>();
+            if (player == null) return true; // not a player: no team check
             // Self-damage is allowed, but IsEnemy excludes the thrower so their own claymore never
             // triggers on them.
-            if (_thrower != null && hp == _thrower) return true; // the thrower can hurt themselves
-            return IsEnemy(hp);
+            if (_thrower != null && player == _thrower) return true; // the thrower can hurt themselves
+            return IsEnemy(player);
         }
 
         bool IsEnemy(PlayerNetwork player)
