@@ -251,15 +251,15 @@ namespace Nightfall.Equipment
             var flat = Vector3.ProjectOnPlane(transform.forward, Vector3.up);
             // If the player's forward points straight up or down, the flattened vector is zero and
             // the placement direction degenerates.
-            var forward2 = flat.normalized;
+            var flatForward = flat.normalized;
             // Casts down from 0.8 ahead and 0.6 up over a 2 m range, so the floor must lie between
             // 0.6 above and 1.4 below the feet. If no floor is found, nothing is spent.
-            if (!Physics.Raycast(transform.position + forward2 * 0.8f + Vector3.up * 0.6f, Vector3.down,
+            if (!Physics.Raycast(transform.position + flatForward * 0.8f + Vector3.up * 0.6f, Vector3.down,
                 out var ground, 2f, NfLayers.WorldMask, QueryTriggerInteraction.Ignore)) return;
             // The count is spent only after the ground is found, so a failed placement keeps the
             // item.
             LethalCount.Value--;
-            Spawn(Lethal.Value, ground.point, Quaternion.LookRotation(forward2, Vector3.up), Vector3.zero, info.Fuse);
+            Spawn(Lethal.Value, ground.point, Quaternion.LookRotation(flatForward, Vector3.up), Vector3.zero, info.Fuse);
         }
 
         void Spawn(EquipmentType type, Vector3 position, Quaternion rotation, Vector3 velocity, float fuse)
@@ -283,7 +283,7 @@ namespace Nightfall.Equipment
             // check is done separately afterwards by the linecast.
             var hits = Physics.SphereCastAll(origin, MeleeRadius, direction, MeleeRange, 1 << NfLayers.Hitbox, QueryTriggerInteraction.Ignore);
             Combat.Hitbox target = null;
-            var tHit = default(RaycastHit);
+            var targetHit = default(RaycastHit);
             foreach (var h in hits)
             {
                 if (!h.collider.TryGetComponent(out Combat.Hitbox hb)) continue;
@@ -294,14 +294,14 @@ namespace Nightfall.Equipment
                 if (targetNet != null && _net.Team.Value != -1 && targetNet.Team.Value == _net.Team.Value) continue;
                 // Keeps the nearest valid hitbox, so one swing damages at most one player,
                 // whatever order the cast returns its hits in.
-                if (target == null || h.distance < tHit.distance) { target = hb; tHit = h; }
+                if (target == null || h.distance < targetHit.distance) { target = hb; targetHit = h; }
             }
             if (target == null) return;
 
             // SphereCastAll reports a zero point for colliders already overlapping the sphere at
             // the origin, so that case falls back to a point along the cast at the reported
             // distance.
-            var point = tHit.point == Vector3.zero ? origin + direction * tHit.distance : tHit.point;
+            var point = targetHit.point == Vector3.zero ? origin + direction * targetHit.distance : targetHit.point;
             // A knife doesn't hit through a wall.
             if (Physics.Linecast(origin, point, out var block, NfLayers.WorldMask, QueryTriggerInteraction.Ignore)
                 && block.rigidbody == null) return;
