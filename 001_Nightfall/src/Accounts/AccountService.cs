@@ -339,7 +339,7 @@ namespace Nightfall.Accounts
             sb.Append($"  \"anzeigename\": \"{Esc(DisplayName)}\",\n");
             sb.Append($"  \"kontoart\": \"{State}\",\n");
             sb.Append("  \"daten\": {\n");
-            string[] sections = { "profile", "stats", "loadouts", "weapons", "operators" };
+            string[] sections = { PlayerDataStore.ProfileKey, PlayerDataStore.StatsKey, PlayerDataStore.LoadoutsKey, PlayerDataStore.WeaponsKey, PlayerDataStore.OperatorsKey };
             for (int i = 0; i < sections.Length; i++)
             {
                 var json = PlayerDataStore.Get(sections[i]);
@@ -398,7 +398,7 @@ namespace Nightfall.Accounts
             // exist.
             await AuthenticationService.Instance.DeleteAccountAsync();
             // Lokale Speicher-Spiegel der gelöschten Daten mitwischen.
-            foreach (var k in new[] { "profile", "stats", "loadouts", "weapons", "operators" })
+            foreach (var k in new[] { PlayerDataStore.ProfileKey, PlayerDataStore.StatsKey, PlayerDataStore.LoadoutsKey, PlayerDataStore.WeaponsKey, PlayerDataStore.OperatorsKey })
                 PlayerPrefs.DeleteKey("nightfall.data." + playerId + "." + k);
             PlayerPrefs.DeleteKey("nightfall.account.lastUser");
             PlayerPrefs.Save();

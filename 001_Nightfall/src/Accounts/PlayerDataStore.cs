@@ -50,8 +50,8 @@ namespace Nightfall.Accounts
         public const string OperatorsKey = "operators";
 
         /// <summary>
-        /// The same five keys are hard-coded in AccountService export and deletion; they must be
-        /// kept in sync.
+        /// AccountService export and deletion list the same five keys; they must be kept in
+        /// sync.
         /// </summary>
         static readonly string[] Keys = { ProfileKey, StatsKey, LoadoutsKey, WeaponsKey, OperatorsKey };
         /// <summary>

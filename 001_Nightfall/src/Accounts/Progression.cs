@@ -94,8 +94,8 @@ namespace Nightfall.Accounts
         /// Cached after the first read; level is clamped to 1..MaxLevel and negative xp raised to 0
         /// before anything uses them.
         /// </summary>
-        public static ProfileData Profile => _profile ??= Sanitize(PlayerDataStore.Get<ProfileData>("profile"));
-        public static StatsData Stats => _stats ??= PlayerDataStore.Get<StatsData>("stats");
+        public static ProfileData Profile => _profile ??= Sanitize(PlayerDataStore.Get<ProfileData>(PlayerDataStore.ProfileKey));
+        public static StatsData Stats => _stats ??= PlayerDataStore.Get<StatsData>(PlayerDataStore.StatsKey);
 
         static ProfileData Sanitize(ProfileData p)
         {
@@ -168,21 +168,21 @@ namespace Nightfall.Accounts
         {
             _profile = Sanitize(profile);
             _stats = stats;
-            PlayerDataStore.SetLocal("profile", JsonUtility.ToJson(_profile));
-            PlayerDataStore.SetLocal("stats", JsonUtility.ToJson(_stats));
+            PlayerDataStore.SetLocal(PlayerDataStore.ProfileKey, JsonUtility.ToJson(_profile));
+            PlayerDataStore.SetLocal(PlayerDataStore.StatsKey, JsonUtility.ToJson(_stats));
             Changed?.Invoke();
         }
 
         public static void RecordStats(System.Action<StatsData> change)
         {
             change(Stats);
-            PlayerDataStore.Set("stats", Stats);
+            PlayerDataStore.Set(PlayerDataStore.StatsKey, Stats);
             Changed?.Invoke();
         }
 
         static void Save()
         {
-            PlayerDataStore.Set("profile", Profile);
+            PlayerDataStore.Set(PlayerDataStore.ProfileKey, Profile);
             Changed?.Invoke();
         }
 
@@ -280,18 +280,18 @@ namespace Nightfall.Accounts
             try
             {
                 WeaponsAuthoritative = false;
-                var keys = new HashSet<string> { "profile", "stats", "weapons" };
+                var keys = new HashSet<string> { PlayerDataStore.ProfileKey, PlayerDataStore.StatsKey, PlayerDataStore.WeaponsKey };
                 var data = await CloudSaveService.Instance.Data.Player.LoadAsync(keys,
                     new LoadOptions(new Unity.Services.CloudSave.Models.Data.Player.ProtectedReadAccessClassOptions()));
-                if (data.TryGetValue("profile", out var pi) && data.TryGetValue("stats", out var si))
+                if (data.TryGetValue(PlayerDataStore.ProfileKey, out var pi) && data.TryGetValue(PlayerDataStore.StatsKey, out var si))
                 {
-                    PlayerDataStore.SetLocal("profile", JsonUtility.ToJson(pi.Value.GetAs<ProfileData>()));
-                    PlayerDataStore.SetLocal("stats", JsonUtility.ToJson(si.Value.GetAs<StatsData>()));
+                    PlayerDataStore.SetLocal(PlayerDataStore.ProfileKey, JsonUtility.ToJson(pi.Value.GetAs<ProfileData>()));
+                    PlayerDataStore.SetLocal(PlayerDataStore.StatsKey, JsonUtility.ToJson(si.Value.GetAs<StatsData>()));
                     Authoritative = true;
                 }
-                if (data.TryGetValue("weapons", out var wi))
+                if (data.TryGetValue(PlayerDataStore.WeaponsKey, out var wi))
                 {
-                    PlayerDataStore.SetLocal("weapons", JsonUtility.ToJson(wi.Value.GetAs<WeaponXpData>()));
+                    PlayerDataStore.SetLocal(PlayerDataStore.WeaponsKey, JsonUtility.ToJson(wi.Value.GetAs<WeaponXpData>()));
                     WeaponsAuthoritative = true;
                 }
             }

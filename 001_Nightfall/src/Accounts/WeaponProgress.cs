@@ -26,7 +26,7 @@ namespace Nightfall.Accounts
         /// <summary>
         /// Cached after the first read and cleared on every store reload.
         /// </summary>
-        static WeaponXpData Data => _data ??= PlayerDataStore.Get<WeaponXpData>("weapons");
+        static WeaponXpData Data => _data ??= PlayerDataStore.Get<WeaponXpData>(PlayerDataStore.WeaponsKey);
 
         /// <summary>
         /// Level 1 needs 400 XP, level 2 needs 490; at MaxLevel it returns 0.
@@ -66,7 +66,7 @@ namespace Nightfall.Accounts
             if (data == null) return;
             if (data.xp == null) return;
             _data = data;
-            PlayerDataStore.SetLocal("weapons", JsonUtility.ToJson(data));
+            PlayerDataStore.SetLocal(PlayerDataStore.WeaponsKey, JsonUtility.ToJson(data));
             Changed?.Invoke();
         }
 
@@ -84,7 +84,7 @@ namespace Nightfall.Accounts
             int oldLevel = Level(weaponId);
             d.xp[weaponId] += amount;
             int newLevel = Level(weaponId);
-            PlayerDataStore.Set("weapons", JsonUtility.ToJson(d));
+            PlayerDataStore.Set(PlayerDataStore.WeaponsKey, JsonUtility.ToJson(d));
             Changed?.Invoke();
 
             var catalog = Weapons.WeaponCatalog.Load();
