@@ -174,7 +174,7 @@ namespace Nightfall.Accounts
                     s.wins++;
             });
             // Finishing gives 250 XP and a win adds 500 more, so 750 in total for a win.
-            Progression.AddXp(250 + (won ? 500 : 0));
+            Progression.AddXp(Progression.MatchCompleteXp + (won ? Progression.MatchWinXp : 0));
             Submit(true, won);
         }
     }
