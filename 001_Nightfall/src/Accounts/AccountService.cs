@@ -264,11 +264,11 @@ namespace Nightfall.Accounts
                     // Keine gemerkte Wahl: Name = Konto-Name. Dann ist auch der
                     // zuletzt ausgehandelte Platzhalter (z. B. „Spieler") ersetzt.
                     _customName = null;
-                    // _customName was just cleared, so dn is the account name or the guest ID,
-                    // never an earlier custom choice.
-                    var dn = DisplayName;
-                    if (StripTag(FullPlayerName) != dn)
-                        FullPlayerName = await auth.UpdatePlayerNameAsync(dn);
+                    // _customName was just cleared, so displayName is the account name or the
+                    // guest ID, never an earlier custom choice.
+                    var displayName = DisplayName;
+                    if (StripTag(FullPlayerName) != displayName)
+                        FullPlayerName = await auth.UpdatePlayerNameAsync(displayName);
                 }
             }
             catch (Exception e)
