@@ -32,10 +32,10 @@ namespace Nightfall.Effects
         {
             float t = Time.time;
             float noise = Mathf.PerlinNoise(t * speed, _seed) * 2f - 1f;
-            float noise2 = Mathf.PerlinNoise(t * speed * 2.7f, _seed + 9f) * 2f - 1f;
+            float fastNoise = Mathf.PerlinNoise(t * speed * 2.7f, _seed + 9f) * 2f - 1f;
             // Two noise layers in -1..1 weighted 0.7 and 0.3, so intensity stays within 1 ±
             // amount.
-            float intensity = 1f + amount * (noise * 0.7f + noise2 * 0.3f);
+            float intensity = 1f + amount * (noise * 0.7f + fastNoise * 0.3f);
 
             // Chance is scaled by frame time so the rate per second does not depend on frame rate;
             // no new dropout starts during one.
