@@ -20,7 +20,7 @@ namespace Nightfall.Weapons
         /// <summary>
         /// Default secondary is catalog index 4.
         /// </summary>
-        public int secondary = 4;  // weapon catalog index
+        public int secondary = WeaponCatalog.PistolId;  // weapon catalog index
         public ulong secondaryKit;
 
         public EquipmentType lethal = EquipmentType.Frag;

@@ -134,7 +134,7 @@ namespace Nightfall.Weapons
                 // yet reached.
                 if (catalog != null && !catalog.IsPrimary(c.primary)) c.primary = fallback.primary;
                 // Every class's sidearm is forced to weapon 4 on load, whatever was saved.
-                c.secondary = 4;
+                c.secondary = WeaponCatalog.PistolId;
                 if (!EquipmentCatalog.IsAllowed(c.lethal, EquipmentSlot.Lethal)) c.lethal = fallback.lethal;
                 if (!EquipmentCatalog.IsAllowed(c.tactical, EquipmentSlot.Tactical)) c.tactical = fallback.tactical;
                 if (string.IsNullOrWhiteSpace(c.name)) c.name = fallback.name;

@@ -51,7 +51,7 @@ namespace Nightfall.Weapons
         /// <summary>
         /// Slot 1 always resolves to catalog id 4, whatever the primary is.
         /// </summary>
-        public int WeaponId => Slot.Value == 0 ? Primary.Value : 4;
+        public int WeaponId => Slot.Value == 0 ? Primary.Value : WeaponCatalog.PistolId;
         public WeaponData Current => catalog.Get(WeaponId);
         public ulong CurrentKit => Slot.Value == 0 ? PrimaryKit.Value : SecondaryKit.Value;
         public WeaponStats CurrentStats => Game.Perks.Apply(Attachments.Apply(Current.stats, CurrentKit), Perks.Value);
@@ -231,7 +231,7 @@ namespace Nightfall.Weapons
                 // Stats are rebuilt per slot rather than read from CurrentStats, because the slot
                 // being refilled may not be the one held.
                 WeaponStats stats = Game.Perks.Apply(Attachments.Apply(catalog.Get(
-                    i == 0 ? Primary.Value : 4).stats, i == 0 ? PrimaryKit.Value : SecondaryKit.Value), Perks.Value);
+                    i == 0 ? Primary.Value : WeaponCatalog.PistolId).stats, i == 0 ? PrimaryKit.Value : SecondaryKit.Value), Perks.Value);
                 _reserves[i] = Mathf.Max(_reserves[i], stats.reserveAmmo);
             }
             PublishAmmo();
@@ -253,7 +253,7 @@ namespace Nightfall.Weapons
             for (int i = 0; i < 2; i++)
             {
                 WeaponStats stats = Game.Perks.Apply(Attachments.Apply(catalog.Get(
-                    i == 0 ? Primary.Value : 4).stats, i == 0 ? PrimaryKit.Value : SecondaryKit.Value), Perks.Value);
+                    i == 0 ? Primary.Value : WeaponCatalog.PistolId).stats, i == 0 ? PrimaryKit.Value : SecondaryKit.Value), Perks.Value);
                 // Both slots start with a full magazine and full reserve, based on stats with the
                 // kit and perks applied.
                 _magazines[i] = stats.magazineSize; _reserves[i] = stats.reserveAmmo;
