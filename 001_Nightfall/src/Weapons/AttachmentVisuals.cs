@@ -121,7 +121,7 @@ namespace Nightfall.Weapons
 
             _muzzlePoint = transform.Find("MuzzlePoint");
             if (_muzzlePoint != null) _muzzleOrigin = _muzzlePoint.localPosition;
-            _muzzleMount = WeaponMounts.Get(transform, "Mount_Muzzle");
+            _muzzleMount = WeaponMounts.Get(transform, WeaponMounts.Muzzle);
             if (_muzzleMount != null) _muzzleMountOrigin = _muzzleMount.localPosition;
 
             _rightGrip = transform.Find("RightGrip");
@@ -316,7 +316,7 @@ namespace Nightfall.Weapons
 
         private void RedDot(AttachmentData a, bool holo)
         {
-            var root = Root("Mount_Optic", a.Name);
+            var root = Root(WeaponMounts.Optic, a.Name);
             // Offener Rahmen: Boden, zwei Seitenwände, Dach und vorderer Rahmen.
             // Ein geschlossener Kasten würde die Sicht verdecken.
             float w = holo ? 0.046f : 0.034f, h = holo ? 0.036f : 0.030f, d = holo ? 0.060f : 0.035f;
@@ -335,7 +335,7 @@ namespace Nightfall.Weapons
 
         private void Tube(AttachmentData a, float radius, float length, float bell, bool crosshair)
         {
-            var root = Root("Mount_Optic", a.Name);
+            var root = Root(WeaponMounts.Optic, a.Name);
             // Das Rohr ist hohl, damit Fadenkreuz und Leuchtpunkt darin sichtbar bleiben.
             Hollow(root, 0f, radius, length, 0.004f, _polymer);
             if (bell > 0f)
@@ -390,7 +390,7 @@ namespace Nightfall.Weapons
 
         private void MuzzleDevice(AttachmentData a, float diameter, float length, bool ports)
         {
-            var root = Root("Mount_Muzzle", a.Name);
+            var root = Root(WeaponMounts.Muzzle, a.Name);
             Cylinder(root, new Vector3(0f, 0f, length * 0.5f), diameter, length, _polymer);
             // A thin steel cap sits 1 mm beyond the device body, at 55 % of its diameter.
             Cylinder(root, new Vector3(0f, 0f, length + 0.001f), diameter * 0.55f, 0.003f, _steel);
@@ -405,7 +405,7 @@ namespace Nightfall.Weapons
 
         private void Brake()
         {
-            var root = Root("Mount_Muzzle", "Mündungsbremse");
+            var root = Root(WeaponMounts.Muzzle, "Mündungsbremse");
             // Körper vor dem Lauf, dazu zwei Paar seitliche Leitbleche.
             Part(root, new Vector3(0f, 0f, 0.028f), new Vector3(0.036f, 0.024f, 0.056f), _steel);
             for (int i = 0; i < 2; i++)
@@ -457,7 +457,7 @@ namespace Nightfall.Weapons
         private void GripSleeve(AttachmentData a, bool stippled)
         {
             if (_rightGrip == null) return;
-            var root = Root("Mount_Optic", a.Name);
+            var root = Root(WeaponMounts.Optic, a.Name);
             // The sleeve is moved off the optic mount onto the model root and positioned from the
             // right-hand grip, tilted 14°.
             root.SetParent(transform, worldPositionStays: false);
@@ -488,7 +488,7 @@ namespace Nightfall.Weapons
 
         private void VerticalGrip()
         {
-            var root = Root("Mount_Underbarrel", "Vertikalgriff");
+            var root = Root(WeaponMounts.Underbarrel, "Vertikalgriff");
             GripHand(new Vector3(0f, -0.050f, 0f));
             Part(root, new Vector3(0f, -0.004f, 0f), new Vector3(0.024f, 0.010f, 0.040f), _steel);
             Part(root, new Vector3(0f, -0.050f, 0f), new Vector3(0.026f, 0.040f, 0.026f), _polymer, default, PrimitiveType.Cylinder);
@@ -497,7 +497,7 @@ namespace Nightfall.Weapons
 
         private void AngledGrip()
         {
-            var root = Root("Mount_Underbarrel", "Winkelgriff");
+            var root = Root(WeaponMounts.Underbarrel, "Winkelgriff");
             GripHand(new Vector3(0f, -0.026f, -0.010f));
             Part(root, new Vector3(0f, -0.004f, 0f), new Vector3(0.024f, 0.010f, 0.060f), _steel);
             Part(root, new Vector3(0f, -0.022f, -0.006f), new Vector3(0.022f, 0.022f, 0.070f), _polymer, new Vector3(-28f, 0f, 0f));
@@ -505,7 +505,7 @@ namespace Nightfall.Weapons
 
         private void Bipod()
         {
-            var root = Root("Mount_Underbarrel", "Zweibein");
+            var root = Root(WeaponMounts.Underbarrel, "Zweibein");
             // Joch, zwei Beine längs des Laufs, zwei Fußkappen.
             Part(root, new Vector3(0f, -0.006f, 0.020f), new Vector3(0.030f, 0.014f, 0.030f), _steel);
             Cylinder(root, new Vector3(-0.011f, -0.016f, 0.09f), 0.008f, 0.15f, _polymer);
@@ -516,11 +516,11 @@ namespace Nightfall.Weapons
 
         private void Laser(AttachmentData a)
         {
-            var side = WeaponMounts.Get(transform, "Mount_Laser");
+            var side = WeaponMounts.Get(transform, WeaponMounts.Laser);
             // The laser counts as side-mounted when its mount is more than 5 mm off the centre
             // line. The body is then moved 8 mm further along +X.
             bool sideMount = side != null && Mathf.Abs(side.localPosition.x) > 0.005f;
-            var root = Root("Mount_Laser", a.Name);
+            var root = Root(WeaponMounts.Laser, a.Name);
             float right = sideMount ? 0.008f : 0f;
             Part(root, new Vector3(right, 0f, 0f), new Vector3(0.016f, 0.018f, 0.050f), _polymer);
             Part(root, new Vector3(right, 0f, 0.026f), new Vector3(0.012f, 0.012f, 0.004f), _steel);
@@ -561,7 +561,7 @@ namespace Nightfall.Weapons
             // The lowest piece, the one with the smallest local y, carries the base plate, which
             // is placed 6 mm below its bottom face.
             foreach (var r in _mag) if (r.transform.localPosition.y < body.localPosition.y) body = r.transform;
-            var root = Root("Mount_Optic", "Schnellmagazin");
+            var root = Root(WeaponMounts.Optic, "Schnellmagazin");
             root.SetParent(body.parent, worldPositionStays: false);
             root.localPosition = body.localPosition + body.localRotation * Vector3.down * (body.localScale.y * 0.5f + 0.006f);
             root.localRotation = body.localRotation;
@@ -580,7 +580,7 @@ namespace Nightfall.Weapons
                 if (r.transform.localPosition.y > body.localPosition.y) body = r.transform;
                 r.enabled = false;
             }
-            var root = Root("Mount_Optic", "Trommelmagazin");
+            var root = Root(WeaponMounts.Optic, "Trommelmagazin");
             root.SetParent(body.parent, worldPositionStays: false);
             root.localPosition = body.localPosition + Vector3.down * 0.060f;
             Part(root, Vector3.zero, new Vector3(0.120f, 0.025f, 0.120f), _polymer, new Vector3(0f, 0f, 90f), PrimitiveType.Cylinder);
@@ -593,7 +593,7 @@ namespace Nightfall.Weapons
         /// </summary>
         private void GripHand(Vector3 offsetFromMount)
         {
-            var mount = WeaponMounts.Get(transform, "Mount_Underbarrel");
+            var mount = WeaponMounts.Get(transform, WeaponMounts.Underbarrel);
             // The left hand moves only when both the grip point and the mount exist. Show resets
             // it to its scanned origin each time.
             if (_leftGrip != null && mount != null)
