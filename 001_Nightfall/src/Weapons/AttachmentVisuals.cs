@@ -540,7 +540,7 @@ namespace Nightfall.Weapons
             // The owning player's hierarchy is ignored, so the beam is not cut off by the
             // shooter's own model. Without a PlayerNetwork, the weapon itself is ignored instead.
             beam.ignoredRoot = net != null ? net.transform : transform;
-            beam.mask = NfLayers.WorldMask | (1 << 9);
+            beam.mask = NfLayers.WorldMask | (1 << NfLayers.Hitbox);
         }
 
         private void ScaleMagazine(float factor)

@@ -72,7 +72,7 @@ namespace Nightfall.Weapons
             }
             // Only non-persistent impacts are checked for overlap with layer 9. A hit there counts
             // as a target and picks the flesh sounds at higher volume.
-            bool hitTarget = !persistent && Physics.OverlapSphereNonAlloc(point, 0.08f, _probe, 1 << 9, QueryTriggerInteraction.Ignore) > 0;
+            bool hitTarget = !persistent && Physics.OverlapSphereNonAlloc(point, 0.08f, _probe, 1 << NfLayers.Hitbox, QueryTriggerInteraction.Ignore) > 0;
             AudioClip[] pool = ImpactAudio.For(point, normal, hitTarget, lib);
             AudioLibrary.PlayAt(AudioLibrary.Pick(pool), point, hitTarget ? 0.9f : 0.55f, 0.1f, 40f);
         }
