@@ -368,9 +368,9 @@ namespace Nightfall.Weapons
                     shot.End = hit.point;
                     shot.Normal = hit.normal;
                     shot.HitSurface = true;
-                    // Metal sparks only on a surface with no valid player target and no rigidbody.
-                    bool metal = !ResolveHit(hit, dir, ref shot) && hit.rigidbody == null;
-                    WeaponEffects.Impact(hit.point, hit.normal, impactMaterial, sparkMaterial, metal);
+                    // A decal stays only on a surface with no valid player target and no rigidbody.
+                    bool persistent = !ResolveHit(hit, dir, ref shot) && hit.rigidbody == null;
+                    WeaponEffects.Impact(hit.point, hit.normal, impactMaterial, sparkMaterial, persistent);
                 }
 
                 // With several pellets only every other one draws a tracer, to limit effect
