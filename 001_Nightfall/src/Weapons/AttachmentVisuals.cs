@@ -301,7 +301,7 @@ namespace Nightfall.Weapons
         {
             // The width of one octagon side is 2·r·tan(22.5°), plus 1 mm of overlap. Example: r =
             // 0.017 gives about 0.0141 + 0.001 = 0.0151.
-            float tighten = 2f * radius * Mathf.Tan(180f / 8f * Mathf.Deg2Rad) + 0.001f;
+            float plateWidth = 2f * radius * Mathf.Tan(180f / 8f * Mathf.Deg2Rad) + 0.001f;
             for (int i = 0; i < 8; i++)
             {
                 // Plate centres sit at 22.5°, 67.5° and so on around the axis. Rotating by angle −
@@ -309,7 +309,7 @@ namespace Nightfall.Weapons
                 float angle = (i + 0.5f) * 360f / 8f;
                 float rad = angle * Mathf.Deg2Rad;
                 Vector3 p = new Vector3(Mathf.Cos(rad) * radius, Mathf.Sin(rad) * radius, z);
-                Part(parent, p, new Vector3(tighten, wall, length), mat,
+                Part(parent, p, new Vector3(plateWidth, wall, length), mat,
                      new Vector3(0f, 0f, angle - 90f), PrimitiveType.Cube);
             }
         }
@@ -431,16 +431,16 @@ namespace Nightfall.Weapons
             foreach (var r in _barrel)
             {
                 var (pos, scale) = _original[r.transform];
-                // The renderer's Y scale times 2 is the real length of a 2-unit-tall cylinder,
-                // despite the variable name. Example: scale.y 0.15 means a length of 0.3; a factor
+                // The renderer's Y scale times 2 is the real length of a 2-unit-tall cylinder.
+                // Example: scale.y 0.15 means a length of 0.3; a factor
                 // of 1.3 grows it by 0.09 and shifts the centre 0.045 forward, so the rear end
                 // stays in place.
-                float radius = scale.y * 2f;
+                float barrelLength = scale.y * 2f;
                 r.transform.localScale = new Vector3(scale.x * thickness, scale.y * length, scale.z * thickness);
-                r.transform.localPosition = pos + Vector3.forward * (radius * (length - 1f) * 0.5f);
+                r.transform.localPosition = pos + Vector3.forward * (barrelLength * (length - 1f) * 0.5f);
                 // The barrel piece with the largest absolute growth decides the shift. Short
                 // barrels give a negative value, which pulls the mount and muzzle back.
-                if (Mathf.Abs(radius * (length - 1f)) > Mathf.Abs(grow)) grow = radius * (length - 1f);
+                if (Mathf.Abs(barrelLength * (length - 1f)) > Mathf.Abs(grow)) grow = barrelLength * (length - 1f);
             }
             // Pure thickness changes, such as a length factor of 1.0, leave the mount and muzzle
             // point alone.
