@@ -253,8 +253,7 @@ namespace Nightfall.Weapons
             go.transform.localPosition = pos;
             go.transform.localRotation = Quaternion.Euler(euler);
             go.transform.localScale = size;
-            var r = go.GetComponent<MeshRenderer>();
-            r.sharedMaterial = mat;
+            go.GetComponent<MeshRenderer>().sharedMaterial = mat;
             return go;
         }
 
