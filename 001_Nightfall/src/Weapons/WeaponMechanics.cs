@@ -379,10 +379,10 @@ namespace Nightfall.Weapons
                 SetMagVisible(p <= 0.41f || p >= 0.47f);
             }
             // Without a cover, the hand goes to the weapon's own origin.
-            Vector3 greet = _cover != null ? _cover.position : transform.position;
+            Vector3 coverGrip = _cover != null ? _cover.position : transform.position;
             if (p < 0.18f || p > 0.72f)
             {
-                HandTarget = greet;
+                HandTarget = coverGrip;
                 HandWeight = p < 0.18f ? Phase(p, 0.02f, 0.08f) : 1f - Phase(p, 0.84f, 0.90f);
             }
             else if (_mag != null)
