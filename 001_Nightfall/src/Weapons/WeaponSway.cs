@@ -105,10 +105,10 @@ namespace Nightfall.Weapons
             // Prone blends in over about a third of a second, so the tilt does not snap.
             _prone = Mathf.MoveTowards(_prone, proneNow ? 1f : 0f, dt * 3f);
             // The prone crawl swing grows to full at 1 m/s and disappears while aiming.
-            float runFill = _prone * Mathf.Clamp01(speed / 1f) * (1f - aimProgress);
+            float crawl = _prone * Mathf.Clamp01(speed / 1f) * (1f - aimProgress);
             swayTarget += new Vector3(0.02f, -0.025f, -0.02f) * (_prone * (1f - aimProgress));
-            swayTarget += new Vector3(0.05f, -0.06f, 0f) * runFill;
-            rotTarget += new Vector3(6f, -8f, 22f) * runFill;
+            swayTarget += new Vector3(0.05f, -0.06f, 0f) * crawl;
+            rotTarget += new Vector3(6f, -8f, 22f) * crawl;
 
             Spring(ref _pos, ref _posVel, swayTarget, dt);
             Spring(ref _rot, ref _rotVel, rotTarget, dt);
