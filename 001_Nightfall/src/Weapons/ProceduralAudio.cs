@@ -3,9 +3,9 @@ using UnityEngine;
 namespace Nightfall.Weapons
 {
     /// <summary>
-    /// SĂ¤mtliche Waffen-SĂ¶unde. Bevorzugt GEKAUFTE Sounds aus der AudioLibrary
+    /// Sämtliche Waffen-Söunde. Bevorzugt GEKAUFTE Sounds aus der AudioLibrary
     /// (ScriptableObject im Inspector); fehlen sie, greift der prozedurale
-    /// Synthesizer als funktionsfĂ¤higer Platzhalter.
+    /// Synthesizer als funktionsfähiger Platzhalter.
     /// </summary>
     public static class ProceduralAudio
     {
@@ -20,7 +20,7 @@ namespace Nightfall.Weapons
         public static AudioClip Gunshot => _gunshot ? _gunshot : _gunshot = MakeGunshot();
         public static AudioClip Hitmarker => _hitmarker ? _hitmarker : _hitmarker = MakeTone("Hitmarker", 0.05f, 2200f, 0f, 70f, 0.35f);
         public static AudioClip Killmarker => _killmarker ? _killmarker : _killmarker = MakeTone("Killmarker", 0.16f, 900f, 700f, 18f, 0.40f);
-        // Fallbacks fĂĽr Klassen/Waffen ohne eigenen Sound.
+        // Fallbacks für Klassen/Waffen ohne eigenen Sound.
         public static AudioClip ReloadClick => _reloadClick ? _reloadClick : _reloadClick = MakeClick("ReloadClick", 0.06f, 0.5f);
         private static AudioLibrary Lib => AudioLibrary.Instance;
         /// <summary>

@@ -333,7 +333,7 @@ namespace Nightfall.Weapons
             Shoot();
 
             // Konstante RPM (kein gammeliger Anlauf bei Dauerfeuer); pro Frame
-            // hĂ¶chstens ein Schuss, damit Spitzen die Magazingrenze nicht sprengen.
+            // höchstens ein Schuss, damit Spitzen die Magazingrenze nicht sprengen.
             float interval = _stats.FireInterval;
             // If the scheduled time lies more than one interval in the past, it is reset to now.
             // This stops a backlog of shots after a pause while keeping steady RPM during
