@@ -3,7 +3,7 @@ using UnityEngine;
 namespace Nightfall.Weapons
 {
     /// <summary>
-    /// Sämtliche Waffen-Söunde. Bevorzugt GEKAUFTE Sounds aus der AudioLibrary
+    /// Sämtliche Waffen-Sounds. Bevorzugt GEKAUFTE Sounds aus der AudioLibrary
     /// (ScriptableObject im Inspector); fehlen sie, greift der prozedurale
     /// Synthesizer als funktionsfähiger Platzhalter.
     /// </summary>
