@@ -98,7 +98,7 @@ namespace Nightfall.Weapons
             _classes = new ClassLoadout[Count];
             var catalog = WeaponCatalog.Load();
             SaveData data = null;
-            var json = PlayerDataStore.Get("loadouts");
+            var json = PlayerDataStore.Get(PlayerDataStore.LoadoutsKey);
             if (!string.IsNullOrEmpty(json))
             {
                 // Unparseable JSON is treated as a missing record and falls back to PlayerPrefs
@@ -190,7 +190,7 @@ namespace Nightfall.Weapons
         {
             // All six classes and the active index are written together as one JSON record under
             // "loadouts".
-            PlayerDataStore.Set("loadouts", JsonUtility.ToJson(new SaveData { active = _active, classes = _classes }));
+            PlayerDataStore.Set(PlayerDataStore.LoadoutsKey, JsonUtility.ToJson(new SaveData { active = _active, classes = _classes }));
         }
 
         public static ClassLoadout ActiveClass => Get(Active);
