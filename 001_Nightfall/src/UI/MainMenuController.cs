@@ -984,12 +984,12 @@ namespace Nightfall.UI
             UiFactory.Text("Logo", holder, topLeft, topLeft, new Vector2(90f + logoShift, -26f), new Vector2(420f, 40f),
                 34, TextAnchor.UpperLeft, FontStyle.Bold).text = $"<color=#{AccentHex}>NIGHT</color>FALL";
 
-            var season = UiFactory.Text("Season", holder, topLeft, topLeft, new Vector2(92f + logoShift, -62f),
+            var seasonText = UiFactory.Text("Season", holder, topLeft, topLeft, new Vector2(92f + logoShift, -62f),
                 new Vector2(420f, 22f), 15, TextAnchor.UpperLeft, FontStyle.Bold);
-            season.text = this.season != null
-                ? $"PROJEKT  ·  <color=#{AccentHex}>{this.season.subtitle}</color> {this.season.displayName}"
+            seasonText.text = season != null
+                ? $"PROJEKT  ·  <color=#{AccentHex}>{season.subtitle}</color> {season.displayName}"
                 : "PROJEKT";
-            season.color = UiFactory.Muted;
+            seasonText.color = UiFactory.Muted;
 
             // Tab bar with moving highlight (hover / selected).
             _tabRects = new RectTransform[TabNames.Length];
