@@ -803,8 +803,8 @@ namespace Nightfall.UI
                     ? $"<color=#{AccentHex}>MATCH WIRD GESTARTET …</color>"
                     : countdown >= 0f
                         ? $"<color=#{AccentHex}><size=26>MATCH STARTET IN {Mathf.CeilToInt(countdown)}</size></color>" +
-                          (count < 16 && SessionManager.IsOnline
-                              ? $"\n<size=15>{count} / {16} Spieler · weitere können noch beitreten</size>"
+                          (count < LobbyState.FullLobby && SessionManager.IsOnline
+                              ? $"\n<size=15>{count} / {LobbyState.FullLobby} Spieler · weitere können noch beitreten</size>"
                               : "")
                         : $"<size=22><b>{count} / {required}</b> SPIELER</size>\n" +
                           $"Das Match startet automatisch ab {required} Spielern.";
@@ -1136,9 +1136,9 @@ namespace Nightfall.UI
                 24, TextAnchor.MiddleLeft, FontStyle.Bold);
 
             Label(panel, "ABSTIMMUNG: NÄCHSTE KARTE", -116f);
-            _voteButtons = new Button[3];
-            _voteLabels = new Text[3];
-            for (var i = 0; i < 3; i++)
+            _voteButtons = new Button[LobbyState.OptionCount];
+            _voteLabels = new Text[LobbyState.OptionCount];
+            for (var i = 0; i < LobbyState.OptionCount; i++)
             {
                 var index = i;
                 _voteButtons[i] = UiFactory.Button("Vote" + i, panel, top, new Vector2(0f, -160f - i * 48f),
