@@ -281,7 +281,7 @@ namespace Nightfall.UI
             // The party is capped at 4 including you, so free slots = 4 − 1 − others. With two
             // others this gives one slot. If others ever exceed 3, the result goes negative and
             // the loop draws no slots.
-            int freeSlots = 4 - (1 + others.Count);
+            int freeSlots = PartyService.MaxMembers - (1 + others.Count);
             for (int i = 0; i < freeSlots; i++)
             {
                 if (!canInvite)
@@ -469,7 +469,7 @@ namespace Nightfall.UI
                 // The invite button uses the same rule as the free slots, leader or solo, and also
                 // needs the friend online and the party below 4.
                 if (online && (!PartyService.InParty || PartyService.IsLeader) &&
-                    PartyService.MemberCount < 4)
+                    PartyService.MemberCount < PartyService.MaxMembers)
                 {
                     SmallButton(row, new Vector2(-Pad - 64f, 0f), new Vector2(84f, 32f),
                         "EINLADEN",
