@@ -17,7 +17,7 @@ namespace Nightfall.UI
     {
         private static readonly Color PanelColor = new Color(0.02f, 0.03f, 0.05f, 0.82f);
         private static readonly Color RowColor = new Color(0.06f, 0.07f, 0.09f, 0.92f);
-        private static readonly Color Online = new Color(0.45f, 0.95f, 0.5f);
+        private static readonly Color OnlineColor = new Color(0.45f, 0.95f, 0.5f);
         private static readonly Color OfflineColor = new Color(0.4f, 0.43f, 0.48f);
 
         private enum Page { Party, Friends }
@@ -457,7 +457,7 @@ namespace Nightfall.UI
                 RectTransform row = Row(ref y, RowHeight, null);
                 UiFactory.Image("Dot", row, new Vector2(0f, 0.5f), new Vector2(0f, 0.5f),
                     new Vector2(14f, 0f), new Vector2(10f, 10f),
-                    online ? Online : OfflineColor);
+                    online ? OnlineColor : OfflineColor);
                 Text name = UiFactory.Text("Name", row, new Vector2(0f, 0.5f),
                     new Vector2(0f, 0.5f), new Vector2(34f, 0f),
                     new Vector2(220f, RowHeight), 16, TextAnchor.MiddleLeft, FontStyle.Bold);
