@@ -35,7 +35,7 @@ namespace Nightfall.UI
         private Image _crossDot;
         private RectTransform _hitmarker;
         private Image[] _hitImages;
-        private Text _ammoText, _weaponText, _healthText, _deathText, _reloadText, _help;
+        private Text _ammoText, _weaponText, _healthText, _deathText, _hintText, _help;
         private Image _weaponIcon;
         private string _iconFor;
         private RectTransform _healthFill, _reloadFill;
@@ -432,8 +432,8 @@ namespace Nightfall.UI
         private void ShowHint(string text)
         {
             bool on = !string.IsNullOrEmpty(text);
-            if (_reloadText.gameObject.activeSelf != on) _reloadText.gameObject.SetActive(on);
-            if (on && _reloadText.text != text) _reloadText.text = text;
+            if (_hintText.gameObject.activeSelf != on) _hintText.gameObject.SetActive(on);
+            if (on && _hintText.text != text) _hintText.text = text;
         }
 
         private void UpdateCrosshair(float dt)
@@ -551,10 +551,10 @@ namespace Nightfall.UI
             _reloadRoot.SetActive(false);
 
             // Hinweistext unter dem Nachladebalken (Munition/Nachladen)
-            _reloadText = Txt("Hint", root, center, center, new Vector2(0, -110), new Vector2(400, 30),
+            _hintText = Txt("Hint", root, center, center, new Vector2(0, -110), new Vector2(400, 30),
                 20, TextAnchor.MiddleCenter, FontStyle.Bold);
-            _reloadText.color = new Color(1f, 0.8f, 0.3f, 0.95f);
-            _reloadText.gameObject.SetActive(false);
+            _hintText.color = new Color(1f, 0.8f, 0.3f, 0.95f);
+            _hintText.gameObject.SetActive(false);
 
             // Abschuss-Rückmeldung: XP-Summe, Totenkopf und Medaillenzeilen daneben
             var feed = Rect("KillFeedback", root, center, new Vector2(0, 1), new Vector2(48, 30), new Vector2(480, 160));
