@@ -68,33 +68,33 @@ namespace Nightfall.UI
             UiFactory.Stretch(_classes);
 
             // Left column: name, equipment rows, actions.
-            Transform a = UiFactory.Image("ClassPanel", root, topLeft, topLeft, new Vector2(90f, -262f), new Vector2(500f, 710f), UiFactory.Panel, raycast: true).transform;
-            UiFactory.Image("Accent", a, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), Vector2.zero, new Vector2(500f, 5f), UiFactory.Accent);
-            _title = UiFactory.Text("ClassName", a, topLeft, topLeft, new Vector2(24f, -16f), new Vector2(RowWidth, 40f), 28, TextAnchor.MiddleLeft, FontStyle.Bold);
-            Label(a, "NAME", new Vector2(24f, -66f));
-            _nameField = UiFactory.Input("ClassNameField", a, topLeft, new Vector2(174f, -104f), new Vector2(300f, 44f), "Klassenname", _edit.name, 18);
-            UiFactory.Button("Rename", a, topLeft, new Vector2(405f, -104f), new Vector2(142f, 44f), "UMBENENNEN", Rename);
+            Transform classPanel = UiFactory.Image("ClassPanel", root, topLeft, topLeft, new Vector2(90f, -262f), new Vector2(500f, 710f), UiFactory.Panel, raycast: true).transform;
+            UiFactory.Image("Accent", classPanel, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), Vector2.zero, new Vector2(500f, 5f), UiFactory.Accent);
+            _title = UiFactory.Text("ClassName", classPanel, topLeft, topLeft, new Vector2(24f, -16f), new Vector2(RowWidth, 40f), 28, TextAnchor.MiddleLeft, FontStyle.Bold);
+            Label(classPanel, "NAME", new Vector2(24f, -66f));
+            _nameField = UiFactory.Input("ClassNameField", classPanel, topLeft, new Vector2(174f, -104f), new Vector2(300f, 44f), "Klassenname", _edit.name, 18);
+            UiFactory.Button("Rename", classPanel, topLeft, new Vector2(405f, -104f), new Vector2(142f, 44f), "UMBENENNEN", Rename);
 
-            _rows = UiFactory.Rect("Rows", a, Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero);
+            _rows = UiFactory.Rect("Rows", classPanel, Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero);
             UiFactory.Stretch(_rows);
 
-            _status = UiFactory.Text("Status", a, topLeft, topLeft, new Vector2(24f, -540f), new Vector2(RowWidth, 40f), 16, TextAnchor.MiddleLeft);
+            _status = UiFactory.Text("Status", classPanel, topLeft, topLeft, new Vector2(24f, -540f), new Vector2(RowWidth, 40f), 16, TextAnchor.MiddleLeft);
             _status.horizontalOverflow = HorizontalWrapMode.Wrap;
             _status.color = UiFactory.Muted;
 
-            _activeButton = UiFactory.Button("SetActive", a, topLeft, new Vector2(250f, -610f), new Vector2(RowWidth, 46f), "ALS AKTIV SETZEN", SetActive);
-            UiFactory.Button("Save", a, topLeft, new Vector2(135f, -664f), new Vector2(222f, 46f), "SPEICHERN", Save, primary: true);
-            UiFactory.Button("Back", a, topLeft, new Vector2(365f, -664f), new Vector2(222f, 46f), "ZURÜCK", onBack);
+            _activeButton = UiFactory.Button("SetActive", classPanel, topLeft, new Vector2(250f, -610f), new Vector2(RowWidth, 46f), "ALS AKTIV SETZEN", SetActive);
+            UiFactory.Button("Save", classPanel, topLeft, new Vector2(135f, -664f), new Vector2(222f, 46f), "SPEICHERN", Save, primary: true);
+            UiFactory.Button("Back", classPanel, topLeft, new Vector2(365f, -664f), new Vector2(222f, 46f), "ZURÜCK", onBack);
 
             // Right column: weapon preview with its data, then the choices for the selected row.
-            Transform b = UiFactory.Image("ChoicePanel", root, topLeft, topLeft, new Vector2(610f, -262f), new Vector2(850f, 710f), UiFactory.Panel, raycast: true).transform;
-            UiFactory.Image("Accent", b, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), Vector2.zero, new Vector2(850f, 5f), UiFactory.Accent);
-            _preview = WeaponPreview.Create(b, topLeft, topLeft, new Vector2(20f, -20f), new Vector2(440f, 220f));
-            _weaponInfo = UiFactory.Text("WeaponInfo", b, topLeft, topLeft, new Vector2(484f, -24f), new Vector2(346f, 216f), 18, TextAnchor.UpperLeft);
+            Transform choicePanel = UiFactory.Image("ChoicePanel", root, topLeft, topLeft, new Vector2(610f, -262f), new Vector2(850f, 710f), UiFactory.Panel, raycast: true).transform;
+            UiFactory.Image("Accent", choicePanel, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), Vector2.zero, new Vector2(850f, 5f), UiFactory.Accent);
+            _preview = WeaponPreview.Create(choicePanel, topLeft, topLeft, new Vector2(20f, -20f), new Vector2(440f, 220f));
+            _weaponInfo = UiFactory.Text("WeaponInfo", choicePanel, topLeft, topLeft, new Vector2(484f, -24f), new Vector2(346f, 216f), 18, TextAnchor.UpperLeft);
             _weaponInfo.lineSpacing = 1.15f;
-            _optionsTitle = UiFactory.Text("ChoiceTitle", b, topLeft, topLeft, new Vector2(20f, -256f), new Vector2(OptionWidth, 28f), 16, TextAnchor.MiddleLeft, FontStyle.Bold);
+            _optionsTitle = UiFactory.Text("ChoiceTitle", choicePanel, topLeft, topLeft, new Vector2(20f, -256f), new Vector2(OptionWidth, 28f), 16, TextAnchor.MiddleLeft, FontStyle.Bold);
             _optionsTitle.color = UiFactory.Accent;
-            _options = UiFactory.Rect("Choices", b, Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero);
+            _options = UiFactory.Rect("Choices", choicePanel, Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero);
             UiFactory.Stretch(_options);
         }
 
