@@ -363,11 +363,10 @@ namespace Nightfall.UI
 
         private void GadgetOption(FieldGadget gadget, ref float y)
         {
-            FieldGadget g = gadget;
-            float cooldown = FieldGadgets.Cooldown(g);
-            Option(FieldGadgets.Name(g), cooldown > 0f ? $"Abklingzeit {cooldown:0} s" : "", null, _edit.gadget == g,
-                Progression.Level < FieldGadgets.Level(g) ? $"AB LEVEL {FieldGadgets.Level(g)}" : null,
-                () => Change(() => _edit.gadget = g), ref y);
+            float cooldown = FieldGadgets.Cooldown(gadget);
+            Option(FieldGadgets.Name(gadget), cooldown > 0f ? $"Abklingzeit {cooldown:0} s" : "", null, _edit.gadget == gadget,
+                Progression.Level < FieldGadgets.Level(gadget) ? $"AB LEVEL {FieldGadgets.Level(gadget)}" : null,
+                () => Change(() => _edit.gadget = gadget), ref y);
         }
 
         /// <summary>
