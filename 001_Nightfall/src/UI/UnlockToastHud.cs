@@ -321,7 +321,7 @@ namespace Nightfall.UI
                 Accent = Blue,
                 Kicker = "WAFFENLEVEL AUFGESTIEGEN",
                 Title = $"{(data != null ? data.displayName.ToUpperInvariant() : "WAFFE")}  ·  LEVEL {level}",
-                Sub = level >= 20 ? "HÖCHSTES WAFFENLEVEL" : (items.Count > 0 ? "NEUE AUFSÄTZE" : ""),
+                Sub = level >= WeaponProgress.MaxLevel ? "HÖCHSTES WAFFENLEVEL" : (items.Count > 0 ? "NEUE AUFSÄTZE" : ""),
                 Items = items
             });
         }
