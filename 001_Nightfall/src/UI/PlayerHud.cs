@@ -271,8 +271,8 @@ namespace Nightfall.UI
             {
                 // Each line fades in over 0.12 s from its own creation time.
                 float a = Mathf.Clamp01((Time.time - m.Born) / 0.12f);
-                var c0 = m.Text.color;
-                m.Text.color = new Color(c0.r, c0.g, c0.b, a);
+                var color = m.Text.color;
+                m.Text.color = new Color(color.r, color.g, color.b, a);
             }
         }
 
