@@ -15,7 +15,7 @@ namespace Nightfall.Operators
 
     public static class OperatorSelection
     {
-        public const string Key = "operators";
+        public const string Key = Nightfall.Accounts.PlayerDataStore.OperatorsKey;
 
         static OperatorChoiceData _data;
 
